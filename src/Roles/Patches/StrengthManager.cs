@@ -1,0 +1,21 @@
+using REPOLib.Commands;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+
+namespace SynoRio.Roles.Patches;
+
+public class StrengthManager : MonoBehaviour
+{
+    internal PhotonView photonView;
+    private void Start()
+    {
+        this.photonView = GetComponent<PhotonView>();
+    }
+    [PunRPC]
+    internal void setStrengthRPC(string steamID, float newStrength)
+    {
+        var target = SemiFunc.PlayerAvatarGetFromSteamID(steamID);
+        if (target != null) RegularUpgradePatches.SetGrabStrength(target, newStrength);
+    }
+}
