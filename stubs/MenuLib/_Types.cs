@@ -1,42 +1,42 @@
 // Stand-in for MenuLib, REPOLib and REPOConfig (other mods the plug-in calls).
-// Skeleton: declarations only; members are filled in the files of these folders.
+// Declarations (kind, base type, nested enums); the members are in the other files of these folders.
 namespace MenuLib
 {
-    public static class MenuAPI { }
+    public static partial class MenuAPI { }
 }
 namespace MenuLib.MonoBehaviors
 {
-    public class REPOElement : UnityEngine.MonoBehaviour { }
-    public class REPOPopupPage : UnityEngine.MonoBehaviour { public enum PresetSide { Left, Right } }
-    public class REPOButton : REPOElement { }
-    public class REPOLabel : REPOElement { }
-    public class REPOSlider : REPOElement { }
-    public class REPOToggle : REPOElement { }
-    public class REPOInputField : REPOElement { }
-    public class REPOScrollView : UnityEngine.MonoBehaviour { }
+    public partial class REPOElement : UnityEngine.MonoBehaviour { }
+    public partial class REPOPopupPage : UnityEngine.MonoBehaviour { public enum PresetSide { Left, Right } }
+    public partial class REPOButton : REPOElement { }
+    public partial class REPOLabel : REPOElement { }
+    public partial class REPOSlider : REPOElement { }
+    public partial class REPOToggle : REPOElement { }
+    public partial class REPOInputField : REPOElement { }
+    public partial class REPOScrollView : UnityEngine.MonoBehaviour { }
 }
 namespace REPOLib
 {
-    public static class BundleLoader { }
+    public static partial class BundleLoader { }
 }
 namespace REPOLib.Modules
 {
-    public static class Items { }
-    public static class Upgrades { }
-    public static class NetworkPrefabs { }
-    public class PlayerUpgrade { }
+    public static partial class Items { }
+    public static partial class Upgrades { }
+    public static partial class NetworkPrefabs { }
+    public partial class PlayerUpgrade { }
 }
 namespace REPOLib.Objects.Databased
 {
     // Only the namespace is imported by the plug-in; a namespace of a referenced assembly needs one type.
-    public class Databased { }
+    public partial class Databased { }
 }
 namespace REPOLib.Commands
 {
     // Only the namespace is imported by the plug-in; a namespace of a referenced assembly needs one type.
-    public sealed class CommandExecutionAttribute : System.Attribute { }
+    public sealed partial class CommandExecutionAttribute : System.Attribute { }
 }
 namespace REPOConfig
 {
-    internal static class ConfigMenu { }
+    internal static partial class ConfigMenu { }
 }

@@ -1,31 +1,31 @@
 // Stand-in for Photon PUN 2 / Realtime / ExitGames: an offline, singleplayer room.
-// Skeleton: declarations only; members are filled in the files of this folder.
+// Declarations (kind, base type, nested enums); the members are in the other files of this folder.
 
 namespace ExitGames.Client.Photon
 {
-    public class Hashtable : System.Collections.Generic.Dictionary<object, object> { }
-    public struct SendOptions { }
-    public class EventData { }
+    public partial class Hashtable : System.Collections.Generic.Dictionary<object, object> { }
+    public partial struct SendOptions { }
+    public partial class EventData { }
 }
 namespace Photon.Realtime
 {
-    public class Player { }
-    public class Room { }
-    public class RaiseEventOptions { }
+    public partial class Player { }
+    public partial class Room { }
+    public partial class RaiseEventOptions { }
     public enum ReceiverGroup { Others = 0, All = 1, MasterClient = 2 }
-    public interface IOnEventCallback { void OnEvent(ExitGames.Client.Photon.EventData photonEvent); }
+    public partial interface IOnEventCallback { void OnEvent(ExitGames.Client.Photon.EventData photonEvent); }
 }
 namespace Photon.Pun
 {
-    public static class PhotonNetwork { }
-    public class PhotonView : UnityEngine.MonoBehaviour { public enum ObservableSearch { Manual, AutoFindActive, AutoFindAll } }
+    public static partial class PhotonNetwork { }
+    public partial class PhotonView : UnityEngine.MonoBehaviour { public enum ObservableSearch { Manual, AutoFindActive, AutoFindAll } }
     public enum ViewSynchronization { Off, ReliableDeltaCompressed, Unreliable, UnreliableOnChange }
     public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
-    public struct PhotonMessageInfo { }
-    public class PhotonStream { }
-    public interface IPunObservable { void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info); }
-    [System.AttributeUsage(System.AttributeTargets.Method)] public sealed class PunRPC : System.Attribute { }
-    public class MonoBehaviourPun : UnityEngine.MonoBehaviour { }
-    public class MonoBehaviourPunCallbacks : MonoBehaviourPun { }
-    public class PhotonTransformView : MonoBehaviourPun { }
+    public partial struct PhotonMessageInfo { }
+    public partial class PhotonStream { }
+    public partial interface IPunObservable { void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info); }
+    [System.AttributeUsage(System.AttributeTargets.Method)] public sealed partial class PunRPC : System.Attribute { }
+    public partial class MonoBehaviourPun : UnityEngine.MonoBehaviour { }
+    public partial class MonoBehaviourPunCallbacks : MonoBehaviourPun { }
+    public partial class PhotonTransformView : MonoBehaviourPun { }
 }

@@ -1,54 +1,54 @@
 // Stand-in for the Unity engine (rendering, audio, IMGUI, canvas): objects that keep what is set on them and draw nothing.
-// Skeleton: declarations only; members are filled in the files of this folder.
+// Declarations (kind, base type, nested enums); the members are in the other files of this folder.
 
 namespace UnityEngine
 {
-    public class Material : Object { }
-    public class Shader : Object { }
-    public sealed class Mesh : Object { }
-    public class Texture : Object { }
-    public sealed class Texture2D : Texture { }
-    public class RenderTexture : Texture { }
-    public sealed class Sprite : Object { }
-    public class Renderer : Component { }
-    public class MeshRenderer : Renderer { }
-    public sealed class MeshFilter : Component { }
-    public class SkinnedMeshRenderer : Renderer { }
-    public class TrailRenderer : Renderer { }
-    public class LineRenderer : Renderer { }
-    public sealed class SpriteRenderer : Renderer { }
-    public sealed class ParticleSystemRenderer : Renderer { }
-    public sealed class ParticleSystem : Component { }
-    public sealed class Camera : Behaviour { }
-    public sealed class Light : Behaviour { }
-    public sealed class TextMesh : Component { }
-    public sealed class Font : Object { }
-    public class GUI { }
-    public class GUILayout { }
-    public sealed class GUIStyle { }
-    public sealed class GUIStyleState { }
-    public sealed class GUISkin : ScriptableObject { }
-    public class GUIContent { }
-    public class GUIUtility { }
-    public sealed class Event { }
+    public partial class Material : Object { }
+    public partial class Shader : Object { }
+    public sealed partial class Mesh : Object { }
+    public partial class Texture : Object { }
+    public sealed partial class Texture2D : Texture { }
+    public partial class RenderTexture : Texture { }
+    public sealed partial class Sprite : Object { }
+    public partial class Renderer : Component { }
+    public partial class MeshRenderer : Renderer { }
+    public sealed partial class MeshFilter : Component { }
+    public partial class SkinnedMeshRenderer : Renderer { }
+    public partial class TrailRenderer : Renderer { }
+    public partial class LineRenderer : Renderer { }
+    public sealed partial class SpriteRenderer : Renderer { }
+    public sealed partial class ParticleSystemRenderer : Renderer { }
+    public sealed partial class ParticleSystem : Component { }
+    public sealed partial class Camera : Behaviour { }
+    public sealed partial class Light : Behaviour { }
+    public sealed partial class TextMesh : Component { }
+    public sealed partial class Font : Object { }
+    public partial class GUI { }
+    public partial class GUILayout { }
+    public sealed partial class GUIStyle { }
+    public sealed partial class GUIStyleState { }
+    public sealed partial class GUISkin : ScriptableObject { }
+    public partial class GUIContent { }
+    public partial class GUIUtility { }
+    public sealed partial class Event { }
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
-    public class Graphics { }
-    public sealed class GL { }
-    public sealed class Canvas : Behaviour { }
-    public sealed class CanvasGroup : Behaviour { }
-    public class Animator : Behaviour { }
+    public partial class Graphics { }
+    public sealed partial class GL { }
+    public sealed partial class Canvas : Behaviour { }
+    public sealed partial class CanvasGroup : Behaviour { }
+    public partial class Animator : Behaviour { }
     public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public sealed class AudioSource : Behaviour { }
-    public sealed class AudioClip : Object { }
-    public sealed class AudioListener : Behaviour { }
+    public sealed partial class AudioSource : Behaviour { }
+    public sealed partial class AudioClip : Object { }
+    public sealed partial class AudioListener : Behaviour { }
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public class Gradient { }
-    public struct GradientAlphaKey { }
-    public struct GradientColorKey { }
+    public partial class Gradient { }
+    public partial struct GradientAlphaKey { }
+    public partial struct GradientColorKey { }
     public enum GradientMode { Blend = 0, Fixed = 1, PerceptualBlend = 2 }
-    public sealed class MaterialPropertyBlock { }
-    public sealed class GraphicsBuffer : System.IDisposable { public void Dispose() { } }
+    public sealed partial class MaterialPropertyBlock { }
+    public sealed partial class GraphicsBuffer : System.IDisposable { public void Dispose() { } }
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
@@ -71,6 +71,6 @@ namespace UnityEngine
     public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Pause = 2, AlwaysSimulate = 3 }
     public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
-    public static class ImageConversion { }
-    public sealed class RectTransformUtility { }
+    public static partial class ImageConversion { }
+    public sealed partial class RectTransformUtility { }
 }
