@@ -9,7 +9,6 @@ public partial class Aim : MonoBehaviour
 }
 public partial class AssetManager : MonoBehaviour { }
 public partial class AudioManager : MonoBehaviour { }
-public partial class BreakableFloor : MonoBehaviour { }
 public partial class ChatManager : MonoBehaviour { }
 public partial class ColorPresets : ScriptableObject { }
 public partial class CosmeticWorldObject : MonoBehaviour { }
@@ -68,7 +67,6 @@ public partial class EnemyRunner : MonoBehaviour
 {
     public enum State { Chase, Idle, Leave, Patrol, Scanning, SpawnRun, StuckAttack }
 }
-public partial class EnemySetup : ScriptableObject { }
 public partial class EnemyShadow : MonoBehaviour
 {
     public enum State { Darkness, Idle, Resting, StuckAttack }
@@ -78,7 +76,6 @@ public partial class EnemySlowWalker : MonoBehaviour
 {
     public enum State { Attack, Idle, Look, Notice, Resting, StuckAttack, Wander }
 }
-public partial class EnemySnatcher : MonoBehaviour { }
 public partial class EnemySpinny : MonoBehaviour { }
 public enum EnemyState { None, Spawn, Roaming, ChasePrepare, Chase, ChaseSlow, ChaseEnd, Investigate, LookUnder, Sneak, Stunned, Despawn }
 public partial class EnemyStateInvestigate : MonoBehaviour { }
@@ -102,7 +99,6 @@ public partial class ExtractionPoint : MonoBehaviour
     public enum State { Complete, ManualCompleteSetup, OverchargeWait, ValuableCheckOld }
 }
 public partial class FloaterAttackLogic : MonoBehaviour { }
-public partial class GamblerPrizeCosmetic : MonoBehaviour { }
 public partial class GameDirector : MonoBehaviour
 {
     public enum gameState { Main }
@@ -120,20 +116,15 @@ public partial class Item : ScriptableObject { }
 public partial class ItemAttributes : MonoBehaviour { }
 public partial class ItemBattery : MonoBehaviour { }
 public partial class ItemCartCannon : MonoBehaviour { }
-public partial class ItemCartLaser : MonoBehaviour { }
 public partial class ItemEquippable : MonoBehaviour { }
 public partial class ItemGun : MonoBehaviour { }
 public partial class ItemGunBullet : MonoBehaviour { }
-public partial class ItemGunLaser : MonoBehaviour { }
 public partial class ItemHealthPack : MonoBehaviour { }
 public partial class ItemInfoUI : MonoBehaviour { }
-public partial class ItemLadder : MonoBehaviour { }
 public partial class ItemMelee : MonoBehaviour
 {
     public enum State { Impact }
 }
-public partial class ItemMeleeWhip : MonoBehaviour { }
-public partial class ItemOrb : MonoBehaviour { }
 public partial class ItemStaffTorque : MonoBehaviour { }
 public partial class ItemStaffVoid : MonoBehaviour { }
 public partial class ItemStaffZeroGravity : MonoBehaviour { }
@@ -142,7 +133,6 @@ public partial class ItemUpgrade : MonoBehaviour { }
 public partial class ItemUpgradePlayerTumbleWingsLogic : MonoBehaviour { }
 public partial class ItemValuableBox : MonoBehaviour { }
 public partial class ItemVehicle : MonoBehaviour { }
-public partial class Level : ScriptableObject { }
 public partial class LevelGenerator : MonoBehaviour { }
 public partial class LevitationSphere : MonoBehaviour { }
 public partial class LoadingUI : MonoBehaviour { }
@@ -159,7 +149,6 @@ public partial class MenuPage : MonoBehaviour
 public partial class MenuPageLobby : MonoBehaviour { }
 public partial class MenuPlayerListed : MonoBehaviour { }
 public partial class MenuTextInput : MonoBehaviour { }
-public partial class MineCart : MonoBehaviour { }
 public partial class MoonUI : MonoBehaviour
 {
     public enum State { Normal }
@@ -173,7 +162,6 @@ public partial class PhysGrabHinge : MonoBehaviour { }
 public partial class PhysGrabObject : MonoBehaviour { }
 public partial class PhysGrabObjectBoxCollider : MonoBehaviour { }
 public partial class PhysGrabObjectCollider : MonoBehaviour { }
-public partial class PhysGrabObjectGrabArea : MonoBehaviour { }
 public partial class PhysGrabObjectImpactDetector : MonoBehaviour
 {
     public enum ImpactState { Heavy }
@@ -197,7 +185,6 @@ public partial class PlayerPhysPusher : MonoBehaviour { }
 public partial class PlayerTumble : MonoBehaviour { }
 public partial class PlayerVisionTarget : MonoBehaviour { }
 public partial class PlayerVoiceChat : MonoBehaviour { }
-public partial class PumpkinCandleLight : MonoBehaviour { }
 public partial class PunManager : MonoBehaviourPun { }
 public partial class RoomVolume : MonoBehaviour { }
 public partial class RoomVolumeCheck : MonoBehaviour { }
@@ -207,7 +194,6 @@ public partial class RunManager : MonoBehaviour
     public enum ChangeLevelType { Normal }
 }
 public partial class SemiAffect : MonoBehaviour { }
-public partial class SemiAffectExploding : MonoBehaviour { }
 public partial class SemiAreaOfEffect : MonoBehaviour { }
 public partial class SemiFunc : MonoBehaviour
 {
