@@ -38,5 +38,5 @@ namespace REPOLib.Commands
 }
 namespace REPOConfig
 {
-    internal static partial class ConfigMenu { }
+    public static partial class ConfigMenu { }
 }
