@@ -56,5 +56,4 @@ namespace UnityEngine
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
     public static partial class GeometryUtility { }
-    public enum KeyCode { None = 0 }
 }

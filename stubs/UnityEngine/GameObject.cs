@@ -1,0 +1,306 @@
+// Stand-in for the Unity engine: GameObject, a named holder of components in the transform hierarchy.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public sealed partial class GameObject
+    {
+        internal List<Component> components = new List<Component>();
+        internal bool activeSelfValue = true;
+        internal int sceneHandle;
+        private string tagValue = "Untagged";
+
+        public GameObject() : this("New Game Object") { }
+
+        public GameObject(string name) : this(name, null) { }
+
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            sceneHandle = SceneManager.ActiveHandle;
+            bool rect = components != null && Array.IndexOf(components, typeof(RectTransform)) >= 0;
+            Transform t = rect ? new RectTransform() : new Transform();
+            t.go = this;
+            this.components.Add(t);
+            if (components == null) return;
+            foreach (Type type in components)
+                if (type != typeof(Transform) && type != typeof(RectTransform)) AddComponent(type);
+        }
+
+        public Transform transform => (Transform)components[0];
+
+        public GameObject gameObject => this;
+
+        public int layer { get; set; }
+
+        public string tag
+        {
+            get => tagValue;
+            set => tagValue = value ?? "Untagged";
+        }
+
+        public bool CompareTag(string tag) => tagValue == tag;
+
+        public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
+
+        // Whether the root sits in a scene (assets such as registered prefabs do not).
+        internal bool InScene => transform.root.gameObject.sceneHandle != 0;
+
+        public bool activeSelf => activeSelfValue;
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                for (Transform t = transform; t != null; t = t.parentTransform)
+                    if (!t.gameObject.activeSelfValue) return false;
+                return true;
+            }
+        }
+
+        public void SetActive(bool value)
+        {
+            if (destroyed || activeSelfValue == value) return;
+            bool wasLive = World.IsLive(this);
+            activeSelfValue = value;
+            World.LivenessChanged(this, wasLive);
+        }
+
+        // Takes the object out of every scene: it keeps its components but gets no messages and is not found.
+        internal void MarkAsset()
+        {
+            if (transform.parent != null) return;
+            bool wasLive = World.IsLive(this);
+            sceneHandle = 0;
+            World.LivenessChanged(this, wasLive);
+        }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            switch (type)
+            {
+                case PrimitiveType.Sphere:
+                    go.AddComponent<SphereCollider>();
+                    break;
+                case PrimitiveType.Capsule:
+                case PrimitiveType.Cylinder:
+                    go.AddComponent<CapsuleCollider>();
+                    break;
+                default:
+                    go.AddComponent<BoxCollider>();
+                    break;
+            }
+            return go;
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            if (componentType == null || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract)
+            {
+                Debug.LogError("AddComponent asking for invalid type " + componentType);
+                return null;
+            }
+            if (componentType == typeof(RectTransform)) return MakeRectTransform();
+            if (componentType == typeof(Transform)) return null;
+            foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                foreach (Type needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
+                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
+            }
+            var component = (Component)Activator.CreateInstance(componentType, true);
+            component.go = this;
+            components.Add(component);
+            if (component is MonoBehaviour mb && World.IsLive(this)) mb.Wake();
+            return component;
+        }
+
+        // Turns the object's Transform into a RectTransform that keeps its place in the hierarchy.
+        private RectTransform MakeRectTransform()
+        {
+            if (transform is RectTransform existing) return existing;
+            Transform old = transform;
+            var rect = new RectTransform();
+            rect.go = this;
+            rect.localPositionValue = old.localPositionValue;
+            rect.localRotationValue = old.localRotationValue;
+            rect.localScaleValue = old.localScaleValue;
+            rect.parentTransform = old.parentTransform;
+            rect.children.AddRange(old.children);
+            foreach (Transform child in rect.children) child.parentTransform = rect;
+            if (old.parentTransform != null)
+            {
+                List<Transform> siblings = old.parentTransform.children;
+                siblings[siblings.IndexOf(old)] = rect;
+            }
+            components[0] = rect;
+            old.children.Clear();
+            old.parentTransform = null;
+            old.destroyed = true;
+            World.objects.Remove(old);
+            return rect;
+        }
+
+        public T GetComponent<T>()
+        {
+            foreach (Component c in components)
+                if (c is T t) return t;
+            return default;
+        }
+
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in components)
+                if (type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+
+        public Component GetComponent(string type)
+        {
+            foreach (Component c in components)
+                if (c.GetType().Name == type) return c;
+            return null;
+        }
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+
+        public bool TryGetComponent(Type type, out Component component)
+        {
+            component = GetComponent(type);
+            return component != null;
+        }
+
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            foreach (Component c in components)
+                if (c is T t) list.Add(t);
+            return list.ToArray();
+        }
+
+        public Component[] GetComponents(Type type)
+        {
+            var list = new List<Component>();
+            foreach (Component c in components)
+                if (type.IsInstanceOfType(c)) list.Add(c);
+            return list.ToArray();
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            var found = new List<T>();
+            CollectInChildren(this, includeInactive, found, true);
+            return found.Count > 0 ? found[0] : default;
+        }
+
+        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
+
+        public Component GetComponentInChildren(Type type, bool includeInactive)
+        {
+            var found = new List<Component>();
+            CollectInChildren(this, includeInactive, found, true, type);
+            return found.Count > 0 ? found[0] : null;
+        }
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var found = new List<T>();
+            CollectInChildren(this, includeInactive, found, false);
+            return found.ToArray();
+        }
+
+        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
+        {
+            var found = new List<Component>();
+            CollectInChildren(this, includeInactive, found, false, type);
+            return found.ToArray();
+        }
+
+        // Depth-first, the object itself first; inactive objects are skipped unless includeInactive.
+        private static bool CollectInChildren<T>(GameObject go, bool includeInactive, List<T> found, bool firstOnly, Type type = null)
+        {
+            if (!includeInactive && !go.activeInHierarchy) return false;
+            foreach (Component c in go.components)
+            {
+                if (type != null ? type.IsInstanceOfType(c) : c is T)
+                {
+                    found.Add((T)(object)c);
+                    if (firstOnly) return true;
+                }
+            }
+            foreach (Transform child in go.transform.children)
+                if (CollectInChildren(child.gameObject, includeInactive, found, firstOnly, type)) return true;
+            return false;
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = transform; t != null; t = t.parentTransform)
+            {
+                GameObject g = t.gameObject;
+                if (!includeInactive && !g.activeInHierarchy) continue;
+                foreach (Component c in g.components)
+                    if (c is T found) return found;
+            }
+            return default;
+        }
+
+        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
+
+        public Component GetComponentInParent(Type type, bool includeInactive)
+        {
+            for (Transform t = transform; t != null; t = t.parentTransform)
+            {
+                GameObject g = t.gameObject;
+                if (!includeInactive && !g.activeInHierarchy) continue;
+                foreach (Component c in g.components)
+                    if (type.IsInstanceOfType(c)) return c;
+            }
+            return null;
+        }
+
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            for (Transform t = transform; t != null; t = t.parentTransform)
+            {
+                GameObject g = t.gameObject;
+                if (!includeInactive && !g.activeInHierarchy) continue;
+                foreach (Component c in g.components)
+                    if (c is T found) list.Add(found);
+            }
+            return list.ToArray();
+        }
+
+        public static GameObject Find(string name)
+        {
+            foreach (Object o in World.Snapshot())
+                if (o is GameObject go && go.name == name && World.IsFindable(go, false)) return go;
+            return null;
+        }
+
+        // Calls the named method on every MonoBehaviour of this object that has it.
+        public void SendMessage(string methodName)
+        {
+            foreach (Component c in components.ToArray())
+                if (c is MonoBehaviour mb && !mb.destroyed) mb.SendMessageNow(methodName);
+        }
+    }
+}
