@@ -5,65 +5,65 @@ namespace UnityEngine
 {
     public partial class Component
     {
-        internal GameObject go;
+        internal GameObject m_GameObject;
 
-        public GameObject gameObject => go;
+        public GameObject gameObject => m_GameObject;
 
-        public Transform transform => go?.transform;
+        public Transform transform => m_GameObject?.transform;
 
-        internal override string GetName() => go != null ? go.name : base.GetName();
+        internal override string GetName() => m_GameObject != null ? m_GameObject.name : base.GetName();
 
         internal override void SetName(string value)
         {
-            if (go != null) go.name = value;
+            if (m_GameObject != null) m_GameObject.name = value;
             else base.SetName(value);
         }
 
         public string tag
         {
-            get => go.tag;
-            set => go.tag = value;
+            get => m_GameObject.tag;
+            set => m_GameObject.tag = value;
         }
 
-        public bool CompareTag(string tag) => go.CompareTag(tag);
+        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
-        public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public Component GetComponent(string type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => go.TryGetComponent(type, out component);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
-        public Component[] GetComponents(Type type) => go.GetComponents(type);
-        public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t) => go.GetComponentInChildren(t);
-        public Component GetComponentInChildren(Type t, bool includeInactive) => go.GetComponentInChildren(t, includeInactive);
-        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public Component[] GetComponentsInChildren(Type t) => go.GetComponentsInChildren(t);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive) => go.GetComponentsInChildren(t, includeInactive);
-        public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t) => go.GetComponentInParent(t);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
+        public T GetComponent<T>() => m_GameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
+        public Component GetComponent(string type) => m_GameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
+        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
+        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
+        public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type t) => m_GameObject.GetComponentInChildren(t);
+        public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentInChildren(t, includeInactive);
+        public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
+        public Component[] GetComponentsInChildren(Type t) => m_GameObject.GetComponentsInChildren(t);
+        public Component[] GetComponentsInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentsInChildren(t, includeInactive);
+        public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public partial class Behaviour
     {
-        internal bool enabledValue = true;
+        internal bool m_Enabled = true;
 
         public bool enabled
         {
-            get => enabledValue;
+            get => m_Enabled;
             set
             {
-                if (enabledValue == value) return;
-                enabledValue = value;
-                if (this is MonoBehaviour mb && !destroyed)
+                if (m_Enabled == value) return;
+                m_Enabled = value;
+                if (this is MonoBehaviour mb && !m_Destroyed)
                 {
                     if (value)
                     {
-                        if (World.IsLive(go)) mb.Wake();
+                        if (World.IsLive(m_GameObject)) mb.Wake();
                     }
                     else
                     {
@@ -73,6 +73,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => enabledValue && go != null && go.activeInHierarchy;
+        public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
     }
 }

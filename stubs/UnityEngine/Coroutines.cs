@@ -107,10 +107,10 @@ namespace UnityEngine
                         co.waitChild = child;
                         return;
                     case IEnumerator nested:
-                        Coroutine started = Start(co.owner, nested);
-                        if (started.done) continue;
+                        Coroutine m_Started = Start(co.owner, nested);
+                        if (m_Started.done) continue;
                         co.wait = WaitKind.Child;
-                        co.waitChild = started;
+                        co.waitChild = m_Started;
                         return;
                     case AsyncOperation op:
                         if (op.isDone) continue;

@@ -8,10 +8,10 @@ namespace UnityEngine
 {
     public sealed partial class GameObject
     {
-        internal List<Component> components = new List<Component>();
-        internal bool activeSelfValue = true;
-        internal int sceneHandle;
-        private string tagValue = "Untagged";
+        internal List<Component> m_Components = new List<Component>();
+        internal bool m_IsActive = true;
+        internal int m_SceneHandle;
+        private string m_Tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
 
@@ -20,17 +20,17 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            sceneHandle = SceneManager.ActiveHandle;
+            m_SceneHandle = SceneManager.ActiveHandle;
             bool rect = components != null && Array.IndexOf(components, typeof(RectTransform)) >= 0;
             Transform t = rect ? new RectTransform() : new Transform();
-            t.go = this;
-            this.components.Add(t);
+            t.m_GameObject = this;
+            m_Components.Add(t);
             if (components == null) return;
             foreach (Type type in components)
                 if (type != typeof(Transform) && type != typeof(RectTransform)) AddComponent(type);
         }
 
-        public Transform transform => (Transform)components[0];
+        public Transform transform => (Transform)m_Components[0];
 
         public GameObject gameObject => this;
 
@@ -38,34 +38,34 @@ namespace UnityEngine
 
         public string tag
         {
-            get => tagValue;
-            set => tagValue = value ?? "Untagged";
+            get => m_Tag;
+            set => m_Tag = value ?? "Untagged";
         }
 
-        public bool CompareTag(string tag) => tagValue == tag;
+        public bool CompareTag(string tag) => m_Tag == tag;
 
-        public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
+        public Scene scene => new Scene(transform.root.gameObject.m_SceneHandle);
 
         // Whether the root sits in a scene (assets such as registered prefabs do not).
-        internal bool InScene => transform.root.gameObject.sceneHandle != 0;
+        internal bool InScene => transform.root.gameObject.m_SceneHandle != 0;
 
-        public bool activeSelf => activeSelfValue;
+        public bool activeSelf => m_IsActive;
 
         public bool activeInHierarchy
         {
             get
             {
-                for (Transform t = transform; t != null; t = t.parentTransform)
-                    if (!t.gameObject.activeSelfValue) return false;
+                for (Transform t = transform; t != null; t = t.m_Parent)
+                    if (!t.gameObject.m_IsActive) return false;
                 return true;
             }
         }
 
         public void SetActive(bool value)
         {
-            if (destroyed || activeSelfValue == value) return;
+            if (m_Destroyed || m_IsActive == value) return;
             bool wasLive = World.IsLive(this);
-            activeSelfValue = value;
+            m_IsActive = value;
             World.LivenessChanged(this, wasLive);
         }
 
@@ -74,7 +74,7 @@ namespace UnityEngine
         {
             if (transform.parent != null) return;
             bool wasLive = World.IsLive(this);
-            sceneHandle = 0;
+            m_SceneHandle = 0;
             World.LivenessChanged(this, wasLive);
         }
 
@@ -114,8 +114,8 @@ namespace UnityEngine
                     if (needed != null && GetComponent(needed) == null) AddComponent(needed);
             }
             var component = (Component)Activator.CreateInstance(componentType, true);
-            component.go = this;
-            components.Add(component);
+            component.m_GameObject = this;
+            m_Components.Add(component);
             if (component is MonoBehaviour mb && World.IsLive(this)) mb.Wake();
             return component;
         }
@@ -126,43 +126,43 @@ namespace UnityEngine
             if (transform is RectTransform existing) return existing;
             Transform old = transform;
             var rect = new RectTransform();
-            rect.go = this;
-            rect.localPositionValue = old.localPositionValue;
-            rect.localRotationValue = old.localRotationValue;
-            rect.localScaleValue = old.localScaleValue;
-            rect.parentTransform = old.parentTransform;
-            rect.children.AddRange(old.children);
-            foreach (Transform child in rect.children) child.parentTransform = rect;
-            if (old.parentTransform != null)
+            rect.m_GameObject = this;
+            rect.m_LocalPosition = old.m_LocalPosition;
+            rect.m_LocalRotation = old.m_LocalRotation;
+            rect.m_LocalScale = old.m_LocalScale;
+            rect.m_Parent = old.m_Parent;
+            rect.m_Children.AddRange(old.m_Children);
+            foreach (Transform child in rect.m_Children) child.m_Parent = rect;
+            if (old.m_Parent != null)
             {
-                List<Transform> siblings = old.parentTransform.children;
+                List<Transform> siblings = old.m_Parent.m_Children;
                 siblings[siblings.IndexOf(old)] = rect;
             }
-            components[0] = rect;
-            old.children.Clear();
-            old.parentTransform = null;
-            old.destroyed = true;
+            m_Components[0] = rect;
+            old.m_Children.Clear();
+            old.m_Parent = null;
+            old.m_Destroyed = true;
             World.objects.Remove(old);
             return rect;
         }
 
         public T GetComponent<T>()
         {
-            foreach (Component c in components)
+            foreach (Component c in m_Components)
                 if (c is T t) return t;
             return default;
         }
 
         public Component GetComponent(Type type)
         {
-            foreach (Component c in components)
+            foreach (Component c in m_Components)
                 if (type.IsInstanceOfType(c)) return c;
             return null;
         }
 
         public Component GetComponent(string type)
         {
-            foreach (Component c in components)
+            foreach (Component c in m_Components)
                 if (c.GetType().Name == type) return c;
             return null;
         }
@@ -182,7 +182,7 @@ namespace UnityEngine
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
-            foreach (Component c in components)
+            foreach (Component c in m_Components)
                 if (c is T t) list.Add(t);
             return list.ToArray();
         }
@@ -190,7 +190,7 @@ namespace UnityEngine
         public Component[] GetComponents(Type type)
         {
             var list = new List<Component>();
-            foreach (Component c in components)
+            foreach (Component c in m_Components)
                 if (type.IsInstanceOfType(c)) list.Add(c);
             return list.ToArray();
         }
@@ -235,7 +235,7 @@ namespace UnityEngine
         private static bool CollectInChildren<T>(GameObject go, bool includeInactive, List<T> found, bool firstOnly, Type type = null)
         {
             if (!includeInactive && !go.activeInHierarchy) return false;
-            foreach (Component c in go.components)
+            foreach (Component c in go.m_Components)
             {
                 if (type != null ? type.IsInstanceOfType(c) : c is T)
                 {
@@ -243,7 +243,7 @@ namespace UnityEngine
                     if (firstOnly) return true;
                 }
             }
-            foreach (Transform child in go.transform.children)
+            foreach (Transform child in go.transform.m_Children)
                 if (CollectInChildren(child.gameObject, includeInactive, found, firstOnly, type)) return true;
             return false;
         }
@@ -252,11 +252,11 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>(bool includeInactive)
         {
-            for (Transform t = transform; t != null; t = t.parentTransform)
+            for (Transform t = transform; t != null; t = t.m_Parent)
             {
                 GameObject g = t.gameObject;
                 if (!includeInactive && !g.activeInHierarchy) continue;
-                foreach (Component c in g.components)
+                foreach (Component c in g.m_Components)
                     if (c is T found) return found;
             }
             return default;
@@ -266,11 +266,11 @@ namespace UnityEngine
 
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
-            for (Transform t = transform; t != null; t = t.parentTransform)
+            for (Transform t = transform; t != null; t = t.m_Parent)
             {
                 GameObject g = t.gameObject;
                 if (!includeInactive && !g.activeInHierarchy) continue;
-                foreach (Component c in g.components)
+                foreach (Component c in g.m_Components)
                     if (type.IsInstanceOfType(c)) return c;
             }
             return null;
@@ -279,11 +279,11 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
             var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parentTransform)
+            for (Transform t = transform; t != null; t = t.m_Parent)
             {
                 GameObject g = t.gameObject;
                 if (!includeInactive && !g.activeInHierarchy) continue;
-                foreach (Component c in g.components)
+                foreach (Component c in g.m_Components)
                     if (c is T found) list.Add(found);
             }
             return list.ToArray();
@@ -299,8 +299,8 @@ namespace UnityEngine
         // Calls the named method on every MonoBehaviour of this object that has it.
         public void SendMessage(string methodName)
         {
-            foreach (Component c in components.ToArray())
-                if (c is MonoBehaviour mb && !mb.destroyed) mb.SendMessageNow(methodName);
+            foreach (Component c in m_Components.ToArray())
+                if (c is MonoBehaviour mb && !mb.m_Destroyed) mb.SendMessageNow(methodName);
         }
     }
 }

@@ -44,8 +44,8 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour mb in World.Behaviours())
             {
-                if (mb.started || mb.destroyed || !mb.enabledLive || !World.IsLive(mb.gameObject)) continue;
-                mb.started = true;
+                if (mb.m_Started || mb.m_Destroyed || !mb.m_EnabledLive || !World.IsLive(mb.gameObject)) continue;
+                mb.m_Started = true;
                 mb.SendMessageNow("Start");
             }
         }
@@ -54,7 +54,7 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour mb in World.Behaviours())
             {
-                if (!mb.started || mb.destroyed || !mb.enabledLive || !World.IsLive(mb.gameObject)) continue;
+                if (!mb.m_Started || mb.m_Destroyed || !mb.m_EnabledLive || !World.IsLive(mb.gameObject)) continue;
                 mb.SendMessageNow(message);
             }
         }

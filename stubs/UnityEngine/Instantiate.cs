@@ -46,8 +46,8 @@ namespace UnityEngine
             Transform t = clone.transform;
             if (parent != null)
             {
-                t.parentTransform = parent;
-                parent.children.Add(t);
+                t.m_Parent = parent;
+                parent.m_Children.Add(t);
             }
             if (position.HasValue)
             {
@@ -59,7 +59,7 @@ namespace UnityEngine
                 t.position = source.position;
                 t.rotation = source.rotation;
             }
-            clone.sceneHandle = parent != null ? 0 : SceneManager.ActiveHandle;
+            clone.m_SceneHandle = parent != null ? 0 : SceneManager.ActiveHandle;
             if (World.IsLive(clone)) World.Activate(clone);
             return map[original];
         }
@@ -67,31 +67,31 @@ namespace UnityEngine
         private static GameObject CopyHierarchy(GameObject original, Dictionary<Object, Object> map)
         {
             var go = (GameObject)CopyObject(original);
-            go.components = new List<Component>();
-            go.sceneHandle = 0;
+            go.m_Components = new List<Component>();
+            go.m_SceneHandle = 0;
             map[original] = go;
-            foreach (Component c in original.components)
+            foreach (Component c in original.m_Components)
             {
                 var copy = (Component)CopyObject(c);
-                copy.go = go;
+                copy.m_GameObject = go;
                 if (copy is Transform t)
                 {
-                    t.parentTransform = null;
-                    t.children = new List<Transform>();
+                    t.m_Parent = null;
+                    t.m_Children = new List<Transform>();
                 }
                 if (copy is MonoBehaviour mb)
                 {
-                    mb.awoken = mb.started = mb.enabledLive = false;
+                    mb.m_Awoken = mb.m_Started = mb.m_EnabledLive = false;
                     World.behaviours.Add(mb);
                 }
-                go.components.Add(copy);
+                go.m_Components.Add(copy);
                 map[c] = copy;
             }
-            foreach (Transform child in original.transform.children)
+            foreach (Transform child in original.transform.m_Children)
             {
                 GameObject childCopy = CopyHierarchy(child.gameObject, map);
-                childCopy.transform.parentTransform = go.transform;
-                go.transform.children.Add(childCopy.transform);
+                childCopy.transform.m_Parent = go.transform;
+                go.transform.m_Children.Add(childCopy.transform);
             }
             return go;
         }
@@ -100,8 +100,8 @@ namespace UnityEngine
         private static Object CopyObject(Object original)
         {
             var copy = (Object)original.MemberwiseClone();
-            copy.instanceId = ++nextInstanceId;
-            copy.destroyed = false;
+            copy.m_InstanceID = ++nextInstanceId;
+            copy.m_Destroyed = false;
             World.objects.Add(copy);
             if (!(copy is Component) && !(copy is GameObject)) Instantiation.Remap(copy, null);
             return copy;

@@ -8,9 +8,9 @@ namespace UnityEngine
 {
     public partial class MonoBehaviour
     {
-        internal bool awoken;
-        internal bool started;
-        internal bool enabledLive;
+        internal bool m_Awoken;
+        internal bool m_Started;
+        internal bool m_EnabledLive;
 
         public MonoBehaviour()
         {
@@ -20,23 +20,23 @@ namespace UnityEngine
         // Awake once, then OnEnable if enabled; called when the object becomes live or the script is enabled.
         internal void Wake()
         {
-            if (!awoken)
+            if (!m_Awoken)
             {
-                awoken = true;
+                m_Awoken = true;
                 SendMessageNow("Awake");
-                if (destroyed || !World.IsLive(go)) return;
+                if (m_Destroyed || !World.IsLive(m_GameObject)) return;
             }
-            if (enabledValue && !enabledLive)
+            if (m_Enabled && !m_EnabledLive)
             {
-                enabledLive = true;
+                m_EnabledLive = true;
                 SendMessageNow("OnEnable");
             }
         }
 
         internal void Disable()
         {
-            if (!enabledLive) return;
-            enabledLive = false;
+            if (!m_EnabledLive) return;
+            m_EnabledLive = false;
             SendMessageNow("OnDisable");
         }
 
@@ -45,14 +45,14 @@ namespace UnityEngine
             MethodInfo method = Messages.Find(GetType(), message);
             if (method == null) return false;
             object result = Messages.Invoke(method, this);
-            if (result is IEnumerator routine && World.IsLive(go)) StartCoroutine(routine);
+            if (result is IEnumerator routine && World.IsLive(m_GameObject)) StartCoroutine(routine);
             return true;
         }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (!World.IsLive(go))
+            if (!World.IsLive(m_GameObject))
             {
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;

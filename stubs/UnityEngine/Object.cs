@@ -8,13 +8,13 @@ namespace UnityEngine
     {
         private static int nextInstanceId;
 
-        internal int instanceId;
-        internal bool destroyed;
-        private string objectName = string.Empty;
+        internal int m_InstanceID;
+        internal bool m_Destroyed;
+        private string m_Name = string.Empty;
 
         public Object()
         {
-            instanceId = ++nextInstanceId;
+            m_InstanceID = ++nextInstanceId;
             World.objects.Add(this);
         }
 
@@ -24,23 +24,23 @@ namespace UnityEngine
             set => SetName(value);
         }
 
-        internal virtual string GetName() => objectName;
-        internal virtual void SetName(string value) => objectName = value ?? string.Empty;
+        internal virtual string GetName() => m_Name;
+        internal virtual void SetName(string value) => m_Name = value ?? string.Empty;
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => instanceId;
+        public int GetInstanceID() => m_InstanceID;
 
         // Unity's "fake null": a destroyed object compares equal to null.
-        private static bool IsNull(Object o) => (object)o == null || o.destroyed;
+        private static bool IsNull(Object o) => (object)o == null || o.m_Destroyed;
 
         private static bool CompareBaseObjects(Object lhs, Object rhs)
         {
             bool lhsNull = (object)lhs == null;
             bool rhsNull = (object)rhs == null;
             if (lhsNull && rhsNull) return true;
-            if (rhsNull) return lhs.destroyed;
-            if (lhsNull) return rhs.destroyed;
+            if (rhsNull) return lhs.m_Destroyed;
+            if (lhsNull) return rhs.m_Destroyed;
             return ReferenceEquals(lhs, rhs);
         }
 
@@ -54,7 +54,7 @@ namespace UnityEngine
             return CompareBaseObjects(this, other as Object);
         }
 
-        public override int GetHashCode() => instanceId;
+        public override int GetHashCode() => m_InstanceID;
 
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
@@ -85,7 +85,7 @@ namespace UnityEngine
                 Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
                 return;
             }
-            go.sceneHandle = SceneManagement.SceneManager.DontDestroyOnLoadHandle;
+            go.m_SceneHandle = SceneManagement.SceneManager.DontDestroyOnLoadHandle;
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);

@@ -10,7 +10,7 @@ namespace UnityEngine
 
         internal RectTransform() { }
 
-        private Rect ParentRect => parentTransform is RectTransform p ? p.rect : default;
+        private Rect ParentRect => m_Parent is RectTransform p ? p.rect : default;
 
         // The point in the parent's space that anchoredPosition is measured from.
         private Vector2 AnchorReference
@@ -25,11 +25,11 @@ namespace UnityEngine
 
         public Vector2 anchoredPosition
         {
-            get => (Vector2)localPositionValue - AnchorReference;
+            get => (Vector2)m_LocalPosition - AnchorReference;
             set
             {
                 Vector2 reference = AnchorReference;
-                localPositionValue = new Vector3(reference.x + value.x, reference.y + value.y, localPositionValue.z);
+                m_LocalPosition = new Vector3(reference.x + value.x, reference.y + value.y, m_LocalPosition.z);
             }
         }
 

@@ -73,8 +73,8 @@ namespace UnityEngine.SceneManagement
             {
                 foreach (Object o in World.Snapshot())
                 {
-                    if (o is GameObject go && !go.destroyed && go.transform.parent == null
-                        && go.sceneHandle != 0 && go.sceneHandle != DontDestroyOnLoadHandle)
+                    if (o is GameObject go && !go.m_Destroyed && go.transform.parent == null
+                        && go.m_SceneHandle != 0 && go.m_SceneHandle != DontDestroyOnLoadHandle)
                     {
                         World.DestroyNow(go);
                     }

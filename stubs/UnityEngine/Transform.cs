@@ -6,17 +6,17 @@ namespace UnityEngine
 {
     public partial class Transform : IEnumerable
     {
-        internal Vector3 localPositionValue = Vector3.zero;
-        internal Quaternion localRotationValue = Quaternion.identity;
-        internal Vector3 localScaleValue = Vector3.one;
-        internal Transform parentTransform;
-        internal List<Transform> children = new List<Transform>();
+        internal Vector3 m_LocalPosition = Vector3.zero;
+        internal Quaternion m_LocalRotation = Quaternion.identity;
+        internal Vector3 m_LocalScale = Vector3.one;
+        internal Transform m_Parent;
+        internal List<Transform> m_Children = new List<Transform>();
 
         internal Transform() { }
 
         public Transform parent
         {
-            get => parentTransform;
+            get => m_Parent;
             set => SetParent(value, true);
         }
 
@@ -25,27 +25,27 @@ namespace UnityEngine
             get
             {
                 Transform t = this;
-                while (t.parentTransform != null) t = t.parentTransform;
+                while (t.m_Parent != null) t = t.m_Parent;
                 return t;
             }
         }
 
-        public int childCount => children.Count;
+        public int childCount => m_Children.Count;
 
-        public Transform GetChild(int index) => children[index];
+        public Transform GetChild(int index) => m_Children[index];
 
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+        public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            if (parent == parentTransform) return;
-            for (Transform t = parent; t != null; t = t.parentTransform)
+            if (parent == m_Parent) return;
+            for (Transform t = parent; t != null; t = t.m_Parent)
             {
                 if (t == this)
                 {
-                    Debug.LogError("Cannot set the parent of '" + name + "' to one of its own children.");
+                    Debug.LogError("Cannot set the parent of '" + name + "' to one of its own m_Children.");
                     return;
                 }
             }
@@ -53,17 +53,17 @@ namespace UnityEngine
             Quaternion worldRotation = rotation;
             Vector3 worldScale = lossyScale;
             bool wasLive = World.IsLive(gameObject);
-            int oldScene = root.gameObject.sceneHandle;
-            parentTransform?.children.Remove(this);
-            parentTransform = parent;
-            if (parent != null) parent.children.Add(this);
-            else gameObject.sceneHandle = oldScene;
+            int oldScene = root.gameObject.m_SceneHandle;
+            m_Parent?.m_Children.Remove(this);
+            m_Parent = parent;
+            if (parent != null) parent.m_Children.Add(this);
+            else gameObject.m_SceneHandle = oldScene;
             if (worldPositionStays)
             {
-                localRotationValue = parent != null ? Quaternion.Inverse(parent.rotation) * worldRotation : worldRotation;
-                localPositionValue = parent != null ? parent.InverseTransformPoint(worldPosition) : worldPosition;
+                m_LocalRotation = parent != null ? Quaternion.Inverse(parent.rotation) * worldRotation : worldRotation;
+                m_LocalPosition = parent != null ? parent.InverseTransformPoint(worldPosition) : worldPosition;
                 Vector3 parentScale = parent != null ? parent.lossyScale : Vector3.one;
-                localScaleValue = new Vector3(Divide(worldScale.x, parentScale.x), Divide(worldScale.y, parentScale.y), Divide(worldScale.z, parentScale.z));
+                m_LocalScale = new Vector3(Divide(worldScale.x, parentScale.x), Divide(worldScale.y, parentScale.y), Divide(worldScale.z, parentScale.z));
             }
             World.LivenessChanged(gameObject, wasLive);
         }
@@ -72,7 +72,7 @@ namespace UnityEngine
 
         public bool IsChildOf(Transform parent)
         {
-            for (Transform t = this; t != null; t = t.parentTransform)
+            for (Transform t = this; t != null; t = t.m_Parent)
                 if (t == parent) return true;
             return false;
         }
@@ -85,7 +85,7 @@ namespace UnityEngine
             {
                 if (part.Length == 0) continue;
                 Transform next = null;
-                foreach (Transform child in current.children)
+                foreach (Transform child in current.m_Children)
                 {
                     if (child.name == part)
                     {
@@ -99,12 +99,12 @@ namespace UnityEngine
             return current;
         }
 
-        public int GetSiblingIndex() => parentTransform != null ? parentTransform.children.IndexOf(this) : 0;
+        public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0;
 
         public void SetSiblingIndex(int index)
         {
-            if (parentTransform == null) return;
-            List<Transform> siblings = parentTransform.children;
+            if (m_Parent == null) return;
+            List<Transform> siblings = m_Parent.m_Children;
             siblings.Remove(this);
             siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
         }
@@ -115,35 +115,35 @@ namespace UnityEngine
 
         public Vector3 localPosition
         {
-            get => localPositionValue;
-            set => localPositionValue = value;
+            get => m_LocalPosition;
+            set => m_LocalPosition = value;
         }
 
         public Quaternion localRotation
         {
-            get => localRotationValue;
-            set => localRotationValue = Quaternion.Normalize(value);
+            get => m_LocalRotation;
+            set => m_LocalRotation = Quaternion.Normalize(value);
         }
 
         public Vector3 localScale
         {
-            get => localScaleValue;
-            set => localScaleValue = value;
+            get => m_LocalScale;
+            set => m_LocalScale = value;
         }
 
         public Vector3 position
         {
-            get => parentTransform != null ? parentTransform.localToWorldMatrix.MultiplyPoint3x4(localPositionValue) : localPositionValue;
-            set => localPositionValue = parentTransform != null ? parentTransform.InverseTransformPoint(value) : value;
+            get => m_Parent != null ? m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition) : m_LocalPosition;
+            set => m_LocalPosition = m_Parent != null ? m_Parent.InverseTransformPoint(value) : value;
         }
 
         public Quaternion rotation
         {
-            get => parentTransform != null ? parentTransform.rotation * localRotationValue : localRotationValue;
-            set => localRotationValue = Quaternion.Normalize(parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value);
+            get => m_Parent != null ? m_Parent.rotation * m_LocalRotation : m_LocalRotation;
+            set => m_LocalRotation = Quaternion.Normalize(m_Parent != null ? Quaternion.Inverse(m_Parent.rotation) * value : value);
         }
 
-        public Vector3 lossyScale => parentTransform != null ? Vector3.Scale(parentTransform.lossyScale, localScaleValue) : localScaleValue;
+        public Vector3 lossyScale => m_Parent != null ? Vector3.Scale(m_Parent.lossyScale, m_LocalScale) : m_LocalScale;
 
         public Vector3 eulerAngles
         {
@@ -153,8 +153,8 @@ namespace UnityEngine
 
         public Vector3 localEulerAngles
         {
-            get => localRotationValue.eulerAngles;
-            set => localRotationValue = Quaternion.Euler(value);
+            get => m_LocalRotation.eulerAngles;
+            set => m_LocalRotation = Quaternion.Euler(value);
         }
 
         public Vector3 forward
@@ -185,8 +185,8 @@ namespace UnityEngine
         {
             get
             {
-                Matrix4x4 local = Matrix4x4.TRS(localPositionValue, localRotationValue, localScaleValue);
-                return parentTransform != null ? parentTransform.localToWorldMatrix * local : local;
+                Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+                return m_Parent != null ? m_Parent.localToWorldMatrix * local : local;
             }
         }
 

@@ -18,7 +18,7 @@ namespace UnityEngine
         // assets (objects outside any scene) are not. Other objects (ScriptableObjects...) always are.
         internal static bool IsFindable(Object o, bool includeInactive)
         {
-            if (o.destroyed) return false;
+            if (o.m_Destroyed) return false;
             GameObject go = o as GameObject;
             if (go == null && o is Component c)
             {
@@ -30,32 +30,32 @@ namespace UnityEngine
         }
 
         // A GameObject is live (its scripts receive messages) when it is active in the hierarchy and in a scene.
-        internal static bool IsLive(GameObject go) => go != null && !go.destroyed && go.activeInHierarchy && go.InScene;
+        internal static bool IsLive(GameObject go) => go != null && !go.m_Destroyed && go.activeInHierarchy && go.InScene;
 
         // Runs Awake/OnEnable on a subtree that has just become live.
         internal static void Activate(GameObject go)
         {
-            foreach (Component c in go.components.ToArray())
+            foreach (Component c in go.m_Components.ToArray())
             {
                 if (!IsLive(go)) return;
-                if (c is MonoBehaviour mb && !mb.destroyed) mb.Wake();
+                if (c is MonoBehaviour mb && !mb.m_Destroyed) mb.Wake();
             }
-            foreach (Transform child in go.transform.children.ToArray())
+            foreach (Transform child in go.transform.m_Children.ToArray())
                 if (child.gameObject.activeSelf) Activate(child.gameObject);
         }
 
         // Runs OnDisable on a subtree that is no longer live and stops its coroutines.
         internal static void Deactivate(GameObject go)
         {
-            foreach (Component c in go.components.ToArray())
+            foreach (Component c in go.m_Components.ToArray())
             {
-                if (c is MonoBehaviour mb && !mb.destroyed)
+                if (c is MonoBehaviour mb && !mb.m_Destroyed)
                 {
                     mb.Disable();
                     Coroutines.StopAll(mb);
                 }
             }
-            foreach (Transform child in go.transform.children.ToArray())
+            foreach (Transform child in go.transform.m_Children.ToArray())
                 if (child.gameObject.activeSelf) Deactivate(child.gameObject);
         }
 
@@ -92,7 +92,7 @@ namespace UnityEngine
 
         internal static void DestroyNow(Object obj)
         {
-            if ((object)obj == null || obj.destroyed) return;
+            if ((object)obj == null || obj.m_Destroyed) return;
             switch (obj)
             {
                 case GameObject go:
@@ -118,17 +118,17 @@ namespace UnityEngine
             Collect(go, all);
             foreach (GameObject g in all)
             {
-                foreach (Component c in g.components.ToArray())
+                foreach (Component c in g.m_Components.ToArray())
                 {
-                    if (c is MonoBehaviour mb && !mb.destroyed && mb.awoken) mb.SendMessageNow("OnDestroy");
+                    if (c is MonoBehaviour mb && !mb.m_Destroyed && mb.m_Awoken) mb.SendMessageNow("OnDestroy");
                 }
             }
             Transform parent = go.transform.parent;
-            if (parent != null) parent.children.Remove(go.transform);
-            go.transform.parentTransform = null;
+            if (parent != null) parent.m_Children.Remove(go.transform);
+            go.transform.m_Parent = null;
             foreach (GameObject g in all)
             {
-                foreach (Component c in g.components)
+                foreach (Component c in g.m_Components)
                 {
                     if (c is MonoBehaviour mb) Coroutines.StopAll(mb);
                     MarkDestroyed(c);
@@ -140,7 +140,7 @@ namespace UnityEngine
         private static void Collect(GameObject go, List<GameObject> into)
         {
             into.Add(go);
-            foreach (Transform child in go.transform.children) Collect(child.gameObject, into);
+            foreach (Transform child in go.transform.m_Children) Collect(child.gameObject, into);
         }
 
         private static void DestroyComponent(Component c)
@@ -148,17 +148,17 @@ namespace UnityEngine
             if (c is MonoBehaviour mb)
             {
                 mb.Disable();
-                if (mb.awoken) mb.SendMessageNow("OnDestroy");
+                if (mb.m_Awoken) mb.SendMessageNow("OnDestroy");
                 Coroutines.StopAll(mb);
             }
-            c.gameObject?.components.Remove(c);
+            c.gameObject?.m_Components.Remove(c);
             MarkDestroyed(c);
         }
 
         private static void MarkDestroyed(Object o)
         {
-            if (o.destroyed) return;
-            o.destroyed = true;
+            if (o.m_Destroyed) return;
+            o.m_Destroyed = true;
             objects.Remove(o);
             if (o is MonoBehaviour mb) behaviours.Remove(mb);
         }
@@ -167,7 +167,7 @@ namespace UnityEngine
         {
             foreach (Object o in objects.ToArray())
             {
-                if (o is GameObject go && !go.destroyed && go.transform.parent == null)
+                if (o is GameObject go && !go.m_Destroyed && go.transform.parent == null)
                 {
                     try
                     {
@@ -179,7 +179,7 @@ namespace UnityEngine
                     }
                 }
             }
-            foreach (Object o in objects.ToArray()) o.destroyed = true;
+            foreach (Object o in objects.ToArray()) o.m_Destroyed = true;
             objects.Clear();
             behaviours.Clear();
             pendingDestroys.Clear();

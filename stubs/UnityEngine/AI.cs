@@ -1,0 +1,77 @@
+// Stand-in for the Unity engine: navigation. There is no nav mesh: every sampled point is on it and every path is complete.
+namespace UnityEngine.AI
+{
+    public static partial class NavMesh
+    {
+        public const int AllAreas = -1;
+
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = new NavMeshHit { position = sourcePosition, distance = 0f, hit = maxDistance >= 0f, mask = areaMask };
+            return hit.hit;
+        }
+    }
+
+    public partial struct NavMeshHit
+    {
+        public Vector3 position { get; set; }
+        public float distance { get; set; }
+        public bool hit { get; set; }
+        public int mask { get; set; }
+    }
+
+    public sealed partial class NavMeshPath
+    {
+        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
+        public Vector3[] corners { get; internal set; } = new Vector3[0];
+
+        public void ClearCorners()
+        {
+            corners = new Vector3[0];
+            status = NavMeshPathStatus.PathInvalid;
+        }
+    }
+
+    public partial class NavMeshAgent
+    {
+        private Vector3 destinationValue;
+
+        public int areaMask { get; set; } = NavMesh.AllAreas;
+        public Vector3 velocity { get; set; }
+        public float speed { get; set; } = 3.5f;
+        public float stoppingDistance { get; set; }
+        public bool isStopped { get; set; }
+        public bool hasPath { get; private set; }
+        public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
+
+        public Vector3 destination
+        {
+            get => hasPath ? destinationValue : transform.position;
+            set => SetDestination(value);
+        }
+
+        public bool SetDestination(Vector3 target)
+        {
+            destinationValue = target;
+            hasPath = true;
+            return true;
+        }
+
+        public void ResetPath() => hasPath = false;
+
+        public bool Warp(Vector3 newPosition)
+        {
+            transform.position = newPosition;
+            hasPath = false;
+            return true;
+        }
+
+        // A straight, complete path from the agent to the target.
+        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
+        {
+            path.corners = new[] { transform.position, targetPosition };
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
+        }
+    }
+}
