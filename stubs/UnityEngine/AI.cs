@@ -24,12 +24,6 @@ namespace UnityEngine.AI
     {
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
         public Vector3[] corners { get; internal set; } = new Vector3[0];
-
-        public void ClearCorners()
-        {
-            corners = new Vector3[0];
-            status = NavMeshPathStatus.PathInvalid;
-        }
     }
 
     public partial class NavMeshAgent

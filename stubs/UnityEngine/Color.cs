@@ -86,12 +86,6 @@ namespace UnityEngine
 
     public static partial class ColorUtility
     {
-        public static string ToHtmlStringRGB(Color color)
-        {
-            Color32 c = color;
-            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
-        }
-
         public static string ToHtmlStringRGBA(Color color)
         {
             Color32 c = color;

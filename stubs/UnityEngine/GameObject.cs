@@ -222,6 +222,12 @@ namespace UnityEngine
             return found.ToArray();
         }
 
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            CollectInChildren(this, includeInactive, result, false);
+        }
+
         public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
 
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
@@ -274,33 +280,6 @@ namespace UnityEngine
                     if (type.IsInstanceOfType(c)) return c;
             }
             return null;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.m_Parent)
-            {
-                GameObject g = t.gameObject;
-                if (!includeInactive && !g.activeInHierarchy) continue;
-                foreach (Component c in g.m_Components)
-                    if (c is T found) list.Add(found);
-            }
-            return list.ToArray();
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (Object o in World.Snapshot())
-                if (o is GameObject go && go.name == name && World.IsFindable(go, false)) return go;
-            return null;
-        }
-
-        // Calls the named method on every MonoBehaviour of this object that has it.
-        public void SendMessage(string methodName)
-        {
-            foreach (Component c in m_Components.ToArray())
-                if (c is MonoBehaviour mb && !mb.m_Destroyed) mb.SendMessageNow(methodName);
         }
     }
 }

@@ -71,6 +71,7 @@ namespace UnityEngine
             Physics.Reset();
             Random.InitState(Environment.TickCount);
             Application.Reset();
+            SetScreenSize(1920, 1080);
         }
 
         public static void SetKey(KeyCode key, bool down) => Input.Set(key, down);

@@ -83,7 +83,5 @@ namespace UnityEngine.InputSystem.Controls
         internal KeyControl(KeyCode key) => this.key = key;
 
         public bool isPressed => Input.GetKey(key);
-        public bool wasPressedThisFrame => Input.GetKeyDown(key);
-        public bool wasReleasedThisFrame => Input.GetKeyUp(key);
     }
 }

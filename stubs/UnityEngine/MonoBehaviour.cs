@@ -65,8 +65,6 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
 
         public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     // Finds message methods by name on the runtime type: public or private, the most derived declaration first.

@@ -28,7 +28,7 @@ namespace UnityEngine
             }
         }
 
-        public static Vector3 onUnitSphere
+        private static Vector3 OnUnitSphere
         {
             get
             {
@@ -39,7 +39,7 @@ namespace UnityEngine
             }
         }
 
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(generator.NextDouble(), 1.0 / 3.0);
+        public static Vector3 insideUnitSphere => OnUnitSphere * (float)Math.Pow(generator.NextDouble(), 1.0 / 3.0);
 
         public static Quaternion rotation
         {

@@ -15,8 +15,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => SceneManager.NameOf(m_Handle);
 
-        public bool isLoaded => IsValid();
-
         public bool IsValid() => SceneManager.NameOf(m_Handle) != null;
 
         public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
@@ -61,8 +59,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
-
-        public static int sceneCount => scenes.Count;
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
 

@@ -19,11 +19,8 @@ namespace UnityEngine
         public static double timeAsDouble => inFixedStep ? fixedTimeValue : timeValue;
         public static float deltaTime => inFixedStep ? fixedDeltaTimeValue : deltaTimeValue;
         public static float fixedTime => (float)fixedTimeValue;
-        public static double fixedTimeAsDouble => fixedTimeValue;
         public static float unscaledTime => (float)unscaledTimeValue;
-        public static double unscaledTimeAsDouble => unscaledTimeValue;
         public static float unscaledDeltaTime => unscaledDeltaTimeValue;
-        public static float realtimeSinceStartup => (float)unscaledTimeValue;
         public static int frameCount => frameCountValue;
         public static float timeScale { get; set; } = 1f;
 
