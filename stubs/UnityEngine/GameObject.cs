@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -113,7 +114,16 @@ namespace UnityEngine
                 foreach (Type needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
                     if (needed != null && GetComponent(needed) == null) AddComponent(needed);
             }
-            var component = (Component)Activator.CreateInstance(componentType, true);
+            Component component;
+            try
+            {
+                component = (Component)Activator.CreateInstance(componentType, true);
+            }
+            catch (TargetInvocationException e) when (e.InnerException != null)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
             component.m_GameObject = this;
             m_Components.Add(component);
             if (component is MonoBehaviour mb && World.IsLive(this)) mb.Wake();
