@@ -1,0 +1,196 @@
+// Stand-in for Photon PUN: network views, their ids and RPC dispatch to this client's [PunRPC] methods.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using Photon.Realtime;
+using UnityEngine;
+
+namespace Photon.Pun
+{
+    public partial class PhotonView
+    {
+        private static readonly Dictionary<int, PhotonView> views = new Dictionary<int, PhotonView>();
+        private static int lastViewId;
+        private int viewId;
+
+        public List<Component> ObservedComponents;
+        public ObservableSearch observableSearch;
+        public ViewSynchronization Synchronization;
+
+        public int ViewID
+        {
+            get => viewId;
+            set
+            {
+                if (IsRegistered)
+                {
+                    views.Remove(viewId);
+                }
+                viewId = value;
+                if (value != 0)
+                {
+                    views[value] = this;
+                }
+            }
+        }
+
+        public bool IsRoomView { get; internal set; }
+        public object[] InstantiationData { get; internal set; }
+        // Room objects have no owner; every other view belongs to this client.
+        public Player Owner => IsRoomView ? null : PhotonNetwork.LocalPlayer;
+        public bool IsMine => !PhotonNetwork.InRoom || (Owner != null ? Owner.IsLocal : PhotonNetwork.IsMasterClient);
+
+        private bool IsRegistered => viewId != 0 && views.TryGetValue(viewId, out PhotonView view) && ReferenceEquals(view, this);
+
+        public static PhotonView Find(int viewID)
+        {
+            return views.TryGetValue(viewID, out PhotonView view) && view != null ? view : null;
+        }
+
+        internal static int AllocateViewID()
+        {
+            do
+            {
+                lastViewId++;
+            }
+            while (Find(lastViewId) != null);
+            return lastViewId;
+        }
+
+        // A new view, or a copy still holding its original's id, gets an id of its own.
+        private void Awake()
+        {
+            if (!IsRegistered)
+            {
+                ViewID = AllocateViewID();
+            }
+        }
+
+        private void OnDestroy()
+        {
+            if (IsRegistered)
+            {
+                views.Remove(viewId);
+            }
+        }
+
+        // RPC methods are looked up on every call, so there is no cache to refresh.
+        public void RefreshRpcMonoBehaviourCache()
+        {
+        }
+
+        public void RPC(string methodName, RpcTarget target, params object[] parameters)
+        {
+            // This client is the only one in the room, and its master client.
+            bool reachesLocal = target != RpcTarget.Others && target != RpcTarget.OthersBuffered
+                && (target != RpcTarget.MasterClient || PhotonNetwork.IsMasterClient);
+            if (InRoomFor(methodName) && reachesLocal)
+            {
+                ExecuteRpc(methodName, parameters);
+            }
+        }
+
+        public void RPC(string methodName, Player targetPlayer, params object[] parameters)
+        {
+            if (InRoomFor(methodName) && targetPlayer != null && targetPlayer.IsLocal)
+            {
+                ExecuteRpc(methodName, parameters);
+            }
+        }
+
+        private bool InRoomFor(string methodName)
+        {
+            if (!PhotonNetwork.InRoom)
+            {
+                Debug.LogWarning($"RPC \"{methodName}\" on view {ViewID} was not sent: not in a room.");
+            }
+            return PhotonNetwork.InRoom;
+        }
+
+        // Runs the matching [PunRPC] method of each behaviour on this object at once; a trailing
+        // PhotonMessageInfo parameter gets this client as the sender.
+        private void ExecuteRpc(string methodName, object[] parameters)
+        {
+            parameters = parameters ?? new object[0];
+            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.ServerTimestamp, this);
+            bool found = false;
+            foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
+            {
+                MethodInfo method = FindRpcMethod(behaviour.GetType(), methodName, parameters, out bool takesInfo);
+                if (method == null)
+                {
+                    continue;
+                }
+                found = true;
+                object[] arguments = takesInfo ? parameters.Append(info).ToArray() : parameters;
+                try
+                {
+                    method.Invoke(behaviour, arguments);
+                }
+                catch (TargetInvocationException error)
+                {
+                    ExceptionDispatchInfo.Capture(error.InnerException).Throw();
+                }
+            }
+            if (!found)
+            {
+                string types = string.Join(", ", parameters.Select(parameter => parameter?.GetType().Name ?? "null"));
+                Debug.LogError($"PhotonView {ViewID} on \"{gameObject.name}\" has no [PunRPC] method \"{methodName}\" that takes ({types}).");
+            }
+        }
+
+        private static MethodInfo FindRpcMethod(Type type, string methodName, object[] parameters, out bool takesInfo)
+        {
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                if (method.Name != methodName || !method.IsDefined(typeof(PunRPC), true))
+                {
+                    continue;
+                }
+                ParameterInfo[] declared = method.GetParameters();
+                takesInfo = declared.Length == parameters.Length + 1
+                    && declared[parameters.Length].ParameterType == typeof(PhotonMessageInfo);
+                if ((declared.Length == parameters.Length || takesInfo) && Fits(declared, parameters))
+                {
+                    return method;
+                }
+            }
+            takesInfo = false;
+            return null;
+        }
+
+        private static bool Fits(ParameterInfo[] declared, object[] parameters)
+        {
+            for (int index = 0; index < parameters.Length; index++)
+            {
+                Type type = declared[index].ParameterType;
+                bool fits = parameters[index] == null
+                    ? !type.IsValueType || Nullable.GetUnderlyingType(type) != null
+                    : type.IsInstanceOfType(parameters[index]);
+                if (!fits)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+    }
+
+    public partial struct PhotonMessageInfo
+    {
+        private readonly int timeInt;
+
+        // The view is taken as PUN's constructor takes it; no caller reads it back.
+        public PhotonMessageInfo(Player player, int timestamp, PhotonView view)
+        {
+            Sender = player;
+            timeInt = timestamp;
+        }
+
+        public Player Sender { get; }
+        public double SentServerTime => timeInt / 1000.0;
+        public int SentServerTimestamp => timeInt;
+    }
+}
