@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using Photon.Pun;
+using SynoRio.Roles;
 
 namespace SynoRio
 {
@@ -322,6 +323,13 @@ namespace SynoRio
             // Bands run in order: zero levels, then one, then two for whatever remains.
             return percent < residentFortune ? 0 : percent < residentFortune + one * 100.0 / total ? 1 : 2;
         }
+
+        /// <summary>
+        /// The role of a lobby role choice, by its index in LobbyRoleChoice.Names. Random, the
+        /// empty slot and unknown choices give None.
+        /// </summary>
+        internal static RoleId RoleFromSelection(string selection) =>
+            LobbyRoleChoice.IsKnown(selection) ? (RoleId)Array.IndexOf(LobbyRoleChoice.Names, selection) : RoleId.None;
 
         private static Number Int(string section, string key, string russian, int initial, int minimum, int maximum,
             string help = "", string russianHelp = "", bool legacy = false)

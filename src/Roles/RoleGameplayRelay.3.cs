@@ -510,7 +510,7 @@ internal sealed partial class RoleGameplayRelay : MonoBehaviourPunCallbacks
     internal bool SpendGamblerLifeInPlace()
     {
         if (!Host || !InPlay || role != RoleId.Gambler ||
-            !SynoRioPlugin.Settings.IsRoleEnabled(RoleId.Gambler) ||
+            !SynoRioPlugin.Settings.IsRoleEnabled((int)RoleId.Gambler) ||
             !Alive(avatar) || avatar.playerHealth == null) return false;
         int lives = GamblerExtraLives;
         if (lives <= 0) return false;
@@ -532,7 +532,7 @@ internal sealed partial class RoleGameplayRelay : MonoBehaviourPunCallbacks
             return;
         EnsureScene();
         if (role != RoleId.Gambler ||
-            !SynoRioPlugin.Settings.IsRoleEnabled(RoleId.Gambler)) return;
+            !SynoRioPlugin.Settings.IsRoleEnabled((int)RoleId.Gambler)) return;
         int lives = GamblerExtraLives;
         if (lives == 0) return;
         Vector3 position = TruckSafetySpawnPoint.instance.transform.position;

@@ -132,7 +132,7 @@ namespace SynoRio.Roles
                     photonView.RPC("DortedorGamblerValueStateRPC", RpcTarget.Others, receivedRevision,
                         item.photonView.ViewID, original, current, roll.Value.Face, gamblerValueReadyAt, -1d);
                 PlayCueOnHost(avatar, GamblerDice.IsPositive(roll.Value.Face)
-                    ? RoleCue.GamblerLucky : RoleCue.GamblerUnlucky);
+                    ? RoleCue.GamblerCoin : RoleCue.GamblerOops);
             }
         }
         private static bool TryShatter(PhysGrabObject item)

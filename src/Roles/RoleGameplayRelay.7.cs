@@ -723,7 +723,7 @@ internal sealed partial class RoleGameplayRelay : MonoBehaviourPunCallbacks
         {
             controller.EnergyCurrent = controller.EnergyStart * energyPercent;
         }
-        RoleAudio.PlayAt(avatar!, toSpeed ? RoleCue.RunnerSpeedBoost : RoleCue.RunnerStaminaBoost);
+        RoleAudio.PlayAt(avatar!, toSpeed ? RoleCue.RunnerTransferSpeed : RoleCue.RunnerTransferStamina);
         return true;
     }
 

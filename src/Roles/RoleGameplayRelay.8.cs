@@ -42,8 +42,8 @@ namespace SynoRio.Roles
             var pool = new HashSet<RoleId>();
             void Add(int actorNumber, string selected)
             {
-                if (StoryRoleChoice.Normalize(selected) is not { } stored) return;
-                var role = RoleTuning.RoleFromSelection(stored);
+                if (!LobbyRoleChoice.IsKnown(selected)) return;
+                var role = RoleTuning.RoleFromSelection(selected);
                 if (role != RoleId.None) pool.Add(role);
                 // A None role is still recorded, so HasShopRole answers false for that actor
                 // instead of falling back.

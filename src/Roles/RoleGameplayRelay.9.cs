@@ -17,8 +17,8 @@ internal sealed partial class RoleGameplayRelay : MonoBehaviourPunCallbacks
     private readonly Dictionary<int, PlayerController> meleeReservations = new();
     private readonly Cargo[] cargoSlots = new Cargo[3];
     private readonly Dictionary<int, (float Chance, float Multiplier, int Face, double Time)> pendingGamblerValues = new();
-    private readonly Dictionary<PhysGrabObject, (int Face, double Time)> rollingGamblerValues = new();
-    private readonly Dictionary<int, (int Face, double Time, bool RequestValue)> pendingGamblerStarts = new();
+    private readonly Dictionary<PhysGrabObject, (int Face, double Started)> rollingGamblerValues = new();
+    private readonly Dictionary<int, (int Face, double Started, bool Live)> pendingGamblerStarts = new();
     private double lastTankShieldSentAt = double.NegativeInfinity;
     private readonly HashSet<int> pendingMageHeals = new();
     private double lastMageHealSentAt = double.NegativeInfinity;

@@ -124,7 +124,7 @@ namespace SynoRio.Roles {
             if (!MagnetHostActive || !InPlay || !Alive(avatar) || MagnetGrabber.grabbed || hostRetrieveId != 0 ||
                 !MagnetTargeting.CanForgeHoverboard(target)) return;
             if (hostPullId != 0) {
-                if (hostPullTarget == target && hostPullStage == HostPullStage.Entering && !hostPullFromFront && hostDelivery == null) {
+                if (hostPullTarget == target && hostPullStage == PullStage.Front && !hostPullFromFront && hostDelivery == null) {
                     hostPullForgeBoard = true;
                     hostPullChoosingDestination = false;
                 }

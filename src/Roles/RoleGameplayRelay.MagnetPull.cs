@@ -49,7 +49,6 @@ internal sealed partial class RoleGameplayRelay
 		MagnetLocal && (localPullId != 0 || localRetrieveId != 0 && localRetrieveAccepted
 			|| magnetSlots.FrontOccupied || MagnetHoverboard.LocalRiding);
 	internal PhysGrabObject MagnetHighlightedTarget => localPullStopping ? null : localPullTarget;
-	private readonly List<PhysGrabObject> magnetOutlineCache = new();
 
 	internal IReadOnlyList<PhysGrabObject> MagnetOutlineItems
 	{

@@ -1,6 +1,5 @@
 using Photon.Pun;
 using UnityEngine;
-using SynoRio.Scene;
 
 namespace SynoRio.Roles;
 

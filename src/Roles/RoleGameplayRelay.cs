@@ -94,7 +94,7 @@ namespace SynoRio.Roles
         private const float PullInitialCredit = 0.4f;
         private const float PullRenewalCredit = 0.15f;
         private const double PullLease = 0.55;
-        private static readonly Dictionary<PhysGrabObject, RoleGameplayRelay> PullOwners;
+        private static readonly Dictionary<PhysGrabObject, RoleGameplayRelay> PullOwners = new();
         private int magnetSequence;
         private int localPullId;
         private int localPullPulse;
@@ -130,9 +130,9 @@ namespace SynoRio.Roles
         private const float CartLandingRadius = 0.07f;
         private const float CartLowerSpeed = 0.55f;
         private const float CartBlockedSeconds = 1.1f;
-        private static readonly RaycastHit[] CartAimHits;
-        private static readonly int CartAimMask;
-        private static readonly int PlayerAvoiderLayer;
+        private static readonly RaycastHit[] CartAimHits = new RaycastHit[64];
+        private static readonly int CartAimMask = LayerMask.GetMask("Player");
+        private static readonly int PlayerAvoiderLayer = LayerMask.NameToLayer("PlayerAvoider");
         private bool localPullChoosingDestination;
         private bool localPullCommittedToDelivery;
         private PhysGrabObject localFrontCartItem;
@@ -197,8 +197,8 @@ namespace SynoRio.Roles
         private int lastHostShotId;
         private int lastHostShotActor;
         private bool lastHostShotAccepted;
-        private static readonly LayerMask AllLayers;
-        private static readonly Dictionary<PhysGrabObject, RoleGameplayRelay> StoredTopOwners;
+        private static readonly LayerMask AllLayers = Physics.AllLayers;
+        private static readonly Dictionary<PhysGrabObject, RoleGameplayRelay> StoredTopOwners = new();
         private int magnetSlotRevision;
         private int clientRetrieveViewId;
 
@@ -209,11 +209,11 @@ namespace SynoRio.Roles
         private int runnerTransferSequence;
         private int lastRunnerTransfer;
         private const float RushReach = 1.05f;
-        private static readonly int RushWalls;
+        private static readonly int RushWalls = LayerMask.GetMask("Default", "StaticGrabObject");
         private float nextRushScan;
         private float nextRushHit;
         private const int SoloShopActor = 0;
-        private static readonly ConditionalWeakTable<object, ShopRunRoles> ShopRoles;
+        private static readonly ConditionalWeakTable<object, ShopRunRoles> ShopRoles = new();
         private int staffRequestSequence;
         private int lastManaRequest;
         private int reservedManaRequest;
@@ -631,7 +631,7 @@ namespace SynoRio.Roles
         /// </summary>
         private static bool ValidCargoSlot(int slot) => slot >= 0 && slot < CargoSlotCount;
 
-        internal (float Mass, int Price)? CargoAt(int slot) => ValidCargoSlot(slot) && cargoSlots[slot] is { } cargo ? (cargo.Mass, cargo.Price) : null;
+        internal (float Kilograms, int Worth)? CargoAt(int slot) => ValidCargoSlot(slot) && cargoSlots[slot] is { } cargo ? (cargo.Mass, cargo.Price) : null;
 
         internal float CargoWeight
         {

@@ -264,7 +264,7 @@ internal static class GamblerRollHud
         // again on the next draw and the text fallback is shown until then.
         if (previewCamera == null)
         {
-            previewMaterial = GamblerDieVisual.CreateMaterial();
+            previewMaterial = GamblerDieVisual.CreateMaterial(false);
             if (previewMaterial == null)
             {
                 return null;

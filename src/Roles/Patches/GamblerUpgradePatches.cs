@@ -4,7 +4,6 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using Photon.Pun;
 using REPOLib.Modules;
-using RoleId = SynoRio.Roles.RoleDef.RoleId;
 using UnityEngine;
 using UnityEngine.Events;
 

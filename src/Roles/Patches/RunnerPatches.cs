@@ -27,8 +27,8 @@ internal static class RunnerPatches
         PlayerAvatar local = PlayerAvatar.instance;
         if (local == null) return;
         RoleGameplayRelay relay = local.GetComponent<RoleGameplayRelay>();
-        if (next) relay?.RequestRunnerTransfer(add: true);
-        if (buy) relay?.RequestRunnerTransfer(add: false);
+        if (next) relay?.RequestRunnerTransfer(toSpeed: true);
+        if (buy) relay?.RequestRunnerTransfer(toSpeed: false);
     }
 
     internal static void ApplyStats(PlayerController controller)

@@ -61,7 +61,7 @@ internal sealed class StrongmanHeldItemHud : MonoBehaviour
             describedItem = item;
             describedMass = item.massOriginal;
             describedInRussian = russian;
-            string size = RoleGameplayRelay.CargoSize(item) switch
+            string size = (ValuableVolume.Type)RoleGameplayRelay.CargoSize(item) switch
             {
                 ValuableVolume.Type.Tiny or ValuableVolume.Type.Small => ModLocalization.Text("Small", "Мелкий"),
                 ValuableVolume.Type.Medium => ModLocalization.Text("Medium", "Средний"),
