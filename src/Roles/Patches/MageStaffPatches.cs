@@ -1,4 +1,5 @@
 using HarmonyLib;
+using Photon.Pun;
 using System;
 using System.Collections.Generic;
 using System.Linq;
