@@ -163,6 +163,8 @@ namespace UnityEngine
             if (o is MonoBehaviour mb) behaviours.Remove(mb);
         }
 
+        // Destroys every GameObject (scene objects, kept ones and prefabs, with their components). Other objects
+        // (shaders, materials, ScriptableObjects) are forgotten but not destroyed, so a cache that holds them stays valid.
         internal static void Reset()
         {
             foreach (Object o in objects.ToArray())
@@ -179,7 +181,8 @@ namespace UnityEngine
                     }
                 }
             }
-            foreach (Object o in objects.ToArray()) o.m_Destroyed = true;
+            foreach (Object o in objects.ToArray())
+                if (o is GameObject || o is Component) o.m_Destroyed = true;
             objects.Clear();
             behaviours.Clear();
             pendingDestroys.Clear();
