@@ -3,8 +3,6 @@ using System;
 
 namespace UnityEngine
 {
-    public partial class PhysicMaterial { }
-
     public partial class Collider
     {
         private bool m_Enabled = true;
@@ -101,6 +99,4 @@ namespace UnityEngine
             size[Mathf.Clamp(direction, 0, 2)] = Math.Max(height, d);
         }
     }
-
-    public partial class MeshCollider { }
 }

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class YieldInstruction { }
-
     public sealed partial class Coroutine
     {
         internal MonoBehaviour owner;
@@ -34,10 +32,6 @@ namespace UnityEngine
 
         public float waitTime { get; set; }
     }
-
-    public sealed partial class WaitForEndOfFrame { }
-
-    public sealed partial class WaitForFixedUpdate { }
 
     public partial class AsyncOperation
     {

@@ -40,13 +40,12 @@ namespace UnityEngine
             SendMessageNow("OnDisable");
         }
 
-        internal bool SendMessageNow(string message)
+        internal void SendMessageNow(string message)
         {
             MethodInfo method = Messages.Find(GetType(), message);
-            if (method == null) return false;
+            if (method == null) return;
             object result = Messages.Invoke(method, this);
             if (result is IEnumerator routine && World.IsLive(m_GameObject)) StartCoroutine(routine);
-            return true;
         }
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -54,7 +53,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             if (!World.IsLive(m_GameObject))
             {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
                 return null;
             }
             return Coroutines.Start(this, routine);
