@@ -23,11 +23,13 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             byte[] data = null;
+            string path = null;
             try
             {
                 var uri = new Uri(m_Uri);
                 if (!uri.IsFile) throw new IOException("Only file:// addresses can be reached.");
-                data = File.ReadAllBytes(uri.LocalPath);
+                path = uri.LocalPath;
+                data = File.ReadAllBytes(path);
             }
             catch (Exception e) when (e is IOException || e is UriFormatException || e is UnauthorizedAccessException)
             {
@@ -35,11 +37,11 @@ namespace UnityEngine.Networking
             }
             if (data != null)
             {
-                string problem = m_DownloadHandler?.Receive(data, Path.GetFileNameWithoutExtension(m_Uri));
+                string problem = m_DownloadHandler?.Receive(data, Path.GetFileNameWithoutExtension(path));
                 if (problem != null) Fail(Result.DataProcessingError, problem);
                 else result = Result.Success;
             }
-            return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+            return new UnityWebRequestAsyncOperation { isDone = true };
         }
 
         private void Fail(Result failure, string message)
@@ -47,11 +49,6 @@ namespace UnityEngine.Networking
             result = failure;
             error = message;
         }
-    }
-
-    public partial class UnityWebRequestAsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public static partial class UnityWebRequestMultimedia
