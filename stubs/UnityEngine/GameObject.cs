@@ -95,6 +95,7 @@ namespace UnityEngine
                     go.AddComponent<BoxCollider>();
                     break;
             }
+            PrimitiveVisuals.Add(go, type);
             return go;
         }
 
