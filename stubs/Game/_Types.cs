@@ -19,37 +19,37 @@ public partial class Enemy : MonoBehaviour { }
 public partial class EnemyAttackStuckPhysObject : MonoBehaviour { }
 public partial class EnemyBang : MonoBehaviour
 {
-    public enum State { Attach, Hug, Idle }
+    public enum State { Idle, Hug, Attach }
 }
 public partial class EnemyBeamer : MonoBehaviour
 {
-    public enum State { Charge, Idle, Melee, MeleeAttack, Move, MoveBack }
+    public enum State { Idle, Move, MoveBack, Charge, Melee, MeleeAttack }
 }
 public partial class EnemyDirector : MonoBehaviour { }
 public partial class EnemyFloater : MonoBehaviour
 {
-    public enum State { Attach, Idle, Investigate, Leave, Patrol, PlayerFollow, RoamTarget, Roaming }
+    public enum State { Idle, Roaming, Patrol, Investigate, RoamTarget, PlayerFollow, Attach, Leave }
 }
 public partial class EnemyGnome : MonoBehaviour
 {
-    public enum State { Attack, AttackReady, Idle, Roam, Spawn, Spot, Stun, Walk, WindUp }
+    public enum State { Idle, Spawn, Roam, Walk, Spot, AttackReady, WindUp, Attack, Stun }
 }
 public partial class EnemyGnomeAnim : MonoBehaviour { }
 public partial class EnemyGnomeDirector : MonoBehaviour { }
 public partial class EnemyHeadGrabber : MonoBehaviour
 {
-    public enum State { Drool, Fight, Hug, Normal, Wander }
+    public enum State { Normal, Wander, Drool, Hug, Fight }
 }
 public partial class EnemyHealth : MonoBehaviour { }
 public partial class EnemyHeartHugger : MonoBehaviour { }
 public partial class EnemyHeartHuggerGasGuider : MonoBehaviour { }
 public partial class EnemyHidden : MonoBehaviour
 {
-    public enum State { Leave }
+    public enum State { Idle, Leave }
 }
 public partial class EnemyHunter : MonoBehaviour
 {
-    public enum State { Investigate, Leave, PlayerFollow, RoamTarget, Roaming }
+    public enum State { Idle, Roaming, RoamTarget, Investigate, PlayerFollow, Leave }
 }
 public partial class EnemyJump : MonoBehaviour { }
 public partial class EnemyNavMeshAgent : MonoBehaviour { }
@@ -61,20 +61,20 @@ public partial class EnemyParent : MonoBehaviour { }
 public partial class EnemyRigidbody : MonoBehaviour { }
 public partial class EnemyRobe : MonoBehaviour
 {
-    public enum State { Firing, Hunt, Idle, Investigate, Leave, StuckAttack, Wander }
+    public enum State { Idle, Wander, Hunt, Investigate, Firing, StuckAttack, Leave }
 }
 public partial class EnemyRunner : MonoBehaviour
 {
-    public enum State { Chase, Idle, Leave, Patrol, Scanning, SpawnRun, StuckAttack }
+    public enum State { Idle, Patrol, Chase, Scanning, SpawnRun, StuckAttack, Leave }
 }
 public partial class EnemyShadow : MonoBehaviour
 {
-    public enum State { Darkness, Idle, Resting, StuckAttack }
+    public enum State { Idle, Resting, Darkness, StuckAttack }
 }
 public partial class EnemySlowMouth : MonoBehaviour { }
 public partial class EnemySlowWalker : MonoBehaviour
 {
-    public enum State { Attack, Idle, Look, Notice, Resting, StuckAttack, Wander }
+    public enum State { Idle, Wander, Look, Notice, Attack, Resting, StuckAttack }
 }
 public partial class EnemySpinny : MonoBehaviour { }
 public enum EnemyState { None, Spawn, Roaming, ChasePrepare, Chase, ChaseSlow, ChaseEnd, Investigate, LookUnder, Sneak, Stunned, Despawn }
@@ -82,13 +82,13 @@ public partial class EnemyStateInvestigate : MonoBehaviour { }
 public partial class EnemyStateStunned : MonoBehaviour { }
 public partial class EnemyThinMan : MonoBehaviour
 {
-    public enum State { Damage, Despawn }
+    public enum State { Idle, Damage, Despawn }
 }
 public partial class EnemyTick : MonoBehaviour { }
 public partial class EnemyTickHealAura : MonoBehaviour { }
 public partial class EnemyTricycle : MonoBehaviour
 {
-    public enum State { Attack, Charge, ChargeAttack, Idle, Investigate, Leave, Patrol, Search }
+    public enum State { Idle, Patrol, Search, Investigate, Charge, ChargeAttack, Attack, Leave }
 }
 public enum EnemyType { VeryLight, Light, Medium, Heavy, VeryHeavy }
 public partial class EnemyValuable : MonoBehaviour { }
@@ -96,7 +96,7 @@ public partial class EnemyVision : MonoBehaviour { }
 public partial class EnergyUI : MonoBehaviour { }
 public partial class ExtractionPoint : MonoBehaviour
 {
-    public enum State { Complete, ManualCompleteSetup, OverchargeWait, ValuableCheckOld }
+    public enum State { Idle, ValuableCheckOld, ManualCompleteSetup, OverchargeWait, Complete }
 }
 public partial class FloaterAttackLogic : MonoBehaviour { }
 public partial class GameDirector : MonoBehaviour
@@ -123,7 +123,7 @@ public partial class ItemHealthPack : MonoBehaviour { }
 public partial class ItemInfoUI : MonoBehaviour { }
 public partial class ItemMelee : MonoBehaviour
 {
-    public enum State { Impact }
+    public enum State { Idle, Impact }
 }
 public partial class ItemStaffTorque : MonoBehaviour { }
 public partial class ItemStaffVoid : MonoBehaviour { }
