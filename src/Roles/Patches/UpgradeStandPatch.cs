@@ -42,7 +42,7 @@ internal static class UpgradeStandPatch
 		}
 	}
 
-	private static IEnumerable<Item> FilterRerollItems( IEnumerable<Item> items )
+	internal static IEnumerable<Item> FilterRerollItems( IEnumerable<Item> items )
 	{
 		// A null pool means no team restriction; disabled upgrades are always removed.
 		var roles = LobbySettings.Read<bool>( SynoRioPlugin.Settings.OnlyTeamRoleUpgradesInShop )
