@@ -12,37 +12,30 @@ namespace SynoRio.Roles.Patches;
 internal static class ValuableAbilityPatches
 {
     /// <summary>
-    /// The keys are ignored while input is disabled, the game director is missing, or chat or a
-    /// text field is taking typing. Each request checks the rest itself; the repair is only asked
-    /// for when the relay says it can be done, because it reserves stamina before the host
-    /// answers.
+    /// The keys are read as the other role keys are: not while chat or a text field takes typing,
+    /// the window is unfocused, a menu page is open or the map is up. Each request checks the rest
+    /// itself; the repair is only asked for when the relay says it can be done, because it
+    /// reserves stamina before the host answers.
     /// </summary>
     [HarmonyPostfix]
     [HarmonyPatch(typeof(PhysGrabber), "Update")]
     private static void ReadHeldItemKeys(PhysGrabber __instance)
     {
-        if (!__instance.isLocal) return;
-        var role = Sender.manager?.LocalRole ?? RoleId.None;
-        KeyCode key = role == RoleId.Engineer ? SynoRioPlugin.Settings.ChargeItemKey.Value : KeyCode.C;
-        if (role is not (RoleId.Tank or RoleId.Gambler or RoleId.Engineer) || !Input.GetKeyDown(key)) return;
-        var controller = PlayerController.instance;
-        if (controller == null || controller.InputDisableTimer > 0f
-            || GameDirector.instance == null || GameDirector.instance.DisableInput
-            || (ChatManager.instance != null && ChatManager.instance.chatActive)
-            || (MenuManager.instance != null && MenuManager.instance.textInputActive)) return;
-        var relay = __instance.playerAvatar != null ? __instance.playerAvatar.GetComponent<RoleGameplayRelay>() : null;
-        if (relay == null) return;
+        if (!__instance.isLocal || __instance.playerAvatar == null) return;
+        var relay = __instance.playerAvatar.GetComponent<RoleGameplayRelay>();
+        if (relay == null || !SemiFunc.NoTextInputsActive() || RoleGameplayRelay.ShotBlockedByMenu()) return;
         PhysGrabObject held = __instance.grabbed ? __instance.grabbedPhysGrabObject : null;
-        switch (role)
+        switch (Sender.manager.LocalRole)
         {
             case RoleId.Tank:
-                relay.RequestTankProtection(held);
+                if (Input.GetKeyDown(KeyCode.C)) relay.RequestTankProtection(held);
                 break;
             case RoleId.Gambler:
-                relay.RequestGamblerValue();
+                if (Input.GetKeyDown(KeyCode.C)) relay.RequestGamblerValue();
                 break;
             case RoleId.Engineer:
-                if (relay.CanRepairHeldValuable) relay.TryRepair(held.GetComponent<ValuableObject>());
+                if (Input.GetKeyDown(SynoRioPlugin.Settings.ChargeItemKey.Value) && relay.CanRepairHeldValuable)
+                    relay.TryRepair(held.GetComponent<ValuableObject>());
                 break;
         }
     }
