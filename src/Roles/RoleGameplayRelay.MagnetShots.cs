@@ -75,7 +75,7 @@ namespace SynoRio.Roles {
         /// Blocked while the window is unfocused, a menu page is open, Tab is held, or the map is
         /// active.
         /// </summary>
-        static bool ShotBlockedByMenu() =>
+        internal static bool ShotBlockedByMenu() =>
             !Application.isFocused || MenuManager.instance != null && MenuManager.instance.currentMenuPage != null ||
             Input.GetKey(KeyCode.Tab) || Map.Instance != null && Map.Instance.Active;
 
