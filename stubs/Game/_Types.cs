@@ -5,7 +5,7 @@ using Photon.Pun;
 
 public partial class Aim : MonoBehaviour
 {
-    public enum State { Battle, LocalMapToggle }
+    public enum State { Default, Battle, LocalMapToggle }
 }
 public partial class AssetManager : MonoBehaviour { }
 public partial class AudioManager : MonoBehaviour { }
@@ -101,7 +101,7 @@ public partial class ExtractionPoint : MonoBehaviour
 public partial class FloaterAttackLogic : MonoBehaviour { }
 public partial class GameDirector : MonoBehaviour
 {
-    public enum gameState { Main }
+    public enum gameState { Load, Main }
 }
 public partial class HUD : MonoBehaviour { }
 public partial class HurtCollider : MonoBehaviour
@@ -144,7 +144,7 @@ public partial class MenuButton : MonoBehaviour { }
 public partial class MenuManager : MonoBehaviour { }
 public partial class MenuPage : MonoBehaviour
 {
-    public enum PageState { Closing }
+    public enum PageState { Opening, Active, Closing }
 }
 public partial class MenuPageLobby : MonoBehaviour { }
 public partial class MenuPlayerListed : MonoBehaviour { }
@@ -164,11 +164,11 @@ public partial class PhysGrabObjectBoxCollider : MonoBehaviour { }
 public partial class PhysGrabObjectCollider : MonoBehaviour { }
 public partial class PhysGrabObjectImpactDetector : MonoBehaviour
 {
-    public enum ImpactState { Heavy }
+    public enum ImpactState { Light, Medium, Heavy }
 }
 public partial class PhysGrabber : MonoBehaviour
 {
-    public enum GrabState { Inactive }
+    public enum GrabState { Inactive, Grab, Climb }
 }
 public partial class PlayerAvatar : MonoBehaviour { }
 public partial class PlayerAvatarCollision : MonoBehaviour { }
