@@ -9,6 +9,7 @@ public partial class PlayerAvatar
 
     public PhotonView photonView;
     public string steamID;
+    public string playerName;
     public bool isLocal;
     public bool spawned;
 
@@ -98,6 +99,7 @@ public partial class PlayerAvatar
 
     private void Start()
     {
+        if (string.IsNullOrEmpty(playerName)) playerName = steamID;
         StatsManager stats = StatsManager.instance;
         if (stats != null && !string.IsNullOrEmpty(steamID))
         {

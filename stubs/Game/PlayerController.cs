@@ -24,7 +24,8 @@ public partial class PlayerController
     public float EnergySprintDrain = 5f;
     public float sprintRechargeTime = 1f;
     public float sprintRechargeTimer;
-    private float EnergyRechargeAmount = 8f;
+    // Stamina regained per second once the recharge wait is over.
+    public float sprintRechargeAmount = 8f;
 
     public float InputDisableTimer;
     public bool sprinting;
@@ -150,7 +151,7 @@ public partial class PlayerController
         }
         else if (EnergyCurrent < EnergyStart)
         {
-            EnergyCurrent = Mathf.Min(EnergyStart, EnergyCurrent + EnergyRechargeAmount * delta);
+            EnergyCurrent = Mathf.Min(EnergyStart, EnergyCurrent + sprintRechargeAmount * delta);
         }
     }
 
