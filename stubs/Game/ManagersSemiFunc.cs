@@ -151,7 +151,7 @@ public partial class SemiFunc
 
     public static Vector2 UIWorldToCanvasPosition(Vector3 _worldPosition)
     {
-        return Vector2.zero;
+        return RectTransformUtility.WorldToScreenPoint(Camera.main, _worldPosition);
     }
 
     // The host has no pointer to move: it rests at the screen's corner.

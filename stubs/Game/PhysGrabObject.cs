@@ -53,18 +53,26 @@ public partial class PhysGrabObject
         if (impactDetector == null) impactDetector = GetComponent<PhysGrabObjectImpactDetector>();
         if (roomVolumeCheck == null) roomVolumeCheck = GetComponent<RoomVolumeCheck>();
         if (hinge == null) hinge = GetComponent<PhysGrabHinge>();
+        if (rb != null) massOriginal = rb.mass;
+        Kinds();
+        UpdatePoints();
+    }
+
+    // The parts the object was made with are all there when it starts.
+    private void Start()
+    {
+        Kinds();
+        colliders.Clear();
+        foreach (Collider collider in GetComponentsInChildren<Collider>(true)) colliders.Add(collider.transform);
+        spawned = true;
+    }
+
+    private void Kinds()
+    {
         isPlayer = GetComponent<PlayerTumble>() != null;
         isValuable = GetComponent<ValuableObject>() != null;
         isNonValuable = GetComponent<NotValuableObject>() != null;
         isCart = GetComponent<PhysGrabCart>() != null;
-        if (rb != null) massOriginal = rb.mass;
-        foreach (Collider collider in GetComponentsInChildren<Collider>(true)) colliders.Add(collider.transform);
-        UpdatePoints();
-    }
-
-    private void Start()
-    {
-        spawned = true;
     }
 
     private void Update()

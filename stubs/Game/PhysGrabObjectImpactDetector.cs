@@ -39,6 +39,16 @@ public partial class PhysGrabObjectImpactDetector
     private void Awake()
     {
         physGrabObject = GetComponent<PhysGrabObject>();
+        Kinds();
+    }
+
+    private void Start()
+    {
+        Kinds();
+    }
+
+    private void Kinds()
+    {
         valuableObject = GetComponent<ValuableObject>();
         isValuable = valuableObject != null;
         isCart = GetComponent<PhysGrabCart>() != null;

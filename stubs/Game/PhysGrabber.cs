@@ -59,7 +59,7 @@ public partial class PhysGrabber
         }
     }
 
-    public void Update()
+    private void Update()
     {
         if (overrideGrabTimer > 0f) overrideGrabTimer -= Time.deltaTime;
         if (overrideReleaseTimer > 0f) overrideReleaseTimer -= Time.deltaTime;

@@ -113,11 +113,21 @@ public partial class PlayerAvatar
         spawned = true;
     }
 
+    // The local avatar goes where the player controller goes.
     public void Update()
     {
-        Vector3 position = transform.position;
-        if (Time.deltaTime > 0f) rbVelocity = (position - lastPosition) / Time.deltaTime;
-        lastPosition = position;
+        PlayerController controller = PlayerController.instance;
+        if (isLocal && controller != null && controller.playerAvatarScript == this)
+        {
+            transform.position = controller.transform.position;
+            transform.rotation = controller.transform.rotation;
+            rbVelocity = controller.rb != null ? controller.rb.velocity : Vector3.zero;
+        }
+        else if (Time.deltaTime > 0f)
+        {
+            rbVelocity = (transform.position - lastPosition) / Time.deltaTime;
+        }
+        lastPosition = transform.position;
         if (isLocal) CrouchRestUpgrade();
     }
 

@@ -16,11 +16,16 @@ public partial class EnergyUI
     {
         Text = GetComponent<TextMeshProUGUI>();
         if (Text == null) Text = gameObject.AddComponent<TextMeshProUGUI>();
+        originalTextColor = Text.color;
         originalScale = transform.localScale;
+        showPosition = Text.rectTransform.anchoredPosition;
     }
 
     private void Update()
     {
+        PlayerController controller = PlayerController.instance;
+        if (controller == null) return;
+        Text.text = Mathf.CeilToInt(controller.EnergyCurrent).ToString();
     }
 }
 
@@ -30,7 +35,7 @@ public partial class StatsUI
     public static StatsUI instance;
     private static Dictionary<string, string> playerUpgradeNames = new Dictionary<string, string>();
     public TextMeshProUGUI Text;
-    public TextMeshProUGUI textNumbers;
+    private TextMeshProUGUI textNumbers;
     private float lineHeight = 20f;
     private bool shown;
 
@@ -68,6 +73,12 @@ public partial class StatsUI
             names += GetUpgradeDisplayName(upgrade.Key) + "\n";
             numbers += upgrade.Value + "\n";
         }
+        Text.text = names;
+        textNumbers.text = numbers;
+        // The panel is as tall as the lines it shows.
+        int lines = textNumbers.textInfo.lineCount;
+        RectTransform rect = textNumbers.rectTransform;
+        rect.sizeDelta = new Vector2(rect.sizeDelta.x, lines * lineHeight);
     }
 
     // The name shown for an upgrade stat: a name given before, else the upgrade's display name,
@@ -108,11 +119,12 @@ public partial class ItemInfoUI
     {
         if (showTimer <= 0f) return;
         showTimer -= Time.deltaTime;
-
+        if (showTimer <= 0f) Text.text = string.Empty;
     }
 
     public void ItemInfoText(ItemAttributes _itemAttributes, string message, bool enemy = false)
     {
+        Text.text = message;
         showTimer = 0.1f;
     }
 }
@@ -130,11 +142,6 @@ public partial class HUD
     public void Show()
     {
         hidden = false;
-    }
-
-    public void Hide()
-    {
-        hidden = true;
     }
 }
 
@@ -189,7 +196,7 @@ public partial class VehicleUI
 
     public void ShowSpeed(float speed)
     {
-
+        if (speedText != null) speedText.text = Mathf.RoundToInt(speed) + " km/h";
     }
 
     public void HideValuableBoxValue()

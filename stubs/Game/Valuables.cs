@@ -111,5 +111,7 @@ public partial class WorldSpaceUIValue
         PhysGrabber grabber = PhysGrabber.instance;
         currentPhysGrabObject = grabber != null && grabber.grabbed ? grabber.grabbedPhysGrabObject : null;
         ValuableObject valuable = currentPhysGrabObject != null ? currentPhysGrabObject.GetComponent<ValuableObject>() : null;
+        if (text == null) return;
+        text.text = valuable != null ? "$" + SemiFunc.DollarGetString(Mathf.RoundToInt(valuable.dollarValueCurrent)) : string.Empty;
     }
 }
