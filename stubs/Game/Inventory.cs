@@ -72,7 +72,7 @@ public partial class ItemEquippable
 {
     public int inventorySpotIndex = -1;
     public Sprite ItemIcon;
-    public LayerMask ObstructionLayers;
+    public LayerMask ObstructionLayers = 1;
     private bool isEquipped;
     private PlayerAvatar owner;
     private Vector3 teleportPosition;

@@ -113,11 +113,11 @@ public partial class PlayerAvatar
         spawned = true;
     }
 
-    // The local avatar goes where the player controller goes.
+    // The living local avatar goes where the player controller goes.
     public void Update()
     {
         PlayerController controller = PlayerController.instance;
-        if (isLocal && controller != null && controller.playerAvatarScript == this)
+        if (isLocal && !deadSet && controller != null && controller.playerAvatarScript == this)
         {
             transform.position = controller.transform.position;
             transform.rotation = controller.transform.rotation;
@@ -193,6 +193,8 @@ public partial class PlayerAvatar
         {
             PhysGrabObject head = playerDeathHead.physGrabObject;
             transform.position = head != null ? head.centerPoint : playerDeathHead.transform.position;
+            PlayerController controller = PlayerController.instance;
+            if (isLocal && controller != null && controller.playerAvatarScript == this) controller.transform.position = transform.position;
             playerDeathHead.triggered = false;
             playerDeathHead.gameObject.SetActive(false);
         }
