@@ -227,9 +227,18 @@ public partial class RunManager
     }
 
     // A completed level leads to the shop, the shop to the truck lobby, the lobby to the next
-    // level; a failed run ends in the arena; otherwise the current level starts over.
+    // level; a failed run ends in the arena; otherwise the current level starts over. The players'
+    // health is kept for the next level.
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType = ChangeLevelType.Normal)
     {
+        StatsManager stats = StatsManager.instance;
+        foreach (PlayerAvatar player in SemiFunc.PlayerGetAll())
+        {
+            if (stats != null && player.playerHealth != null && !string.IsNullOrEmpty(player.steamID))
+            {
+                stats.SetPlayerHealth(player.steamID, player.playerHealth.health, SemiFunc.RunIsShop());
+            }
+        }
         if (_levelFailed)
         {
             levelCurrent = levelArena;

@@ -48,27 +48,27 @@ public partial class PhysGrabObject
 
     private void Awake()
     {
-        if (photonView == null) photonView = GetComponent<PhotonView>();
-        if (rb == null) rb = GetComponent<Rigidbody>();
-        if (impactDetector == null) impactDetector = GetComponent<PhysGrabObjectImpactDetector>();
-        if (roomVolumeCheck == null) roomVolumeCheck = GetComponent<RoomVolumeCheck>();
-        if (hinge == null) hinge = GetComponent<PhysGrabHinge>();
-        if (rb != null) massOriginal = rb.mass;
-        Kinds();
+        Parts();
         UpdatePoints();
     }
 
     // The parts the object was made with are all there when it starts.
     private void Start()
     {
-        Kinds();
+        Parts();
         colliders.Clear();
         foreach (Collider collider in GetComponentsInChildren<Collider>(true)) colliders.Add(collider.transform);
         spawned = true;
     }
 
-    private void Kinds()
+    private void Parts()
     {
+        if (photonView == null) photonView = GetComponent<PhotonView>();
+        if (rb == null) rb = GetComponent<Rigidbody>();
+        if (impactDetector == null) impactDetector = GetComponent<PhysGrabObjectImpactDetector>();
+        if (roomVolumeCheck == null) roomVolumeCheck = GetComponent<RoomVolumeCheck>();
+        if (hinge == null) hinge = GetComponent<PhysGrabHinge>();
+        if (rb != null && massOriginal <= 0f) massOriginal = rb.mass;
         isPlayer = GetComponent<PlayerTumble>() != null;
         isValuable = GetComponent<ValuableObject>() != null;
         isNonValuable = GetComponent<NotValuableObject>() != null;
