@@ -8,8 +8,6 @@ public partial class SemiFunc
 {
     public static bool IsMultiplayer() => PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode;
 
-    public static bool IsMasterClient() => PhotonNetwork.IsMasterClient;
-
     public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
 
     public static bool MasterOnlyRPC(PhotonMessageInfo _info)

@@ -47,8 +47,6 @@ public partial class PhysGrabber
     private void Start()
     {
         if (playerAvatar == null) playerAvatar = GetComponentInParent<PlayerAvatar>();
-        isLocal = playerAvatar != null && playerAvatar.isLocal;
-        if (isLocal) instance = this;
         StatsManager stats = StatsManager.instance;
         if (stats != null && playerAvatar != null && !string.IsNullOrEmpty(playerAvatar.steamID))
         {

@@ -83,9 +83,12 @@ public partial class PlayerAvatar
 
         // The first avatar of a client is its own player.
         isLocal = photonView.IsMine && instance == null;
+        physGrabber.playerAvatar = this;
+        physGrabber.isLocal = isLocal;
         if (isLocal)
         {
             instance = this;
+            PhysGrabber.instance = physGrabber;
             if (PlayerController.instance != null) PlayerController.instance.playerAvatarScript = this;
         }
         lastPosition = transform.position;
