@@ -12,20 +12,20 @@ namespace SynoRio.Roles;
 internal sealed class ItemProtection : MonoBehaviour
 {
     private readonly HashSet<RoleGameplayRelay> tanks = new();
-    private TankItemShellVisual shell;
+    private TankItemShellVisual? shell;
 
     internal bool HasTankProtection => tanks.Count > 0;
 
     /// <summary>
     /// Null, or an item that never had protection, counts as unprotected.
     /// </summary>
-    internal static bool IsProtected(PhysGrabObject item) =>
+    internal static bool IsProtected(PhysGrabObject? item) =>
         item != null && item.TryGetComponent(out ItemProtection protection) && protection.HasTankProtection;
 
     /// <summary>
     /// The item is still in the level: not destroyed, not dead and active.
     /// </summary>
-    internal static bool TankItemExists(PhysGrabObject item) =>
+    internal static bool TankItemExists(PhysGrabObject? item) =>
         item != null && !item.dead && item.gameObject.activeInHierarchy;
 
     internal bool IsTankProtectedBy(RoleGameplayRelay relay) => tanks.Contains(relay);

@@ -69,10 +69,10 @@ public class EngineerManager : MonoBehaviour
         PlayerController controller = PlayerController.instance;
         if (controller == null) return;
         restoreTimer += Time.deltaTime;
-        int interval = LobbySettings.Read<int>(SynoRioPlugin.Settings.EngineerStaminaRestoreIntervalSeconds);
+        int interval = LobbySettings.Read<int>(SynoRioPlugin.Settings.EngineerStaminaRestoreIntervalSeconds!);
         if (restoreTimer < interval) return;
         restoreTimer -= interval;
-        int amount = Mathf.Min(sacrificed, LobbySettings.Read<int>(SynoRioPlugin.Settings.EngineerStaminaRestoreAmount));
+        int amount = Mathf.Min(sacrificed, LobbySettings.Read<int>(SynoRioPlugin.Settings.EngineerStaminaRestoreAmount!));
         controller.EnergyStart += amount;
         sacrificed -= amount;
     }

@@ -34,7 +34,7 @@ internal static class ShopManagerPatch
     internal static bool IsDisabledUpgrade(Item item)
     {
         string id = SynoRioPlugin.GetRoleUpgradeId(item);
-        return id != null && (!LobbySettings.Read<bool>(SynoRioPlugin.Settings.EnableRoleUpgrades)
+        return id != null && (!LobbySettings.Read<bool>(SynoRioPlugin.Settings.EnableRoleUpgrades!)
             || !RoleUpgradeSettings.Enabled(id));
     }
 

@@ -24,7 +24,7 @@ internal static class ValuableAbilityPatches
         if (!__instance.isLocal || __instance.playerAvatar == null) return;
         var relay = __instance.playerAvatar.GetComponent<RoleGameplayRelay>();
         if (relay == null || !SemiFunc.NoTextInputsActive() || RoleGameplayRelay.ShotBlockedByMenu()) return;
-        PhysGrabObject held = __instance.grabbed ? __instance.grabbedPhysGrabObject : null;
+        PhysGrabObject? held = __instance.grabbed ? __instance.grabbedPhysGrabObject : null;
         switch (Sender.manager.LocalRole)
         {
             case RoleId.Tank:
@@ -35,7 +35,7 @@ internal static class ValuableAbilityPatches
                 break;
             case RoleId.Engineer:
                 if (Input.GetKeyDown(SynoRioPlugin.Settings.ChargeItemKey.Value) && relay.CanRepairHeldValuable)
-                    relay.TryRepair(held.GetComponent<ValuableObject>());
+                    relay.TryRepair(held!.GetComponent<ValuableObject>());
                 break;
         }
     }
