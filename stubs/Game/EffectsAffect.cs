@@ -2,37 +2,95 @@
 using Photon.Pun;
 using UnityEngine;
 
+// An area effect: what it affects gets a copy of the affect prefab for a time between the two bounds.
 public partial class SemiAreaOfEffect
 {
-    private GameObject semiAffectPrefab;
-    private float affectTimeMin = 5f;
-    private float affectTimeMax = 10f;
+    public GameObject semiAffectPrefab;
+    public float affectTimeMin = 5f;
+    public float affectTimeMax = 10f;
 }
 
+// An effect on one target for a time: the target floats without gravity until it ends.
 public partial class SemiAffect
 {
     public Vector3 direction;
     public Vector3 positionOfOriginalAreaOfEffect;
+    public PhysGrabObject targetPhysGrabObject;
+    public PlayerAvatar targetPlayerAvatar;
+    private Transform targetTransform;
     private bool staffFeedback;
-    private PhysGrabObject targetPhysGrabObject;
+    private float timer;
 
     public void SetupSingleplayer(Transform _targetTransform, PhysGrabObject _physGrabObject, float _time, PlayerAvatar _playerAvatar)
     {
+        targetTransform = _targetTransform;
+        targetPhysGrabObject = _physGrabObject;
+        targetPlayerAvatar = _playerAvatar;
+        timer = _time;
+        if (targetPhysGrabObject != null)
+        {
+            targetPhysGrabObject.rb.useGravity = false;
+        }
     }
 
     [PunRPC]
     public void Setup(int _playerViewID, float _time)
     {
+        PlayerAvatar player = SemiFunc.PlayerAvatarGetFromPhotonID(_playerViewID);
+        if (player != null)
+        {
+            SetupSingleplayer(player.transform, player.tumble != null ? player.tumble.physGrabObject : null, _time, player);
+        }
+    }
+
+    private void Update()
+    {
+        if (timer <= 0f)
+        {
+            return;
+        }
+        timer -= Time.deltaTime;
+        if (timer <= 0f)
+        {
+            if (targetPhysGrabObject != null)
+            {
+                targetPhysGrabObject.rb.useGravity = true;
+            }
+            Destroy(gameObject);
+        }
     }
 }
 
+public class SemiAffectExploding : MonoBehaviour
+{
+    // The affected object blows apart.
+    public void TargetResolve()
+    {
+        SemiAffect affect = GetComponent<SemiAffect>();
+        if (affect != null && affect.targetPhysGrabObject != null)
+        {
+            affect.targetPhysGrabObject.DestroyPhysGrabObject();
+        }
+    }
+}
+
+// A beam from a start to an end point; its hurt collider sits where the beam ends.
 public partial class SemiLaser
 {
     private Vector3 startPosition;
     private Vector3 endPosition;
+    private bool isHitting;
 
     public void LaserActive(Vector3 _startPosition, Vector3 _endPosition, bool _isHitting)
     {
+        startPosition = _startPosition;
+        endPosition = _endPosition;
+        isHitting = _isHitting;
+        HurtCollider hurtCollider = GetComponentInChildren<HurtCollider>(true);
+        if (hurtCollider != null)
+        {
+            hurtCollider.transform.position = _endPosition;
+        }
     }
 }
 
@@ -42,6 +100,22 @@ public partial class ParticlePrefabExplosion
     public float explosionSize = 1f;
     public bool onlyParticleEffect;
     public bool SkipHurtColliderSetup;
+
+    private void Start()
+    {
+        if (HurtCollider == null)
+        {
+            return;
+        }
+        if (onlyParticleEffect)
+        {
+            HurtCollider.gameObject.SetActive(false);
+        }
+        else if (!SkipHurtColliderSetup)
+        {
+            HurtCollider.transform.localScale = Vector3.one * explosionSize;
+        }
+    }
 }
 
 public class ParticleScriptExplosion : MonoBehaviour
@@ -58,11 +132,4 @@ public class ExplosionPreset : ScriptableObject
 public partial class MuseumLaserLogic
 {
     public Transform laserBall1Transform;
-}
-
-public class SemiAffectExploding : MonoBehaviour
-{
-    public void TargetResolve()
-    {
-    }
 }

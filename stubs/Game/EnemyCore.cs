@@ -29,10 +29,37 @@ public partial class EnemyParent
 
     private void Awake()
     {
+        photonView = GetComponent<PhotonView>();
+        if (Enemy == null)
+        {
+            Enemy = GetComponentInChildren<Enemy>(true);
+        }
+        if (Enemy != null)
+        {
+            Enemy.EnemyParent = this;
+            if (EnableObject == null)
+            {
+                EnableObject = Enemy.gameObject;
+            }
+        }
+        Spawned = true;
+        if (EnemyDirector.instance != null)
+        {
+            EnemyDirector.instance.enemiesSpawned.Add(this);
+        }
     }
 
-    private void Despawn()
+    public void Despawn()
     {
+        Spawned = false;
+        if (Enemy != null)
+        {
+            Enemy.CurrentState = EnemyState.Despawn;
+        }
+        if (EnableObject != null)
+        {
+            EnableObject.SetActive(false);
+        }
     }
 }
 
@@ -60,9 +87,64 @@ public partial class Enemy
 
     public float FreezeTimer;
 
+    private void Awake()
+    {
+        FindParts();
+    }
+
+    private void Start()
+    {
+        FindParts();
+    }
+
+    // The parts live on this object or elsewhere under the enemy's parent; missing ones are looked up.
+    private void FindParts()
+    {
+        if (EnemyParent == null)
+        {
+            EnemyParent = GetComponentInParent<EnemyParent>();
+        }
+        if (EnemyParent != null && EnemyParent.Enemy == null)
+        {
+            EnemyParent.Enemy = this;
+        }
+        Component root = EnemyParent != null ? EnemyParent : this;
+        if (Health == null) Health = root.GetComponentInChildren<EnemyHealth>(true);
+        if (Rigidbody == null) Rigidbody = root.GetComponentInChildren<EnemyRigidbody>(true);
+        if (NavMeshAgent == null) NavMeshAgent = root.GetComponentInChildren<EnemyNavMeshAgent>(true);
+        if (Vision == null) Vision = root.GetComponentInChildren<EnemyVision>(true);
+        if (StateStunned == null) StateStunned = root.GetComponentInChildren<EnemyStateStunned>(true);
+        if (StateInvestigate == null) StateInvestigate = root.GetComponentInChildren<EnemyStateInvestigate>(true);
+        if (Jump == null) Jump = root.GetComponentInChildren<EnemyJump>(true);
+        if (AttackStuckPhysObject == null) AttackStuckPhysObject = root.GetComponentInChildren<EnemyAttackStuckPhysObject>(true);
+        HasHealth = Health != null;
+        HasRigidbody = Rigidbody != null;
+        HasNavMeshAgent = NavMeshAgent != null;
+        HasVision = Vision != null;
+        HasStateStunned = StateStunned != null;
+        HasStateInvestigate = StateInvestigate != null;
+        if (Rigidbody != null) Rigidbody.enemy = this;
+        if (Vision != null) Vision.enemy = this;
+        if (StateStunned != null) StateStunned.enemy = this;
+        if (StateInvestigate != null) StateInvestigate.enemy = this;
+    }
+
+    private void Update()
+    {
+        if (FreezeTimer > 0f)
+        {
+            FreezeTimer -= Time.deltaTime;
+        }
+    }
+
+    public void Freeze(float _time)
+    {
+        FreezeTimer = Mathf.Max(FreezeTimer, _time);
+    }
+
     public bool IsStunned()
     {
-        return false;
+        return HasStateStunned && StateStunned.stunTimer > 0f;
     }
 }
 
@@ -73,6 +155,17 @@ public partial class EnemyRigidbody
     public PhysGrabObject physGrabObject;
     public Transform followTarget;
     public bool grabbed;
+
+    private void Awake()
+    {
+        rb = GetComponent<Rigidbody>();
+        physGrabObject = GetComponent<PhysGrabObject>();
+    }
+
+    private void Update()
+    {
+        grabbed = physGrabObject != null && physGrabObject.playerGrabbing.Count > 0;
+    }
 
     public void DisableFollowPosition(float _time, float _resetSpeed)
     {
@@ -91,49 +184,133 @@ public partial class EnemyHealth
     public bool deadImpulse;
     public bool spawnValuable = true;
 
+    private void Awake()
+    {
+        healthCurrent = health;
+    }
+
     public void Hurt(int _damage, Vector3 _hurtDirection)
     {
+        if (dead || deadImpulse || _damage <= 0)
+        {
+            return;
+        }
+        healthCurrent -= _damage;
+        if (healthCurrent <= 0)
+        {
+            healthCurrent = 0;
+            Death();
+        }
+    }
+
+    private void Death()
+    {
+        PhotonView view = GetComponent<PhotonView>();
+        if (SemiFunc.IsMultiplayer() && view != null)
+        {
+            view.RPC("DeathImpulseRPC", RpcTarget.All);
+        }
+        else
+        {
+            DeathImpulseRPC();
+        }
     }
 
     [PunRPC]
     public void DeathImpulseRPC()
     {
+        deadImpulse = true;
+        dead = true;
+        Enemy enemy = GetComponent<Enemy>();
+        if (enemy != null && enemy.EnemyParent != null)
+        {
+            enemy.EnemyParent.Despawn();
+        }
     }
 }
 
 public partial class EnemyNavMeshAgent
 {
     public NavMeshAgent Agent;
+    private Vector3 destination;
+    private bool hasPath;
+    private float stopTimer;
+
+    private void Awake()
+    {
+        Agent = GetComponent<NavMeshAgent>();
+    }
+
+    private void Update()
+    {
+        if (stopTimer > 0f)
+        {
+            stopTimer -= Time.deltaTime;
+        }
+    }
 
     public void SetDestination(Vector3 position)
     {
+        if (stopTimer > 0f)
+        {
+            return;
+        }
+        destination = position;
+        hasPath = true;
     }
 
     public void ResetPath()
     {
+        hasPath = false;
     }
 
     public bool HasPath()
     {
-        return false;
+        return hasPath;
     }
 
     public void Stop(float _time)
     {
+        stopTimer = _time;
+        hasPath = false;
     }
 }
 
 public partial class EnemyStateStunned
 {
+    public Enemy enemy;
+    public float stunTimer;
+
+    private void Update()
+    {
+        if (stunTimer > 0f)
+        {
+            stunTimer -= Time.deltaTime;
+        }
+    }
+
     public void Set(float _time)
     {
+        stunTimer = Mathf.Max(stunTimer, _time);
+        if (enemy != null)
+        {
+            enemy.CurrentState = EnemyState.Stunned;
+        }
     }
 }
 
 public partial class EnemyStateInvestigate
 {
+    public Enemy enemy;
+    public Vector3 onInvestigateTriggeredPosition;
+
     public void Set(Vector3 _position, bool _pathfindOnly)
     {
+        onInvestigateTriggeredPosition = _position;
+        if (enemy != null)
+        {
+            enemy.CurrentState = EnemyState.Investigate;
+        }
     }
 }
 
@@ -147,10 +324,14 @@ public partial class EnemyAttackStuckPhysObject
     public bool Active;
     public float AttackedTimer;
     public PhysGrabObject TargetObject;
-    public UnityEvent OnActiveImpulse;
+    public UnityEvent OnActiveImpulse = new UnityEvent();
 
     public void Check()
     {
+        if (TargetObject == null)
+        {
+            Active = false;
+        }
     }
 }
 
@@ -158,11 +339,33 @@ public partial class EnemyValuable
 {
     private PhysGrabObjectImpactDetector impactDetector;
 
+    private void Awake()
+    {
+        impactDetector = GetComponent<PhysGrabObjectImpactDetector>();
+        if (EnemyDirector.instance != null)
+        {
+            EnemyDirector.instance.enemyValuables.Add(this);
+        }
+    }
+
     public void Update()
     {
     }
 
     public void Destroy()
     {
+        if (EnemyDirector.instance != null)
+        {
+            EnemyDirector.instance.enemyValuables.Remove(this);
+        }
+        PhysGrabObject physGrabObject = GetComponent<PhysGrabObject>();
+        if (physGrabObject != null)
+        {
+            physGrabObject.DestroyPhysGrabObject();
+        }
+        else
+        {
+            UnityEngine.Object.Destroy(gameObject);
+        }
     }
 }

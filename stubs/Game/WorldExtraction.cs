@@ -12,6 +12,7 @@ public partial class ExtractionPoint
 
     private void HaulGoalSet(int _value)
     {
+        haulGoal = _value;
     }
 }
 
@@ -20,6 +21,8 @@ public partial class ValuableDirector
     public static ValuableDirector instance;
 
     public List<CosmeticWorldObjectSetup> cosmeticWorldObjectSetups = new List<CosmeticWorldObjectSetup>();
+    // How many cosmetic world objects a level lets the team extract.
+    public int cosmeticWorldObjectLevelLoops = 1;
 
     private void Awake()
     {
@@ -28,7 +31,7 @@ public partial class ValuableDirector
 
     public int CosmeticWorldObjectLevelLoopsClampedGet()
     {
-        return 0;
+        return Mathf.Max(1, cosmeticWorldObjectLevelLoops);
     }
 
     public partial class CosmeticWorldObjectSetup
@@ -46,11 +49,28 @@ public partial class CosmeticWorldObject
 
     private void Start()
     {
+        physGrabObject = GetComponent<PhysGrabObject>();
+        if (RoundDirector.instance != null)
+        {
+            RoundDirector.instance.cosmeticWorldObjects.Add(this);
+        }
     }
 
+    // Counts the object as extracted while the level's cosmetic limit allows.
     [PunRPC]
     public void ExtractRPC()
     {
+        RoundDirector round = RoundDirector.instance;
+        if (round == null || ValuableDirector.instance == null || round.cosmeticWorldObjectsExtracted.Contains(this))
+        {
+            return;
+        }
+        if (round.cosmeticWorldObjectsExtracted.Count >= ValuableDirector.instance.CosmeticWorldObjectLevelLoopsClampedGet())
+        {
+            return;
+        }
+        inExtraction = false;
+        round.cosmeticWorldObjectsExtracted.Add(this);
     }
 }
 

@@ -14,6 +14,7 @@ public partial class Map
     }
 }
 
+// A marker shown on the map for its object: an entity under the map's overlay.
 public partial class MapCustom
 {
     public Sprite sprite;
@@ -21,16 +22,35 @@ public partial class MapCustom
     public bool autoAdd = true;
     public MapCustomEntity mapCustomEntity;
 
+    private void Start()
+    {
+        if (autoAdd)
+        {
+            Add();
+        }
+    }
+
     public void Add()
     {
+        if (mapCustomEntity != null || Map.Instance == null || Map.Instance.OverLayerParent == null)
+        {
+            return;
+        }
+        GameObject entity = new GameObject("Map Custom Entity");
+        entity.transform.SetParent(Map.Instance.OverLayerParent, false);
+        mapCustomEntity = entity.AddComponent<MapCustomEntity>();
+        mapCustomEntity.mapCustom = this;
+        mapCustomEntity.spriteRenderer = entity.AddComponent<SpriteRenderer>();
     }
 }
 
 public partial class MapCustomEntity
 {
+    public MapCustom mapCustom;
     public SpriteRenderer spriteRenderer;
 }
 
+// The map tool is out, and the map open, while the map key is held.
 public partial class MapToolController
 {
     public static MapToolController instance;
@@ -44,5 +64,10 @@ public partial class MapToolController
 
     private void Update()
     {
+        Active = SemiFunc.InputHold(InputKey.Map);
+        if (Map.Instance != null)
+        {
+            Map.Instance.Active = Active;
+        }
     }
 }
