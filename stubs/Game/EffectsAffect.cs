@@ -16,16 +16,12 @@ public partial class SemiAffect
     public Vector3 direction;
     public Vector3 positionOfOriginalAreaOfEffect;
     public PhysGrabObject targetPhysGrabObject;
-    public PlayerAvatar targetPlayerAvatar;
-    private Transform targetTransform;
     private bool staffFeedback;
     private float timer;
 
     public void SetupSingleplayer(Transform _targetTransform, PhysGrabObject _physGrabObject, float _time, PlayerAvatar _playerAvatar)
     {
-        targetTransform = _targetTransform;
         targetPhysGrabObject = _physGrabObject;
-        targetPlayerAvatar = _playerAvatar;
         timer = _time;
         if (targetPhysGrabObject != null)
         {
@@ -78,14 +74,10 @@ public class SemiAffectExploding : MonoBehaviour
 public partial class SemiLaser
 {
     private Vector3 startPosition;
-    private Vector3 endPosition;
-    private bool isHitting;
 
     public void LaserActive(Vector3 _startPosition, Vector3 _endPosition, bool _isHitting)
     {
         startPosition = _startPosition;
-        endPosition = _endPosition;
-        isHitting = _isHitting;
         HurtCollider hurtCollider = GetComponentInChildren<HurtCollider>(true);
         if (hurtCollider != null)
         {

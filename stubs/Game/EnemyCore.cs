@@ -229,11 +229,10 @@ public partial class EnemyHealth
     }
 }
 
+// Navigation goes through the enemy's NavMeshAgent; a stop holds the agent for a time.
 public partial class EnemyNavMeshAgent
 {
     public NavMeshAgent Agent;
-    private Vector3 destination;
-    private bool hasPath;
     private float stopTimer;
 
     private void Awake()
@@ -243,36 +242,46 @@ public partial class EnemyNavMeshAgent
 
     private void Update()
     {
-        if (stopTimer > 0f)
+        if (stopTimer <= 0f)
         {
-            stopTimer -= Time.deltaTime;
+            return;
+        }
+        stopTimer -= Time.deltaTime;
+        if (stopTimer <= 0f && Agent != null)
+        {
+            Agent.isStopped = false;
         }
     }
 
     public void SetDestination(Vector3 position)
     {
-        if (stopTimer > 0f)
+        if (Agent != null && stopTimer <= 0f)
         {
-            return;
+            Agent.SetDestination(position);
         }
-        destination = position;
-        hasPath = true;
     }
 
     public void ResetPath()
     {
-        hasPath = false;
+        if (Agent != null)
+        {
+            Agent.ResetPath();
+        }
     }
 
     public bool HasPath()
     {
-        return hasPath;
+        return Agent != null && Agent.hasPath;
     }
 
     public void Stop(float _time)
     {
         stopTimer = _time;
-        hasPath = false;
+        if (Agent != null)
+        {
+            Agent.isStopped = true;
+            Agent.ResetPath();
+        }
     }
 }
 

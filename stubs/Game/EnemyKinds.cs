@@ -248,7 +248,6 @@ public partial class EnemyHeartHugger
 {
     public Enemy enemy;
     public float playerCooldown = 5f;
-    private readonly List<PlayerAvatar> playersInGas = new List<PlayerAvatar>();
     private readonly Dictionary<PlayerAvatar, float> playerCooldowns = new Dictionary<PlayerAvatar, float>();
 
     private void Awake()
@@ -261,9 +260,9 @@ public partial class EnemyHeartHugger
         return playerCooldowns.TryGetValue(_player, out float until) && Time.time < until;
     }
 
+    // A player let out of the gas can't be caught again for a while.
     public void RemovePlayerFromGas(PlayerAvatar _player)
     {
-        playersInGas.Remove(_player);
         playerCooldowns[_player] = Time.time + playerCooldown;
     }
 }
@@ -507,7 +506,6 @@ public partial class EnemySlowMouth
 {
     private Enemy enemy;
     private PlayerAvatar playerTarget;
-    private PlayerAvatar attachedPlayer;
 
     private void Awake()
     {
@@ -516,7 +514,6 @@ public partial class EnemySlowMouth
 
     private void AttachToPlayer()
     {
-        attachedPlayer = playerTarget;
     }
 
     // True when nothing is targeted or a wall stands between the mouth and its target.

@@ -112,6 +112,7 @@ public partial class ItemMelee
     private ItemBattery itemBattery;
     private PhysGrabObject physGrabObject;
 
+    // The swing's hitbox is off until the impact state, and each thing it hits wears the battery.
     private void Awake()
     {
         itemBattery = GetComponent<ItemBattery>();
@@ -120,10 +121,6 @@ public partial class ItemMelee
         {
             hurtCollider = GetComponentInChildren<HurtCollider>(true);
         }
-    }
-
-    private void Start()
-    {
         if (hurtCollider != null)
         {
             hurtCollider.enabled = currentState == State.Impact;
@@ -141,7 +138,6 @@ public partial class ItemMelee
         return physGrabObject.playerGrabbing[0].grabStrength;
     }
 
-    // The swing's hitbox is live while the weapon is in its impact state.
     [PunRPC]
     public void StateSetRPC(int _state, PhotonMessageInfo _info)
     {
