@@ -1,4 +1,5 @@
 // Stand-in for REPOLib's patches of the game: registered items and upgrades join StatsManager, and players start their upgrades.
+using System.Collections.Generic;
 using HarmonyLib;
 using REPOLib.Modules;
 
@@ -25,7 +26,7 @@ namespace REPOLib
             foreach (var upgrade in Upgrades.All)
             {
                 if (!__instance.dictionaryOfDictionaries.ContainsKey(upgrade.StatKey))
-                    __instance.dictionaryOfDictionaries[upgrade.StatKey] = new System.Collections.Generic.Dictionary<string, int>();
+                    __instance.dictionaryOfDictionaries[upgrade.StatKey] = new Dictionary<string, int>();
             }
         }
 
