@@ -164,13 +164,10 @@ namespace SynoRio.Roles.Patches
                         T("Fatigue per hit", "Усталость за сбивание") + "  " +
                         Number(RoleGameplayRelay.RushFatiguePercent(level)) + "%";
                 case RoleId.Mage:
-                    // The regen interval is whole physics ticks. With 2 s, a 25% reduction and a
-                    // 0.02 s step, that is 75 ticks, shown as 1.5 s. The 100% cap keeps the
-                    // interval from going negative, and at least one tick is always shown.
-                    id = "ManaRegeneration"; var reduction = Mathf.Min(100f,
-                        RoleUpgradeSettings.Total(player, id)); var ticks = Mathf
-                        .Max(1, Mathf.RoundToInt(RoleTuning.MageRegenSeconds.Value *
-                            (1f - reduction / 100f) / Time.fixedDeltaTime)); return text +
+                    // The interval guiManager regenerates mana by, in whole physics ticks: with
+                    // 2 s, a 25% reduction and a 0.02 s step, 75 ticks, shown as 1.5 s.
+                    id = "ManaRegeneration"; var ticks = guiManager.ManaRegenTicks(
+                        RoleUpgradeSettings.Total(player, id)); return text +
                         Line(player, id, T("Mana interval", "Интервал маны"),
                             Number(ticks * Time.fixedDeltaTime) + c);
                 case RoleId.Reaper:
