@@ -203,6 +203,13 @@ public partial class ItemHealthPack
     private bool used;
 }
 
+// A ladder item: its bridge mesh and the pivot of the bridge's collider.
+public class ItemLadder : MonoBehaviour
+{
+    public MeshRenderer bridge;
+    public Transform colliderPivot;
+}
+
 public partial class ItemValuableBox
 {
     public GameObject boxChecker;

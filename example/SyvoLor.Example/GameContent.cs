@@ -1,0 +1,45 @@
+using UnityEngine;
+
+namespace SyvoLor.Example
+{
+    /// <summary>
+    /// The game's own content that the plug-in borrows: items in the shop's item list and prefabs
+    /// loaded from the game's resources, each a plain object with the parts the plug-in reads.
+    /// </summary>
+    public static class GameContent
+    {
+        public static void Register(StatsManager stats)
+        {
+            // The Tank's shield is built from the ladder item's bridge.
+            GameObject ladder = Prefab("Item Ladder");
+            var bridge = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            bridge.name = "Bridge";
+            bridge.transform.SetParent(ladder.transform, false);
+            var pivot = new GameObject("Collider Pivot");
+            pivot.transform.SetParent(ladder.transform, false);
+            pivot.AddComponent<BoxCollider>();
+            var parts = ladder.AddComponent<ItemLadder>();
+            parts.bridge = bridge.GetComponent<MeshRenderer>();
+            parts.colliderPivot = pivot.transform;
+            AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
+        }
+
+        private static GameObject Prefab(string path)
+        {
+            var prefab = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
+            Resources.Register(path, prefab);
+            return prefab;
+        }
+
+        private static Item AddItem(StatsManager stats, string name, SemiFunc.itemType type, GameObject prefab)
+        {
+            var item = ScriptableObject.CreateInstance<Item>();
+            item.name = name;
+            item.itemName = name;
+            item.itemType = type;
+            item.prefab = new PrefabRef { Prefab = prefab, ResourcePath = "Items/" + name };
+            stats.itemDictionary[name] = item;
+            return item;
+        }
+    }
+}

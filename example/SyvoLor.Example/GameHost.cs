@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Logging;
+using HarmonyLib;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+
+namespace SyvoLor.Example
+{
+    /// <summary>
+    /// Plays the host's part in the engine stand-in: BepInEx's chainloader loads the plug-in, then
+    /// the game sets up a singleplayer run and the local player, and frames tick.
+    /// </summary>
+    public sealed class GameHost : ILogListener
+    {
+        public const string SteamID = "76561190000000001";
+
+        public readonly List<string> Log = new List<string>();
+        public BaseUnityPlugin Plugin { get; private set; }
+        public PlayerAvatar Player { get; private set; }
+        public PlayerController Controller { get; private set; }
+        public int Frame { get; private set; }
+        public string DataPath { get; }
+
+        private GameHost(string dataPath)
+        {
+            DataPath = dataPath;
+        }
+
+        public IEnumerable<string> Errors => Log.Where(line => line.StartsWith("[Error") || line.StartsWith("[Fatal"));
+
+        /// <summary>
+        /// Starts BepInEx with the given config settings ("Section.Key" = value) written to the
+        /// plug-in's config file, and loads the plug-in found at pluginPath.
+        /// </summary>
+        public static GameHost Boot(IDictionary<string, string> settings = null, string pluginPath = null, string dataPath = null)
+        {
+            // Like BepInEx, the host loads a plug-in once per process: its patches and static state stay.
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.Count != 0)
+                throw new InvalidOperationException("The plug-in is already loaded in this process.");
+            HostLoop.Reset();
+
+            dataPath ??= Path.Combine(Path.GetTempPath(), "syvolor-host-" + Guid.NewGuid().ToString("N"));
+            var host = new GameHost(dataPath);
+            Logger.Listeners.Clear();
+            Logger.Listeners.Add(host);
+            Application.logMessageReceived += (condition, stackTrace, type) =>
+                host.Log.Add($"[{(type == LogType.Log ? "Info" : type == LogType.Warning ? "Warning" : "Error"),-7}:     Unity] {condition}");
+            Paths.SetRoot(Path.Combine(dataPath, "BepInEx"));
+
+            pluginPath ??= Path.Combine(AppContext.BaseDirectory, "SyvoLor.dll");
+            Assembly assembly = Assembly.LoadFrom(pluginPath);
+            Type pluginType = assembly.GetTypes().Single(type => type.GetCustomAttribute<BepInPlugin>() != null);
+            WriteConfig(Path.Combine(Paths.ConfigPath, pluginType.GetCustomAttribute<BepInPlugin>().GUID + ".cfg"), settings);
+
+            // The chainloader's manager object holds every plug-in and outlives scene loads.
+            var manager = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(manager);
+            host.Plugin = (BaseUnityPlugin)manager.AddComponent(pluginType);
+            host.Tick();
+            return host;
+        }
+
+        private static void WriteConfig(string path, IDictionary<string, string> settings)
+        {
+            if (settings == null || settings.Count == 0) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using var writer = new StreamWriter(path);
+            foreach (var section in settings.GroupBy(pair => pair.Key.Substring(0, pair.Key.IndexOf('.'))))
+            {
+                writer.WriteLine($"[{section.Key}]");
+                foreach (var pair in section)
+                    writer.WriteLine($"{pair.Key.Substring(section.Key.Length + 1)} = {pair.Value}");
+            }
+        }
+
+        /// <summary>
+        /// The game's part of a singleplayer level: its run managers, the offline room, the level
+        /// scene with its HUD, and the local player, then frames until a role is given.
+        /// </summary>
+        public void StartLevel(string level = "Level")
+        {
+            if (StatsManager.instance == null)
+            {
+                var game = new GameObject("Game");
+                Object.DontDestroyOnLoad(game);
+                game.AddComponent<StatsManager>();
+                game.AddComponent<RunManager>();
+                game.AddComponent<InputManager>();
+                game.AddComponent<MenuManager>();
+                game.AddComponent<ChatManager>();
+                game.AddComponent<AssetManager>();
+                game.AddComponent<AudioManager>();
+                var pun = new GameObject("PunManager");
+                Object.DontDestroyOnLoad(pun);
+                pun.AddComponent<PhotonView>();
+                pun.AddComponent<PunManager>();
+                GameContent.Register(StatsManager.instance);
+                PhotonNetwork.OfflineMode = true;
+            }
+            RunManager run = RunManager.instance;
+            run.levelCurrent = level switch
+            {
+                "Shop" => run.levelShop,
+                "Lobby" => run.levelLobby,
+                _ => run.levels[0],
+            };
+            SceneManager.LoadScene(level);
+
+            new GameObject("Level Generator").AddComponent<LevelGenerator>();
+            new GameObject("Game Director").AddComponent<GameDirector>().currentState = GameDirector.gameState.Main;
+            new GameObject("Round Director").AddComponent<RoundDirector>();
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            var hud = new GameObject("HUD Canvas", typeof(RectTransform));
+            hud.AddComponent<Canvas>();
+            hud.AddComponent<HUD>();
+            var energy = new GameObject("Energy", typeof(RectTransform));
+            energy.transform.SetParent(hud.transform, false);
+            energy.AddComponent<EnergyUI>();
+
+            var controller = new GameObject("Player Controller");
+            controller.AddComponent<CapsuleCollider>();
+            Controller = controller.AddComponent<PlayerController>();
+            var avatar = new GameObject("Player Avatar");
+            Player = avatar.AddComponent<PlayerAvatar>();
+            Player.steamID = SteamID;
+            Player.playerName = "Player";
+            Controller.playerAvatarScript = Player;
+            Tick(5);
+        }
+
+        public void Tick(int frames = 1)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                HostLoop.Tick();
+                Frame++;
+            }
+        }
+
+        /// <summary>
+        /// Back to the state after boot, for the next test: no level, every setting at its
+        /// default, a new run, no keys held, an empty log.
+        /// </summary>
+        public void Reset()
+        {
+            SceneManager.LoadScene("Empty");
+            foreach (var pair in Plugin.Config)
+                pair.Value.BoxedValue = pair.Value.DefaultValue;
+            StatsManager.instance?.RunStartStats();
+            foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
+                HostLoop.SetKey(key, false);
+            Tick();
+            Log.Clear();
+            AudioSource.PlayLog.Clear();
+        }
+
+        /// <summary>A key pressed for one frame.</summary>
+        public void Press(KeyCode key)
+        {
+            HostLoop.SetKey(key, true);
+            Tick();
+            HostLoop.SetKey(key, false);
+            Tick();
+        }
+
+        public void Hold(KeyCode key, int frames)
+        {
+            HostLoop.SetKey(key, true);
+            Tick(frames);
+            HostLoop.SetKey(key, false);
+            Tick();
+        }
+
+        /// <summary>What the player sees: every text on screen, the HUD's first.</summary>
+        public IEnumerable<string> Screen()
+        {
+            foreach (TMP_Text text in Object.FindObjectsOfType<TMP_Text>())
+            {
+                if (text.isActiveAndEnabled && !string.IsNullOrWhiteSpace(text.text))
+                    yield return $"{text.gameObject.name}: {text.text}";
+            }
+            foreach (GUI.Drawing drawing in GUI.Drawn)
+            {
+                if (!string.IsNullOrWhiteSpace(drawing.text))
+                    yield return "GUI: " + drawing.text;
+            }
+        }
+
+        void ILogListener.LogEvent(object sender, LogEventArgs eventArgs) => Log.Add(eventArgs.ToString());
+
+        void IDisposable.Dispose()
+        {
+        }
+    }
+}

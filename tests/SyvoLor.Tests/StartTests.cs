@@ -1,0 +1,60 @@
+using System.Linq;
+using SynoRio;
+using SynoRio.Roles;
+using SyvoLor.Example;
+using UnityEngine;
+using Xunit;
+
+namespace SyvoLor.Tests
+{
+    [Collection("game")]
+    public class StartTests
+    {
+        private readonly GameHost host;
+
+        public StartTests(GameFixture fixture)
+        {
+            host = fixture.Host;
+        }
+
+        [Fact]
+        public void TheSavedRoleIsAssignedInALevelWithItsStats()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            host.StartLevel();
+            Assert.Equal(RoleId.Tank, Sender.manager.LocalRole);
+            Assert.Equal(200, host.Player.playerHealth.maxHealth);
+            Assert.Equal(4f * 0.8f, host.Controller.SprintSpeed, 3);
+            Assert.Empty(host.Errors);
+        }
+
+        [Fact]
+        public void AChangedMultiplierChangesTheStats()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            SynoRioPlugin.Settings.TankHealthMultiplier.Value = 1.5f;
+            host.StartLevel();
+            Assert.Equal(150, host.Player.playerHealth.maxHealth);
+        }
+
+        [Fact]
+        public void RandomAndADisabledSavedRoleGiveAnEnabledRole()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            SynoRioPlugin.Settings.EnableTank.Value = false;
+            host.StartLevel();
+            Assert.NotEqual(RoleId.Tank, Sender.manager.LocalRole);
+            Assert.NotEqual(RoleId.None, Sender.manager.LocalRole);
+            Assert.True(SynoRioPlugin.Settings.IsRoleEnabled((int)Sender.manager.LocalRole));
+        }
+
+        [Fact]
+        public void TheTanksShieldDrainsStaminaWhileFIsHeld()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            host.StartLevel();
+            host.Hold(KeyCode.F, 60);
+            Assert.InRange(host.Controller.EnergyCurrent, 29f, 31f);
+        }
+    }
+}
