@@ -23,6 +23,8 @@ namespace SyvoLor.Example
         public const string SteamID = "76561190000000001";
 
         public readonly List<string> Log = new List<string>();
+        /// <summary>What the plug-in logged while it loaded.</summary>
+        public IReadOnlyList<string> BootLog { get; private set; }
         public BaseUnityPlugin Plugin { get; private set; }
         public PlayerAvatar Player { get; private set; }
         public PlayerController Controller { get; private set; }
@@ -65,6 +67,7 @@ namespace SyvoLor.Example
             Object.DontDestroyOnLoad(manager);
             host.Plugin = (BaseUnityPlugin)manager.AddComponent(pluginType);
             host.Tick();
+            host.BootLog = host.Log.ToList();
             return host;
         }
 

@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Reflection;
+using HarmonyLib;
 using SynoRio;
 using SynoRio.Roles;
 using SyvoLor.Example;
@@ -15,6 +17,23 @@ namespace SyvoLor.Tests
         public StartTests(GameFixture fixture)
         {
             host = fixture.Host;
+        }
+
+        [Fact]
+        public void EveryPatchAppliesAtLoadWithoutAWarning()
+        {
+            Assert.DoesNotContain(host.BootLog, line => line.StartsWith("[Warning") || line.StartsWith("[Error"));
+            // Every method an attribute names is patched by the plug-in's own Harmony instance.
+            var patched = Harmony.GetAllPatchedMethods().ToHashSet();
+            var targets = typeof(SynoRioPlugin).Assembly.GetTypes()
+                .SelectMany(type => type.GetMethods(AccessTools.all).Where(method => method.DeclaringType == type))
+                .SelectMany(method => method.GetCustomAttributes<HarmonyPatch>().Select(patch => (method, patch.info)))
+                .Where(pair => pair.info.declaringType != null && pair.info.methodName != null)
+                .Select(pair => AccessTools.Method(pair.info.declaringType, pair.info.methodName, pair.info.argumentTypes))
+                .Select(method => method.ReturnType == typeof(System.Collections.IEnumerator) ? AccessTools.EnumeratorMoveNext(method) : method)
+                .ToList();
+            Assert.NotEmpty(targets);
+            Assert.All(targets, target => Assert.Contains(target, patched));
         }
 
         [Fact]
