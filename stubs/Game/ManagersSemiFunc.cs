@@ -83,7 +83,10 @@ public partial class SemiFunc
 
     public static Enemy EnemyGetFromIndex(int _enemyIndex)
     {
-        return null;
+        EnemyDirector director = EnemyDirector.instance;
+        if (director == null || _enemyIndex < 0 || _enemyIndex >= director.enemiesSpawned.Count) return null;
+        EnemyParent parent = director.enemiesSpawned[_enemyIndex];
+        return parent != null ? parent.Enemy : null;
     }
 
     // Grabbing an enemy tires the grab beam by the given amount.
