@@ -48,14 +48,14 @@ public partial class InventorySpot
 
     public void Update()
     {
-        HandleInput();
+        if (SemiFunc.InputDown(InputKey.Inventory1 + inventorySpotIndex)) HandleInput();
     }
 
-    // The spot's key puts the held item into the spot, or takes the stored item out into the hands.
+    // The spot's key was pressed: the held item goes into the spot, or the stored item comes out into the hands.
     public void HandleInput()
     {
         PlayerAvatar player = PlayerAvatar.instance;
-        if (player == null || player.physGrabber == null || !SemiFunc.InputDown(InputKey.Inventory1 + inventorySpotIndex)) return;
+        if (player == null || player.physGrabber == null) return;
         PhysGrabber grabber = player.physGrabber;
         if (IsOccupied())
         {
