@@ -128,6 +128,21 @@ namespace SyvoLor.Example
             var energy = new GameObject("Energy", typeof(RectTransform));
             energy.transform.SetParent(hud.transform, false);
             energy.AddComponent<EnergyUI>();
+            // The inventory bar: three spots, each showing its number while empty.
+            var inventory = new GameObject("Inventory", typeof(RectTransform));
+            inventory.transform.SetParent(hud.transform, false);
+            for (int i = 0; i < 3; i++)
+            {
+                var spot = new GameObject("Inventory Spot " + (i + 1), typeof(RectTransform));
+                spot.transform.SetParent(inventory.transform, false);
+                var number = new GameObject("Inventory Spot " + (i + 1) + " Label", typeof(RectTransform));
+                number.transform.SetParent(spot.transform, false);
+                var parts = spot.AddComponent<InventorySpot>();
+                parts.inventorySpotIndex = i;
+                parts.noItem = number.AddComponent<TextMeshProUGUI>();
+                parts.noItem.text = (i + 1).ToString();
+            }
+            inventory.AddComponent<Inventory>();
 
             var controller = new GameObject("Player Controller");
             controller.AddComponent<CapsuleCollider>();
