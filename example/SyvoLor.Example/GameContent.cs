@@ -22,6 +22,54 @@ namespace SyvoLor.Example
             parts.bridge = bridge.GetComponent<MeshRenderer>();
             parts.colliderPivot = pivot.transform;
             AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
+            RegisterMage();
+        }
+
+        // The Mage's spells borrow the healing aura of the Tick enemy, the zero gravity staff's
+        // effect, the shockwave gun's bullet and the wizard staff's laser.
+        private static void RegisterMage()
+        {
+            Prefab("Enemies/Enemy - Tick Heal Aura").AddComponent<EnemyTickHealAura>();
+
+            GameObject projectile = Prefab("Effects/Slow Projectile - Zero Gravity Staff");
+            var affect = new GameObject("Semi Affect Zero Gravity");
+            affect.transform.SetParent(projectile.transform, false);
+            affect.AddComponent<SemiAffect>();
+            projectile.AddComponent<SemiAreaOfEffect>().semiAffectPrefab = affect;
+
+            GameObject gun = Prefab("Items/Item Gun Shockwave");
+            var bullet = new GameObject("Item Gun Shockwave Bullet");
+            bullet.transform.SetParent(gun.transform, false);
+            bullet.SetActive(false);
+            var blast = new GameObject("Hurt Collider") { layer = LayerMask.NameToLayer("Ignore Raycast") };
+            blast.transform.SetParent(bullet.transform, false);
+            var blastArea = blast.AddComponent<SphereCollider>();
+            blastArea.radius = 2f;
+            blastArea.isTrigger = true;
+            HurtCollider shockwave = blast.AddComponent<HurtCollider>();
+            shockwave.enemyLogic = true;
+            shockwave.enemyStun = true;
+            shockwave.enemyStunTime = 2f;
+            shockwave.enemyStunType = EnemyType.Heavy;
+            shockwave.enemyImpact = true;
+            shockwave.enemyHitForce = 20f;
+            shockwave.enemyDamage = 20;
+            gun.AddComponent<ItemGun>().bulletPrefab = bullet;
+
+            GameObject staff = Prefab("Valuables/06 Tall/Valuable Wizard Dumgolfs Staff");
+            var laser = new GameObject("Semi Laser");
+            laser.transform.SetParent(staff.transform, false);
+            laser.SetActive(false);
+            var beam = new GameObject("Hurt Collider") { layer = LayerMask.NameToLayer("Ignore Raycast") };
+            beam.transform.SetParent(laser.transform, false);
+            var beamEnd = beam.AddComponent<SphereCollider>();
+            beamEnd.radius = 0.5f;
+            beamEnd.isTrigger = true;
+            HurtCollider burn = beam.AddComponent<HurtCollider>();
+            burn.playerLogic = true;
+            burn.enemyLogic = true;
+            burn.physLogic = true;
+            staff.AddComponent<ValuableWizardStaff>().semiLaser = laser.AddComponent<SemiLaser>();
         }
 
         private static GameObject Prefab(string path)
