@@ -65,6 +65,8 @@ internal static class RoleJumpPatches
             new CodeInstruction(OpCodes.Ldfld, cooldown),
             new CodeInstruction(OpCodes.Ldarg_0),
             new CodeInstruction(OpCodes.Ldflda, firstJump),
+            new CodeInstruction(OpCodes.Ldarg_0),
+            new CodeInstruction(OpCodes.Ldflda, input),
             new CodeInstruction(OpCodes.Call, attempt),
             new CodeInstruction(OpCodes.Brtrue, notGrounded),
         });
@@ -72,7 +74,7 @@ internal static class RoleJumpPatches
     }
 
     internal static bool TryWallJump(PlayerController controller, float groundedBuffer,
-        float cooldown, ref bool firstJump)
+        float cooldown, ref bool firstJump, ref float inputBuffer)
     {
         PlayerAvatar player = controller.playerAvatarScript;
         Collider collider = controller.col;
@@ -101,8 +103,10 @@ internal static class RoleJumpPatches
             }
             // The first usable wall ends the search, so each call costs stamina at most once.
             controller.EnergyCurrent -= WallJumpStamina;
-            // Written through the ref into the controller's JumpFirst field.
+            // Written through the refs into the controller's JumpFirst and JumpInputBuffer fields:
+            // the press is used up, as the native jump uses it.
             firstJump = false;
+            inputBuffer = 0f;
             player.Jump(true);
             RoleGameplayRelay.PlayCueFromOwner(player, RoleCue.AthleteWallJump);
             return true;
