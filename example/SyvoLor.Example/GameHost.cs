@@ -143,6 +143,11 @@ namespace SyvoLor.Example
                 parts.noItem.text = (i + 1).ToString();
             }
             inventory.AddComponent<Inventory>();
+            // The price of the valuable in the player's hands.
+            var price = new GameObject("World Space UI Value", typeof(RectTransform));
+            price.transform.SetParent(hud.transform, false);
+            price.AddComponent<TextMeshProUGUI>();
+            price.AddComponent<WorldSpaceUIValue>();
 
             var controller = new GameObject("Player Controller");
             controller.AddComponent<CapsuleCollider>();
