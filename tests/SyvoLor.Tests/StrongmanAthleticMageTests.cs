@@ -194,12 +194,16 @@ namespace SyvoLor.Tests
         public void CargoComesBackIntoTheLevelBeforeTheLevelChanges()
         {
             StartAs("Strongman");
-            BoxCollider item = Grab(Valuable(ValuableVolume.Type.Small, 1f)).GetComponent<BoxCollider>();
+            PhysGrabObject item = Grab(Valuable(ValuableVolume.Type.Small, 1f));
+            BoxCollider body = item.GetComponent<BoxCollider>();
+            Vector3 stored = item.transform.position;
             host.Press(KeyCode.Alpha1);
-            Assert.False(item.enabled);
-            // The level's objects go with the level; the cargo was put back among them first.
+            Assert.False(body.enabled);
+            // The level's objects go with the level; the cargo was first put back among them, in
+            // front of the player.
             RunManager.instance.ChangeLevel(true, false);
-            Assert.True(item.enabled);
+            Assert.True(body.enabled);
+            Assert.NotEqual(stored, item.transform.position);
         }
 
         [Fact]
@@ -388,9 +392,11 @@ namespace SyvoLor.Tests
         [Fact]
         public void TheMagesStatsAndManaPoolApplyAtAssignment()
         {
+            RoleTuning.MageHealthPercent.SetLocalValue(80f);
             StartAs("Mage");
-            Assert.Equal(100, host.Player.playerHealth.maxHealth);
-            Assert.Equal(20f, host.Controller.EnergyStart, 3);
+            Assert.Equal(80, host.Player.playerHealth.maxHealth);
+            Assert.Equal(80, host.Player.playerHealth.health);
+            Assert.Equal(40f * 0.5f, host.Controller.EnergyStart, 3);
             Assert.True(guiManager.isMage);
             Assert.Equal(8, guiManager.aviableMana);
             // The mana shows at the top of the screen, or under the stamina as the setting says.
