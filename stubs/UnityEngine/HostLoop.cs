@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public static class HostLoop
     {
-        // One frame: time, Start, FixedUpdate steps, Update, coroutines, LateUpdate, OnGUI, end of frame, destroys.
+        // One frame: time, Start, FixedUpdate steps, Update, coroutines, LateUpdate, rendering, OnGUI, end of frame, destroys.
         public static void Tick(float deltaTime = 1f / 60f)
         {
             Input.BeginFrame();
@@ -34,6 +34,7 @@ namespace UnityEngine
             Send("Update");
             Coroutines.RunFrame();
             Send("LateUpdate");
+            RenderCameras();
             Send("OnGUI");
             Coroutines.RunEndOfFrame();
             World.RunPendingDestroys();
@@ -47,6 +48,23 @@ namespace UnityEngine
                 if (mb.m_Started || mb.m_Destroyed || !mb.m_EnabledLive || !World.IsLive(mb.gameObject)) continue;
                 mb.m_Started = true;
                 mb.SendMessageNow("Start");
+            }
+        }
+
+        // Every enabled camera renders once a frame, which runs its pre-cull callbacks; nothing is drawn.
+        private static void RenderCameras()
+        {
+            foreach (Camera camera in Object.FindObjectsOfType<Camera>())
+            {
+                if (!camera.isActiveAndEnabled) continue;
+                try
+                {
+                    camera.Render();
+                }
+                catch (Exception exception)
+                {
+                    Debug.LogException(exception);
+                }
             }
         }
 

@@ -98,6 +98,9 @@ namespace UnityEngine
 
         public void RemoveAllCommandBuffers() => m_CommandBuffers.Clear();
 
+        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) =>
+            m_CommandBuffers.FindAll(entry => entry.evt == evt).ConvertAll(entry => entry.buffer).ToArray();
+
         // Nothing is drawn: the pre-cull callback runs and the target texture comes to exist.
         public void Render()
         {
