@@ -75,8 +75,8 @@ public partial class StatsUI
         }
         Text.text = names;
         textNumbers.text = numbers;
-        // The panel is as tall as the lines it shows.
-        int lines = textNumbers.textInfo.lineCount;
+        // The panel is as tall as the lines of names it shows.
+        int lines = Text.textInfo.lineCount;
         RectTransform rect = textNumbers.rectTransform;
         rect.sizeDelta = new Vector2(rect.sizeDelta.x, lines * lineHeight);
     }
