@@ -22,6 +22,13 @@ namespace SyvoLor.Example
             parts.bridge = bridge.GetComponent<MeshRenderer>();
             parts.colliderPivot = pivot.transform;
             AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
+            RegisterShop(stats);
+        }
+
+        // One of the game's own upgrades, sold in the shop beside the plug-in's role upgrades.
+        private static void RegisterShop(StatsManager stats)
+        {
+            AddItem(stats, "Item Upgrade Player Health", SemiFunc.itemType.item_upgrade, Prefab("Items/Item Upgrade Player Health"));
         }
 
         private static GameObject Prefab(string path)
