@@ -44,6 +44,8 @@ namespace SynoRio.Roles
             {
                 if (!LobbyRoleChoice.IsKnown(selected)) return;
                 var role = RoleTuning.RoleFromSelection(selected);
+                // Random uses the role last assigned in play.
+                if (role == RoleId.None) record.Assigned.TryGetValue(actorNumber, out role);
                 if (role != RoleId.None) pool.Add(role);
                 // A None role is still recorded, so HasShopRole answers false for that actor
                 // instead of falling back.
