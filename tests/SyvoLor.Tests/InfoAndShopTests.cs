@@ -207,17 +207,18 @@ namespace SyvoLor.Tests
         [Fact]
         public void UsingARoleUpgradeRaisesItsLevelOnceWithItsCue()
         {
-            SynoRioPlugin.Settings.SavedRole.Value = "Runner";
+            SynoRioPlugin.Settings.SavedRole.Value = "Mage";
             host.StartLevel();
-            Spawn(Dodge);
+            Spawn("REPORoles_upgrade Mana Regeneration Upgrade");
             HostLoop.SetMouseButton(0, true);
             host.Tick();
             host.Press(KeyCode.E);
-            Assert.Equal(1, Level("SyvoLorRunnerDodge"));
+            Assert.Equal(1, Level("ManaRegeneration"));
+            Assert.Equal(1, guiManager.manaRegenRate);
             Assert.Contains(AudioSource.PlayLog, played => played.clip.name == "SyvoLor — role-upgrade");
             host.Press(KeyCode.E);
             host.Press(KeyCode.E);
-            Assert.Equal(1, Level("SyvoLorRunnerDodge"));
+            Assert.Equal(1, Level("ManaRegeneration"));
         }
 
         [Fact]
@@ -227,19 +228,31 @@ namespace SyvoLor.Tests
             SynoRioPlugin.Settings.SavedRole.Value = "Tank";
             host.StartLevel();
             AddHudParts();
-            Assert.Equal("This upgrade is for another role", UseHeld(Dodge, "SyvoLorRunnerDodge", 0));
+            Assert.Equal("This upgrade is for another role", UseHeld(Dodge));
+            Assert.Equal(0, Level("SyvoLorRunnerDodge"));
             Upgrade("Tank Upgrade", "Maximum Level").BoxedValue = 1;
             SetLevel("SyvoLorTankArmor", 1);
-            Assert.Equal("Maximum level reached", UseHeld(TankArmor, "SyvoLorTankArmor", 1));
+            Assert.Equal("Maximum level reached", UseHeld(TankArmor));
+            Assert.Equal(1, Level("SyvoLorTankArmor"));
             Upgrade("Tank Upgrade", "Enabled").BoxedValue = false;
             SetLevel("SyvoLorTankArmor", 0);
-            Assert.Equal("Upgrade is disabled", UseHeld(TankArmor, "SyvoLorTankArmor", 0));
+            Assert.Equal("Upgrade is disabled", UseHeld(TankArmor));
+            Assert.Equal(0, Level("SyvoLorTankArmor"));
 
             Upgrade("Tank Upgrade", "Enabled").BoxedValue = true;
             host.StartLevel("Shop");
             AddHudParts();
             StatsManager.instance.itemsPurchased[TankArmor] = 1;
-            Assert.Equal("Can only be used on a level", UseHeld(TankArmor, "SyvoLorTankArmor", 0));
+            Assert.Equal("Can only be used on a level", UseHeld(TankArmor));
+            Assert.Equal(0, Level("SyvoLorTankArmor"));
+            // Any role may use one in the shop once it is bought.
+            SynoRioPlugin.Settings.OnlyOwnRoleUpgrades.Value = false;
+            StatsManager.instance.itemsPurchased.Remove(TankArmor);
+            Assert.Null(UseHeld(TankArmor));
+            Assert.Equal(0, Level("SyvoLorTankArmor"));
+            StatsManager.instance.itemsPurchased[TankArmor] = 1;
+            Assert.Null(UseHeld(TankArmor));
+            Assert.Equal(1, Level("SyvoLorTankArmor"));
         }
 
         [Fact]
@@ -328,8 +341,8 @@ namespace SyvoLor.Tests
             PhotonNetwork.InstantiateRoomObject(StatsManager.instance.itemDictionary[item].prefab.ResourcePath,
                 new Vector3(0f, 0f, 1.5f), Quaternion.identity);
 
-        // Grabs a new box of the upgrade and uses it; returns the label's warning once the level is checked.
-        private string UseHeld(string item, string id, int expectedLevel)
+        // Grabs a new box of the upgrade and uses it; returns the warning its label showed while held, if any.
+        private string UseHeld(string item)
         {
             GameObject box = Spawn(item);
             HostLoop.SetMouseButton(0, true);
@@ -340,9 +353,8 @@ namespace SyvoLor.Tests
             host.Tick();
             Object.Destroy(box);
             host.Tick();
-            Assert.Equal(expectedLevel, Level(id));
-            Assert.Contains("\n<size=75%>", label);
-            return label.Substring(label.IndexOf("<size=75%>") + 10).Replace("</size>", "");
+            int warning = label.IndexOf("<size=75%>");
+            return warning < 0 ? null : label.Substring(warning + 10).Replace("</size>", "");
         }
 
         private string OpenStats()
