@@ -179,6 +179,15 @@ namespace SyvoLor.Tests
             Assert.Equal(0.45f, cue.volume);
             Assert.Same(host.Player, cue.source.GetComponentInParent<PlayerAvatar>());
             Assert.Contains(AudioSource.PlayLog, played => played.clip.name == "SyvoLor — tank-shield-hold" && !played.oneShot);
+            HostLoop.SetKey(KeyCode.F, false);
+
+            // A cue the owner plays: a Runner's dodge.
+            SynoRioPlugin.Settings.SavedRole.Value = "Runner";
+            Upgrade("Runner Upgrade", "Starting Chance Percent").BoxedValue = 100f;
+            host.StartLevel();
+            host.Player.playerHealth.Hurt(10, false);
+            cue = Assert.Single(AudioSource.PlayLog, played => played.clip.name == "SyvoLor — runner-dodge");
+            Assert.Same(host.Player, cue.source.GetComponentInParent<PlayerAvatar>());
         }
 
         // Shop
