@@ -126,7 +126,7 @@ namespace SyvoLor.Example
             energy.transform.SetParent(hud.transform, false);
             energy.AddComponent<EnergyUI>();
 
-            var controller = new GameObject("Player Controller");
+            var controller = new GameObject("Player Controller") { layer = LayerMask.NameToLayer("Player") };
             controller.AddComponent<CapsuleCollider>();
             Controller = controller.AddComponent<PlayerController>();
             var avatar = new GameObject("Player Avatar");
