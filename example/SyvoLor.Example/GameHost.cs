@@ -116,7 +116,15 @@ namespace SyvoLor.Example
 
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
             new GameObject("Game Director").AddComponent<GameDirector>().currentState = GameDirector.gameState.Main;
-            new GameObject("Round Director").AddComponent<RoundDirector>();
+            var round = new GameObject("Round Director").AddComponent<RoundDirector>();
+            if (level == "Level")
+            {
+                // A level has its extraction points and the haul goal the round sets from them.
+                var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
+                round.extractionPointList.Add(point.gameObject);
+                round.extractionPoints = round.extractionPointList.Count;
+                round.haulGoal = 3000 * round.extractionPoints;
+            }
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             var hud = new GameObject("HUD Canvas", typeof(RectTransform));
