@@ -70,9 +70,10 @@ public partial class UpgradeStand
         maxRerollCount = _maxRerollCount;
     }
 
+    // The stand burns out after maxRerollCount rerolls; with a maximum of 0 it never does.
     public bool Reroll()
     {
-        if (rerollCount >= maxRerollCount) return false;
+        if (maxRerollCount > 0 && rerollCount >= maxRerollCount) return false;
         Item next = GetWeightedUpgradeExcluding(currentUpgrade);
         if (next == null) return false;
         rerollCount++;
