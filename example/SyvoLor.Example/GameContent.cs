@@ -22,6 +22,22 @@ namespace SyvoLor.Example
             parts.bridge = bridge.GetComponent<MeshRenderer>();
             parts.colliderPivot = pivot.transform;
             AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
+            RegisterGambler();
+        }
+
+        // The Gambler's money bag prize is the game's small surplus valuable.
+        private static void RegisterGambler()
+        {
+            GameObject bag = Prefab("Valuables/Surplus Valuable (Small)");
+            bag.layer = LayerMask.NameToLayer("PhysGrabObject");
+            bag.AddComponent<BoxCollider>();
+            bag.AddComponent<Photon.Pun.PhotonView>();
+            bag.AddComponent<Rigidbody>();
+            bag.AddComponent<PhysGrabObject>();
+            bag.AddComponent<PhysGrabObjectImpactDetector>();
+            bag.AddComponent<ValuableObject>();
+            bag.AddComponent<SurplusValuable>();
+            AssetManager.instance.surplusValuableSmall = bag;
         }
 
         private static GameObject Prefab(string path)
