@@ -124,6 +124,8 @@ namespace SyvoLor.Example
                 round.extractionPointList.Add(point.gameObject);
                 round.extractionPoints = round.extractionPointList.Count;
                 round.haulGoal = 3000 * round.extractionPoints;
+                // The truck, where the dead are brought back.
+                new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>();
             }
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
