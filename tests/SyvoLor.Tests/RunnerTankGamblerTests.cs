@@ -225,6 +225,7 @@ namespace SyvoLor.Tests
             first.transform.position += Vector3.right * 3f;
             ValuableObject second = HoldValuable();
             host.Press(KeyCode.C);
+            Assert.Single(AudioSource.PlayLog, played => played.clip.name.EndsWith("tank-item-lock"));
             second.physGrabObject.impactDetector.BreakHeavy(second.transform.position, false, 40f);
             Assert.Equal(60f, second.dollarValueCurrent);
             Assert.Empty(host.Errors);
@@ -352,8 +353,8 @@ namespace SyvoLor.Tests
             CosmeticWorldObject prize = Assert.Single(Object.FindObjectsOfType<CosmeticWorldObject>());
             var found = new GameObject("Found Hat").AddComponent<CosmeticWorldObject>();
             host.Tick();
-            prize.ExtractRPC();
             found.ExtractRPC();
+            prize.ExtractRPC();
             Assert.Equal(2, RoundDirector.instance.cosmeticWorldObjectsExtracted.Count);
         }
 
