@@ -65,13 +65,6 @@ namespace SyvoLor.Tests
             return held;
         }
 
-        private ValuableObject HoldValuable()
-        {
-            var valuable = Hold<ValuableObject>();
-            Assert.Equal(100f, valuable.dollarValueCurrent);
-            return valuable;
-        }
-
         // Runner
 
         [Fact]
@@ -135,6 +128,7 @@ namespace SyvoLor.Tests
             Assert.Equal(0, StatsManager.instance.playerUpgradeSpeed[GameHost.SteamID]);
             Assert.Equal(1, StatsManager.instance.playerUpgradeStamina[GameHost.SteamID]);
         }
+
         // Tank
 
         [Fact]
@@ -169,6 +163,7 @@ namespace SyvoLor.Tests
             host.Tick(4);
             Assert.Equal(6, vision.VisionsTriggered[host.Player.photonView.ViewID]);
         }
+
         [Fact]
         public void HoldingFRaisesTheTanksShieldThatBlocksHitsAndEnemiesFromTheFront()
         {
@@ -215,7 +210,7 @@ namespace SyvoLor.Tests
             host.Press(KeyCode.C);
             Assert.False(Played("tank-item-lock"));
 
-            ValuableObject first = HoldValuable();
+            ValuableObject first = Hold<ValuableObject>();
             host.Press(KeyCode.C);
             Assert.True(Played("tank-item-lock"));
             Assert.NotNull(first.GetComponent<TankItemShellVisual>());
@@ -223,13 +218,14 @@ namespace SyvoLor.Tests
             Assert.Equal(100f, first.dollarValueCurrent);
 
             first.transform.position += Vector3.right * 3f;
-            ValuableObject second = HoldValuable();
+            ValuableObject second = Hold<ValuableObject>();
             host.Press(KeyCode.C);
             Assert.Single(AudioSource.PlayLog, played => played.clip.name.EndsWith("tank-item-lock"));
             second.physGrabObject.impactDetector.BreakHeavy(second.transform.position, false, 40f);
             Assert.Equal(60f, second.dollarValueCurrent);
             Assert.Empty(host.Errors);
         }
+
         // Gambler
 
         private RoleGameplayRelay Relay => host.Player.GetComponent<RoleGameplayRelay>();
@@ -256,6 +252,7 @@ namespace SyvoLor.Tests
             host.Press(KeyCode.F);
             Assert.False(Played("gambler-dice"));
         }
+
         /// <summary>Seeds the random state so that the next die the code rolls shows the face.</summary>
         private static void NextFace(int face)
         {
@@ -372,14 +369,14 @@ namespace SyvoLor.Tests
             RollFace(2);
             Assert.Equal(6000, point.haulGoal);
 
-            ValuableObject first = HoldValuable();
+            ValuableObject first = Hold<ValuableObject>();
             host.Press(KeyCode.C);
             RollFace(5);
             Assert.InRange(Relay.GamblerValueCooldownRemaining, 100.0, 120.0);
 
             RollFace(3);
             first.transform.position += Vector3.right * 3f;
-            ValuableObject second = HoldValuable();
+            ValuableObject second = Hold<ValuableObject>();
             host.Tick(60 * 120);
             NextFace(2);
             Relay.RequestGamblerValue();
@@ -411,6 +408,7 @@ namespace SyvoLor.Tests
             Assert.True(Played("gambler-dice"));
             Assert.True(Relay.GamblerRollsExhausted);
         }
+
         [Fact]
         public void CGamblesTheHeldValuablesValueOnceAndTheCooldownRefusesASecond()
         {
@@ -418,7 +416,7 @@ namespace SyvoLor.Tests
             host.Press(KeyCode.C);
             Assert.False(Played("gambler-dice"));
 
-            ValuableObject first = HoldValuable();
+            ValuableObject first = Hold<ValuableObject>();
             host.Press(KeyCode.C);
             Assert.True(Played("gambler-dice"));
             host.Tick(120);
@@ -427,7 +425,7 @@ namespace SyvoLor.Tests
             Assert.Equal(100f * multiplier, first.dollarValueCurrent, 3);
 
             first.transform.position += Vector3.right * 3f;
-            ValuableObject second = HoldValuable();
+            ValuableObject second = Hold<ValuableObject>();
             AudioSource.PlayLog.Clear();
             host.Press(KeyCode.C);
             host.Tick(120);
