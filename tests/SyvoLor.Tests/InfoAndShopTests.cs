@@ -311,7 +311,7 @@ namespace SyvoLor.Tests
 
         // Helpers
 
-        private string Shown(string name) => Object.FindObjectsOfType<TMP_Text>()
+        private static string Shown(string name) => Object.FindObjectsOfType<TMP_Text>()
             .FirstOrDefault(text => text.isActiveAndEnabled && text.gameObject.name == name)?.text;
 
         private static TextMeshProUGUI Text(string name) => Object.FindObjectsOfType<TextMeshProUGUI>()
