@@ -68,6 +68,15 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void AnRpcReachesThePluginsMethodWithItsArguments()
+        {
+            host.StartLevel();
+            PunManager.instance.GetComponent<Photon.Pun.PhotonView>().RPC("setHealthRPC", Photon.Pun.RpcTarget.All, GameHost.SteamID, 150, 120);
+            Assert.Equal(150, host.Player.playerHealth.maxHealth);
+            Assert.Equal(120, host.Player.playerHealth.health);
+        }
+
+        [Fact]
         public void TheTanksShieldDrainsStaminaWhileFIsHeld()
         {
             SynoRioPlugin.Settings.SavedRole.Value = "Tank";
