@@ -397,6 +397,9 @@ namespace SyvoLor.Tests
             Assert.Equal(80, host.Player.playerHealth.maxHealth);
             Assert.Equal(80, host.Player.playerHealth.health);
             Assert.Equal(40f * 0.5f, host.Controller.EnergyStart, 3);
+            // A stamina upgrade used as a Mage counts at the same half.
+            PunManager.instance.UpgradePlayerEnergy(host.Player.steamID, 1);
+            Assert.Equal(50f * 0.5f, host.Controller.EnergyStart, 3);
             Assert.True(guiManager.isMage);
             Assert.Equal(8, guiManager.aviableMana);
             // The mana shows at the top of the screen, or under the stamina as the setting says.
