@@ -1,5 +1,4 @@
 using System.Linq;
-using Photon.Pun;
 using SynoRio;
 using SynoRio.Roles;
 using SynoRio.Roles.Patches;
@@ -58,7 +57,6 @@ namespace SyvoLor.Tests
             return item.GetComponent<PhysGrabObject>();
         }
 
-
         // A valuable of the given weight and size.
         private static GameObject Valuable(ValuableVolume.Type size, float mass)
         {
@@ -90,6 +88,29 @@ namespace SyvoLor.Tests
             Enemy enemy = body.AddComponent<Enemy>();
             root.AddComponent<EnemyParent>();
             return enemy;
+        }
+
+        // A melee weapon whose hitbox deals 10 damage to enemies.
+        private static ItemMelee Hammer()
+        {
+            GameObject weapon = Loose("Sledge Hammer");
+            var hitbox = new GameObject("Hurt Collider");
+            hitbox.transform.SetParent(weapon.transform, false);
+            hitbox.AddComponent<BoxCollider>();
+            HurtCollider hurt = hitbox.AddComponent<HurtCollider>();
+            hurt.enemyLogic = true;
+            hurt.enemyDamage = 10;
+            weapon.AddComponent<ItemBattery>();
+            return weapon.AddComponent<ItemMelee>();
+        }
+
+        // One swing, as the game's melee weapon makes it: the hitbox is live for its impact.
+        private void Swing(ItemMelee melee)
+        {
+            melee.StateSetRPC((int)ItemMelee.State.Impact, default);
+            host.Tick(2);
+            melee.StateSetRPC((int)ItemMelee.State.Idle, default);
+            host.Tick(2);
         }
 
         // ---- Strongman ----
@@ -171,7 +192,7 @@ namespace SyvoLor.Tests
         public void CargoKeepsToTheLoadersWeightAndSizeLimits()
         {
             StartAs("Strongman");
-            PhysGrabObject heavy = Grab(Valuable(ValuableVolume.Type.Small, 2.5f));
+            Grab(Valuable(ValuableVolume.Type.Small, 2.5f));
             host.Press(KeyCode.Alpha1);
             Assert.Null(Relay.CargoAt(0));
             // A Loader level adds a kilogram.
@@ -182,7 +203,7 @@ namespace SyvoLor.Tests
             // Medium valuables need the Loader's third level.
             HostLoop.SetKey(KeyCode.Mouse0, false);
             host.Tick(30);
-            PhysGrabObject medium = Grab(Valuable(ValuableVolume.Type.Medium, 0.5f));
+            Grab(Valuable(ValuableVolume.Type.Medium, 0.5f));
             host.Press(KeyCode.Alpha2);
             Assert.Null(Relay.CargoAt(1));
             Upgrade(host.Player, "SyvoLorStrongmanLoader", 3);
@@ -240,21 +261,6 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
-        public void SecondWindTradesHealthForStaminaAndSprintSpeed()
-        {
-            StartAs("Athletic");
-            host.Controller.EnergyCurrent = 5f;
-            host.Press(KeyCode.C);
-            Assert.Equal(90, host.Player.playerHealth.health);
-            Assert.Equal(host.Controller.EnergyStart, host.Controller.EnergyCurrent, 3);
-            Assert.True(Played("athlete-second-wind"));
-            HostLoop.SetKey(KeyCode.W, true);
-            HostLoop.SetKey(KeyCode.LeftShift, true);
-            host.Tick(90);
-            Assert.Equal(4f * 1.5f, host.Controller.rb.velocity.magnitude, 2);
-        }
-
-        [Fact]
         public void TheAthleteJumpsOffAWallForStamina()
         {
             StartAs("Athletic");
@@ -273,78 +279,12 @@ namespace SyvoLor.Tests
         {
             StartAs("Athletic");
             Enemy enemy = Monster(new Vector3(0f, 0f, 2f));
-            GameObject weapon = Loose("Sledge Hammer");
-            var hitbox = new GameObject("Hurt Collider");
-            hitbox.transform.SetParent(weapon.transform, false);
-            hitbox.AddComponent<BoxCollider>();
-            HurtCollider hurt = hitbox.AddComponent<HurtCollider>();
-            hurt.enemyLogic = true;
-            hurt.enemyDamage = 10;
-            ItemBattery battery = weapon.AddComponent<ItemBattery>();
-            ItemMelee melee = weapon.AddComponent<ItemMelee>();
-            Grab(weapon);
-            melee.StateSetRPC((int)ItemMelee.State.Impact, default);
-            host.Tick(2);
-            melee.StateSetRPC((int)ItemMelee.State.Idle, default);
-            host.Tick(2);
+            ItemMelee melee = Hammer();
+            Grab(melee.gameObject);
+            Swing(melee);
             Assert.Equal(100 - 2 * 10, enemy.Health.healthCurrent);
             Assert.Equal(60f - 10f, host.Controller.EnergyCurrent, 3);
-            Assert.Equal(100f, battery.batteryLife, 3);
-        }
-
-        [Fact]
-        public void RushingIntoAnEnemyHurtsStunsAndPushesIt()
-        {
-            StartAs("Athletic");
-            Block(new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
-            Enemy enemy = Monster(new Vector3(0f, 0.6f, 1f));
-            HostLoop.SetKey(KeyCode.W, true);
-            HostLoop.SetKey(KeyCode.LeftShift, true);
-            host.Tick(60);
-            Assert.Equal(100 - 20, enemy.Health.healthCurrent);
-            Assert.True(enemy.IsStunned());
-            Assert.True(enemy.Rigidbody.rb.velocity.z > 0f);
-            Assert.True(Played("athlete-rush"));
-        }
-
-        [Fact]
-        public void SecondWindNeverKillsAndWaitsUntilItEnds()
-        {
-            StartAs("Athletic");
-            host.Player.playerHealth.Hurt(96, false, -1, false);
-            host.Controller.EnergyCurrent = 0f;
-            host.Press(KeyCode.C);
-            Assert.Equal(1, host.Player.playerHealth.health);
-            Assert.Equal(host.Controller.EnergyStart, host.Controller.EnergyCurrent, 3);
-            host.Controller.EnergyCurrent = 0f;
-            host.Press(KeyCode.C);
-            Assert.InRange(host.Controller.EnergyCurrent, 0f, 1f);
-            host.Tick(10 * 60);
-            host.Controller.EnergyCurrent = 0f;
-            host.Press(KeyCode.C);
-            Assert.Equal(host.Controller.EnergyStart, host.Controller.EnergyCurrent, 3);
-        }
-
-        private ItemMelee Hammer()
-        {
-            GameObject weapon = Loose("Sledge Hammer");
-            var hitbox = new GameObject("Hurt Collider");
-            hitbox.transform.SetParent(weapon.transform, false);
-            hitbox.AddComponent<BoxCollider>();
-            HurtCollider hurt = hitbox.AddComponent<HurtCollider>();
-            hurt.enemyLogic = true;
-            hurt.enemyDamage = 10;
-            weapon.AddComponent<ItemBattery>();
-            return weapon.AddComponent<ItemMelee>();
-        }
-
-        // One swing, as the game's melee weapon makes it: the hitbox is live for its impact.
-        private void Swing(ItemMelee melee)
-        {
-            melee.StateSetRPC((int)ItemMelee.State.Impact, default);
-            host.Tick(2);
-            melee.StateSetRPC((int)ItemMelee.State.Idle, default);
-            host.Tick(2);
+            Assert.Equal(100f, melee.GetComponent<ItemBattery>().batteryLife, 3);
         }
 
         [Fact]
@@ -368,6 +308,54 @@ namespace SyvoLor.Tests
             Swing(melee);
             Assert.Equal(100 - 10, enemy.Health.healthCurrent);
             Assert.Equal(100f - 5f, melee.GetComponent<ItemBattery>().batteryLife, 3);
+        }
+
+        [Fact]
+        public void SecondWindTradesHealthForStaminaAndSprintSpeed()
+        {
+            StartAs("Athletic");
+            host.Controller.EnergyCurrent = 5f;
+            host.Press(KeyCode.C);
+            Assert.Equal(90, host.Player.playerHealth.health);
+            Assert.Equal(host.Controller.EnergyStart, host.Controller.EnergyCurrent, 3);
+            Assert.True(Played("athlete-second-wind"));
+            HostLoop.SetKey(KeyCode.W, true);
+            HostLoop.SetKey(KeyCode.LeftShift, true);
+            host.Tick(90);
+            Assert.Equal(4f * 1.5f, host.Controller.rb.velocity.magnitude, 2);
+        }
+
+        [Fact]
+        public void SecondWindNeverKillsAndWaitsUntilItEnds()
+        {
+            StartAs("Athletic");
+            host.Player.playerHealth.Hurt(96, false, -1, false);
+            host.Controller.EnergyCurrent = 0f;
+            host.Press(KeyCode.C);
+            Assert.Equal(1, host.Player.playerHealth.health);
+            Assert.Equal(host.Controller.EnergyStart, host.Controller.EnergyCurrent, 3);
+            host.Controller.EnergyCurrent = 0f;
+            host.Press(KeyCode.C);
+            Assert.InRange(host.Controller.EnergyCurrent, 0f, 1f);
+            host.Tick(10 * 60);
+            host.Controller.EnergyCurrent = 0f;
+            host.Press(KeyCode.C);
+            Assert.Equal(host.Controller.EnergyStart, host.Controller.EnergyCurrent, 3);
+        }
+
+        [Fact]
+        public void RushingIntoAnEnemyHurtsStunsAndPushesIt()
+        {
+            StartAs("Athletic");
+            Block(new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
+            Enemy enemy = Monster(new Vector3(0f, 0.6f, 1f));
+            HostLoop.SetKey(KeyCode.W, true);
+            HostLoop.SetKey(KeyCode.LeftShift, true);
+            host.Tick(60);
+            Assert.Equal(100 - 20, enemy.Health.healthCurrent);
+            Assert.True(enemy.IsStunned());
+            Assert.True(enemy.Rigidbody.rb.velocity.z > 0f);
+            Assert.True(Played("athlete-rush"));
         }
 
         [Fact]
