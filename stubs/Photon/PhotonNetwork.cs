@@ -1,4 +1,4 @@
-// Stand-in for Photon PUN: the network entry point, as an offline room with this client as its only player.
+// Stand-in for Photon PUN: the network entry point; an offline room with this client as its only player.
 using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
@@ -103,6 +103,13 @@ namespace Photon.Pun
                 return false;
             }
             RaiseEventOptions options = raiseEventOptions ?? new RaiseEventOptions();
+            Send(new SentMessage
+            {
+                EventCode = eventCode,
+                Content = eventContent,
+                TargetActors = OtherActors(options.TargetActors == null && options.Receivers != ReceiverGroup.MasterClient,
+                    options.TargetActors == null && options.Receivers == ReceiverGroup.MasterClient, options.TargetActors),
+            });
             bool reachesLocal = options.TargetActors != null
                 ? Array.IndexOf(options.TargetActors, LocalPlayer.ActorNumber) >= 0
                 : options.Receivers == ReceiverGroup.All || options.Receivers == ReceiverGroup.MasterClient && IsMasterClient;

@@ -81,23 +81,44 @@ namespace Photon.Pun
         {
         }
 
+        // The call runs here at once when it reaches this client; what reaches other players is kept in PhotonNetwork.Sent.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            // This client is the only one in the room, and its master client.
             bool reachesLocal = target != RpcTarget.Others && target != RpcTarget.OthersBuffered
                 && (target != RpcTarget.MasterClient || PhotonNetwork.IsMasterClient);
-            if (InRoomFor(methodName) && reachesLocal)
+            if (!InRoomFor(methodName))
             {
-                ExecuteRpc(methodName, parameters);
+                return;
+            }
+            SendToOthers(methodName, parameters, PhotonNetwork.OtherActors(target != RpcTarget.MasterClient, true));
+            if (reachesLocal)
+            {
+                ExecuteRpc(methodName, parameters, PhotonNetwork.LocalPlayer);
             }
         }
 
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)
         {
-            if (InRoomFor(methodName) && targetPlayer != null && targetPlayer.IsLocal)
+            if (!InRoomFor(methodName) || targetPlayer == null)
             {
-                ExecuteRpc(methodName, parameters);
+                return;
             }
+            SendToOthers(methodName, parameters, PhotonNetwork.OtherActors(false, false, new[] { targetPlayer.ActorNumber }));
+            if (targetPlayer.IsLocal)
+            {
+                ExecuteRpc(methodName, parameters, PhotonNetwork.LocalPlayer);
+            }
+        }
+
+        // Host side: an RPC another player of the room sent to this view.
+        public void ReceiveRpc(Player sender, string methodName, params object[] parameters)
+        {
+            ExecuteRpc(methodName, parameters, sender);
+        }
+
+        private void SendToOthers(string methodName, object[] parameters, int[] actors)
+        {
+            PhotonNetwork.Send(new SentMessage { ViewID = ViewID, MethodName = methodName, Parameters = parameters, TargetActors = actors });
         }
 
         private bool InRoomFor(string methodName)
@@ -110,11 +131,11 @@ namespace Photon.Pun
         }
 
         // Runs the matching [PunRPC] method of each behaviour on this object at once; a trailing
-        // PhotonMessageInfo parameter gets this client as the sender.
-        private void ExecuteRpc(string methodName, object[] parameters)
+        // PhotonMessageInfo parameter gets the sender.
+        private void ExecuteRpc(string methodName, object[] parameters, Player sender)
         {
             parameters = parameters ?? new object[0];
-            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.ServerTimestamp, this);
+            var info = new PhotonMessageInfo(sender, PhotonNetwork.ServerTimestamp, this);
             bool found = false;
             foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
             {

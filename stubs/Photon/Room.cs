@@ -1,4 +1,4 @@
-// Stand-in for Photon.Realtime: the players, the room and the event options of the offline room.
+// Stand-in for Photon.Realtime: the players, the room and the event options.
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -8,7 +8,7 @@ namespace Photon.Realtime
     public partial class Player
     {
         public int ActorNumber { get; internal set; } = -1;
-        // The only player is this client, which is never away.
+        // No player is ever away.
         public bool IsInactive => false;
         public bool IsLocal => this == PhotonNetwork.LocalPlayer;
         public bool IsMasterClient => PhotonNetwork.CurrentRoom != null && PhotonNetwork.CurrentRoom.MasterClientId == ActorNumber;
