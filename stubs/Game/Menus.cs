@@ -1,4 +1,5 @@
 // Stand-in for the game's menus: the open page, pages, buttons, text inputs and lobby player rows.
+using Photon.Realtime;
 using TMPro;
 using UnityEngine;
 
@@ -43,6 +44,7 @@ public partial class MenuTextInput
 // A row of the lobby's player list.
 public partial class MenuPlayerListed
 {
+    public Player playerPhoton;
     public PlayerAvatar playerAvatar;
     public TextMeshProUGUI playerName;
     public bool isLocal;
