@@ -113,6 +113,7 @@ namespace SyvoLor.Example
             {
                 "Shop" => run.levelShop,
                 "Lobby" => run.levelLobby,
+                "Lobby Menu" => run.levelLobbyMenu,
                 _ => run.levels[0],
             };
             SceneManager.LoadScene(level);
@@ -155,6 +156,13 @@ namespace SyvoLor.Example
         /// </summary>
         public void Reset()
         {
+            // A test that went online leaves its room for the offline one.
+            if (!PhotonNetwork.OfflineMode && StatsManager.instance != null)
+            {
+                PhotonNetwork.LeaveRoom();
+                PhotonNetwork.OfflineMode = true;
+            }
+            PhotonNetwork.Sent.Clear();
             SceneManager.LoadScene("Empty");
             foreach (var pair in Plugin.Config)
                 pair.Value.BoxedValue = pair.Value.DefaultValue;
