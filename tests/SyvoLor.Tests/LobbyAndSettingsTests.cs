@@ -1,0 +1,245 @@
+using System;
+using System.Linq;
+using BepInEx.Configuration;
+using ExitGames.Client.Photon;
+using MenuLib;
+using MenuLib.MonoBehaviors;
+using SynoRio;
+using SynoRio.Roles;
+using SyvoLor.Example;
+using Photon.Pun;
+using Photon.Realtime;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace SyvoLor.Tests
+{
+    [Collection("game")]
+    public class LobbyAndSettingsTests
+    {
+        private readonly GameHost host;
+
+        public LobbyAndSettingsTests(GameFixture fixture)
+        {
+            host = fixture.Host;
+        }
+
+        private static REPOButton Button(Transform root, string name) =>
+            root.GetComponentsInChildren<REPOButton>(true).First(button => button.gameObject.name == name || button.labelTMP.text == name);
+
+        // The level goes on in a new online room, made by this client, so it is the master client.
+        private static Room GoOnline()
+        {
+            PhotonNetwork.OfflineMode = false;
+            PhotonNetwork.JoinOrCreateRoom(Guid.NewGuid().ToString("N"));
+            return PhotonNetwork.CurrentRoom;
+        }
+
+        // The game's lobby list: a row with the player's name, avatar and Photon player.
+        private static TextMeshProUGUI LobbyRow(RectTransform lobby, Player player, PlayerAvatar avatar = null)
+        {
+            var row = new GameObject("Player Listed", typeof(RectTransform));
+            row.transform.SetParent(lobby, false);
+            var name = new GameObject("Name", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            name.transform.SetParent(row.transform, false);
+            name.text = "Player " + player.ActorNumber;
+            var listed = row.AddComponent<MenuPlayerListed>();
+            listed.playerName = name;
+            listed.playerPhoton = player;
+            listed.playerAvatar = avatar;
+            return name;
+        }
+
+        private static string RoleShownBeside(TextMeshProUGUI name) =>
+            name.transform.parent.GetComponentsInChildren<TextMeshProUGUI>().Single(text => text != name).text;
+
+        [Fact]
+        public void TheLobbyPickerDraftsARoleAndSavesItOnConfirm()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Engineer";
+            host.StartLevel("Lobby");
+            RectTransform lobby = MenuAPI.OpenLobbyMenu();
+            host.Tick();
+            REPOLabel label = lobby.GetComponentsInChildren<REPOLabel>().First();
+
+            // Magnet is off by default, so Next from Engineer wraps round to Random.
+            Button(lobby, "SyvoLor Next Role").Press();
+            Button(lobby, "SyvoLor Next Role").Press();
+            Assert.Equal("Бегун", label.labelTMP.text);
+            Assert.Equal("Engineer", SynoRioPlugin.Settings.SavedRole.Value);
+
+            Button(lobby, "Подтвердить").Press();
+            Assert.Equal("Runner", SynoRioPlugin.Settings.SavedRole.Value);
+            Assert.Empty(host.Errors);
+        }
+    
+        [Fact]
+        public void EachLobbyRowShowsThePlayersPublishedRole()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            host.StartLevel("Lobby Menu");
+            Room room = GoOnline();
+            // A friend runs the plug-in too and has published the same choice; a stranger has not.
+            Player friend = room.AddRemotePlayer();
+            friend.SetCustomProperties(new Hashtable { [LobbyRoleNetwork.PropertyKey] = PhotonNetwork.LocalPlayer.CustomProperties[LobbyRoleNetwork.PropertyKey] });
+            Player stranger = room.AddRemotePlayer();
+            SynoRioPlugin.Settings.SavedRole.Value = "Runner";
+
+            RectTransform lobby = MenuAPI.OpenLobbyMenu();
+            TextMeshProUGUI local = LobbyRow(lobby, PhotonNetwork.LocalPlayer, host.Player);
+            TextMeshProUGUI friendRow = LobbyRow(lobby, friend);
+            TextMeshProUGUI strangerRow = LobbyRow(lobby, stranger);
+            host.Tick();
+
+            Assert.True(LobbyRoleNetwork.TryGetRole(PhotonNetwork.LocalPlayer, out string published));
+            Assert.Equal("Runner", published);
+            Assert.Equal("Бегун", RoleShownBeside(local));
+            Assert.Equal("Танк", RoleShownBeside(friendRow));
+            Assert.Equal("—", RoleShownBeside(strangerRow));
+            Assert.Empty(host.Errors);
+        }
+    
+        [Fact]
+        public void ARevivedPlayerGetsTheRoleAnewOnlyWhenTheLobbySaysSo()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            host.StartLevel();
+            host.Player.playerHealth.Hurt(1000, false);
+            SynoRioPlugin.Settings.SavedRole.Value = "Scout";
+            host.Player.Revive(false);
+            host.Tick(3);
+            Assert.Equal(RoleId.Tank, Sender.manager.LocalRole);
+
+            SynoRioPlugin.Settings.AssignRoleAfterRevive.Value = true;
+            host.Player.playerHealth.Hurt(1000, false);
+            host.Player.Revive(false);
+            host.Tick(3);
+            Assert.Equal(RoleId.Scout, Sender.manager.LocalRole);
+            // The Tank's health is taken back before the Scout's stats are given.
+            Assert.Equal(100, host.Player.playerHealth.maxHealth);
+        }
+    
+        [Fact]
+        public void AClientPlaysByTheHostsLobbyRulesAndRejectsABadSnapshot()
+        {
+            ConfigEntry<float> tankHealth = SynoRioPlugin.Settings.TankHealthMultiplier;
+            host.StartLevel();
+            Room room = GoOnline();
+            Player friend = room.AddRemotePlayer();
+            // As host, changed rules go out to the others as event 190, the role tuning with them.
+            tankHealth.Value = 3.25f;
+            RoleTuning.MageHealthPercent.SetLocalValue(150f);
+            host.Tick();
+            SentMessage published = PhotonNetwork.Sent.Last(message => message.EventCode == 190);
+            Assert.Equal(new[] { friend.ActorNumber }, published.TargetActors);
+            tankHealth.Value = 2f;
+            RoleTuning.MageHealthPercent.SetLocalValue(100f);
+
+            // The friend becomes host: until its rules arrive this client plays by the defaults, and asks for them.
+            PhotonNetwork.SetMasterClient(friend);
+            host.Tick();
+            Assert.Contains(PhotonNetwork.Sent, message => message.EventCode == 190
+                && message.TargetActors.SequenceEqual(new[] { friend.ActorNumber }) && ((object[])message.Content).Length == 1);
+            object[] content = (object[])published.Content;
+            object[] badRule = (object[])((object[])content[1]).Clone();
+            badRule[Array.IndexOf(badRule, 3.25f)] = 50f;
+            float[] badTuning = (float[])((float[])content[2]).Clone();
+            badTuning[Array.IndexOf(badTuning, 150f)] = float.NaN;
+            foreach (object[] bad in new[] { new[] { content[0], badRule, content[2] }, new[] { content[0], content[1], badTuning } })
+            {
+                PhotonNetwork.ReceiveEvent(friend, 190, bad);
+                Assert.Equal(2f, LobbySettings.Read(tankHealth));
+                Assert.Equal(100f, RoleTuning.MageHealthPercent.Value);
+            }
+
+            PhotonNetwork.ReceiveEvent(friend, 190, content);
+            Assert.Equal(3.25f, LobbySettings.Read(tankHealth));
+            Assert.Equal(150f, RoleTuning.MageHealthPercent.Value);
+            Assert.Empty(host.Errors);
+        }
+    
+        [Fact]
+        public void ALateJoinerChoosesBeforeGettingARoleAndEscKeepsTheSavedChoice()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            host.StartLevel();
+            Room room = GoOnline();
+            Player friend = room.AddRemotePlayer();
+            SynoRioPlugin.Settings.EnableMagnet.Value = true;
+            host.Tick();
+            object rules = PhotonNetwork.Sent.Last(message => message.EventCode == 190).Content;
+
+            // This client leaves the run it hosted, the friend takes over, and this client joins again.
+            PhotonNetwork.LeaveRoom();
+            PhotonNetwork.JoinOrCreateRoom(room.Name);
+            Assert.False(PhotonNetwork.IsMasterClient);
+            host.Tick();
+            PhotonNetwork.ReceiveEvent(friend, 190, rules);
+            host.Tick(2);
+            Assert.Contains("Header: Выберите роль", host.Screen());
+            Assert.Equal(RoleId.None, Sender.manager.LocalRole);
+
+            host.Press(KeyCode.Escape);
+            host.Tick();
+            Assert.DoesNotContain("Header: Выберите роль", host.Screen());
+            Assert.Equal(RoleId.Tank, Sender.manager.LocalRole);
+            Assert.Empty(host.Errors);
+        }
+    
+        private static SentMessage[] SentTo(Player player, string method) => PhotonNetwork.Sent
+            .Where(message => message.MethodName == method && message.TargetActors.SequenceEqual(new[] { player.ActorNumber })).ToArray();
+
+        [Fact]
+        public void ANewcomerIsSentEachRoleAndTheScoutStateOnlyWhenItRunsThePlugIn()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Reaper";
+            host.StartLevel();
+            Room room = GoOnline();
+            host.Tick();
+            var published = new Hashtable();
+            foreach (var pair in PhotonNetwork.LocalPlayer.CustomProperties) published[pair.Key] = pair.Value;
+
+            Player friend = room.AddRemotePlayer();
+            friend.SetCustomProperties(published);
+            Player stranger = room.AddRemotePlayer();
+            host.Tick();
+
+            foreach (Player newcomer in new[] { friend, stranger })
+            {
+                object[] role = SentTo(newcomer, "SyvoLortateRPC").Single().Parameters;
+                Assert.Equal((int)RoleId.Reaper, Assert.IsType<int>(role[0]));
+                Assert.True((bool)SentTo(newcomer, "setReaperStatusRPC").Single().Parameters[1]);
+            }
+            Assert.Single(SentTo(friend, "DortedorScoutRoleStateRPC"));
+            Assert.Empty(SentTo(stranger, "DortedorScoutRoleStateRPC"));
+        }
+
+        [Fact]
+        public void ANewHostIsAskedForTheRoleUntilItAnswersAndHeldStateIsDropped()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            host.StartLevel();
+            Room room = GoOnline();
+            Player friend = room.AddRemotePlayer();
+            var relay = host.Player.GetComponent<RoleGameplayRelay>();
+            HostLoop.SetKey(KeyCode.F, true);
+            host.Tick(5);
+            Assert.True(relay.TankShieldActive);
+
+            PhotonNetwork.SetMasterClient(friend);
+            Assert.False(relay.TankShieldActive);
+            host.Tick(40);
+            SentMessage[] asked = SentTo(friend, "DortedorRoleRequestRPC");
+            Assert.Equal(2, asked.Length);
+            Assert.Equal((int)RoleId.Tank, Assert.IsType<int>(asked[0].Parameters[0]));
+
+            // The new host takes the role as asked; the asking stops.
+            host.Player.photonView.ReceiveRpc(friend, "SyvoLortateRPC", asked[1].Parameters);
+            host.Tick(40);
+            Assert.Equal(2, SentTo(friend, "DortedorRoleRequestRPC").Length);
+            Assert.True(RoleGameplayRelay.HasAssignedRole(host.Player, RoleId.Tank));
+            Assert.Empty(host.Errors);
+        }
+    }
+}
