@@ -251,13 +251,13 @@ namespace SynoRio
                     file.SaveOnConfigSet = wasAutosaveEnabled;
                 }
             }
-            var reaperMigrationFlag = file.Bind("Internal", "Reaper Revive Defaults Migrated", false, new ConfigDescription("One-time migration of the legacy Reaper revival threshold."));
+            var reaperMigrationFlag = file.Bind("Internal", "Reaper Revive Defaults Migrated", false, new ConfigDescription("One-time migration of the legacy Reaper revival threshold.", null, "HideFromREPOConfig"));
             if (!reaperMigrationFlag.Value)
             {
                 ReaperReviveRequirement.MigrateDefault(11f);
                 reaperMigrationFlag.Value = true;
             }
-            var mageMigrationFlag = file.Bind("Internal", "Mage Health Defaults Migrated", false, new ConfigDescription("One-time migration of the legacy Mage health penalty."));
+            var mageMigrationFlag = file.Bind("Internal", "Mage Health Defaults Migrated", false, new ConfigDescription("One-time migration of the legacy Mage health penalty.", null, "HideFromREPOConfig"));
             if (!mageMigrationFlag.Value)
             {
                 MageHealthPercent.MigrateDefault(50f);
