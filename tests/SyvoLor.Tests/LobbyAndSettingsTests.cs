@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using ExitGames.Client.Photon;
@@ -239,6 +240,67 @@ namespace SyvoLor.Tests
             host.Tick(40);
             Assert.Equal(2, SentTo(friend, "DortedorRoleRequestRPC").Length);
             Assert.True(RoleGameplayRelay.HasAssignedRole(host.Player, RoleId.Tank));
+            Assert.Empty(host.Errors);
+        }
+    
+        // The game's settings menu, then the plug-in's page through its button.
+        private REPOPopupPage OpenSettingsPage()
+        {
+            Button(MenuAPI.OpenSettingsMenu(), "Настройки SyvoLor").Press();
+            host.Tick();
+            return MenuManager.instance.currentMenuPage.GetComponent<REPOPopupPage>();
+        }
+
+        [Fact]
+        public void TheSettingsPageSavesEachChoiceToTheFileAtOnce()
+        {
+            host.StartLevel();
+            REPOPopupPage page = OpenSettingsPage();
+            Assert.Equal("SyvoLor", page.headerTMP.text);
+            REPOSlider role = page.GetComponentsInChildren<REPOSlider>()[1];
+            REPOToggle[] toggles = page.GetComponentsInChildren<REPOToggle>();
+
+            role.SetValue(Array.IndexOf(role.stringOptions, "Танк"), true);
+            toggles[0].SetState(true, true);
+            toggles[1].SetState(false, true);
+            string saved = File.ReadAllText(host.Plugin.Config.ConfigFilePath);
+            Assert.Contains("Your selected role = Tank", saved);
+            Assert.Contains("Reaasign roles after being revived = true", saved);
+            Assert.Contains("Place where mana is shown = false", saved);
+
+            Button(page.transform, "Назад").Press();
+            Assert.False(page.gameObject.activeSelf);
+            Assert.Empty(host.Errors);
+        }
+
+        [Fact]
+        public void OnAClientTheRespawnToggleKeepsTheHostsValue()
+        {
+            host.StartLevel();
+            Player friend = GoOnline().AddRemotePlayer();
+            PhotonNetwork.SetMasterClient(friend);
+            REPOToggle respawn = OpenSettingsPage().GetComponentsInChildren<REPOToggle>()[0];
+            respawn.SetState(true, true);
+            Assert.False(SynoRioPlugin.Settings.AssignRoleAfterRevive.Value);
+            Assert.Equal(Color.white, respawn.rightButtonTMP.color);
+        }
+
+        [Fact]
+        public void AllSettingsShowsEveryVisibleEntryAndAChangeIsSavedAndShown()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            host.StartLevel();
+            Button(OpenSettingsPage().transform, "Все настройки").Press();
+            REPOPopupPage all = MenuManager.instance.currentMenuPage.GetComponent<REPOPopupPage>();
+            int controls = all.GetComponentsInChildren<REPOToggle>().Length + all.GetComponentsInChildren<REPOSlider>().Length
+                + all.GetComponentsInChildren<REPOInputField>().Length;
+            Assert.Equal(host.Plugin.Config.Count(pair => ModLocalization.IsVisibleSetting(pair.Value)), controls);
+            Assert.DoesNotContain(all.GetComponentsInChildren<TMP_Text>(), text => text.text.Contains("Migrated"));
+
+            REPOInputField tankName = all.GetComponentsInChildren<REPOInputField>().Single(input => input.labelTMP.text == "Название: Танк");
+            tankName.Submit("Бастион");
+            Assert.Contains("Tank Name = Бастион", File.ReadAllText(host.Plugin.Config.ConfigFilePath));
+            Assert.StartsWith("<b>Бастион</b>", SynoRioPlugin.GUIinstance.text);
             Assert.Empty(host.Errors);
         }
     }
