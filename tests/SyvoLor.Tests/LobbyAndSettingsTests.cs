@@ -303,5 +303,136 @@ namespace SyvoLor.Tests
             Assert.StartsWith("<b>Бастион</b>", SynoRioPlugin.GUIinstance.text);
             Assert.Empty(host.Errors);
         }
+    
+        [Fact]
+        public void TheLanguageSwitchTurnsLabelsRoleTextUpgradesAndKeyNamesToEnglish()
+        {
+            SynoRioPlugin.Settings.SavedRole.Value = "Tank";
+            SynoRioPlugin.Settings.ToggleKey.Value = KeyCode.Space;
+            host.StartLevel();
+            Item armor = StatsManager.instance.itemDictionary.Values.Single(item => item.name.EndsWith("Tank Armor Upgrade"));
+            REPOPopupPage page = OpenSettingsPage();
+            Button(page.transform, "Все настройки").Press();
+            REPOPopupPage all = MenuManager.instance.currentMenuPage.GetComponent<REPOPopupPage>();
+            REPOSlider toggleKey = all.GetComponentsInChildren<REPOSlider>().Single(slider => slider.labelTMP.text == "Клавиша окна роли");
+            Assert.Contains("Value: Пробел", toggleKey.GetComponentsInChildren<TMP_Text>().Select(text => text.gameObject.name + ": " + text.text));
+            Assert.StartsWith("<b>Танк</b>", SynoRioPlugin.GUIinstance.text);
+            Assert.Equal(UpgradePresentation.Names("SyvoLorTankArmor").Item2, armor.itemName);
+
+            page.GetComponentsInChildren<REPOSlider>()[0].SetValue(0, true);
+            Assert.Equal("EN", SynoRioPlugin.Instance.Config[new ConfigDefinition("General", "Language")].BoxedValue);
+            Assert.Equal("Language", page.GetComponentsInChildren<REPOSlider>()[0].labelTMP.text);
+            Assert.Equal("GUI Toggle Key", toggleKey.labelTMP.text);
+            Assert.Contains("Value: Space", toggleKey.GetComponentsInChildren<TMP_Text>().Select(text => text.gameObject.name + ": " + text.text));
+            Assert.StartsWith("<b>Tank</b>", SynoRioPlugin.GUIinstance.text);
+            Assert.DoesNotMatch("[А-яЁё]", SynoRioPlugin.GUIinstance.text);
+            Assert.Equal(UpgradePresentation.Names("SyvoLorTankArmor").Item1, armor.itemName);
+            Assert.Empty(host.Errors);
+        }
+    
+        [Fact]
+        public void TheREPOConfigPageLeavesOutHiddenEntriesAndIsTranslated()
+        {
+            REPOPopupPage page = REPOConfig.ConfigMenu.OpenModPage(host.Plugin.Info);
+            host.Tick();
+            Transform list = page.scrollView.transform;
+            string[] rows = Enumerable.Range(0, list.childCount).Select(index => list.GetChild(index))
+                .Select(row => row.GetComponent<REPOLabel>() is REPOLabel section ? "# " + section.labelTMP.text
+                    : row.GetComponentsInChildren<TMP_Text>().First().text).ToArray();
+            Assert.Equal(host.Plugin.Config.Count(pair => ModLocalization.IsVisibleSetting(pair.Value)), rows.Count(row => !row.StartsWith("# ")));
+            Assert.DoesNotContain(rows, row => row.Contains("Migrated") || row.Contains("Scout Controls Version"));
+            Assert.Contains("Включить: Танк", rows);
+            // The Scout's keys are moved from the interface section to the Scout's.
+            int sensor = Array.IndexOf(rows, ModLocalization.RussianLabel(SynoRioPlugin.Settings.ScoutKey));
+            Assert.Equal("# Скаут", rows.Take(sensor).Last(row => row.StartsWith("# ")));
+
+            ModLocalization.SetLanguage("EN");
+            Assert.Contains("Enable Tank", page.GetComponentsInChildren<TMP_Text>().Select(text => text.text));
+            Assert.Empty(host.Errors);
+        }
+    
+        [Fact]
+        public void CustomRoleTextFillsItsPlaceholdersAndDefaultsFollowTheLanguage()
+        {
+            SynoRioConfig settings = SynoRioPlugin.Settings;
+            settings.SavedRole.Value = "Reaper";
+            settings.CustomRoleNameReaper.Value = "Жница";
+            settings.CustomRoleDecReaper.Value = "Души в радиусе [RADIUS] м.";
+            settings.ReaperVampirismRadius.Value = 12.5f;
+            host.StartLevel();
+            Assert.StartsWith("<b>Жница</b>", SynoRioPlugin.GUIinstance.text);
+            Assert.Contains("Души в радиусе 12,5 м.", SynoRioPlugin.GUIinstance.text);
+
+            settings.ScoutKey.Value = KeyCode.V;
+            settings.CustomRoleDecScout.Value = "[G] finds, [H] hunts.";
+            Assert.StartsWith("[V] finds, [F] hunts.\n\n", settings.RoleDescription("Scout"));
+            // A name left at its default, or at the default's translation, shows the catalog name in the current language.
+            settings.CustomRoleNameTank.Value = "Танк";
+            ModLocalization.SetLanguage("EN");
+            Assert.Equal("Tank", settings.RoleDisplayName("Tank"));
+            Assert.StartsWith("<b>Жница</b>", SynoRioPlugin.GUIinstance.text);
+            Assert.Contains("Души в радиусе 12.5 м.", SynoRioPlugin.GUIinstance.text);
+        }
+    
+        // A config file as an older version of the plug-in left it.
+        private static ConfigFile OldConfig(string path, string text)
+        {
+            File.WriteAllText(path, text);
+            return new ConfigFile(path, false);
+        }
+
+        [Fact]
+        public void BindingAnOldConfigMovesItsOldDefaultsOnceAndKeepsTheRest()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "syvolor-" + Guid.NewGuid().ToString("N") + ".cfg");
+            try
+            {
+                var old = new SynoRioConfig(OldConfig(path,
+                    "[Tank]\nSpeed Multiplier = 0.9\n[GUI]\nActivate Scout Ability = G\nScout Predator Sense = H\n"));
+                old.Bind();
+                Assert.Equal(0.8f, old.TankSpeedMultiplier.Value);
+                Assert.Equal((KeyCode.C, KeyCode.F), (old.ScoutKey.Value, old.ScoutPredatorKey.Value));
+                Assert.Contains("Speed Multiplier = 0.8", File.ReadAllText(path));
+
+                // Set again after the move, the old values are the player's own and stay.
+                old.TankSpeedMultiplier.Value = 0.9f;
+                old.ScoutKey.Value = KeyCode.G;
+                var again = new SynoRioConfig(new ConfigFile(path, false));
+                again.Bind();
+                Assert.Equal(0.9f, again.TankSpeedMultiplier.Value);
+                Assert.Equal(KeyCode.G, again.ScoutKey.Value);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void BindingOldRoleTuningReplacesEachOldDefaultOnce()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "syvolor-" + Guid.NewGuid().ToString("N") + ".cfg");
+            try
+            {
+                ConfigFile old = OldConfig(path, "[Gambler]\nDouble Weapon Cost Chance Percent = 10\n[Reaper]\nSouls Required To Revive = 11\n"
+                    + "[Mage]\nHealth Percent = 50\n[Magnet]\nPull Stamina Per Second = 9\nStamina Recovery Percent = 110\n");
+                RoleTuning.Bind(old, null);
+                Assert.Equal(20f, RoleTuning.GamblerDoubleAmmoChance.LocalValue);
+                Assert.Equal(10f, RoleTuning.ReaperReviveRequirement.LocalValue);
+                Assert.Equal(100f, RoleTuning.MageHealthPercent.LocalValue);
+                Assert.Equal(120f, RoleTuning.MagnetRecovery.LocalValue);
+                Assert.Equal(9f, RoleTuning.MagnetPullCost.LocalValue);
+
+                RoleTuning.MageHealthPercent.SetLocalValue(50f);
+                RoleTuning.Bind(new ConfigFile(path, false), null);
+                Assert.Equal(50f, RoleTuning.MageHealthPercent.LocalValue);
+            }
+            finally
+            {
+                // The tuning goes back to the plug-in's own entries.
+                RoleTuning.Bind(host.Plugin.Config, null);
+                File.Delete(path);
+            }
+        }
     }
 }
