@@ -161,8 +161,8 @@ namespace SyvoLor.Example
         }
 
         /// <summary>
-        /// Back to the state after boot, for the next test: no level, every setting at its
-        /// default, a new run, no keys held, an empty log.
+        /// Back to the state after boot, for the next test: no level or menu page, the offline room,
+        /// every setting at its default, a new run, no keys held, an empty log.
         /// </summary>
         public void Reset()
         {
@@ -174,6 +174,8 @@ namespace SyvoLor.Example
             }
             PhotonNetwork.Sent.Clear();
             SceneManager.LoadScene("Empty");
+            // The scene's menu pages are gone with it, so none is open.
+            if (MenuManager.instance != null) MenuManager.instance.currentMenuPage = null;
             foreach (var pair in Plugin.Config)
                 pair.Value.BoxedValue = pair.Value.DefaultValue;
             StatsManager.instance?.RunStartStats();
