@@ -1,4 +1,4 @@
-// Stand-in for Photon PUN 2 / Realtime / ExitGames: an offline, singleplayer room.
+// Stand-in for Photon PUN 2 / Realtime / ExitGames: the offline room and online rooms with other players.
 // Declarations (kind, base type, nested enums); the members are in the other files of this folder.
 
 namespace ExitGames.Client.Photon
