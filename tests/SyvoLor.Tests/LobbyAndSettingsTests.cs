@@ -59,7 +59,7 @@ namespace SyvoLor.Tests
         public void TheLobbyPickerDraftsARoleAndSavesItOnConfirm()
         {
             SynoRioPlugin.Settings.SavedRole.Value = "Engineer";
-            host.StartLevel("Lobby");
+            host.StartLevel("Lobby Menu");
             RectTransform lobby = MenuAPI.OpenLobbyMenu();
             host.Tick();
             REPOLabel label = lobby.GetComponentsInChildren<REPOLabel>().First();
@@ -74,7 +74,7 @@ namespace SyvoLor.Tests
             Assert.Equal("Runner", SynoRioPlugin.Settings.SavedRole.Value);
             Assert.Empty(host.Errors);
         }
-    
+
         [Fact]
         public void EachLobbyRowShowsThePlayersPublishedRole()
         {
@@ -100,7 +100,7 @@ namespace SyvoLor.Tests
             Assert.Equal("—", RoleShownBeside(strangerRow));
             Assert.Empty(host.Errors);
         }
-    
+
         [Fact]
         public void ARevivedPlayerGetsTheRoleAnewOnlyWhenTheLobbySaysSo()
         {
@@ -120,7 +120,7 @@ namespace SyvoLor.Tests
             // The Tank's health is taken back before the Scout's stats are given.
             Assert.Equal(100, host.Player.playerHealth.maxHealth);
         }
-    
+
         [Fact]
         public void AClientPlaysByTheHostsLobbyRulesAndRejectsABadSnapshot()
         {
@@ -159,7 +159,7 @@ namespace SyvoLor.Tests
             Assert.Equal(150f, RoleTuning.MageHealthPercent.Value);
             Assert.Empty(host.Errors);
         }
-    
+
         [Fact]
         public void ALateJoinerChoosesBeforeGettingARoleAndEscKeepsTheSavedChoice()
         {
@@ -187,7 +187,7 @@ namespace SyvoLor.Tests
             Assert.Equal(RoleId.Tank, Sender.manager.LocalRole);
             Assert.Empty(host.Errors);
         }
-    
+
         private static SentMessage[] SentTo(Player player, string method) => PhotonNetwork.Sent
             .Where(message => message.MethodName == method && message.TargetActors.SequenceEqual(new[] { player.ActorNumber })).ToArray();
 
@@ -242,7 +242,7 @@ namespace SyvoLor.Tests
             Assert.True(RoleGameplayRelay.HasAssignedRole(host.Player, RoleId.Tank));
             Assert.Empty(host.Errors);
         }
-    
+
         // The game's settings menu, then the plug-in's page through its button.
         private REPOPopupPage OpenSettingsPage()
         {
@@ -303,7 +303,7 @@ namespace SyvoLor.Tests
             Assert.StartsWith("<b>Бастион</b>", SynoRioPlugin.GUIinstance.text);
             Assert.Empty(host.Errors);
         }
-    
+
         [Fact]
         public void TheLanguageSwitchTurnsLabelsRoleTextUpgradesAndKeyNamesToEnglish()
         {
@@ -329,7 +329,7 @@ namespace SyvoLor.Tests
             Assert.Equal(UpgradePresentation.Names("SyvoLorTankArmor").Item1, armor.itemName);
             Assert.Empty(host.Errors);
         }
-    
+
         [Fact]
         public void TheREPOConfigPageLeavesOutHiddenEntriesAndIsTranslated()
         {
@@ -350,7 +350,7 @@ namespace SyvoLor.Tests
             Assert.Contains("Enable Tank", page.GetComponentsInChildren<TMP_Text>().Select(text => text.text));
             Assert.Empty(host.Errors);
         }
-    
+
         [Fact]
         public void CustomRoleTextFillsItsPlaceholdersAndDefaultsFollowTheLanguage()
         {
@@ -373,7 +373,7 @@ namespace SyvoLor.Tests
             Assert.StartsWith("<b>Жница</b>", SynoRioPlugin.GUIinstance.text);
             Assert.Contains("Души в радиусе 12.5 м.", SynoRioPlugin.GUIinstance.text);
         }
-    
+
         // A config file as an older version of the plug-in left it.
         private static ConfigFile OldConfig(string path, string text)
         {
