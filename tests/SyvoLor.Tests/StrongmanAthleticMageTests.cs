@@ -90,6 +90,17 @@ namespace SyvoLor.Tests
             return enemy;
         }
 
+        // Another player, standing at the position.
+        private PlayerAvatar Ally(Vector3 position, string steamID)
+        {
+            var body = new GameObject("Ally " + steamID) { layer = LayerMask.NameToLayer("Player") };
+            body.transform.position = position;
+            PlayerAvatar ally = body.AddComponent<PlayerAvatar>();
+            ally.steamID = steamID;
+            host.Tick();
+            return ally;
+        }
+
         // A melee weapon whose hitbox deals 10 damage to enemies.
         private static ItemMelee Hammer()
         {
@@ -139,11 +150,15 @@ namespace SyvoLor.Tests
         public void InspirationGivesNearbyPlayersStrengthForItsDuration()
         {
             StartAs("Strongman");
+            PlayerAvatar near = Ally(new Vector3(6f, 0f, 0f), "76561190000000002");
+            PlayerAvatar far = Ally(new Vector3(12f, 0f, 0f), "76561190000000003");
             PhysGrabObject crate = Grab(Loose("Crate"));
             Assert.True(host.Player.physGrabber.grabbed);
             float before = crate.GrabTorqueGet();
             host.Press(KeyCode.C);
             Assert.True(RoleGameplayRelay.IsInspired(host.Player));
+            Assert.True(RoleGameplayRelay.IsInspired(near));
+            Assert.False(RoleGameplayRelay.IsInspired(far));
             Assert.True(Played("strongman-inspiration"));
             // Ten levels of 0.2 strength each, read wherever the game reads grab strength.
             Assert.Equal(before + 2f * 2f, crate.GrabTorqueGet(), 3);
@@ -446,10 +461,15 @@ namespace SyvoLor.Tests
         public void HoldingTheHealKeyHealsNearbyPlayersForMana()
         {
             StartAs("Mage");
-            host.Player.playerHealth.Hurt(30, false, -1, false);
+            PlayerAvatar near = Ally(new Vector3(2f, 0f, 0f), "76561190000000002");
+            PlayerAvatar far = Ally(new Vector3(4f, 0f, 0f), "76561190000000003");
+            foreach (PlayerAvatar player in new[] { host.Player, near, far })
+                player.playerHealth.Hurt(30, false, -1, false);
             host.Hold(KeyCode.H, 30);
-            // Pulses every 0.4 s: at the start and after 24 frames.
+            // Pulses every 0.4 s: at the start and after 24 frames, for everyone within 3 m.
             Assert.Equal(70 + 2 * 4, host.Player.playerHealth.health);
+            Assert.Equal(70 + 2 * 4, near.playerHealth.health);
+            Assert.Equal(70, far.playerHealth.health);
             Assert.Equal(8 - 2, guiManager.aviableMana);
         }
 
