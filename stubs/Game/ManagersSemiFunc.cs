@@ -127,10 +127,13 @@ public partial class SemiFunc
 
     public static bool InputHold(InputKey key) => InputManager.instance != null && InputManager.instance.KeyHold(key);
 
+    // The movement axes, read from the key bindings themselves rather than through InputHold.
     public static Vector2 InputMovement()
     {
-        float x = (InputHold(InputKey.Right) ? 1f : 0f) - (InputHold(InputKey.Left) ? 1f : 0f);
-        float y = (InputHold(InputKey.Forward) ? 1f : 0f) - (InputHold(InputKey.Backward) ? 1f : 0f);
+        InputManager input = InputManager.instance;
+        if (input == null) return Vector2.zero;
+        float x = (input.KeyHold(InputKey.Right) ? 1f : 0f) - (input.KeyHold(InputKey.Left) ? 1f : 0f);
+        float y = (input.KeyHold(InputKey.Forward) ? 1f : 0f) - (input.KeyHold(InputKey.Backward) ? 1f : 0f);
         return new Vector2(x, y);
     }
 
