@@ -1,0 +1,393 @@
+using System.Linq;
+using Photon.Pun;
+using SynoRio;
+using SynoRio.Roles;
+using SynoRio.Roles.Patches;
+using SyvoLor.Example;
+using UnityEngine;
+using Xunit;
+
+namespace SyvoLor.Tests
+{
+    [Collection("game")]
+    public class MagnetTests
+    {
+        // The eyes are 0.7 above the middle of the player's body; loot is placed at their height.
+        private const float Eye = 0.7f;
+
+        private readonly GameHost host;
+        private RoleGameplayRelay relay;
+
+        public MagnetTests(GameFixture fixture)
+        {
+            host = fixture.Host;
+        }
+
+        private void Start(string role = "Magnet")
+        {
+            SynoRioPlugin.Settings.EnableMagnet.Value = true;
+            SynoRioPlugin.Settings.SavedRole.Value = role;
+            host.StartLevel();
+            // As in the game, the camera and the vision point sit at head height.
+            var head = new GameObject("Head");
+            head.transform.SetParent(host.Player.transform, false);
+            head.transform.localPosition = new Vector3(0f, Eye, 0f);
+            host.Player.localCamera = head.AddComponent<PlayerLocalCamera>();
+            host.Player.PlayerVisionTarget.VisionTransform = head.transform;
+            relay = host.Player.GetComponent<RoleGameplayRelay>();
+        }
+
+        private static Vector3 Ahead(float distance, float side = 0f) => new Vector3(side, Eye, distance);
+
+        private static PhysGrabObject Loot(Vector3 at, float size = 0.4f)
+        {
+            var loot = new GameObject("Loot") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+            loot.transform.position = at;
+            loot.AddComponent<Rigidbody>();
+            loot.AddComponent<PhotonView>();
+            loot.AddComponent<BoxCollider>().size = Vector3.one * size;
+            loot.AddComponent<PhysGrabObjectImpactDetector>();
+            loot.AddComponent<Motion>();
+            return loot.AddComponent<PhysGrabObject>();
+        }
+
+        private static PhysGrabObject Valuable(Vector3 at, ValuableVolume.Type volume, float size = 0.4f)
+        {
+            PhysGrabObject item = Loot(at, size);
+            item.gameObject.AddComponent<ValuableObject>().volumeType = volume;
+            return item;
+        }
+
+        private static EnemyHealth Enemy(Vector3 at, int health = 100)
+        {
+            var enemy = new GameObject("Enemy") { layer = LayerMask.NameToLayer("Enemy") };
+            enemy.transform.position = at;
+            enemy.AddComponent<BoxCollider>();
+            var hurt = enemy.AddComponent<EnemyHealth>();
+            hurt.health = hurt.healthCurrent = health;
+            enemy.AddComponent<Enemy>();
+            return hurt;
+        }
+
+        private static void Floor()
+        {
+            var floor = new GameObject("Floor");
+            floor.transform.position = new Vector3(0f, -1.5f, 0f);
+            floor.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
+        }
+
+        // The engine's physics step for a test object, which the engine stand-in leaves out:
+        // gravity and velocity move a free body.
+        private sealed class Motion : MonoBehaviour
+        {
+            private void FixedUpdate()
+            {
+                var body = GetComponent<Rigidbody>();
+                if (body.isKinematic) return;
+                if (body.useGravity) body.velocity += Physics.gravity * Time.fixedDeltaTime;
+                transform.position += body.velocity * Time.fixedDeltaTime;
+            }
+        }
+
+        private MagnetSlotEntry? Slot(MagnetSlotKind kind) =>
+            relay.MagnetSlotSnapshot.Where(entry => entry.Slot == kind).Cast<MagnetSlotEntry?>().FirstOrDefault();
+
+        private bool Holds(MagnetSlotKind kind, PhysGrabObject item) => Slot(kind)?.ViewId == item.GetInstanceID();
+
+        // C pressed at the loot in sight; it flies to the Magnet and is stored.
+        private void Pull()
+        {
+            host.Tick();
+            host.Press(KeyCode.C);
+            host.Tick(150);
+        }
+
+        [Fact]
+        public void TheMagnetsStatsHoldInALevel()
+        {
+            Start();
+            Assert.Equal(RoleId.Magnet, Sender.manager.LocalRole);
+            Assert.Equal(4f * 0.95f, host.Controller.SprintSpeed, 3);
+            Assert.Equal(40f * 1.2f, host.Controller.EnergyStart, 3);
+            Assert.Equal(4f * 1.3f, host.Player.physGrabber.grabRange, 3);
+            // Stamina comes back a fifth faster: 8 a second becomes 9.6.
+            host.Controller.EnergyCurrent = 10f;
+            host.Tick(60);
+            Assert.InRange(host.Controller.EnergyCurrent, 19.3f, 19.9f);
+        }
+
+        [Fact]
+        public void AHeldObjectSpinsDownInTheMagnetsGrip()
+        {
+            Start();
+            PhysGrabObject item = Valuable(Ahead(2f), ValuableVolume.Type.Small);
+            host.Tick();
+            HostLoop.SetKey(KeyCode.Mouse0, true);
+            host.Tick(3);
+            Assert.Same(item, host.Player.physGrabber.grabbedPhysGrabObject);
+            item.rb.angularVelocity = Vector3.up;
+            host.Tick(6);
+            Assert.InRange(item.rb.angularVelocity.y, 0.3f, 0.8f);
+        }
+
+        [Fact]
+        public void CPullsAnAimedValuableIntoATopSlot()
+        {
+            Start();
+            PhysGrabObject item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            Assert.True(Holds(MagnetSlotKind.Center, item));
+            // A stored item rides above the head, out of the physics.
+            Assert.True(item.rb.isKinematic);
+            Assert.InRange(item.transform.position.y, Eye + 0.4f, Eye + 0.7f);
+            Assert.InRange(item.transform.position.z, -0.2f, 0.2f);
+            Assert.Empty(host.Errors);
+        }
+
+        [Fact]
+        public void FBringsTheEarliestTopItemToTheFront()
+        {
+            Start();
+            PhysGrabObject first = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            PhysGrabObject second = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            host.Press(KeyCode.F);
+            host.Tick(120);
+            Assert.True(Holds(MagnetSlotKind.Front, first));
+            Assert.True(Holds(MagnetSlotKind.Left, second));
+            Assert.False(first.rb.isKinematic);
+            Assert.InRange(first.transform.position.z, 1.4f, 2.1f);
+        }
+
+        [Fact]
+        public void CAtACartLowersTheFrontItemIntoItsBasket()
+        {
+            Start();
+            PhysGrabObject item = Valuable(Ahead(5f), ValuableVolume.Type.Big);
+            Pull();
+            Assert.True(Holds(MagnetSlotKind.Front, item));
+            var cart = new GameObject("Cart") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+            cart.transform.position = new Vector3(0f, 0f, 3f);
+            cart.AddComponent<Rigidbody>();
+            cart.AddComponent<BoxCollider>().size = new Vector3(1.4f, 0.4f, 1.4f);
+            cart.AddComponent<PhysGrabCart>();
+            var basket = new GameObject("In Cart");
+            basket.transform.SetParent(cart.transform, false);
+            basket.transform.localPosition = new Vector3(0f, 0.6f, 0f);
+            var box = basket.AddComponent<BoxCollider>();
+            box.size = new Vector3(1.3f, 0.6f, 1.3f);
+            box.isTrigger = true;
+            host.Tick();
+
+            host.Press(KeyCode.C);
+            Assert.Null(Slot(MagnetSlotKind.Front));
+            for (int frame = 0; frame < 300 && relay.MagnetPullActive; frame++) host.Tick();
+            // The pull lets go once the item has come down into the basket.
+            Assert.False(relay.MagnetPullActive);
+            Assert.True(box.bounds.Contains(item.transform.position));
+        }
+
+        [Fact]
+        public void XCompressesTheEarliestStoredValuableIntoABall()
+        {
+            Start();
+            PhysGrabObject item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            float stamina = host.Controller.EnergyCurrent;
+            host.Press(KeyCode.X);
+            Assert.Equal(MagnetBallKind.Small, Slot(MagnetSlotKind.Center)?.Ball);
+            // Ten stamina, less what came back over the key's two frames.
+            Assert.InRange(host.Controller.EnergyCurrent, stamina - 10f, stamina - 9.5f);
+            Assert.True(item.dead);
+        }
+
+        [Fact]
+        public void EChargesAndFiresTheEarliestBallAtWhatIsAimedAt()
+        {
+            Start();
+            EnemyHealth enemy = Enemy(Ahead(10f));
+            Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            host.Press(KeyCode.X);
+            host.Tick(120);
+            host.Press(KeyCode.E);
+            Assert.True(relay.MagnetCharging);
+            Assert.Equal(48f - 10f, host.Controller.EnergyCurrent, 0);
+            host.Tick(40);
+            Assert.Empty(relay.MagnetSlotSnapshot);
+            Assert.Equal(100 - 50, enemy.healthCurrent);
+        }
+
+        [Fact]
+        public void XTurnsALargeFrontObjectIntoAHoverboardThatCarriesItsRider()
+        {
+            Start();
+            Floor();
+            PhysGrabObject item = Valuable(Ahead(5f), ValuableVolume.Type.Big);
+            item.GetComponent<BoxCollider>().size = new Vector3(0.6f, 0.3f, 1.2f);
+            Pull();
+            host.Press(KeyCode.X);
+            MagnetHoverboard board = Object.FindObjectsOfType<MagnetHoverboard>().Single();
+            Assert.True(item.dead);
+            Assert.Empty(relay.MagnetSlotSnapshot);
+
+            // Once built and settled, a click on its handle mounts it.
+            host.Tick(240);
+            host.Controller.transform.position = new Vector3(1f, 0f, 2.7f);
+            host.Tick();
+            Transform head = host.Player.localCamera.transform;
+            head.rotation = Quaternion.LookRotation(board.Grip.bounds.center - head.position);
+            host.Hold(KeyCode.Mouse0, 2);
+            Assert.True(MagnetHoverboard.LocalRiding);
+
+            head.localRotation = Quaternion.identity;
+            float stamina = host.Controller.EnergyCurrent;
+            Vector3 start = board.transform.position;
+            host.Hold(KeyCode.W, 60);
+            Assert.True(board.transform.position.z - start.z > 5f);
+            Assert.Equal(board.transform.position.z, host.Controller.transform.position.z, 1);
+            Assert.True(host.Controller.EnergyCurrent < stamina - 1f);
+        }
+
+        [Fact]
+        public void CPullsNothingWithoutStaminaOutOfSightOrForAnotherRole()
+        {
+            Start();
+            PhysGrabObject item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            host.Tick();
+            // A pull first reserves 0.4 s of its cost, 1.6 stamina.
+            host.Controller.EnergyCurrent = 1f;
+            host.Press(KeyCode.C);
+            Assert.False(relay.MagnetPullActive);
+            // Far off the line of sight, out of the pull's cone.
+            host.Controller.EnergyCurrent = host.Controller.EnergyStart;
+            item.transform.position = Ahead(3f, 3f);
+            host.Press(KeyCode.C);
+            Assert.False(relay.MagnetPullActive);
+
+            Start("Tank");
+            item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            Assert.Empty(relay.MagnetSlotSnapshot);
+            Assert.InRange(item.transform.position.z, 3.9f, 4.1f);
+        }
+
+        [Fact]
+        public void PricelessJunkInATopSlotIsCompressedWithoutX()
+        {
+            Start();
+            PhysGrabObject junk = Loot(Ahead(4f));
+            junk.gameObject.AddComponent<NotValuableObject>();
+            Pull();
+            Assert.Equal(MagnetBallKind.Small, Slot(MagnetSlotKind.Center)?.Ball);
+            Assert.True(junk.dead);
+        }
+
+        [Fact]
+        public void XNeedsTenStaminaAndAStoredValuable()
+        {
+            Start();
+            host.Press(KeyCode.X);
+            Assert.Empty(relay.MagnetSlotSnapshot);
+            PhysGrabObject item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            host.Controller.EnergyCurrent = 9f;
+            host.Press(KeyCode.X);
+            Assert.True(Holds(MagnetSlotKind.Center, item));
+            Assert.False(item.dead);
+        }
+
+        [Fact]
+        public void AMediumItemBecomesALargeBallThatExplodesWhereItHits()
+        {
+            Start();
+            EnemyHealth aimed = Enemy(Ahead(10f), 300);
+            EnemyHealth near = Enemy(Ahead(11f, 1.5f), 300);
+            EnemyHealth far = Enemy(Ahead(16f, 4f), 300);
+            Valuable(Ahead(4f), ValuableVolume.Type.Medium);
+            Pull();
+            host.Press(KeyCode.X);
+            Assert.Equal(MagnetBallKind.Large, Slot(MagnetSlotKind.Center)?.Ball);
+            host.Tick(120);
+            host.Press(KeyCode.E);
+            // A large ball costs 20.
+            Assert.Equal(48f - 20f, host.Controller.EnergyCurrent, 0);
+            host.Tick(40);
+            Assert.Equal(300 - 100 - 50, aimed.healthCurrent);
+            Assert.Equal(300 - 50, near.healthCurrent);
+            Assert.Equal(300, far.healthCurrent);
+        }
+
+        [Fact]
+        public void MagnetPowerStrengthensTheShotAndEfficiencyCheapensIt()
+        {
+            Start();
+            Upgrader.SetStat(2, GameHost.SteamID, RoleUpgradeProgression.StatKey("SyvoLorMagnetPower"));
+            Upgrader.SetStat(2, GameHost.SteamID, RoleUpgradeProgression.StatKey("SyvoLorMagnetEfficiency"));
+            EnemyHealth enemy = Enemy(Ahead(10f));
+            Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            host.Press(KeyCode.X);
+            host.Tick(120);
+            host.Press(KeyCode.E);
+            Assert.Equal(48f - 10f * 0.9f, host.Controller.EnergyCurrent, 0);
+            host.Tick(40);
+            Assert.Equal(100 - 60, enemy.healthCurrent);
+        }
+
+        [Fact]
+        public void AFrontItemHoldsStaminaBackAndFallsWhenItRunsOut()
+        {
+            Start();
+            PhysGrabObject item = Valuable(Ahead(5f), ValuableVolume.Type.Big);
+            Pull();
+            Assert.True(Holds(MagnetSlotKind.Front, item));
+            // Holding costs 4 a second, and nothing comes back meanwhile.
+            host.Controller.EnergyCurrent = 3f;
+            host.Tick(30);
+            Assert.InRange(host.Controller.EnergyCurrent, 0.9f, 1.1f);
+            host.Tick(30);
+            Assert.Null(Slot(MagnetSlotKind.Front));
+            host.Tick(30);
+            Assert.True(item.transform.position.y < Eye - 0.5f);
+        }
+
+        [Fact]
+        public void GrabbingAStoredItemTakesItOutOfItsSlot()
+        {
+            Start();
+            PhysGrabObject item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            Transform head = host.Player.localCamera.transform;
+            head.rotation = Quaternion.LookRotation(item.transform.position - head.position);
+            host.Hold(KeyCode.Mouse0, 3);
+            Assert.Empty(relay.MagnetSlotSnapshot);
+            Assert.False(item.rb.isKinematic);
+        }
+
+        [Fact]
+        public void TheLootRulesSizeAnItemFromWhatItCarries()
+        {
+            Start();
+            Assert.Equal(MagnetItemSize.Small, MagnetTargeting.Size(Valuable(Ahead(3f), ValuableVolume.Type.Tiny)));
+            Assert.Equal(MagnetItemSize.Medium, MagnetTargeting.Size(Valuable(Ahead(3f), ValuableVolume.Type.Medium)));
+            Assert.Equal(MagnetItemSize.Large, MagnetTargeting.Size(Valuable(Ahead(3f), ValuableVolume.Type.Wide)));
+            // Junk is small whatever its bulk; shop gear goes by its item's volume.
+            PhysGrabObject junk = Loot(Ahead(3f), 1.5f);
+            junk.gameObject.AddComponent<NotValuableObject>();
+            Assert.Equal(MagnetItemSize.Small, MagnetTargeting.Size(junk));
+            PhysGrabObject gear = Loot(Ahead(3f));
+            var item = ScriptableObject.CreateInstance<Item>();
+            item.itemVolume = SemiFunc.itemVolume.medium;
+            gear.gameObject.AddComponent<ItemAttributes>().item = item;
+            Assert.Equal(MagnetItemSize.Medium, MagnetTargeting.Size(gear));
+            item.itemVolume = SemiFunc.itemVolume.power_crystal;
+            Assert.Equal(MagnetItemSize.Small, MagnetTargeting.Size(gear));
+            // A cosmetic is always large, even when it is valuable.
+            PhysGrabObject cosmetic = Valuable(Ahead(3f), ValuableVolume.Type.Small);
+            cosmetic.gameObject.AddComponent<CosmeticWorldObject>();
+            Assert.Equal(MagnetItemSize.Large, MagnetTargeting.Size(cosmetic));
+        }
+    }
+}
