@@ -274,6 +274,25 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void AValuableInFlightJoinsTheHaulOnlyOnceItArrives()
+        {
+            Start();
+            PhysGrabObject item = Loot(Ahead(4f));
+            var room = item.gameObject.AddComponent<RoomVolumeCheck>();
+            item.gameObject.AddComponent<ValuableObject>();
+            host.Tick();
+            host.Press(KeyCode.C);
+            // It passes through the extraction point on its way.
+            room.inExtractionPoint = true;
+            host.Tick(10);
+            Assert.True(relay.MagnetPullActive);
+            Assert.DoesNotContain(item.gameObject, RoundDirector.instance.dollarHaulList);
+            host.Tick(150);
+            Assert.True(Holds(MagnetSlotKind.Center, item));
+            Assert.Contains(item.gameObject, RoundDirector.instance.dollarHaulList);
+        }
+
+        [Fact]
         public void PricelessJunkInATopSlotIsCompressedWithoutX()
         {
             Start();
