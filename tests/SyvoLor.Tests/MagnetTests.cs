@@ -51,9 +51,9 @@ namespace SyvoLor.Tests
             return loot.AddComponent<PhysGrabObject>();
         }
 
-        private static PhysGrabObject Valuable(Vector3 at, ValuableVolume.Type volume, float size = 0.4f)
+        private static PhysGrabObject Valuable(Vector3 at, ValuableVolume.Type volume)
         {
-            PhysGrabObject item = Loot(at, size);
+            PhysGrabObject item = Loot(at);
             item.gameObject.AddComponent<ValuableObject>().volumeType = volume;
             return item;
         }
@@ -186,6 +186,27 @@ namespace SyvoLor.Tests
             // The pull lets go once the item has come down into the basket.
             Assert.False(relay.MagnetPullActive);
             Assert.True(box.bounds.Contains(item.transform.position));
+        }
+
+        [Fact]
+        public void CHeldAtATeammateHandsThemThePulledItem()
+        {
+            Start();
+            var mate = new GameObject("Teammate") { layer = LayerMask.NameToLayer("Player") };
+            mate.transform.position = new Vector3(0f, 0f, 7f);
+            mate.transform.rotation = Quaternion.LookRotation(Vector3.back);
+            mate.AddComponent<CapsuleCollider>();
+            mate.AddComponent<PlayerAvatar>();
+            PhysGrabObject item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            host.Tick();
+            // C is let go while the teammate is in sight behind the item.
+            host.Hold(KeyCode.C, 5);
+            host.Tick(120);
+            // It waits in front of the teammate's eyes for them to take it.
+            Assert.True(relay.MagnetPullActive);
+            Assert.Empty(relay.MagnetSlotSnapshot);
+            Assert.InRange(item.transform.position.z, 5.2f, 5.7f);
+            Assert.InRange(item.transform.position.y, -0.1f, 0.1f);
         }
 
         [Fact]
