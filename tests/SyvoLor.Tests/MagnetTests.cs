@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using Photon.Pun;
+using Photon.Realtime;
 using SynoRio;
 using SynoRio.Roles;
 using SynoRio.Roles.Patches;
@@ -249,7 +251,7 @@ namespace SyvoLor.Tests
             item.GetComponent<BoxCollider>().size = new Vector3(0.6f, 0.3f, 1.2f);
             Pull();
             host.Press(KeyCode.X);
-            MagnetHoverboard board = Object.FindObjectsOfType<MagnetHoverboard>().Single();
+            MagnetHoverboard board = UnityEngine.Object.FindObjectsOfType<MagnetHoverboard>().Single();
             Assert.True(item.dead);
             Assert.Empty(relay.MagnetSlotSnapshot);
 
@@ -404,6 +406,45 @@ namespace SyvoLor.Tests
             host.Hold(KeyCode.Mouse0, 3);
             Assert.Empty(relay.MagnetSlotSnapshot);
             Assert.False(item.rb.isKinematic);
+        }
+
+        [Fact]
+        public void BallKindsReachTheOtherPlayersTwoBitsASlot()
+        {
+            Start();
+            // The level goes on in an online room this client made, with a friend in it.
+            PhotonNetwork.OfflineMode = false;
+            PhotonNetwork.JoinOrCreateRoom(Guid.NewGuid().ToString("N"));
+            Player friend = PhotonNetwork.CurrentRoom.AddRemotePlayer();
+            object[] Slots() => PhotonNetwork.Sent.Last(message => message.MethodName == "DortedorMagnetSlotsRPC"
+                && message.TargetActors.Contains(friend.ActorNumber)).Parameters;
+
+            // A large ball fills the top on its own; it is fired away.
+            Valuable(Ahead(4f), ValuableVolume.Type.Medium);
+            Pull();
+            host.Press(KeyCode.X);
+            Assert.Equal((int)MagnetBallKind.Large, Slots()[13]);
+            host.Tick(120);
+            host.Press(KeyCode.E);
+            host.Tick(40);
+            // Small balls at the centre and the left, an item at the right.
+            for (int i = 0; i < 3; i++)
+            {
+                Valuable(Ahead(4f), ValuableVolume.Type.Small);
+                Pull();
+            }
+            host.Press(KeyCode.X);
+            host.Press(KeyCode.X);
+            object[] sent = Slots();
+            Assert.Equal((int)MagnetBallKind.Small | (int)MagnetBallKind.Small << 2, sent[13]);
+
+            // The friend takes over as host and sends the same slots back; they unpack slot by slot.
+            PhotonNetwork.SetMasterClient(friend);
+            Assert.Empty(relay.MagnetSlotSnapshot);
+            host.Player.photonView.ReceiveRpc(friend, "DortedorMagnetSlotsRPC", sent);
+            Assert.Equal(new[] { MagnetBallKind.Small, MagnetBallKind.Small, MagnetBallKind.None },
+                relay.MagnetSlotSnapshot.Select(entry => entry.Ball));
+            Assert.Equal(sent[3], Slot(MagnetSlotKind.Right)?.ViewId);
         }
 
         [Fact]
