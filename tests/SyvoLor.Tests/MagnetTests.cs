@@ -96,6 +96,14 @@ namespace SyvoLor.Tests
 
         private bool Holds(MagnetSlotKind kind, PhysGrabObject item) => Slot(kind)?.ViewId == item.GetInstanceID();
 
+        // The level goes on in an online room this client made, with a friend in it.
+        private static Player GoOnline()
+        {
+            PhotonNetwork.OfflineMode = false;
+            PhotonNetwork.JoinOrCreateRoom(Guid.NewGuid().ToString("N"));
+            return PhotonNetwork.CurrentRoom.AddRemotePlayer();
+        }
+
         // C pressed at the loot in sight; it flies to the Magnet and is stored.
         private void Pull()
         {
@@ -274,6 +282,21 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void OnlineTheHoverboardIsARoomObjectFromItsNetworkPrefab()
+        {
+            Start();
+            Floor();
+            GoOnline();
+            PhysGrabObject item = Valuable(Ahead(5f), ValuableVolume.Type.Big);
+            Pull();
+            host.Press(KeyCode.X);
+            PhotonView view = UnityEngine.Object.FindObjectsOfType<MagnetHoverboard>().Single().photonView;
+            Assert.True(view.IsRoomView);
+            Assert.IsType<double>(view.InstantiationData.Single());
+            Assert.True(item.dead);
+        }
+
+        [Fact]
         public void CPullsNothingWithoutStaminaOutOfSightOrForAnotherRole()
         {
             Start();
@@ -412,10 +435,7 @@ namespace SyvoLor.Tests
         public void BallKindsReachTheOtherPlayersTwoBitsASlot()
         {
             Start();
-            // The level goes on in an online room this client made, with a friend in it.
-            PhotonNetwork.OfflineMode = false;
-            PhotonNetwork.JoinOrCreateRoom(Guid.NewGuid().ToString("N"));
-            Player friend = PhotonNetwork.CurrentRoom.AddRemotePlayer();
+            Player friend = GoOnline();
             object[] Slots() => PhotonNetwork.Sent.Last(message => message.MethodName == "DortedorMagnetSlotsRPC"
                 && message.TargetActors.Contains(friend.ActorNumber)).Parameters;
 
