@@ -74,6 +74,7 @@ public partial class PlayerAvatar
             GameObject head = new GameObject("Death Head");
             head.transform.SetParent(transform, false);
             head.AddComponent<PhotonView>();
+            head.AddComponent<SphereCollider>();
             head.AddComponent<Rigidbody>();
             head.AddComponent<PhysGrabObject>();
             playerDeathHead = head.AddComponent<PlayerDeathHead>();
