@@ -117,6 +117,7 @@ namespace SyvoLor.Example
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
             new GameObject("Game Director").AddComponent<GameDirector>().currentState = GameDirector.gameState.Main;
             new GameObject("Round Director").AddComponent<RoundDirector>();
+            new GameObject("Enemy Director").AddComponent<EnemyDirector>();
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             var hud = new GameObject("HUD Canvas", typeof(RectTransform));
@@ -125,6 +126,11 @@ namespace SyvoLor.Example
             var energy = new GameObject("Energy", typeof(RectTransform));
             energy.transform.SetParent(hud.transform, false);
             energy.AddComponent<EnergyUI>();
+            new GameObject("Inventory").AddComponent<Inventory>().transform.SetParent(hud.transform, false);
+            var map = new GameObject("Map").AddComponent<Map>();
+            map.OverLayerParent = new GameObject("Over Layer").transform;
+            map.OverLayerParent.SetParent(map.transform, false);
+            new GameObject("Map Tool").AddComponent<MapToolController>();
 
             var controller = new GameObject("Player Controller");
             controller.AddComponent<CapsuleCollider>();
