@@ -1,4 +1,6 @@
+using Photon.Pun;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace SyvoLor.Example
 {
@@ -22,6 +24,41 @@ namespace SyvoLor.Example
             parts.bridge = bridge.GetComponent<MeshRenderer>();
             parts.colliderPivot = pivot.transform;
             AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
+            RegisterReaper();
+        }
+
+        // The Reaper summons the game's gnome enemy and swaps its head for a pumpkin.
+        private static void RegisterReaper()
+        {
+            GameObject gnome = Prefab("enemies/enemy - gnome");
+            gnome.AddComponent<PhotonView>();
+            var enemy = Child(gnome, "Enemy");
+            enemy.AddComponent<NavMeshAgent>();
+            enemy.AddComponent<EnemyNavMeshAgent>();
+            enemy.AddComponent<EnemyHealth>();
+            enemy.AddComponent<EnemyJump>();
+            enemy.AddComponent<EnemyStateStunned>();
+            enemy.AddComponent<Enemy>();
+            enemy.AddComponent<EnemyGnome>();
+            var body = Child(enemy, "Rigidbody");
+            body.AddComponent<BoxCollider>();
+            body.AddComponent<Rigidbody>();
+            body.AddComponent<PhysGrabObject>();
+            body.AddComponent<EnemyRigidbody>().followTarget = enemy.transform;
+            var visuals = Child(enemy, "Visuals");
+            visuals.AddComponent<Animator>();
+            visuals.AddComponent<EnemyGnomeAnim>();
+            var head = Child(visuals, "Head");
+            Child(head, "mesh_head");
+            Child(head, "Pumpkin").SetActive(false);
+            gnome.AddComponent<EnemyParent>();
+        }
+
+        private static GameObject Child(GameObject parent, string name)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
         }
 
         private static GameObject Prefab(string path)
