@@ -110,8 +110,10 @@ namespace SyvoLor.Tests
             Kill(1, 3f);
             Assert.Equal(1, Reaper.Souls);
             Assert.Equal(120, host.Player.playerHealth.health);
-            Assert.Equal(1, StatsManager.instance.dictionaryOfDictionaries["syvoLorReaperSouls"][GameHost.SteamID]);
             Assert.True(Played("reaper-soul"));
+
+            host.StartLevel();
+            Assert.Equal(1, Reaper.Souls);
         }
 
         [Fact]
@@ -266,8 +268,9 @@ namespace SyvoLor.Tests
             Play("Scout");
             Enemy(new Vector3(40f, 0f, 0f));
             host.Tick();
-            HostLoop.SetKey(KeyCode.Tab, true);
             host.Press(KeyCode.F);
+            HostLoop.SetKey(KeyCode.Tab, true);
+            host.Tick();
             Assert.Single(Map.Instance.OverLayerParent.GetComponentsInChildren<MapCustomEntity>());
 
             host.Tick(60 * 60);
