@@ -24,7 +24,30 @@ namespace SyvoLor.Example
             parts.bridge = bridge.GetComponent<MeshRenderer>();
             parts.colliderPivot = pivot.transform;
             AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
+            RegisterShop(stats);
+            RegisterGambler();
             RegisterReaper();
+        }
+
+        // The Gambler's money bag prize is the game's small surplus valuable.
+        private static void RegisterGambler()
+        {
+            GameObject bag = Prefab("Valuables/Surplus Valuable (Small)");
+            bag.layer = LayerMask.NameToLayer("PhysGrabObject");
+            bag.AddComponent<BoxCollider>();
+            bag.AddComponent<Photon.Pun.PhotonView>();
+            bag.AddComponent<Rigidbody>();
+            bag.AddComponent<PhysGrabObject>();
+            bag.AddComponent<PhysGrabObjectImpactDetector>();
+            bag.AddComponent<ValuableObject>();
+            bag.AddComponent<SurplusValuable>();
+            AssetManager.instance.surplusValuableSmall = bag;
+        }
+
+        // One of the game's own upgrades, sold in the shop beside the plug-in's role upgrades.
+        private static void RegisterShop(StatsManager stats)
+        {
+            AddItem(stats, "Item Upgrade Player Health", SemiFunc.itemType.item_upgrade, Prefab("Items/Item Upgrade Player Health"));
         }
 
         // The Reaper summons the game's gnome enemy and swaps its head for a pumpkin.

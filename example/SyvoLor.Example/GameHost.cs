@@ -23,6 +23,8 @@ namespace SyvoLor.Example
         public const string SteamID = "76561190000000001";
 
         public readonly List<string> Log = new List<string>();
+        /// <summary>What the plug-in logged while it loaded.</summary>
+        public IReadOnlyList<string> BootLog { get; private set; }
         public BaseUnityPlugin Plugin { get; private set; }
         public PlayerAvatar Player { get; private set; }
         public PlayerController Controller { get; private set; }
@@ -65,6 +67,7 @@ namespace SyvoLor.Example
             Object.DontDestroyOnLoad(manager);
             host.Plugin = (BaseUnityPlugin)manager.AddComponent(pluginType);
             host.Tick();
+            host.BootLog = host.Log.ToList();
             return host;
         }
 
@@ -116,10 +119,25 @@ namespace SyvoLor.Example
 
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
             new GameObject("Game Director").AddComponent<GameDirector>().currentState = GameDirector.gameState.Main;
-            new GameObject("Round Director").AddComponent<RoundDirector>();
+            var round = new GameObject("Round Director").AddComponent<RoundDirector>();
+            if (level == "Level")
+            {
+                // A level has its extraction points and the haul goal the round sets from them.
+                var point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
+                round.extractionPointList.Add(point.gameObject);
+                round.extractionPoints = round.extractionPointList.Count;
+                round.haulGoal = 3000 * round.extractionPoints;
+                // The truck, where the dead are brought back.
+                new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>();
+            }
             new GameObject("Enemy Director").AddComponent<EnemyDirector>();
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
+            // The map opens before the HUD draws, so the HUD sees it open in the same frame.
+            var map = new GameObject("Map").AddComponent<Map>();
+            map.OverLayerParent = new GameObject("Over Layer").transform;
+            map.OverLayerParent.SetParent(map.transform, false);
+            new GameObject("Map Tool").AddComponent<MapToolController>();
             var hud = new GameObject("HUD Canvas", typeof(RectTransform));
             hud.AddComponent<Canvas>();
             hud.AddComponent<HUD>();
@@ -127,12 +145,8 @@ namespace SyvoLor.Example
             energy.transform.SetParent(hud.transform, false);
             energy.AddComponent<EnergyUI>();
             new GameObject("Inventory").AddComponent<Inventory>().transform.SetParent(hud.transform, false);
-            var map = new GameObject("Map").AddComponent<Map>();
-            map.OverLayerParent = new GameObject("Over Layer").transform;
-            map.OverLayerParent.SetParent(map.transform, false);
-            new GameObject("Map Tool").AddComponent<MapToolController>();
 
-            var controller = new GameObject("Player Controller");
+            var controller = new GameObject("Player Controller") { layer = LayerMask.NameToLayer("Player") };
             controller.AddComponent<CapsuleCollider>();
             Controller = controller.AddComponent<PlayerController>();
             var avatar = new GameObject("Player Avatar");
