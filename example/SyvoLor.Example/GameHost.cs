@@ -113,6 +113,7 @@ namespace SyvoLor.Example
             {
                 "Shop" => run.levelShop,
                 "Lobby" => run.levelLobby,
+                "Lobby Menu" => run.levelLobbyMenu,
                 _ => run.levels[0],
             };
             SceneManager.LoadScene(level);
@@ -167,12 +168,21 @@ namespace SyvoLor.Example
         }
 
         /// <summary>
-        /// Back to the state after boot, for the next test: no level, every setting at its
-        /// default, a new run, no keys held, an empty log.
+        /// Back to the state after boot, for the next test: no level or menu page, the offline room,
+        /// every setting at its default, a new run, no keys held, an empty log.
         /// </summary>
         public void Reset()
         {
+            // A test that went online leaves its room for the offline one.
+            if (!PhotonNetwork.OfflineMode && StatsManager.instance != null)
+            {
+                PhotonNetwork.LeaveRoom();
+                PhotonNetwork.OfflineMode = true;
+            }
+            PhotonNetwork.Sent.Clear();
             SceneManager.LoadScene("Empty");
+            // The scene's menu pages are gone with it, so none is open.
+            if (MenuManager.instance != null) MenuManager.instance.currentMenuPage = null;
             foreach (var pair in Plugin.Config)
                 pair.Value.BoxedValue = pair.Value.DefaultValue;
             StatsManager.instance?.RunStartStats();
