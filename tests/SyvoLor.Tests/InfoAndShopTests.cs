@@ -341,8 +341,6 @@ namespace SyvoLor.Tests
             var info = new GameObject("Item Info", typeof(RectTransform));
             info.transform.SetParent(hud, false);
             info.AddComponent<ItemInfoUI>();
-            new GameObject("Map").AddComponent<Map>();
-            host.Player.gameObject.AddComponent<MapToolController>();
         }
 
         // An upgrade box placed in front of the player, as the level or the shop places items.
