@@ -1,4 +1,6 @@
+using Photon.Pun;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace SyvoLor.Example
 {
@@ -24,6 +26,7 @@ namespace SyvoLor.Example
             AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
             RegisterShop(stats);
             RegisterGambler();
+            RegisterReaper();
         }
 
         // The Gambler's money bag prize is the game's small surplus valuable.
@@ -45,6 +48,40 @@ namespace SyvoLor.Example
         private static void RegisterShop(StatsManager stats)
         {
             AddItem(stats, "Item Upgrade Player Health", SemiFunc.itemType.item_upgrade, Prefab("Items/Item Upgrade Player Health"));
+        }
+
+        // The Reaper summons the game's gnome enemy and swaps its head for a pumpkin.
+        private static void RegisterReaper()
+        {
+            GameObject gnome = Prefab("enemies/enemy - gnome");
+            gnome.AddComponent<PhotonView>();
+            var enemy = Child(gnome, "Enemy");
+            enemy.AddComponent<NavMeshAgent>();
+            enemy.AddComponent<EnemyNavMeshAgent>();
+            enemy.AddComponent<EnemyHealth>();
+            enemy.AddComponent<EnemyJump>();
+            enemy.AddComponent<EnemyStateStunned>();
+            enemy.AddComponent<Enemy>();
+            enemy.AddComponent<EnemyGnome>();
+            var body = Child(enemy, "Rigidbody");
+            body.AddComponent<BoxCollider>();
+            body.AddComponent<Rigidbody>();
+            body.AddComponent<PhysGrabObject>();
+            body.AddComponent<EnemyRigidbody>().followTarget = enemy.transform;
+            var visuals = Child(enemy, "Visuals");
+            visuals.AddComponent<Animator>();
+            visuals.AddComponent<EnemyGnomeAnim>();
+            var head = Child(visuals, "Head");
+            Child(head, "mesh_head");
+            Child(head, "Pumpkin").SetActive(false);
+            gnome.AddComponent<EnemyParent>();
+        }
+
+        private static GameObject Child(GameObject parent, string name)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
         }
 
         private static GameObject Prefab(string path)

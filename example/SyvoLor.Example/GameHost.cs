@@ -131,14 +131,21 @@ namespace SyvoLor.Example
                 // The truck, where the dead are brought back.
                 new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>();
             }
+            new GameObject("Enemy Director").AddComponent<EnemyDirector>();
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
+            // The map opens before the HUD draws, so the HUD sees it open in the same frame.
+            var map = new GameObject("Map").AddComponent<Map>();
+            map.OverLayerParent = new GameObject("Over Layer").transform;
+            map.OverLayerParent.SetParent(map.transform, false);
+            new GameObject("Map Tool").AddComponent<MapToolController>();
             var hud = new GameObject("HUD Canvas", typeof(RectTransform));
             hud.AddComponent<Canvas>();
             hud.AddComponent<HUD>();
             var energy = new GameObject("Energy", typeof(RectTransform));
             energy.transform.SetParent(hud.transform, false);
             energy.AddComponent<EnergyUI>();
+            new GameObject("Inventory").AddComponent<Inventory>().transform.SetParent(hud.transform, false);
 
             var controller = new GameObject("Player Controller") { layer = LayerMask.NameToLayer("Player") };
             controller.AddComponent<CapsuleCollider>();
