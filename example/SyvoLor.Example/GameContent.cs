@@ -1,4 +1,6 @@
+using Photon.Pun;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace SyvoLor.Example
 {
@@ -24,6 +26,7 @@ namespace SyvoLor.Example
             AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
             RegisterShop(stats);
             RegisterGambler();
+            RegisterReaper();
             RegisterMage();
         }
 
@@ -48,6 +51,40 @@ namespace SyvoLor.Example
             AddItem(stats, "Item Upgrade Player Health", SemiFunc.itemType.item_upgrade, Prefab("Items/Item Upgrade Player Health"));
         }
 
+        // The Reaper summons the game's gnome enemy and swaps its head for a pumpkin.
+        private static void RegisterReaper()
+        {
+            GameObject gnome = Prefab("enemies/enemy - gnome");
+            gnome.AddComponent<PhotonView>();
+            var enemy = Child(gnome, "Enemy");
+            enemy.AddComponent<NavMeshAgent>();
+            enemy.AddComponent<EnemyNavMeshAgent>();
+            enemy.AddComponent<EnemyHealth>();
+            enemy.AddComponent<EnemyJump>();
+            enemy.AddComponent<EnemyStateStunned>();
+            enemy.AddComponent<Enemy>();
+            enemy.AddComponent<EnemyGnome>();
+            var body = Child(enemy, "Rigidbody");
+            body.AddComponent<BoxCollider>();
+            body.AddComponent<Rigidbody>();
+            body.AddComponent<PhysGrabObject>();
+            body.AddComponent<EnemyRigidbody>().followTarget = enemy.transform;
+            var visuals = Child(enemy, "Visuals");
+            visuals.AddComponent<Animator>();
+            visuals.AddComponent<EnemyGnomeAnim>();
+            var head = Child(visuals, "Head");
+            Child(head, "mesh_head");
+            Child(head, "Pumpkin").SetActive(false);
+            gnome.AddComponent<EnemyParent>();
+        }
+
+        private static GameObject Child(GameObject parent, string name)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
         // The Mage's spells borrow the healing aura of the Tick enemy, the zero gravity staff's
         // effect, the shockwave gun's bullet and the wizard staff's laser.
         private static void RegisterMage()
@@ -55,21 +92,14 @@ namespace SyvoLor.Example
             Prefab("Enemies/Enemy - Tick Heal Aura").AddComponent<EnemyTickHealAura>();
 
             GameObject projectile = Prefab("Effects/Slow Projectile - Zero Gravity Staff");
-            var affect = new GameObject("Semi Affect Zero Gravity");
-            affect.transform.SetParent(projectile.transform, false);
+            GameObject affect = Child(projectile, "Semi Affect Zero Gravity");
             affect.AddComponent<SemiAffect>();
             projectile.AddComponent<SemiAreaOfEffect>().semiAffectPrefab = affect;
 
             GameObject gun = Prefab("Items/Item Gun Shockwave");
-            var bullet = new GameObject("Item Gun Shockwave Bullet");
-            bullet.transform.SetParent(gun.transform, false);
+            GameObject bullet = Child(gun, "Item Gun Shockwave Bullet");
             bullet.SetActive(false);
-            var blast = new GameObject("Hurt Collider") { layer = LayerMask.NameToLayer("Ignore Raycast") };
-            blast.transform.SetParent(bullet.transform, false);
-            var blastArea = blast.AddComponent<SphereCollider>();
-            blastArea.radius = 2f;
-            blastArea.isTrigger = true;
-            HurtCollider shockwave = blast.AddComponent<HurtCollider>();
+            HurtCollider shockwave = HurtArea(bullet, 2f);
             shockwave.enemyLogic = true;
             shockwave.enemyStun = true;
             shockwave.enemyStunTime = 2f;
@@ -80,19 +110,24 @@ namespace SyvoLor.Example
             gun.AddComponent<ItemGun>().bulletPrefab = bullet;
 
             GameObject staff = Prefab("Valuables/06 Tall/Valuable Wizard Dumgolfs Staff");
-            var laser = new GameObject("Semi Laser");
-            laser.transform.SetParent(staff.transform, false);
+            GameObject laser = Child(staff, "Semi Laser");
             laser.SetActive(false);
-            var beam = new GameObject("Hurt Collider") { layer = LayerMask.NameToLayer("Ignore Raycast") };
-            beam.transform.SetParent(laser.transform, false);
-            var beamEnd = beam.AddComponent<SphereCollider>();
-            beamEnd.radius = 0.5f;
-            beamEnd.isTrigger = true;
-            HurtCollider burn = beam.AddComponent<HurtCollider>();
+            HurtCollider burn = HurtArea(laser, 0.5f);
             burn.playerLogic = true;
             burn.enemyLogic = true;
             burn.physLogic = true;
             staff.AddComponent<ValuableWizardStaff>().semiLaser = laser.AddComponent<SemiLaser>();
+        }
+
+        // A hurt collider's trigger sphere, on a layer that sight lines pass through.
+        private static HurtCollider HurtArea(GameObject parent, float radius)
+        {
+            GameObject area = Child(parent, "Hurt Collider");
+            area.layer = LayerMask.NameToLayer("Ignore Raycast");
+            var sphere = area.AddComponent<SphereCollider>();
+            sphere.radius = radius;
+            sphere.isTrigger = true;
+            return area.AddComponent<HurtCollider>();
         }
 
         private static GameObject Prefab(string path)

@@ -131,8 +131,14 @@ namespace SyvoLor.Example
                 // The truck, where the dead are brought back.
                 new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>();
             }
+            new GameObject("Enemy Director").AddComponent<EnemyDirector>();
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
+            // The map opens before the HUD draws, so the HUD sees it open in the same frame.
+            var map = new GameObject("Map").AddComponent<Map>();
+            map.OverLayerParent = new GameObject("Over Layer").transform;
+            map.OverLayerParent.SetParent(map.transform, false);
+            new GameObject("Map Tool").AddComponent<MapToolController>();
             var hud = new GameObject("HUD Canvas", typeof(RectTransform));
             hud.AddComponent<Canvas>();
             hud.AddComponent<HUD>();
