@@ -74,7 +74,6 @@ namespace SyvoLor.Tests
         // An enemy with health, a body and a stun state, standing at the position.
         private static Enemy Monster(Vector3 position)
         {
-            if (EnemyDirector.instance == null) new GameObject("Enemy Director").AddComponent<EnemyDirector>();
             var root = new GameObject("Enemy");
             root.transform.position = position;
             var body = new GameObject("Enemy Body") { layer = LayerMask.NameToLayer("Enemy") };
