@@ -55,7 +55,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; private set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
 
         public static void SetRoot(string bepInExRootPath)

@@ -169,11 +169,5 @@ namespace Photon.Realtime
             }
             return player;
         }
-
-        // Host side: another player's client leaves this room.
-        public void RemoveRemotePlayer(Player player)
-        {
-            RemovePlayer(player);
-        }
     }
 }

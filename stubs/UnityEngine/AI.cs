@@ -33,7 +33,6 @@ namespace UnityEngine.AI
         public int areaMask { get; set; } = NavMesh.AllAreas;
         public Vector3 velocity { get; set; }
         public float speed { get; set; } = 3.5f;
-        public float stoppingDistance { get; set; }
         public bool isStopped { get; set; }
         public bool hasPath { get; private set; }
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
@@ -52,13 +51,6 @@ namespace UnityEngine.AI
         }
 
         public void ResetPath() => hasPath = false;
-
-        public bool Warp(Vector3 newPosition)
-        {
-            transform.position = newPosition;
-            hasPath = false;
-            return true;
-        }
 
         // A straight, complete path from the agent to the target.
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)

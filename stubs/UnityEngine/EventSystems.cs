@@ -10,7 +10,6 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDisable() { }
         protected virtual void OnDestroy() { }
 
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 
     public partial class BaseEventData
@@ -23,7 +22,6 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public Vector2 position { get; set; }
-        public Vector2 scrollDelta { get; set; }
     }
 
     public partial class EventSystem

@@ -98,8 +98,6 @@ namespace UnityEngine
 
         public static void SetMouseScroll(Vector2 delta) => Input.SetScroll(delta);
 
-        public static void SetFocused(bool focused) => Application.isFocused = focused;
-
         public static void SetScreenSize(int width, int height)
         {
             Screen.width = width;

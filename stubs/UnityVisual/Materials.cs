@@ -138,10 +138,8 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) => m_Scales[name] = value;
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => m_Tags.TryGetValue(tag, out string val) ? val : "";
     }
 
     public sealed partial class MaterialPropertyBlock

@@ -24,11 +24,9 @@ namespace UnityEngine
     public sealed partial class TextMesh : Component { }
     public sealed partial class Font : Object { }
     public partial class GUI { }
-    public partial class GUILayout { }
     public sealed partial class GUIStyle { }
     public sealed partial class GUIStyleState { }
     public sealed partial class GUISkin : ScriptableObject { }
-    public partial class GUIContent { }
     public partial class GUIUtility { }
     public sealed partial class Event { }
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
