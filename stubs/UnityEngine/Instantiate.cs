@@ -153,8 +153,9 @@ namespace UnityEngine
                     if (!newArray.GetType().GetElementType().IsValueType)
                         for (int i = 0; i < newArray.Length; i++) newArray.SetValue(RemapValue(newArray.GetValue(i), map), i);
                     return newArray;
-                case Events.UnityEvent unityEvent:
-                    return unityEvent.Copy(map);
+                case Events.UnityEvent _:
+                    // Listeners added at run time are not part of the copy.
+                    return new Events.UnityEvent();
             }
             Type type = value.GetType();
             if (!type.IsGenericType) return value;
