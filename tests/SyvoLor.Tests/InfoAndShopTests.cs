@@ -15,19 +15,15 @@ using Xunit;
 
 namespace SyvoLor.Tests
 {
-    [Collection("game")]
-    public class InfoAndShopTests
+    public class InfoAndShopTests : GameTest
     {
         private const string HudLabel = "SyvoLor Role Resource";
         private const string Dodge = "SyvoLor_upgrade Dodge Upgrade";
         private const string TankArmor = "SyvoLor_upgrade Tank Armor Upgrade";
         private const string Health = "Item Upgrade Player Health";
 
-        private readonly GameHost host;
-
-        public InfoAndShopTests(GameFixture fixture)
+        public InfoAndShopTests(GameFixture fixture) : base(fixture)
         {
-            host = fixture.Host;
         }
 
         // Information
@@ -110,7 +106,7 @@ namespace SyvoLor.Tests
             SynoRioPlugin.Settings.SavedRole.Value = "Tank";
             host.StartLevel();
             AddHudParts();
-            SetLevel("SyvoLorTankArmor", 2);
+            SetUpgradeLevel("SyvoLorTankArmor", 2);
             HostLoop.SetKey(KeyCode.Tab, true);
             host.Tick();
             Assert.Equal("<b>ROLE SKILL</b>\nDamage reduction  20%  <size=75%>(lv 2/5)</size>", Shown("SyvoLor Map Stats"));
@@ -139,7 +135,7 @@ namespace SyvoLor.Tests
             SynoRioPlugin.Settings.SavedRole.Value = "Tank";
             host.StartLevel();
             AddHudParts();
-            SetLevel("SyvoLorTankArmor", 2);
+            SetUpgradeLevel("SyvoLorTankArmor", 2);
             StatsManager.instance.playerUpgradeHealth[GameHost.SteamID] = 1;
             string russian = StatsManager.instance.itemDictionary[TankArmor].itemName;
             Assert.Contains($"<color=#69DFFF>{russian}</color>", OpenStats());
@@ -240,11 +236,11 @@ namespace SyvoLor.Tests
             Assert.Equal("This upgrade is for another role", UseHeld(Dodge));
             Assert.Equal(0, Level("SyvoLorRunnerDodge"));
             Upgrade("Tank Upgrade", "Maximum Level").BoxedValue = 1;
-            SetLevel("SyvoLorTankArmor", 1);
+            SetUpgradeLevel("SyvoLorTankArmor", 1);
             Assert.Equal("Maximum level reached", UseHeld(TankArmor));
             Assert.Equal(1, Level("SyvoLorTankArmor"));
             Upgrade("Tank Upgrade", "Enabled").BoxedValue = false;
-            SetLevel("SyvoLorTankArmor", 0);
+            SetUpgradeLevel("SyvoLorTankArmor", 0);
             Assert.Equal("Upgrade is disabled", UseHeld(TankArmor));
             Assert.Equal(0, Level("SyvoLorTankArmor"));
 
@@ -322,7 +318,7 @@ namespace SyvoLor.Tests
 
         private BepInEx.Configuration.ConfigEntryBase Upgrade(string section, string key) => host.Plugin.Config[section, key];
 
-        private void SetLevel(string id, int level)
+        private void SetUpgradeLevel(string id, int level)
         {
             Assert.True(Upgrades.TryGetUpgrade(id, out PlayerUpgrade upgrade));
             upgrade.SetLevel(host.Player, level);

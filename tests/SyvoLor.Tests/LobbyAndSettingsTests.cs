@@ -16,26 +16,16 @@ using Xunit;
 
 namespace SyvoLor.Tests
 {
-    [Collection("game")]
-    public class LobbyAndSettingsTests
+    public class LobbyAndSettingsTests : GameTest
     {
-        private readonly GameHost host;
-
-        public LobbyAndSettingsTests(GameFixture fixture)
+        public LobbyAndSettingsTests(GameFixture fixture) : base(fixture)
         {
-            host = fixture.Host;
         }
 
         private static REPOButton Button(Transform root, string name) =>
             root.GetComponentsInChildren<REPOButton>(true).First(button => button.gameObject.name == name || button.labelTMP.text == name);
 
         // The level goes on in a new online room, made by this client, so it is the master client.
-        private static Room GoOnline()
-        {
-            PhotonNetwork.OfflineMode = false;
-            PhotonNetwork.JoinOrCreateRoom(Guid.NewGuid().ToString("N"));
-            return PhotonNetwork.CurrentRoom;
-        }
 
         // The game's lobby list: a row with the player's name, avatar and Photon player.
         private static TextMeshProUGUI LobbyRow(RectTransform lobby, Player player, PlayerAvatar avatar = null)

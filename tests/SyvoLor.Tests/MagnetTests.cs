@@ -11,18 +11,15 @@ using Xunit;
 
 namespace SyvoLor.Tests
 {
-    [Collection("game")]
-    public class MagnetTests
+    public class MagnetTests : GameTest
     {
         // The eyes are 0.7 above the middle of the player's body; loot is placed at their height.
         private const float Eye = 0.7f;
 
-        private readonly GameHost host;
         private RoleGameplayRelay relay;
 
-        public MagnetTests(GameFixture fixture)
+        public MagnetTests(GameFixture fixture) : base(fixture)
         {
-            host = fixture.Host;
         }
 
         private void Start(string role = "Magnet")
@@ -97,12 +94,7 @@ namespace SyvoLor.Tests
         private bool Holds(MagnetSlotKind kind, PhysGrabObject item) => Slot(kind)?.ViewId == item.GetInstanceID();
 
         // The level goes on in an online room this client made, with a friend in it.
-        private static Player GoOnline()
-        {
-            PhotonNetwork.OfflineMode = false;
-            PhotonNetwork.JoinOrCreateRoom(Guid.NewGuid().ToString("N"));
-            return PhotonNetwork.CurrentRoom.AddRemotePlayer();
-        }
+        private static Player GoOnlineWithAFriend() => GoOnline().AddRemotePlayer();
 
         // C pressed at the loot in sight; it flies to the Magnet and is stored.
         private void Pull()
@@ -286,7 +278,7 @@ namespace SyvoLor.Tests
         {
             Start();
             Floor();
-            GoOnline();
+            GoOnlineWithAFriend();
             PhysGrabObject item = Valuable(Ahead(5f), ValuableVolume.Type.Big);
             Pull();
             host.Press(KeyCode.X);
@@ -435,7 +427,7 @@ namespace SyvoLor.Tests
         public void BallKindsReachTheOtherPlayersTwoBitsASlot()
         {
             Start();
-            Player friend = GoOnline();
+            Player friend = GoOnlineWithAFriend();
             object[] Slots() => PhotonNetwork.Sent.Last(message => message.MethodName == "DortedorMagnetSlotsRPC"
                 && message.TargetActors.Contains(friend.ActorNumber)).Parameters;
 

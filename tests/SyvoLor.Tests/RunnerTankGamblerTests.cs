@@ -10,30 +10,15 @@ using Xunit;
 
 namespace SyvoLor.Tests
 {
-    [Collection("game")]
-    public class RunnerTankGamblerTests
+    public class RunnerTankGamblerTests : GameTest
     {
-        private readonly GameHost host;
-
-        public RunnerTankGamblerTests(GameFixture fixture)
+        public RunnerTankGamblerTests(GameFixture fixture) : base(fixture)
         {
-            host = fixture.Host;
         }
 
-        private void Play(string role)
-        {
-            SynoRioPlugin.Settings.SavedRole.Value = role;
-            host.StartLevel();
-        }
 
-        private void Set<T>(string section, string key, T value) =>
-            ((ConfigEntry<T>)host.Plugin.Config[new ConfigDefinition(section, key)]).Value = value;
 
-        private static void SetLevel(string stat, int level) =>
-            StatsManager.instance.dictionaryOfDictionaries[stat][GameHost.SteamID] = level;
 
-        private static bool Played(string clip) =>
-            AudioSource.PlayLog.Any(played => played.clip != null && played.clip.name.EndsWith(clip));
 
         private static void HitFrom(Vector3 origin, int damage)
         {

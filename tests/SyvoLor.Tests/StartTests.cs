@@ -9,14 +9,10 @@ using Xunit;
 
 namespace SyvoLor.Tests
 {
-    [Collection("game")]
-    public class StartTests
+    public class StartTests : GameTest
     {
-        private readonly GameHost host;
-
-        public StartTests(GameFixture fixture)
+        public StartTests(GameFixture fixture) : base(fixture)
         {
-            host = fixture.Host;
         }
 
         [Fact]

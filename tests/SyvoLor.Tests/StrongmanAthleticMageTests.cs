@@ -8,14 +8,10 @@ using Xunit;
 
 namespace SyvoLor.Tests
 {
-    [Collection("game")]
-    public class StrongmanAthleticMageTests
+    public class StrongmanAthleticMageTests : GameTest
     {
-        private readonly GameHost host;
-
-        public StrongmanAthleticMageTests(GameFixture fixture)
+        public StrongmanAthleticMageTests(GameFixture fixture) : base(fixture)
         {
-            host = fixture.Host;
         }
 
         private void StartAs(string role)
@@ -27,7 +23,6 @@ namespace SyvoLor.Tests
 
         private RoleGameplayRelay Relay => host.Player.GetComponent<RoleGameplayRelay>();
 
-        private bool Played(string cue) => AudioSource.PlayLog.Any(play => play.clip != null && play.clip.name.EndsWith(cue));
 
         private static GameObject Block(Vector3 position, Vector3 size)
         {
