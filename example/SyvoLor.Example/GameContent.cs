@@ -1,3 +1,4 @@
+// Stand-in for the game's own content that the plug-in borrows (items, prefabs at resource paths): plain objects with the parts the plug-in reads.
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
