@@ -14,6 +14,7 @@ namespace SyvoLor.Example
     ///   --press KEY@FRAME      a key pressed at a frame of the level
     ///   --hold KEY@FROM-TO     a key held over frames
     ///   --frames N             frames to run (default 120, 60 a second)
+    ///   --data DIR             where BepInEx keeps its files (default: a new temporary folder)
     /// </summary>
     public static class Program
     {
@@ -22,6 +23,7 @@ namespace SyvoLor.Example
             var settings = new Dictionary<string, string>();
             var keys = new List<(KeyCode Key, int From, int To)>();
             string level = "Level";
+            string data = null;
             int frames = 120;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
@@ -35,6 +37,7 @@ namespace SyvoLor.Example
                         settings[value.Substring(0, split)] = value.Substring(split + 1);
                         break;
                     case "--level": level = value; break;
+                    case "--data": data = value; break;
                     case "--frames": frames = int.Parse(value); break;
                     case "--press":
                     case "--hold":
@@ -48,7 +51,7 @@ namespace SyvoLor.Example
                 }
             }
 
-            GameHost host = GameHost.Boot(settings);
+            GameHost host = GameHost.Boot(settings, dataPath: data);
             host.StartLevel(level);
             int start = host.Frame;
             Report(host, "level started");

@@ -399,6 +399,60 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void LoadingOldUpgradeSettingsMovesTheirOldDefaultsOnce()
+        {
+            // The upgrade settings bind once per process, so the example loads the plug-in in
+            // processes of its own, over one config folder.
+            var settings = new (string Key, string Old, string New)[]
+            {
+                ("Runner Upgrade.Starting Chance Percent", "10", "20"),
+                ("Loader Upgrade.Starting Cargo Capacity Kg", "15", "2"),
+                ("Gambler Upgrade.Chance Percent Per Level", "1", "2"),
+                ("Magnet Power Upgrade.Maximum Level", "5", "10"),
+                ("Mage.Shop Staff Mana Cost", "1", "2"),
+                ("Mage.Shop Staff Charge Cost", "2", "1"),
+            };
+            string data = Path.Combine(Path.GetTempPath(), "syvolor-" + Guid.NewGuid().ToString("N"));
+            string file = Path.Combine(data, "BepInEx", "config", "com.dorrolin.syvolor.cfg");
+            RunExample(data, settings.SelectMany(setting => new[] { "--set", setting.Key + "=" + setting.Old }).ToArray());
+            Assert.All(settings, setting => Assert.Equal(setting.New, ReadSetting(file, setting.Key)));
+
+            // A player who sets the old values again keeps them.
+            string section = "";
+            File.WriteAllLines(file, File.ReadAllLines(file).Select(line =>
+            {
+                if (line.StartsWith("[")) section = line.Trim('[', ']');
+                var old = settings.FirstOrDefault(setting => setting.Key.StartsWith(section + ".") && line.StartsWith(setting.Key.Substring(section.Length + 1) + " = "));
+                return old.Key == null ? line : old.Key.Substring(section.Length + 1) + " = " + old.Old;
+            }).ToArray());
+            RunExample(data);
+            Assert.All(settings, setting => Assert.Equal(setting.Old, ReadSetting(file, setting.Key)));
+        }
+
+        private static void RunExample(string data, params string[] settings)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string argument in new[] { "exec", Path.Combine(AppContext.BaseDirectory, "SyvoLor.Example.dll"), "--data", data, "--frames", "1" }.Concat(settings))
+                start.ArgumentList.Add(argument);
+            using var process = System.Diagnostics.Process.Start(start);
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, output);
+        }
+
+        private static string ReadSetting(string file, string key)
+        {
+            string section = "";
+            foreach (string line in File.ReadAllLines(file))
+            {
+                if (line.StartsWith("[")) section = line.Trim('[', ']');
+                else if (key.StartsWith(section + ".") && line.StartsWith(key.Substring(section.Length + 1) + " = "))
+                    return line.Substring(line.IndexOf('=') + 2);
+            }
+            return null;
+        }
+
+        [Fact]
         public void BindingOldRoleTuningReplacesEachOldDefaultOnce()
         {
             string path = Path.Combine(Path.GetTempPath(), "syvolor-" + Guid.NewGuid().ToString("N") + ".cfg");
