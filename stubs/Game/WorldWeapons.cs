@@ -1,5 +1,4 @@
 // Stand-in for the game's weapons: guns, melee weapons, the cart cannon and the wizard staffs.
-using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 
@@ -202,8 +201,6 @@ public partial class ItemStaffTorque
         ConsumeAmmo();
     }
 
-    // Plug-ins patch this method, so it is kept out of its callers.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void ConsumeAmmo()
     {
         itemBattery.RemoveFullBar(1);
@@ -238,8 +235,6 @@ public partial class ItemStaffZeroGravity
         ConsumeAmmo();
     }
 
-    // Plug-ins patch this method, so it is kept out of its callers.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void ConsumeAmmo()
     {
         itemBattery.RemoveFullBar(1);
@@ -274,8 +269,6 @@ public partial class ItemStaffVoid
         ConsumeAmmo();
     }
 
-    // Plug-ins patch this method, so it is kept out of its callers.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void ConsumeAmmo()
     {
         itemBattery.RemoveFullBar(1);

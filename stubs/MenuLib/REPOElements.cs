@@ -1,6 +1,5 @@
 // Stand-in for MenuLib: the controls a popup page holds, each running the callback it was built with.
 using System;
-using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 
@@ -66,8 +65,6 @@ namespace MenuLib.MonoBehaviors
             if (invokeCallback) onValueChanged?.Invoke(this.value);
         }
 
-        // Plug-ins patch this method, so it is kept out of its callers.
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdateBarText()
         {
             string text = stringOptions.Length > 0
