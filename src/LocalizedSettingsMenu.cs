@@ -110,7 +110,7 @@ internal sealed class LocalizedSettingsMenu
             "Role" when key.StartsWith("Enable ", StringComparison.Ordinal) => key.Substring("Enable ".Length),
             "Role Names" => key.Substring(0, key.Length - " Name".Length),
             "Role Descriptions" => key.Substring(0, key.Length - " Description".Length),
-            "GUI" when key == "Place where mana is shown" => "Mage",
+            "Role" when key == "Place where mana is shown" => "Mage",
             "GUI" when key is "Activate Scout Ability" or "Scout Predator Sense" => "Scout",
             _ => entry.Definition.Section
         };

@@ -120,11 +120,14 @@ namespace SyvoLor.Tests
             Player friend = room.AddRemotePlayer();
             // As host, changed rules go out to the others as event 190, the role tuning with them.
             tankHealth.Value = 3.25f;
+            SynoRioPlugin.Settings.ReaperHealAmountPerKill.Value = 25;
+            SynoRioPlugin.Settings.CustomRoleDecReaper.Value = "Души.";
             RoleTuning.MageHealthPercent.SetLocalValue(150f);
             host.Tick();
             SentMessage published = PhotonNetwork.Sent.Last(message => message.EventCode == 190);
             Assert.Equal(new[] { friend.ActorNumber }, published.TargetActors);
             tankHealth.Value = 2f;
+            SynoRioPlugin.Settings.ReaperHealAmountPerKill.Value = 40;
             RoleTuning.MageHealthPercent.SetLocalValue(100f);
 
             // The friend becomes host: until its rules arrive this client plays by the defaults, and asks for them.
@@ -147,6 +150,8 @@ namespace SyvoLor.Tests
             PhotonNetwork.ReceiveEvent(friend, 190, content);
             Assert.Equal(3.25f, LobbySettings.Read(tankHealth));
             Assert.Equal(150f, RoleTuning.MageHealthPercent.Value);
+            // The role text, with its figures under the host's own intro, shows the host's heal.
+            Assert.Contains("Жнецу 25 HP", SynoRioPlugin.Settings.RoleDescription("Reaper"));
             Assert.Empty(host.Errors);
         }
 
@@ -286,6 +291,12 @@ namespace SyvoLor.Tests
                 + all.GetComponentsInChildren<REPOInputField>().Length;
             Assert.Equal(host.Plugin.Config.Count(pair => ModLocalization.IsVisibleSetting(pair.Value)), controls);
             Assert.DoesNotContain(all.GetComponentsInChildren<TMP_Text>(), text => text.text.Contains("Migrated"));
+            // The mana position is the Mage's setting, so it sits in the Mage's section.
+            Transform list = all.scrollView.transform;
+            string[] rows = Enumerable.Range(0, list.childCount).Select(list.GetChild)
+                .Select(row => row.GetComponent<REPOLabel>() is REPOLabel label && label.labelTMP.fontStyle == FontStyles.Bold
+                    ? "# " + label.labelTMP.text : row.GetComponentsInChildren<TMP_Text>().First().text).ToArray();
+            Assert.Equal("# Маг", rows.Take(Array.IndexOf(rows, "Показывать ману сверху")).Last(row => row.StartsWith("# ")));
 
             REPOInputField tankName = all.GetComponentsInChildren<REPOInputField>().Single(input => input.labelTMP.text == "Название: Танк");
             tankName.Submit("Бастион");
