@@ -229,6 +229,22 @@ namespace SyvoLor.Example
             Tick();
         }
 
+        /// <summary>
+        /// The avatar another player of the online room spawns at the position; their client made
+        /// it, so its views are theirs.
+        /// </summary>
+        public PlayerAvatar SpawnAvatar(Photon.Realtime.Player player, Vector3 position)
+        {
+            var body = new GameObject("Player Avatar " + player.ActorNumber) { layer = LayerMask.NameToLayer("Player") };
+            body.transform.position = position;
+            PlayerAvatar avatar = body.AddComponent<PlayerAvatar>();
+            avatar.steamID = (ulong.Parse(SteamID) - 1 + (ulong)player.ActorNumber).ToString();
+            foreach (PhotonView view in body.GetComponentsInChildren<PhotonView>(true))
+                view.TransferOwnership(player);
+            Tick();
+            return avatar;
+        }
+
         /// <summary>What the player sees: every text on screen, the HUD's first.</summary>
         public IEnumerable<string> Screen()
         {

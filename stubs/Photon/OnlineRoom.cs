@@ -40,7 +40,7 @@ namespace Photon.Pun
                 room = new Room { Name = roomName };
                 rooms.Add(roomName, room);
             }
-            LocalPlayer.ActorNumber = room.AddPlayer(LocalPlayer);
+            SetLocalActor(room.AddPlayer(LocalPlayer));
             CurrentRoom = room;
             foreach (MonoBehaviourPunCallbacks target in CallbackTargets())
             {
@@ -63,7 +63,7 @@ namespace Photon.Pun
             {
                 rooms.Remove(room.Name);
             }
-            LocalPlayer.ActorNumber = -1;
+            SetLocalActor(-1);
             foreach (MonoBehaviourPunCallbacks target in CallbackTargets())
             {
                 target.OnLeftRoom();

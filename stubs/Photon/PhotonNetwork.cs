@@ -39,7 +39,7 @@ namespace Photon.Pun
                 offlineMode = value;
                 if (value)
                 {
-                    LocalPlayer.ActorNumber = 1;
+                    SetLocalActor(1);
                     CurrentRoom = new Room { MasterClientId = 1 };
                     CurrentRoom.Players.Add(1, LocalPlayer);
                     foreach (MonoBehaviourPunCallbacks target in CallbackTargets())
@@ -50,7 +50,7 @@ namespace Photon.Pun
                 else
                 {
                     CurrentRoom = null;
-                    LocalPlayer.ActorNumber = -1;
+                    SetLocalActor(-1);
                     foreach (MonoBehaviourPunCallbacks target in CallbackTargets())
                     {
                         target.OnLeftRoom();
@@ -82,9 +82,7 @@ namespace Photon.Pun
             prefab.SetActive(wasActive);
             foreach (PhotonView view in instance.GetComponentsInChildren<PhotonView>(true))
             {
-                view.ViewID = PhotonView.AllocateViewID();
-                view.IsRoomView = true;
-                view.InstantiationData = data;
+                view.MakeRoomView(data);
             }
             instance.SetActive(true);
             return instance;
@@ -125,6 +123,13 @@ namespace Photon.Pun
                 }
             }
             return true;
+        }
+
+        // This client's actor number in its room (-1 out of one); the views it made go with it.
+        private static void SetLocalActor(int actor)
+        {
+            PhotonView.MoveOwnership(LocalPlayer.ActorNumber, actor);
+            LocalPlayer.ActorNumber = actor;
         }
 
         internal static void AddCallbackTarget(MonoBehaviourPunCallbacks target)

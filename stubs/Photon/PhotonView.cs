@@ -36,10 +36,15 @@ namespace Photon.Pun
             }
         }
 
+        // The actor number of the player the view belongs to; 0 for a room object.
+        private int ownerActorNr;
+
         public bool IsRoomView { get; internal set; }
         public object[] InstantiationData { get; internal set; }
-        // Room objects have no owner; every other view belongs to this client.
-        public Player Owner => IsRoomView ? null : PhotonNetwork.LocalPlayer;
+        // The player of the room the view belongs to; none for a room object or a player who has left,
+        // whose views the master client controls.
+        public Player Owner => ownerActorNr == PhotonNetwork.LocalPlayer.ActorNumber ? PhotonNetwork.LocalPlayer
+            : PhotonNetwork.CurrentRoom != null && PhotonNetwork.CurrentRoom.Players.TryGetValue(ownerActorNr, out Player owner) ? owner : null;
         public bool IsMine => !PhotonNetwork.InRoom || (Owner != null ? Owner.IsLocal : PhotonNetwork.IsMasterClient);
 
         private bool IsRegistered => viewId != 0 && views.TryGetValue(viewId, out PhotonView view) && ReferenceEquals(view, this);
@@ -47,6 +52,29 @@ namespace Photon.Pun
         public static PhotonView Find(int viewID)
         {
             return views.TryGetValue(viewID, out PhotonView view) && view != null ? view : null;
+        }
+
+        public void TransferOwnership(Player newOwner)
+        {
+            ownerActorNr = newOwner != null ? newOwner.ActorNumber : 0;
+        }
+
+        // A room object made by InstantiateRoomObject.
+        internal void MakeRoomView(object[] data)
+        {
+            ViewID = AllocateViewID();
+            IsRoomView = true;
+            ownerActorNr = 0;
+            InstantiationData = data;
+        }
+
+        // This client's views stay its own when its actor number changes as it joins or leaves a room.
+        internal static void MoveOwnership(int fromActor, int toActor)
+        {
+            foreach (PhotonView view in views.Values.Where(view => view != null && view.ownerActorNr == fromActor))
+            {
+                view.ownerActorNr = toActor;
+            }
         }
 
         internal static int AllocateViewID()
@@ -59,12 +87,14 @@ namespace Photon.Pun
             return lastViewId;
         }
 
-        // A new view, or a copy still holding its original's id, gets an id of its own.
+        // A new view, or a copy still holding its original's id, gets an id of its own; this client
+        // made it, so it is this client's.
         private void Awake()
         {
             if (!IsRegistered)
             {
                 ViewID = AllocateViewID();
+                ownerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
             }
         }
 

@@ -233,6 +233,27 @@ namespace SyvoLor.Tests
             Assert.Empty(host.Errors);
         }
 
+        [Fact]
+        public void TheHostGrantsAFriendsRoleRequestFromTheirOwnAvatarAndADisabledRoleIsNone()
+        {
+            host.StartLevel();
+            Room room = GoOnline();
+            Player friend = room.AddRemotePlayer();
+            Player stranger = room.AddRemotePlayer();
+            PlayerAvatar mate = host.SpawnAvatar(friend, Vector3.right * 6f);
+            object[] Granted() => PhotonNetwork.Sent.Last(message => message.MethodName == "SyvoLortateRPC" && message.ViewID == mate.photonView.ViewID).Parameters;
+
+            mate.photonView.ReceiveRpc(friend, "DortedorRoleRequestRPC", (int)RoleId.Scout, 1);
+            Assert.True(RoleGameplayRelay.HasAssignedRole(mate, RoleId.Scout));
+            Assert.Equal(new object[] { (int)RoleId.Scout, 1 }, Granted());
+            // Another player can't ask for the friend's role; Magnet is off by default, so it is None.
+            mate.photonView.ReceiveRpc(stranger, "DortedorRoleRequestRPC", (int)RoleId.Tank, 2);
+            Assert.True(RoleGameplayRelay.HasAssignedRole(mate, RoleId.Scout));
+            mate.photonView.ReceiveRpc(friend, "DortedorRoleRequestRPC", (int)RoleId.Magnet, 2);
+            Assert.Equal(new object[] { (int)RoleId.None, 2 }, Granted());
+            Assert.Empty(host.Errors);
+        }
+
         // The game's settings menu, then the plug-in's page through its button.
         private REPOPopupPage OpenSettingsPage()
         {

@@ -1,4 +1,5 @@
 using System.Linq;
+using Photon.Pun;
 using SynoRio;
 using SynoRio.Roles;
 using SynoRio.Roles.Patches;
@@ -465,6 +466,19 @@ namespace SyvoLor.Tests
             Assert.Equal(70 + 2 * 4, near.playerHealth.health);
             Assert.Equal(70, far.playerHealth.health);
             Assert.Equal(8 - 2, guiManager.aviableMana);
+        }
+
+        [Fact]
+        public void OnlineTheHealingCloudHealsATeammateThroughTheirClient()
+        {
+            StartAs("Mage");
+            Photon.Realtime.Player friend = GoOnline().AddRemotePlayer();
+            PlayerAvatar mate = host.SpawnAvatar(friend, new Vector3(2f, 0f, 0f));
+            host.Hold(KeyCode.H, 30);
+            // Each pulse asks the teammate's own client to heal them by 4.
+            Assert.Equal(2, PhotonNetwork.Sent.Count(message => message.MethodName == "DortedorMageHealTargetRPC"
+                && message.ViewID == mate.photonView.ViewID && message.TargetActors.Single() == friend.ActorNumber
+                && (int)message.Parameters[0] == 4));
         }
 
         [Fact]
