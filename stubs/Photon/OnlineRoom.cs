@@ -133,7 +133,9 @@ namespace Photon.Realtime
             return actor;
         }
 
-        internal void RemovePlayer(Player player)
+        // A player leaves; if it was the master client, the player who joined first takes over.
+        // Host side: another player's client leaves this room.
+        public void RemovePlayer(Player player)
         {
             Players.Remove(player.ActorNumber);
             if (player.ActorNumber == MasterClientId && Players.Count > 0)

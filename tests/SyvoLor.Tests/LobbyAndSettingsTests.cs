@@ -254,6 +254,25 @@ namespace SyvoLor.Tests
             Assert.Empty(host.Errors);
         }
 
+        [Fact]
+        public void WhenTheHostLeavesThisClientTakesOverAndPublishesTheLobbyRules()
+        {
+            host.StartLevel();
+            Room room = GoOnline();
+            Player friend = room.AddRemotePlayer();
+            Player stranger = room.AddRemotePlayer();
+            PhotonNetwork.SetMasterClient(friend);
+            host.Tick();
+
+            // The server passes the host role to the player who joined first.
+            room.RemovePlayer(friend);
+            Assert.True(PhotonNetwork.IsMasterClient);
+            SentMessage rules = PhotonNetwork.Sent.Last(message => message.EventCode == 190);
+            Assert.Equal(new[] { stranger.ActorNumber }, rules.TargetActors);
+            Assert.Equal(3, ((object[])rules.Content).Length);
+            Assert.Empty(host.Errors);
+        }
+
         // The game's settings menu, then the plug-in's page through its button.
         private REPOPopupPage OpenSettingsPage()
         {
