@@ -40,7 +40,7 @@ namespace Photon.Pun
                 room = new Room { Name = roomName };
                 rooms.Add(roomName, room);
             }
-            LocalPlayer.ActorNumber = room.AddPlayer(LocalPlayer);
+            SetLocalActor(room.AddPlayer(LocalPlayer));
             CurrentRoom = room;
             foreach (MonoBehaviourPunCallbacks target in CallbackTargets())
             {
@@ -63,7 +63,7 @@ namespace Photon.Pun
             {
                 rooms.Remove(room.Name);
             }
-            LocalPlayer.ActorNumber = -1;
+            SetLocalActor(-1);
             foreach (MonoBehaviourPunCallbacks target in CallbackTargets())
             {
                 target.OnLeftRoom();
@@ -133,7 +133,9 @@ namespace Photon.Realtime
             return actor;
         }
 
-        internal void RemovePlayer(Player player)
+        // A player leaves; if it was the master client, the player who joined first takes over.
+        // Host side: another player's client leaves this room.
+        public void RemovePlayer(Player player)
         {
             Players.Remove(player.ActorNumber);
             if (player.ActorNumber == MasterClientId && Players.Count > 0)
