@@ -118,6 +118,11 @@ namespace SyvoLor.Example
             };
             SceneManager.LoadScene(level);
 
+            // The level's floor, under the player's feet.
+            var floor = new GameObject("Floor");
+            floor.transform.position = new Vector3(0f, -1.5f, 0f);
+            floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
             new GameObject("Game Director").AddComponent<GameDirector>().currentState = GameDirector.gameState.Main;
             var round = new GameObject("Round Director").AddComponent<RoundDirector>();

@@ -120,7 +120,10 @@ public partial class PlayerCollisionController
         Vector3 position = transform.position;
         bool wasGrounded = Grounded;
         int mask = LayerMask.GetMask("Default", "PhysGrabObject", "StaticGrabObject");
-        Grounded = Physics.Raycast(position + Vector3.up * 0.1f, Vector3.down, 0.1f + groundCheckDistance, mask,
+        // The feet are at the bottom of the player's collider.
+        Collider body = GetComponent<Collider>();
+        Vector3 feet = body != null ? new Vector3(position.x, body.bounds.min.y, position.z) : position;
+        Grounded = Physics.Raycast(feet + Vector3.up * 0.1f, Vector3.down, 0.1f + groundCheckDistance, mask,
             QueryTriggerInteraction.Ignore);
         if (!Grounded)
         {

@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public static class HostLoop
     {
-        // One frame: time, Start, FixedUpdate steps, Update, coroutines, LateUpdate, rendering, OnGUI, end of frame, destroys.
+        // One frame: time, Start, FixedUpdate and physics steps, Update, coroutines, LateUpdate, rendering, OnGUI, end of frame, destroys.
         public static void Tick(float deltaTime = 1f / 60f)
         {
             Input.BeginFrame();
@@ -23,6 +23,7 @@ namespace UnityEngine
                 try
                 {
                     Send("FixedUpdate");
+                    Rigidbody.Step(Time.fixedDeltaTime);
                     Coroutines.RunAfterFixedUpdate();
                 }
                 finally

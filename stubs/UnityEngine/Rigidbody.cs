@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine: Rigidbody, which keeps its state; forces change its velocity, nothing is simulated.
+// Stand-in for the Unity engine: Rigidbody; forces change its velocity, and the engine's fixed step moves it by that
+// velocity, turns it, adds gravity and stops it falling on the collider below it.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -70,6 +71,61 @@ namespace UnityEngine
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
 
         public void WakeUp() { }
+
+        // The engine's physics step, after the scripts' FixedUpdate: every live body that is not kinematic falls
+        // under gravity if it uses it, moves by its velocity and turns by its angular velocity.
+        internal static void Step(float deltaTime)
+        {
+            foreach (Object o in World.Snapshot())
+                if (o is Rigidbody body && !body.m_Destroyed && !body.isKinematic && World.IsLive(body.gameObject)) body.Move(deltaTime);
+        }
+
+        private void Move(float deltaTime)
+        {
+            if (useGravity) velocity += Physics.gravity * deltaTime;
+            Vector3 move = velocity * deltaTime;
+            if (move.y < 0f && Support(-move.y, out float drop))
+            {
+                move.y = drop;
+                velocity = new Vector3(velocity.x, 0f, velocity.z);
+            }
+            transform.position += move;
+            float angle = angularVelocity.magnitude * deltaTime * Mathf.Rad2Deg;
+            if (angle > 0f) transform.rotation = Quaternion.AngleAxis(angle, angularVelocity) * transform.rotation;
+        }
+
+        // A falling body stops on the highest collider below it within the fall: one under its bounds whose top
+        // is no higher than their middle. drop is how far it still goes down to rest on it (none if sunk in).
+        private bool Support(float fall, out float drop)
+        {
+            drop = 0f;
+            List<Collider> own = Colliders().FindAll(c => !c.isTrigger);
+            if (own.Count == 0) return false;
+            Bounds b = own[0].bounds;
+            foreach (Collider c in own) b.Encapsulate(c.bounds);
+            float bottom = b.min.y, top = float.NegativeInfinity;
+            var below = new Bounds(new Vector3(b.center.x, (b.center.y + bottom - fall) * 0.5f, b.center.z),
+                new Vector3(b.size.x, b.center.y - bottom + fall, b.size.z));
+            foreach (Collider c in Physics.OverlapBox(below.center, below.extents, Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+            {
+                Bounds cb = c.bounds;
+                if (own.Contains(c) || cb.max.y > b.center.y + 1e-4f || cb.max.y <= top || Ignores(own, c)
+                    || cb.min.x >= b.max.x || cb.max.x <= b.min.x || cb.min.z >= b.max.z || cb.max.z <= b.min.z) continue;
+                top = cb.max.y;
+            }
+            if (float.IsNegativeInfinity(top)) return false;
+            drop = Mathf.Min(0f, top - bottom);
+            return true;
+        }
+
+        private static bool Ignores(List<Collider> own, Collider other)
+        {
+            int layer = other.gameObject.layer;
+            foreach (Collider c in own)
+                if (Physics.GetIgnoreCollision(c, other) || Physics.GetIgnoreLayerCollision(c.gameObject.layer, layer)
+                    || (c.excludeLayers & (1 << layer)) != 0 || (other.excludeLayers & (1 << c.gameObject.layer)) != 0) return true;
+            return false;
+        }
 
         // The colliders that move with this body: its own and its m_Children's, up to another body.
         internal List<Collider> Colliders()

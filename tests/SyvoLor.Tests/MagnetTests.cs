@@ -46,7 +46,6 @@ namespace SyvoLor.Tests
             loot.AddComponent<PhotonView>();
             loot.AddComponent<BoxCollider>().size = Vector3.one * size;
             loot.AddComponent<PhysGrabObjectImpactDetector>();
-            loot.AddComponent<Motion>();
             return loot.AddComponent<PhysGrabObject>();
         }
 
@@ -66,26 +65,6 @@ namespace SyvoLor.Tests
             hurt.health = hurt.healthCurrent = health;
             enemy.AddComponent<Enemy>();
             return hurt;
-        }
-
-        private static void Floor()
-        {
-            var floor = new GameObject("Floor");
-            floor.transform.position = new Vector3(0f, -1.5f, 0f);
-            floor.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
-        }
-
-        // The engine's physics step for a test object, which the engine stand-in leaves out:
-        // gravity and velocity move a free body.
-        private sealed class Motion : MonoBehaviour
-        {
-            private void FixedUpdate()
-            {
-                var body = GetComponent<Rigidbody>();
-                if (body.isKinematic) return;
-                if (body.useGravity) body.velocity += Physics.gravity * Time.fixedDeltaTime;
-                transform.position += body.velocity * Time.fixedDeltaTime;
-            }
         }
 
         private MagnetSlotEntry? Slot(MagnetSlotKind kind) =>
@@ -246,7 +225,6 @@ namespace SyvoLor.Tests
         public void XTurnsALargeFrontObjectIntoAHoverboardThatCarriesItsRider()
         {
             Start();
-            Floor();
             PhysGrabObject item = Valuable(Ahead(5f), ValuableVolume.Type.Big);
             item.GetComponent<BoxCollider>().size = new Vector3(0.6f, 0.3f, 1.2f);
             Pull();
@@ -277,7 +255,6 @@ namespace SyvoLor.Tests
         public void OnlineTheHoverboardIsARoomObjectFromItsNetworkPrefab()
         {
             Start();
-            Floor();
             GoOnlineWithAFriend();
             PhysGrabObject item = Valuable(Ahead(5f), ValuableVolume.Type.Big);
             Pull();
@@ -406,8 +383,9 @@ namespace SyvoLor.Tests
             Assert.InRange(host.Controller.EnergyCurrent, 0.9f, 1.1f);
             host.Tick(30);
             Assert.Null(Slot(MagnetSlotKind.Front));
+            // It comes down onto the floor, under the player's feet.
             host.Tick(30);
-            Assert.True(item.transform.position.y < Eye - 0.5f);
+            Assert.Equal(-1f + 0.2f, item.transform.position.y, 3);
         }
 
         [Fact]

@@ -256,17 +256,15 @@ namespace SyvoLor.Tests
             Assert.Equal(1.4f, host.Player.physGrabber.grabStrength, 3);
             Assert.Equal(60f, host.Controller.EnergyStart, 3);
             Assert.Equal(8f, host.Controller.JumpForce, 3);
-            // One extra jump in the air.
-            Block(new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
-            host.Tick(2);
+            // One extra jump in the air: 8 up, less the gravity of a physics step or two since.
             host.Controller.transform.position = new Vector3(0f, 3f, 0f);
             host.Tick(10);
             host.Press(KeyCode.Space);
-            Assert.Equal(8f, host.Controller.rb.velocity.y, 3);
+            Assert.InRange(host.Controller.rb.velocity.y, 7.6f, 8f);
             host.Controller.rb.velocity = Vector3.zero;
             host.Tick(10);
             host.Press(KeyCode.Space);
-            Assert.Equal(0f, host.Controller.rb.velocity.y, 3);
+            Assert.True(host.Controller.rb.velocity.y < 0f);
         }
 
         [Fact]
@@ -274,10 +272,13 @@ namespace SyvoLor.Tests
         {
             StartAs("Athletic");
             Block(new Vector3(0.8f, 0f, 0f), new Vector3(1f, 4f, 4f));
+            // Up off the floor beside the wall first.
+            host.Press(KeyCode.Space);
             host.Tick(10);
             host.Press(KeyCode.Space);
             host.Tick(10);
-            Assert.Equal(8f, host.Controller.rb.velocity.y, 3);
+            // 8 up, less about 0.2 s of gravity since.
+            Assert.InRange(host.Controller.rb.velocity.y, 5.8f, 6.4f);
             // One jump for the press, paid with 5 stamina (a little has come back since).
             Assert.Single(AudioSource.PlayLog, play => play.clip.name.EndsWith("athlete-wall-jump"));
             Assert.InRange(host.Controller.EnergyCurrent, 55f, 57f);
@@ -356,7 +357,6 @@ namespace SyvoLor.Tests
         public void RushingIntoAnEnemyHurtsStunsAndPushesIt()
         {
             StartAs("Athletic");
-            Block(new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
             Enemy enemy = Monster(new Vector3(0f, 0.6f, 1f));
             HostLoop.SetKey(KeyCode.W, true);
             HostLoop.SetKey(KeyCode.LeftShift, true);
@@ -371,7 +371,6 @@ namespace SyvoLor.Tests
         public void TheRushUpgradeRamsHeavierEnemiesHarder()
         {
             StartAs("Athletic");
-            Block(new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
             Enemy enemy = Monster(new Vector3(0f, 0.6f, 1f));
             enemy.EnemyParent.difficulty = 2;
             HostLoop.SetKey(KeyCode.W, true);
@@ -380,6 +379,8 @@ namespace SyvoLor.Tests
             Assert.Equal(100, enemy.Health.healthCurrent);
             // Heavy enemies from the fifth level, which adds 5 damage a level.
             Upgrade(host.Player, "SyvoLorAthleteRush", 5);
+            // Back behind it for a second run.
+            host.Controller.transform.position = Vector3.zero;
             host.Tick(60);
             Assert.Equal(100 - (20 + 5 * 5), enemy.Health.healthCurrent);
         }
