@@ -116,7 +116,13 @@ namespace SyvoLor.Tests
         {
             Start();
             PhysGrabObject item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
-            Pull();
+            host.Tick();
+            host.Press(KeyCode.C);
+            host.Tick(30);
+            // It flies in, moved by the engine's step at the velocity the pull gives it.
+            Assert.InRange(item.transform.position.z, 2f, 3.5f);
+            Assert.Null(Slot(MagnetSlotKind.Center));
+            host.Tick(120);
             Assert.True(Holds(MagnetSlotKind.Center, item));
             // A stored item rides above the head, out of the physics.
             Assert.True(item.rb.isKinematic);
