@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine: navigation. There is no nav mesh: every sampled point is on it and every path is complete.
+// Stand-in for the Unity engine: navigation. There is no nav mesh: every sampled point is on it, every path is complete
+// and an agent walks straight to its destination.
 namespace UnityEngine.AI
 {
     public static partial class NavMesh
@@ -51,6 +52,33 @@ namespace UnityEngine.AI
         }
 
         public void ResetPath() => hasPath = false;
+
+        // Each frame every live agent with a path goes toward its destination at its speed; it arrives and stops there.
+        internal static void Step(float deltaTime)
+        {
+            foreach (Object o in World.Snapshot())
+                if (o is NavMeshAgent agent && !agent.m_Destroyed && agent.isActiveAndEnabled && World.IsLive(agent.gameObject))
+                    agent.Walk(deltaTime);
+        }
+
+        private void Walk(float deltaTime)
+        {
+            Vector3 way = destinationValue - transform.position;
+            if (!hasPath || isStopped || deltaTime <= 0f)
+            {
+                velocity = Vector3.zero;
+                return;
+            }
+            if (way.magnitude <= speed * deltaTime)
+            {
+                transform.position = destinationValue;
+                velocity = Vector3.zero;
+                hasPath = false;
+                return;
+            }
+            velocity = way.normalized * speed;
+            transform.position += velocity * deltaTime;
+        }
 
         // A straight, complete path from the agent to the target.
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)

@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public static class HostLoop
     {
-        // One frame: time, Start, FixedUpdate and physics steps, Update, coroutines, LateUpdate, rendering, OnGUI, end of frame, destroys.
+        // One frame: time, Start, FixedUpdate and physics steps, Update, coroutines, nav agents, LateUpdate, rendering, OnGUI, end of frame, destroys.
         public static void Tick(float deltaTime = 1f / 60f)
         {
             Input.BeginFrame();
@@ -34,6 +34,7 @@ namespace UnityEngine
             RunStarts();
             Send("Update");
             Coroutines.RunFrame();
+            AI.NavMeshAgent.Step(Time.deltaTime);
             Send("LateUpdate");
             RenderCameras();
             Send("OnGUI");
