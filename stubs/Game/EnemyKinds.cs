@@ -52,10 +52,32 @@ public partial class EnemyGnomeAnim
     public Enemy enemy;
     public EnemyGnome enemyGnome;
     public Animator animator;
+    // Seconds into the attack swing at which the pickaxe lands.
+    private float pickaxeHitTime = 0.5f;
+    private float swingTimer;
+    private bool swingHit;
 
     private void Awake()
     {
         animator = GetComponent<Animator>();
+    }
+
+    // The attack animation: each time the gnome enters Attack it swings once, and its pickaxe
+    // event fires partway through the swing.
+    private void Update()
+    {
+        if (enemyGnome == null || enemyGnome.currentState != EnemyGnome.State.Attack)
+        {
+            swingTimer = 0f;
+            swingHit = false;
+            return;
+        }
+        swingTimer += Time.deltaTime;
+        if (!swingHit && swingTimer >= pickaxeHitTime)
+        {
+            swingHit = true;
+            PickaxeHit();
+        }
     }
 
     public void OnSpawn()

@@ -186,6 +186,24 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void SummonedGnomesWalkToAMonsterAndHitItUntilItDiesForTheReapersSoul()
+        {
+            Play("Reaper");
+            Kill(5, 3f);
+            EnemyHealth monster = Enemy(host.Player.transform.position + Vector3.forward * 7f);
+            host.Press(KeyCode.F);
+            ReaperGnome[] gnomes = Object.FindObjectsOfType<ReaperGnome>();
+            Assert.Equal(0, Reaper.Souls);
+            // They walk up to it from 5.5 m away or more, and their pickaxes start landing.
+            host.Tick(240);
+            Assert.All(gnomes, gnome => Assert.InRange(Vector3.Distance(gnome.transform.position, monster.transform.position), 0f, 2.5f));
+            Assert.InRange(monster.healthCurrent, 1, 99);
+            host.Tick(240);
+            Assert.True(monster.dead);
+            Assert.Equal(1, Reaper.Souls);
+        }
+
+        [Fact]
         public void ADeadReaperHealsAlliesNearItsHeadWithFAndRevivesItselfWithV()
         {
             Play("Reaper");
