@@ -145,6 +145,13 @@ namespace SyvoLor.Example
             var energy = new GameObject("Energy", typeof(RectTransform));
             energy.transform.SetParent(hud.transform, false);
             energy.AddComponent<EnergyUI>();
+            // The upgrade list shown with the map, and the label of the item looked at.
+            var stats = new GameObject("Stats", typeof(RectTransform));
+            stats.transform.SetParent(hud.transform, false);
+            stats.AddComponent<StatsUI>();
+            var info = new GameObject("Item Info", typeof(RectTransform));
+            info.transform.SetParent(hud.transform, false);
+            info.AddComponent<ItemInfoUI>();
             // The inventory bar: three spots, each showing its number while empty.
             var inventory = new GameObject("Inventory", typeof(RectTransform));
             inventory.transform.SetParent(hud.transform, false);

@@ -105,7 +105,6 @@ namespace SyvoLor.Tests
             ModLocalization.SetLanguage("EN");
             SynoRioPlugin.Settings.SavedRole.Value = "Tank";
             host.StartLevel();
-            AddHudParts();
             SetUpgradeLevel("SyvoLorTankArmor", 2);
             HostLoop.SetKey(KeyCode.Tab, true);
             host.Tick();
@@ -123,7 +122,6 @@ namespace SyvoLor.Tests
         {
             ModLocalization.SetLanguage("EN");
             host.StartLevel();
-            AddHudParts();
             Spawn(Dodge);
             host.Tick();
             Assert.Equal("Dodge\n<size=75%>+5% dodge chance per level\nMax level 10</size>", Shown("Item Info"));
@@ -134,7 +132,6 @@ namespace SyvoLor.Tests
         {
             SynoRioPlugin.Settings.SavedRole.Value = "Tank";
             host.StartLevel();
-            AddHudParts();
             SetUpgradeLevel("SyvoLorTankArmor", 2);
             StatsManager.instance.playerUpgradeHealth[GameHost.SteamID] = 1;
             string russian = StatsManager.instance.itemDictionary[TankArmor].itemName;
@@ -232,7 +229,6 @@ namespace SyvoLor.Tests
             ModLocalization.SetLanguage("EN");
             SynoRioPlugin.Settings.SavedRole.Value = "Tank";
             host.StartLevel();
-            AddHudParts();
             Assert.Equal("This upgrade is for another role", UseHeld(Dodge));
             Assert.Equal(0, Level("SyvoLorRunnerDodge"));
             Upgrade("Tank Upgrade", "Maximum Level").BoxedValue = 1;
@@ -246,7 +242,6 @@ namespace SyvoLor.Tests
 
             Upgrade("Tank Upgrade", "Enabled").BoxedValue = true;
             host.StartLevel("Shop");
-            AddHudParts();
             StatsManager.instance.itemsPurchased[TankArmor] = 1;
             Assert.Equal("Can only be used on a level", UseHeld(TankArmor));
             Assert.Equal(0, Level("SyvoLorTankArmor"));
@@ -326,18 +321,6 @@ namespace SyvoLor.Tests
 
         private static int Level(string id) =>
             StatsManager.instance.dictionaryOfDictionaries["playerUpgrade" + id].TryGetValue(GameHost.SteamID, out int level) ? level : 0;
-
-        // The game's item info label, upgrade list and map tool, which the level's HUD holds.
-        private void AddHudParts()
-        {
-            Transform hud = HUD.instance.transform;
-            var stats = new GameObject("Stats", typeof(RectTransform));
-            stats.transform.SetParent(hud, false);
-            stats.AddComponent<StatsUI>();
-            var info = new GameObject("Item Info", typeof(RectTransform));
-            info.transform.SetParent(hud, false);
-            info.AddComponent<ItemInfoUI>();
-        }
 
         // An upgrade box placed in front of the player, as the level or the shop places items.
         private GameObject Spawn(string item) =>
