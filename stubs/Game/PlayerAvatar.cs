@@ -38,6 +38,8 @@ public partial class PlayerAvatar
     public float upgradeDeathHeadBattery;
     public int upgradeMapPlayerCount;
 
+    // Height of the eyes above the middle of the body.
+    private float headHeight = 0.7f;
     // Stamina regained per second and per crouch rest level while crouching.
     private float crouchRestRecharge = 2f;
     private Vector3 lastPosition;
@@ -49,8 +51,17 @@ public partial class PlayerAvatar
         photonView = Part<PhotonView>(gameObject);
         playerHealth = Part<PlayerHealth>(gameObject);
         physGrabber = Part<PhysGrabber>(gameObject);
+        // The camera and the vision point sit at head height.
+        localCamera = GetComponentInChildren<PlayerLocalCamera>(true);
+        if (localCamera == null)
+        {
+            GameObject head = new GameObject("Head");
+            head.transform.SetParent(transform, false);
+            head.transform.localPosition = new Vector3(0f, headHeight, 0f);
+            localCamera = head.AddComponent<PlayerLocalCamera>();
+        }
         PlayerVisionTarget = Part<PlayerVisionTarget>(gameObject);
-        localCamera = Part<PlayerLocalCamera>(gameObject);
+        if (PlayerVisionTarget.VisionTransform == transform) PlayerVisionTarget.VisionTransform = localCamera.transform;
         Part<ItemUpgradePlayerTumbleWingsLogic>(gameObject).playerAvatar = this;
         voiceChat = GetComponent<PlayerVoiceChat>();
         playerAvatarVisuals = GetComponentInChildren<PlayerAvatarVisuals>();

@@ -322,10 +322,10 @@ namespace SyvoLor.Tests
         private static int Level(string id) =>
             StatsManager.instance.dictionaryOfDictionaries["playerUpgrade" + id].TryGetValue(GameHost.SteamID, out int level) ? level : 0;
 
-        // An upgrade box placed in front of the player, as the level or the shop places items.
+        // An upgrade box placed in front of the player's eyes, as the level or the shop places items.
         private GameObject Spawn(string item) =>
             PhotonNetwork.InstantiateRoomObject(StatsManager.instance.itemDictionary[item].prefab.ResourcePath,
-                new Vector3(0f, 0f, 1.5f), Quaternion.identity);
+                new Vector3(0f, 0.7f, 1.5f), Quaternion.identity);
 
         // Grabs a new box of the upgrade and uses it; returns the warning its label showed while held, if any.
         private string UseHeld(string item)

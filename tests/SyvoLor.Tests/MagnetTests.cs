@@ -27,12 +27,6 @@ namespace SyvoLor.Tests
             SynoRioPlugin.Settings.EnableMagnet.Value = true;
             SynoRioPlugin.Settings.SavedRole.Value = role;
             host.StartLevel();
-            // As in the game, the camera and the vision point sit at head height.
-            var head = new GameObject("Head");
-            head.transform.SetParent(host.Player.transform, false);
-            head.transform.localPosition = new Vector3(0f, Eye, 0f);
-            host.Player.localCamera = head.AddComponent<PlayerLocalCamera>();
-            host.Player.PlayerVisionTarget.VisionTransform = head.transform;
             relay = host.Player.GetComponent<RoleGameplayRelay>();
         }
 
@@ -208,7 +202,7 @@ namespace SyvoLor.Tests
             Assert.True(relay.MagnetPullActive);
             Assert.Empty(relay.MagnetSlotSnapshot);
             Assert.InRange(item.transform.position.z, 5.2f, 5.7f);
-            Assert.InRange(item.transform.position.y, -0.1f, 0.1f);
+            Assert.InRange(item.transform.position.y, Eye - 0.1f, Eye + 0.1f);
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace SyvoLor.Tests
 
         private ReaperManager Reaper => host.Player.GetComponent<ReaperManager>();
 
-        private Vector3 InFront => host.Player.transform.position + host.Player.transform.forward * 1.5f;
+        private Vector3 InFront => host.Player.localCamera.transform.position + host.Player.transform.forward * 1.5f;
 
         /// <summary>An enemy with a body, as the game spawns one.</summary>
         private static EnemyHealth Enemy(Vector3 position)

@@ -462,7 +462,7 @@ namespace SyvoLor.Tests
             var body = GameObject.CreatePrimitive(PrimitiveType.Cube);
             body.name = "Ally";
             body.layer = LayerMask.NameToLayer("Player");
-            body.transform.position = host.Player.transform.position + host.Player.transform.forward * 6f;
+            body.transform.position = host.Player.localCamera.transform.position + host.Player.transform.forward * 6f;
             var ally = body.AddComponent<PlayerAvatar>();
             ally.steamID = "76561190000000002";
             host.Tick();

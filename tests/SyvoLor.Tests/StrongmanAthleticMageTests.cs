@@ -32,11 +32,11 @@ namespace SyvoLor.Tests
             return block;
         }
 
-        // A loose object in front of the player.
+        // A loose object in front of the player's eyes.
         private static GameObject Loose(string name, float mass = 1f)
         {
             var item = new GameObject(name);
-            item.transform.position = new Vector3(0f, 0f, 1.5f);
+            item.transform.position = new Vector3(0f, 0.7f, 1.5f);
             item.AddComponent<BoxCollider>();
             item.AddComponent<Rigidbody>().mass = mass;
             item.AddComponent<PhysGrabObjectImpactDetector>();
