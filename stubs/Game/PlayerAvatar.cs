@@ -82,11 +82,12 @@ public partial class PlayerAvatar
         playerDeathHead = GetComponentInChildren<PlayerDeathHead>(true);
         if (playerDeathHead == null)
         {
-            GameObject head = new GameObject("Death Head");
+            GameObject head = new GameObject("Death Head") { layer = LayerMask.NameToLayer("PhysGrabObject") };
             head.transform.SetParent(transform, false);
             head.AddComponent<PhotonView>();
-            head.AddComponent<SphereCollider>();
+            head.AddComponent<SphereCollider>().radius = 0.2f;
             head.AddComponent<Rigidbody>();
+            head.AddComponent<PhysGrabObjectImpactDetector>();
             head.AddComponent<PhysGrabObject>();
             playerDeathHead = head.AddComponent<PlayerDeathHead>();
             head.SetActive(false);

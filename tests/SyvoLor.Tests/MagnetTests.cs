@@ -141,6 +141,23 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void CPullsADeadAllysHead()
+        {
+            Start();
+            var ally = new GameObject("Ally") { transform = { position = new Vector3(0f, 0f, 4f) } }.AddComponent<PlayerAvatar>();
+            ally.steamID = "76561190000000002";
+            host.Tick();
+            ally.playerHealth.Hurt(1000, false);
+            host.Tick();
+            host.Press(KeyCode.C);
+            host.Tick(30);
+            // The head is lifted and drawn towards the Magnet.
+            Assert.True(relay.MagnetPullActive);
+            Assert.True(ally.playerDeathHead.physGrabObject.rb.velocity.z < -1f);
+            Assert.Empty(host.Errors);
+        }
+
+        [Fact]
         public void FBringsTheEarliestTopItemToTheFront()
         {
             Start();
