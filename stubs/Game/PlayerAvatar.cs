@@ -176,7 +176,8 @@ public partial class PlayerAvatar
         else PlayerDeathRPC(enemyIndex, new PhotonMessageInfo());
     }
 
-    // The player is dead and out of play; their head stays behind where they fell.
+    // The player is dead and out of play; their head stays behind where they fell, and the local
+    // player watches from the spectate camera.
     [PunRPC]
     public void PlayerDeathRPC(int enemyIndex, PhotonMessageInfo _info = default)
     {
@@ -185,6 +186,7 @@ public partial class PlayerAvatar
         isDisabled = true;
         isTumbling = false;
         if (playerHealth != null) playerHealth.health = 0;
+        if (isLocal) new GameObject("Spectate Camera").AddComponent<SpectateCamera>();
         if (playerDeathHead != null)
         {
             playerDeathHead.transform.position = transform.position;

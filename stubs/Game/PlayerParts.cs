@@ -134,7 +134,8 @@ public partial class PlayerCollisionController
     }
 }
 
-// The dead player's view from their head, whose battery runs down while it is used.
+// The dead player's view from their head, whose battery runs down while it is used; it goes
+// once the player is back.
 public partial class SpectateCamera
 {
     public float headEnergy = 1f;
@@ -146,6 +147,7 @@ public partial class SpectateCamera
     {
         PlayerAvatar player = PlayerAvatar.instance;
         if (player != null && player.deadSet) HeadEnergyLogic();
+        else Destroy(gameObject);
     }
 
     // Each death head battery level makes the battery last 5 seconds longer.

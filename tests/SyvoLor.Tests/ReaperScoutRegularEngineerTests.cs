@@ -275,6 +275,18 @@ namespace SyvoLor.Tests
             Assert.Equal(62f, host.Controller.EnergyStart, 3);
         }
 
+        [Fact]
+        public void ADeadRegularsHeadBatteryLastsLongerByTheBonus()
+        {
+            Play("Regular");
+            SetLevel("playerUpgradeDeathHeadBattery", 1);
+            host.StartLevel();
+            host.Player.playerHealth.Hurt(1000, false);
+            host.Tick(120);
+            // A level adds 5 s to the battery's 10 s, and 10% more for a Regular: 2 s of 15.5 s are used.
+            Assert.Equal(1f - 2f / 15.5f, Object.FindObjectOfType<SpectateCamera>().headEnergy, 3);
+        }
+
         // Engineer
 
         [Fact]

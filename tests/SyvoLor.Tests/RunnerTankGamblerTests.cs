@@ -63,11 +63,10 @@ namespace SyvoLor.Tests
             host.Hold(KeyCode.LeftControl, 60);
             Assert.InRange(host.Controller.EnergyCurrent, 25f, 27f);
 
-            var spectate = new GameObject("Spectate Camera").AddComponent<SpectateCamera>();
             host.Player.playerHealth.Hurt(1000, false);
             host.Tick(120);
             Assert.True(host.Player.deadSet);
-            Assert.Equal(1f, spectate.headEnergy);
+            Assert.Equal(1f, Object.FindObjectOfType<SpectateCamera>().headEnergy);
         }
 
         [Fact]
