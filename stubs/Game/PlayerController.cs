@@ -1,4 +1,4 @@
-// Stand-in for the game's local player controller: speeds, stamina, sprinting, crouching and jumps.
+// Stand-in for the game's local player controller: speeds, stamina, sprinting, crouching, tumbling and jumps.
 using UnityEngine;
 
 public partial class PlayerController
@@ -109,6 +109,12 @@ public partial class PlayerController
         {
             playerAvatarScript.isSprinting = sprinting;
             playerAvatarScript.isCrouching = Crouching;
+        }
+
+        // The tumble key throws the player into a tumble, or gets them up from one.
+        if (input && SemiFunc.InputDown(InputKey.Tumble) && playerAvatarScript != null && playerAvatarScript.tumble != null)
+        {
+            playerAvatarScript.tumble.TumbleSet(!playerAvatarScript.tumble.isTumbling, true);
         }
 
         if (input && SemiFunc.InputDown(InputKey.Jump))

@@ -276,6 +276,17 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void ARegularsTumbleLaunchIsStrongerByTheBonus()
+        {
+            Play("Regular");
+            SetLevel("playerUpgradeLaunch", 1);
+            host.StartLevel();
+            host.Press(KeyCode.Q);
+            Assert.True(host.Player.isTumbling);
+            Assert.Equal(4f * 1.1f, host.Player.tumble.physGrabObject.rb.velocity.z, 3);
+        }
+
+        [Fact]
         public void ADeadRegularsHeadBatteryLastsLongerByTheBonus()
         {
             Play("Regular");

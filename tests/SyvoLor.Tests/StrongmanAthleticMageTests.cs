@@ -270,6 +270,18 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void QLaunchesTheAthletesTumbleAsTheUpgradesSecondLevel()
+        {
+            StartAs("Athletic");
+            host.Press(KeyCode.Q);
+            Assert.True(host.Player.isTumbling);
+            // 4 a level, forward and half as much up.
+            Vector3 launch = host.Player.tumble.physGrabObject.rb.velocity;
+            Assert.Equal(8f, launch.z, 3);
+            Assert.Equal(4f, launch.y, 3);
+        }
+
+        [Fact]
         public void TheAthleteJumpsOffAWallForStamina()
         {
             StartAs("Athletic");
