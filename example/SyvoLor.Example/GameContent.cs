@@ -11,6 +11,9 @@ namespace SyvoLor.Example
     /// </summary>
     public static class GameContent
     {
+        /// <summary>The marker the level's ValuableDiscover draws over a discovered valuable.</summary>
+        public static GameObject DiscoverGraphic { get; private set; }
+
         public static void Register(StatsManager stats)
         {
             // The Tank's shield is built from the ladder item's bridge.
@@ -26,9 +29,21 @@ namespace SyvoLor.Example
             parts.colliderPivot = pivot.transform;
             AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
             RegisterShop(stats);
+            RegisterDiscoverGraphic();
             RegisterGambler();
             RegisterReaper();
             RegisterMage();
+        }
+
+        // A discovered valuable's marker: an icon in the middle of its corners. It is kept with the
+        // prefabs, out of the scenes.
+        private static void RegisterDiscoverGraphic()
+        {
+            DiscoverGraphic = Prefab("UI/Valuable Discover Graphic");
+            var graphic = DiscoverGraphic.AddComponent<ValuableDiscoverGraphic>();
+            Child(DiscoverGraphic, "Corners").AddComponent<UnityEngine.UI.Image>();
+            graphic.middle = Child(DiscoverGraphic, "Middle");
+            graphic.middle.AddComponent<UnityEngine.UI.Image>();
         }
 
         // The Gambler's money bag prize is the game's small surplus valuable.

@@ -152,6 +152,10 @@ namespace SyvoLor.Example
             var info = new GameObject("Item Info", typeof(RectTransform));
             info.transform.SetParent(hud.transform, false);
             info.AddComponent<ItemInfoUI>();
+            // Where the markers of discovered valuables are drawn.
+            var discover = new GameObject("Valuable Discover", typeof(RectTransform));
+            discover.transform.SetParent(hud.transform, false);
+            discover.AddComponent<ValuableDiscover>().graphicPrefab = GameContent.DiscoverGraphic;
             // The inventory bar: three spots, each showing its number while empty.
             var inventory = new GameObject("Inventory", typeof(RectTransform));
             inventory.transform.SetParent(hud.transform, false);

@@ -248,6 +248,20 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void TheSensorLeavesAFaintLastingMarkerOnAValuableUntilItIsGrabbed()
+        {
+            Play("Scout");
+            ValuableObject valuable = Valuable(1000);
+            host.Press(KeyCode.C);
+            host.Tick(150);
+            ValuableDiscoverGraphic marker = Assert.Single(Object.FindObjectsOfType<ValuableDiscoverGraphic>());
+            Assert.Same(valuable.physGrabObject, marker.target);
+            Assert.Equal(0.1f, marker.GetComponentInChildren<UnityEngine.UI.Image>(true).color.a, 3);
+            Grab();
+            Assert.Empty(Object.FindObjectsOfType<ValuableDiscoverGraphic>());
+        }
+
+        [Fact]
         public void FShowsEveryLivingEnemyOnTheMapForAMinuteThenCoolsDown()
         {
             Play("Scout");
