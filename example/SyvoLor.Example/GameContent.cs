@@ -33,6 +33,18 @@ namespace SyvoLor.Example
             RegisterGambler();
             RegisterReaper();
             RegisterMage();
+            RegisterExplosion();
+        }
+
+        // The blast that explosives make; the Magnet's large ball takes its reach from it.
+        private static void RegisterExplosion()
+        {
+            GameObject explosion = Prefab("Effects/Part Prefab Explosion");
+            HurtCollider blast = HurtArea(explosion, 4f);
+            blast.playerLogic = true;
+            blast.enemyLogic = true;
+            blast.physLogic = true;
+            explosion.AddComponent<ParticlePrefabExplosion>().HurtCollider = blast;
         }
 
         // A discovered valuable's marker: an icon in the middle of its corners. It is kept with the
@@ -78,7 +90,9 @@ namespace SyvoLor.Example
             enemy.AddComponent<EnemyHealth>();
             enemy.AddComponent<EnemyJump>();
             enemy.AddComponent<EnemyStateStunned>();
-            enemy.AddComponent<Enemy>();
+            var center = Child(enemy, "Center");
+            center.transform.localPosition = new Vector3(0f, 0.3f, 0f);
+            enemy.AddComponent<Enemy>().CenterTransform = center.transform;
             enemy.AddComponent<EnemyGnome>();
             var body = Child(enemy, "Rigidbody");
             body.AddComponent<BoxCollider>();
@@ -92,6 +106,11 @@ namespace SyvoLor.Example
             Child(head, "mesh_head");
             Child(head, "Pumpkin").SetActive(false);
             gnome.AddComponent<EnemyParent>();
+
+            // A charged gnome's aura is the love potion's pink sparkle, turned white.
+            GameObject potion = Prefab("Valuables/02 Small/Valuable Wizard Love Potion");
+            ParticleSystem.MainModule sparkle = Child(potion, "Particles").AddComponent<ParticleSystem>().main;
+            sparkle.startColor = new Color(1f, 0.4f, 0.8f);
         }
 
         private static GameObject Child(GameObject parent, string name)

@@ -169,6 +169,23 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void GnomesSummonedWithAHeldEnemyOrbTakeItsPowerAndWearAWhiteAura()
+        {
+            Play("Reaper");
+            Kill(5, 3f);
+            Valuable(1500).gameObject.AddComponent<EnemyValuable>();
+            Grab();
+            host.Press(KeyCode.F);
+            ReaperGnome[] gnomes = Object.FindObjectsOfType<ReaperGnome>();
+            Assert.Equal(5, gnomes.Length);
+            Enemy gnome = gnomes[0].GetComponent<Enemy>();
+            Assert.Equal(15, gnome.Health.healthCurrent);
+            ParticleSystem aura = gnome.CenterTransform.GetComponentInChildren<ParticleSystem>();
+            Assert.True(aura.isPlaying);
+            Assert.Equal(Color.white, aura.main.startColor.color);
+        }
+
+        [Fact]
         public void SummonedGnomesGiveNoSoulsAndEachRefundsOneWhenItsLifetimeEnds()
         {
             Set("Reaper", "Gnome Lifetime Seconds", 2);
