@@ -30,7 +30,7 @@ internal static class GamblerUpgradePatches
         PlayerAvatar local = PlayerAvatar.instance;
         // __0 is the toggle state and __1 the toggling player's view ID. Only the local gambler
         // turning an item on in a room is rerouted.
-        if (!__0 || !PhotonNetwork.InRoom || !RoleGameplayRelay.InPlay ||
+        if (!__0 || !SemiFunc.IsMultiplayer() || !PhotonNetwork.InRoom || !RoleGameplayRelay.InPlay ||
             local == null || __1 != local.photonView.ViewID ||
             Sender.manager.LocalRole != RoleId.Gambler) return true;
         ItemUpgrade upgrade = __instance.GetComponent<ItemUpgrade>();
