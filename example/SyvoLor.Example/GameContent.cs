@@ -73,10 +73,22 @@ namespace SyvoLor.Example
             AssetManager.instance.surplusValuableSmall = bag;
         }
 
-        // One of the game's own upgrades, sold in the shop beside the plug-in's role upgrades.
+        // One of the game's own upgrades, sold in the shop beside the plug-in's role upgrades: a
+        // box to grab and switch on.
         private static void RegisterShop(StatsManager stats)
         {
-            AddItem(stats, "Item Upgrade Player Health", SemiFunc.itemType.item_upgrade, Prefab("Items/Item Upgrade Player Health"));
+            GameObject upgrade = Prefab("Items/Item Upgrade Player Health");
+            upgrade.layer = LayerMask.NameToLayer("PhysGrabObject");
+            upgrade.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+            upgrade.AddComponent<PhotonView>();
+            upgrade.AddComponent<Rigidbody>();
+            upgrade.AddComponent<PhysGrabObject>();
+            upgrade.AddComponent<PhysGrabObjectImpactDetector>();
+            var attributes = upgrade.AddComponent<ItemAttributes>();
+            upgrade.AddComponent<ItemToggle>();
+            upgrade.AddComponent<ItemUpgrade>().isPlayerUpgrade = true;
+            upgrade.AddComponent<ItemUpgradePlayerHealth>();
+            attributes.item = AddItem(stats, "Item Upgrade Player Health", SemiFunc.itemType.item_upgrade, upgrade);
         }
 
         // The Reaper summons the game's gnome enemy and swaps its head for a pumpkin.

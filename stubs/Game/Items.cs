@@ -127,18 +127,43 @@ public partial class ItemToggle
     }
 }
 
-// An upgrade item: using it runs its upgrade event once.
+// An upgrade item: switching it on runs its upgrade event once.
 public partial class ItemUpgrade
 {
     public bool isPlayerUpgrade;
     public bool upgradeDone;
     public UnityEvent upgradeEvent = new UnityEvent();
 
+    private void Awake()
+    {
+        ItemToggle toggle = GetComponent<ItemToggle>();
+        if (toggle != null) toggle.onToggle.AddListener(PlayerUpgrade);
+    }
+
     public void PlayerUpgrade()
     {
         if (upgradeDone) return;
         upgradeDone = true;
         upgradeEvent.Invoke();
+    }
+}
+
+// The player health upgrade: its upgrade event raises the health upgrade of the player who used it.
+public class ItemUpgradePlayerHealth : MonoBehaviour
+{
+    private ItemToggle itemToggle;
+
+    private void Awake()
+    {
+        itemToggle = GetComponent<ItemToggle>();
+        // The call the game's item keeps in its upgrade event.
+        GetComponent<ItemUpgrade>().upgradeEvent.AddListener(Upgrade);
+    }
+
+    public void Upgrade()
+    {
+        PlayerAvatar player = SemiFunc.PlayerAvatarGetFromPhotonID(itemToggle.playerTogglePhotonID);
+        if (player != null && PunManager.instance != null) PunManager.instance.UpgradePlayerHealth(player.steamID, 1);
     }
 }
 

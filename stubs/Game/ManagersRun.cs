@@ -149,6 +149,17 @@ public partial class PunManager
         return level;
     }
 
+    // Each health level adds 20 to the player's maximum health and to their health.
+    public void UpgradePlayerHealth(string _steamID, int value)
+    {
+        if (StatsManager.instance == null) return;
+        Raise(StatsManager.instance.playerUpgradeHealth, _steamID, value);
+        PlayerAvatar player = SemiFunc.PlayerAvatarGetFromSteamID(_steamID);
+        if (player == null || player.playerHealth == null) return;
+        player.playerHealth.maxHealth += 20 * value;
+        player.playerHealth.health += 20 * value;
+    }
+
     public void UpgradePlayerEnergy(string _steamID, int value)
     {
         if (StatsManager.instance == null) return;

@@ -491,21 +491,36 @@ namespace SyvoLor.Tests
             Set("Gambler", "Zero Upgrade Levels Weight", 0);
             Set("Gambler", "One Upgrade Level Weight", 0);
             Play("Gambler");
-            UseSpeedUpgrade();
-            Assert.Equal(2, StatsManager.instance.playerUpgradeSpeed[GameHost.SteamID]);
+            UseHealthUpgrade();
+            Assert.Equal(2, StatsManager.instance.playerUpgradeHealth[GameHost.SteamID]);
+            Assert.Equal(140, host.Player.playerHealth.maxHealth);
 
             Set("Gambler", "Zero Upgrade Levels Weight", 1);
             Set("Gambler", "Two Upgrade Levels Weight", 0);
-            UseSpeedUpgrade();
-            Assert.Equal(2, StatsManager.instance.playerUpgradeSpeed[GameHost.SteamID]);
+            UseHealthUpgrade();
+            Assert.Equal(2, StatsManager.instance.playerUpgradeHealth[GameHost.SteamID]);
+
+            // Online the host rolls them.
+            GoOnline();
+            Set("Gambler", "Zero Upgrade Levels Weight", 0);
+            Set("Gambler", "One Upgrade Level Weight", 1);
+            UseHealthUpgrade();
+            Assert.Equal(3, StatsManager.instance.playerUpgradeHealth[GameHost.SteamID]);
         }
 
-        private static void UseSpeedUpgrade()
+        // The game's health upgrade, grabbed and switched on with E.
+        private void UseHealthUpgrade()
         {
-            var upgrade = new GameObject("Item Upgrade Player Sprint Speed").AddComponent<ItemUpgrade>();
-            upgrade.isPlayerUpgrade = true;
-            upgrade.upgradeEvent.AddListener(() => PunManager.instance.UpgradePlayerSprintSpeed(GameHost.SteamID, 1));
-            upgrade.PlayerUpgrade();
+            Transform eye = host.Player.localCamera.transform;
+            GameObject box = Photon.Pun.PhotonNetwork.InstantiateRoomObject(
+                StatsManager.instance.itemDictionary["Item Upgrade Player Health"].prefab.ResourcePath,
+                eye.position + eye.forward * 1.5f, Quaternion.identity);
+            HostLoop.SetMouseButton(0, true);
+            host.Tick(2);
+            host.Press(KeyCode.E);
+            HostLoop.SetMouseButton(0, false);
+            Object.Destroy(box);
+            host.Tick();
         }
 
         [Fact]
