@@ -119,12 +119,12 @@ public partial class StatsManager
     }
 
     // Records what the player keeps in an inventory spot: the item's place in the item list, or -1
-    // for an empty spot.
+    // for an empty spot or an item not in the list.
     public void PlayerInventoryUpdate(string _steamID, string itemName, int spot)
     {
         if (spot < 0 || spot > 2) return;
         int index = string.IsNullOrEmpty(itemName) ? -1 : new List<string>(itemDictionary.Keys).IndexOf(itemName);
-        dictionaryOfDictionaries["playerInventorySpot" + (spot + 1)][_steamID] = string.IsNullOrEmpty(itemName) ? -1 : Mathf.Max(0, index);
+        dictionaryOfDictionaries["playerInventorySpot" + (spot + 1)][_steamID] = index;
     }
 }
 
