@@ -11,6 +11,9 @@ namespace SyvoLor.Example
     /// </summary>
     public static class GameContent
     {
+        /// <summary>The marker the level's ValuableDiscover draws over a discovered valuable.</summary>
+        public static GameObject DiscoverGraphic { get; private set; }
+
         public static void Register(StatsManager stats)
         {
             // The Tank's shield is built from the ladder item's bridge.
@@ -26,9 +29,33 @@ namespace SyvoLor.Example
             parts.colliderPivot = pivot.transform;
             AddItem(stats, "Item Ladder", SemiFunc.itemType.cart_laser, ladder);
             RegisterShop(stats);
+            RegisterDiscoverGraphic();
             RegisterGambler();
             RegisterReaper();
             RegisterMage();
+            RegisterExplosion();
+        }
+
+        // The blast that explosives make; the Magnet's large ball takes its reach from it.
+        private static void RegisterExplosion()
+        {
+            GameObject explosion = Prefab("Effects/Part Prefab Explosion");
+            HurtCollider blast = HurtArea(explosion, 4f);
+            blast.playerLogic = true;
+            blast.enemyLogic = true;
+            blast.physLogic = true;
+            explosion.AddComponent<ParticlePrefabExplosion>().HurtCollider = blast;
+        }
+
+        // A discovered valuable's marker: an icon in the middle of its corners. It is kept with the
+        // prefabs, out of the scenes.
+        private static void RegisterDiscoverGraphic()
+        {
+            DiscoverGraphic = Prefab("UI/Valuable Discover Graphic");
+            var graphic = DiscoverGraphic.AddComponent<ValuableDiscoverGraphic>();
+            Child(DiscoverGraphic, "Corners").AddComponent<UnityEngine.UI.Image>();
+            graphic.middle = Child(DiscoverGraphic, "Middle");
+            graphic.middle.AddComponent<UnityEngine.UI.Image>();
         }
 
         // The Gambler's money bag prize is the game's small surplus valuable.
@@ -46,10 +73,22 @@ namespace SyvoLor.Example
             AssetManager.instance.surplusValuableSmall = bag;
         }
 
-        // One of the game's own upgrades, sold in the shop beside the plug-in's role upgrades.
+        // One of the game's own upgrades, sold in the shop beside the plug-in's role upgrades: a
+        // box to grab and switch on.
         private static void RegisterShop(StatsManager stats)
         {
-            AddItem(stats, "Item Upgrade Player Health", SemiFunc.itemType.item_upgrade, Prefab("Items/Item Upgrade Player Health"));
+            GameObject upgrade = Prefab("Items/Item Upgrade Player Health");
+            upgrade.layer = LayerMask.NameToLayer("PhysGrabObject");
+            upgrade.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+            upgrade.AddComponent<PhotonView>();
+            upgrade.AddComponent<Rigidbody>();
+            upgrade.AddComponent<PhysGrabObject>();
+            upgrade.AddComponent<PhysGrabObjectImpactDetector>();
+            var attributes = upgrade.AddComponent<ItemAttributes>();
+            upgrade.AddComponent<ItemToggle>();
+            upgrade.AddComponent<ItemUpgrade>().isPlayerUpgrade = true;
+            upgrade.AddComponent<ItemUpgradePlayerHealth>();
+            attributes.item = AddItem(stats, "Item Upgrade Player Health", SemiFunc.itemType.item_upgrade, upgrade);
         }
 
         // The Reaper summons the game's gnome enemy and swaps its head for a pumpkin.
@@ -63,7 +102,9 @@ namespace SyvoLor.Example
             enemy.AddComponent<EnemyHealth>();
             enemy.AddComponent<EnemyJump>();
             enemy.AddComponent<EnemyStateStunned>();
-            enemy.AddComponent<Enemy>();
+            var center = Child(enemy, "Center");
+            center.transform.localPosition = new Vector3(0f, 0.3f, 0f);
+            enemy.AddComponent<Enemy>().CenterTransform = center.transform;
             enemy.AddComponent<EnemyGnome>();
             var body = Child(enemy, "Rigidbody");
             body.AddComponent<BoxCollider>();
@@ -77,6 +118,11 @@ namespace SyvoLor.Example
             Child(head, "mesh_head");
             Child(head, "Pumpkin").SetActive(false);
             gnome.AddComponent<EnemyParent>();
+
+            // A charged gnome's aura is the love potion's pink sparkle, turned white.
+            GameObject potion = Prefab("Valuables/02 Small/Valuable Wizard Love Potion");
+            ParticleSystem.MainModule sparkle = Child(potion, "Particles").AddComponent<ParticleSystem>().main;
+            sparkle.startColor = new Color(1f, 0.4f, 0.8f);
         }
 
         private static GameObject Child(GameObject parent, string name)

@@ -119,12 +119,12 @@ public partial class StatsManager
     }
 
     // Records what the player keeps in an inventory spot: the item's place in the item list, or -1
-    // for an empty spot.
+    // for an empty spot or an item not in the list.
     public void PlayerInventoryUpdate(string _steamID, string itemName, int spot)
     {
         if (spot < 0 || spot > 2) return;
         int index = string.IsNullOrEmpty(itemName) ? -1 : new List<string>(itemDictionary.Keys).IndexOf(itemName);
-        dictionaryOfDictionaries["playerInventorySpot" + (spot + 1)][_steamID] = string.IsNullOrEmpty(itemName) ? -1 : Mathf.Max(0, index);
+        dictionaryOfDictionaries["playerInventorySpot" + (spot + 1)][_steamID] = index;
     }
 }
 
@@ -147,6 +147,17 @@ public partial class PunManager
         int level = StatsManager.Level(stats, _steamID) + value;
         stats[_steamID] = level;
         return level;
+    }
+
+    // Each health level adds 20 to the player's maximum health and to their health.
+    public void UpgradePlayerHealth(string _steamID, int value)
+    {
+        if (StatsManager.instance == null) return;
+        Raise(StatsManager.instance.playerUpgradeHealth, _steamID, value);
+        PlayerAvatar player = SemiFunc.PlayerAvatarGetFromSteamID(_steamID);
+        if (player == null || player.playerHealth == null) return;
+        player.playerHealth.maxHealth += 20 * value;
+        player.playerHealth.health += 20 * value;
     }
 
     public void UpgradePlayerEnergy(string _steamID, int value)

@@ -38,6 +38,8 @@ public partial class PlayerAvatar
     public float upgradeDeathHeadBattery;
     public int upgradeMapPlayerCount;
 
+    // Height of the eyes above the middle of the body.
+    private float headHeight = 0.7f;
     // Stamina regained per second and per crouch rest level while crouching.
     private float crouchRestRecharge = 2f;
     private Vector3 lastPosition;
@@ -49,8 +51,17 @@ public partial class PlayerAvatar
         photonView = Part<PhotonView>(gameObject);
         playerHealth = Part<PlayerHealth>(gameObject);
         physGrabber = Part<PhysGrabber>(gameObject);
+        // The camera and the vision point sit at head height.
+        localCamera = GetComponentInChildren<PlayerLocalCamera>(true);
+        if (localCamera == null)
+        {
+            GameObject head = new GameObject("Head");
+            head.transform.SetParent(transform, false);
+            head.transform.localPosition = new Vector3(0f, headHeight, 0f);
+            localCamera = head.AddComponent<PlayerLocalCamera>();
+        }
         PlayerVisionTarget = Part<PlayerVisionTarget>(gameObject);
-        localCamera = Part<PlayerLocalCamera>(gameObject);
+        if (PlayerVisionTarget.VisionTransform == transform) PlayerVisionTarget.VisionTransform = localCamera.transform;
         Part<ItemUpgradePlayerTumbleWingsLogic>(gameObject).playerAvatar = this;
         voiceChat = GetComponent<PlayerVoiceChat>();
         playerAvatarVisuals = GetComponentInChildren<PlayerAvatarVisuals>();
@@ -71,11 +82,12 @@ public partial class PlayerAvatar
         playerDeathHead = GetComponentInChildren<PlayerDeathHead>(true);
         if (playerDeathHead == null)
         {
-            GameObject head = new GameObject("Death Head");
+            GameObject head = new GameObject("Death Head") { layer = LayerMask.NameToLayer("PhysGrabObject") };
             head.transform.SetParent(transform, false);
             head.AddComponent<PhotonView>();
-            head.AddComponent<SphereCollider>();
+            head.AddComponent<SphereCollider>().radius = 0.2f;
             head.AddComponent<Rigidbody>();
+            head.AddComponent<PhysGrabObjectImpactDetector>();
             head.AddComponent<PhysGrabObject>();
             playerDeathHead = head.AddComponent<PlayerDeathHead>();
             head.SetActive(false);
@@ -164,7 +176,8 @@ public partial class PlayerAvatar
         else PlayerDeathRPC(enemyIndex, new PhotonMessageInfo());
     }
 
-    // The player is dead and out of play; their head stays behind where they fell.
+    // The player is dead and out of play; their head stays behind where they fell, and the local
+    // player watches from the spectate camera.
     [PunRPC]
     public void PlayerDeathRPC(int enemyIndex, PhotonMessageInfo _info = default)
     {
@@ -173,6 +186,7 @@ public partial class PlayerAvatar
         isDisabled = true;
         isTumbling = false;
         if (playerHealth != null) playerHealth.health = 0;
+        if (isLocal) new GameObject("Spectate Camera").AddComponent<SpectateCamera>();
         if (playerDeathHead != null)
         {
             playerDeathHead.transform.position = transform.position;

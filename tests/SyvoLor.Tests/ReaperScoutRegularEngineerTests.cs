@@ -21,7 +21,7 @@ namespace SyvoLor.Tests
 
         private ReaperManager Reaper => host.Player.GetComponent<ReaperManager>();
 
-        private Vector3 InFront => host.Player.transform.position + host.Player.transform.forward * 1.5f;
+        private Vector3 InFront => host.Player.localCamera.transform.position + host.Player.transform.forward * 1.5f;
 
         /// <summary>An enemy with a body, as the game spawns one.</summary>
         private static EnemyHealth Enemy(Vector3 position)
@@ -169,6 +169,23 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void GnomesSummonedWithAHeldEnemyOrbTakeItsPowerAndWearAWhiteAura()
+        {
+            Play("Reaper");
+            Kill(5, 3f);
+            Valuable(1500).gameObject.AddComponent<EnemyValuable>();
+            Grab();
+            host.Press(KeyCode.F);
+            ReaperGnome[] gnomes = Object.FindObjectsOfType<ReaperGnome>();
+            Assert.Equal(5, gnomes.Length);
+            Enemy gnome = gnomes[0].GetComponent<Enemy>();
+            Assert.Equal(15, gnome.Health.healthCurrent);
+            ParticleSystem aura = gnome.CenterTransform.GetComponentInChildren<ParticleSystem>();
+            Assert.True(aura.isPlaying);
+            Assert.Equal(Color.white, aura.main.startColor.color);
+        }
+
+        [Fact]
         public void SummonedGnomesGiveNoSoulsAndEachRefundsOneWhenItsLifetimeEnds()
         {
             Set("Reaper", "Gnome Lifetime Seconds", 2);
@@ -266,6 +283,20 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void TheSensorLeavesAFaintLastingMarkerOnAValuableUntilItIsGrabbed()
+        {
+            Play("Scout");
+            ValuableObject valuable = Valuable(1000);
+            host.Press(KeyCode.C);
+            host.Tick(150);
+            ValuableDiscoverGraphic marker = Assert.Single(Object.FindObjectsOfType<ValuableDiscoverGraphic>());
+            Assert.Same(valuable.physGrabObject, marker.target);
+            Assert.Equal(0.1f, marker.GetComponentInChildren<UnityEngine.UI.Image>(true).color.a, 3);
+            Grab();
+            Assert.Empty(Object.FindObjectsOfType<ValuableDiscoverGraphic>());
+        }
+
+        [Fact]
         public void FShowsEveryLivingEnemyOnTheMapForAMinuteThenCoolsDown()
         {
             Play("Scout");
@@ -291,6 +322,29 @@ namespace SyvoLor.Tests
             PunManager.instance.UpgradePlayerEnergy(GameHost.SteamID, 2);
             host.Tick();
             Assert.Equal(62f, host.Controller.EnergyStart, 3);
+        }
+
+        [Fact]
+        public void ARegularsTumbleLaunchIsStrongerByTheBonus()
+        {
+            Play("Regular");
+            SetLevel("playerUpgradeLaunch", 1);
+            host.StartLevel();
+            host.Press(KeyCode.Q);
+            Assert.True(host.Player.isTumbling);
+            Assert.Equal(4f * 1.1f, host.Player.tumble.physGrabObject.rb.velocity.z, 3);
+        }
+
+        [Fact]
+        public void ADeadRegularsHeadBatteryLastsLongerByTheBonus()
+        {
+            Play("Regular");
+            SetLevel("playerUpgradeDeathHeadBattery", 1);
+            host.StartLevel();
+            host.Player.playerHealth.Hurt(1000, false);
+            host.Tick(120);
+            // A level adds 5 s to the battery's 10 s, and 10% more for a Regular: 2 s of 15.5 s are used.
+            Assert.Equal(1f - 2f / 15.5f, Object.FindObjectOfType<SpectateCamera>().headEnergy, 3);
         }
 
         // Engineer

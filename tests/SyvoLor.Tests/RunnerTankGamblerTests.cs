@@ -63,11 +63,10 @@ namespace SyvoLor.Tests
             host.Hold(KeyCode.LeftControl, 60);
             Assert.InRange(host.Controller.EnergyCurrent, 25f, 27f);
 
-            var spectate = new GameObject("Spectate Camera").AddComponent<SpectateCamera>();
             host.Player.playerHealth.Hurt(1000, false);
             host.Tick(120);
             Assert.True(host.Player.deadSet);
-            Assert.Equal(1f, spectate.headEnergy);
+            Assert.Equal(1f, Object.FindObjectOfType<SpectateCamera>().headEnergy);
         }
 
         [Fact]
@@ -462,7 +461,7 @@ namespace SyvoLor.Tests
             var body = GameObject.CreatePrimitive(PrimitiveType.Cube);
             body.name = "Ally";
             body.layer = LayerMask.NameToLayer("Player");
-            body.transform.position = host.Player.transform.position + host.Player.transform.forward * 6f;
+            body.transform.position = host.Player.localCamera.transform.position + host.Player.transform.forward * 6f;
             var ally = body.AddComponent<PlayerAvatar>();
             ally.steamID = "76561190000000002";
             host.Tick();
@@ -492,21 +491,36 @@ namespace SyvoLor.Tests
             Set("Gambler", "Zero Upgrade Levels Weight", 0);
             Set("Gambler", "One Upgrade Level Weight", 0);
             Play("Gambler");
-            UseSpeedUpgrade();
-            Assert.Equal(2, StatsManager.instance.playerUpgradeSpeed[GameHost.SteamID]);
+            UseHealthUpgrade();
+            Assert.Equal(2, StatsManager.instance.playerUpgradeHealth[GameHost.SteamID]);
+            Assert.Equal(140, host.Player.playerHealth.maxHealth);
 
             Set("Gambler", "Zero Upgrade Levels Weight", 1);
             Set("Gambler", "Two Upgrade Levels Weight", 0);
-            UseSpeedUpgrade();
-            Assert.Equal(2, StatsManager.instance.playerUpgradeSpeed[GameHost.SteamID]);
+            UseHealthUpgrade();
+            Assert.Equal(2, StatsManager.instance.playerUpgradeHealth[GameHost.SteamID]);
+
+            // Online the host rolls them.
+            GoOnline();
+            Set("Gambler", "Zero Upgrade Levels Weight", 0);
+            Set("Gambler", "One Upgrade Level Weight", 1);
+            UseHealthUpgrade();
+            Assert.Equal(3, StatsManager.instance.playerUpgradeHealth[GameHost.SteamID]);
         }
 
-        private static void UseSpeedUpgrade()
+        // The game's health upgrade, grabbed and switched on with E.
+        private void UseHealthUpgrade()
         {
-            var upgrade = new GameObject("Item Upgrade Player Sprint Speed").AddComponent<ItemUpgrade>();
-            upgrade.isPlayerUpgrade = true;
-            upgrade.upgradeEvent.AddListener(() => PunManager.instance.UpgradePlayerSprintSpeed(GameHost.SteamID, 1));
-            upgrade.PlayerUpgrade();
+            Transform eye = host.Player.localCamera.transform;
+            GameObject box = Photon.Pun.PhotonNetwork.InstantiateRoomObject(
+                StatsManager.instance.itemDictionary["Item Upgrade Player Health"].prefab.ResourcePath,
+                eye.position + eye.forward * 1.5f, Quaternion.identity);
+            HostLoop.SetMouseButton(0, true);
+            host.Tick(2);
+            host.Press(KeyCode.E);
+            HostLoop.SetMouseButton(0, false);
+            Object.Destroy(box);
+            host.Tick();
         }
 
         [Fact]

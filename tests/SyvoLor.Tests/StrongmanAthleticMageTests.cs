@@ -33,11 +33,11 @@ namespace SyvoLor.Tests
             return block;
         }
 
-        // A loose object in front of the player.
+        // A loose object in front of the player's eyes.
         private static GameObject Loose(string name, float mass = 1f)
         {
             var item = new GameObject(name);
-            item.transform.position = new Vector3(0f, 0f, 1.5f);
+            item.transform.position = new Vector3(0f, 0.7f, 1.5f);
             item.AddComponent<BoxCollider>();
             item.AddComponent<Rigidbody>().mass = mass;
             item.AddComponent<PhysGrabObjectImpactDetector>();
@@ -266,6 +266,18 @@ namespace SyvoLor.Tests
             host.Tick(10);
             host.Press(KeyCode.Space);
             Assert.True(host.Controller.rb.velocity.y < 0f);
+        }
+
+        [Fact]
+        public void QLaunchesTheAthletesTumbleAsTheUpgradesSecondLevel()
+        {
+            StartAs("Athletic");
+            host.Press(KeyCode.Q);
+            Assert.True(host.Player.isTumbling);
+            // 4 a level, forward and half as much up.
+            Vector3 launch = host.Player.tumble.physGrabObject.rb.velocity;
+            Assert.Equal(8f, launch.z, 3);
+            Assert.Equal(4f, launch.y, 3);
         }
 
         [Fact]
