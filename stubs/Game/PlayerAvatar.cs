@@ -70,10 +70,12 @@ public partial class PlayerAvatar
         tumble = GetComponentInChildren<PlayerTumble>(true);
         if (tumble == null)
         {
-            GameObject body = new GameObject("Tumble");
+            // The body rides with the player, out of the physics, until it tumbles.
+            GameObject body = new GameObject("Tumble") { layer = LayerMask.NameToLayer("Player") };
             body.transform.SetParent(transform, false);
             body.AddComponent<PhotonView>();
-            body.AddComponent<Rigidbody>();
+            body.AddComponent<SphereCollider>().enabled = false;
+            body.AddComponent<Rigidbody>().isKinematic = true;
             body.AddComponent<PhysGrabObject>();
             tumble = body.AddComponent<PlayerTumble>();
         }

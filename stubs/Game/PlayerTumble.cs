@@ -61,6 +61,8 @@ public partial class PlayerTumble
     {
         isTumbling = _isTumbling;
         if (playerAvatar != null) playerAvatar.isTumbling = _isTumbling;
+        foreach (Collider collider in colliders) collider.enabled = _isTumbling;
+        if (physGrabObject != null && physGrabObject.rb != null) physGrabObject.rb.isKinematic = !_isTumbling;
         if (!_launch || physGrabObject == null || physGrabObject.rb == null || playerAvatar == null) return;
         Vector3 direction = playerAvatar.transform.forward + Vector3.up * 0.5f;
         physGrabObject.rb.velocity = direction * (tumbleLaunchForce * (float)tumbleLaunch);
