@@ -135,10 +135,9 @@ namespace SyvoLor.Tests
             ally.playerHealth.Hurt(1000, false);
             host.Tick();
             host.Press(KeyCode.C);
-            host.Tick(30);
-            // The head is lifted and drawn towards the Magnet.
-            Assert.True(relay.MagnetPullActive);
-            Assert.True(ally.playerDeathHead.physGrabObject.rb.velocity.z < -1f);
+            host.Tick(180);
+            // The head is lifted, drawn in and stored like loot.
+            Assert.True(Holds(MagnetSlotKind.Center, ally.playerDeathHead.physGrabObject));
             Assert.Empty(host.Errors);
         }
 

@@ -286,6 +286,8 @@ namespace SyvoLor.Tests
         public void TheSensorLeavesAFaintLastingMarkerOnAValuableUntilItIsGrabbed()
         {
             Play("Scout");
+            // The valuable lies on a shelf at eye height.
+            GameObject.CreatePrimitive(PrimitiveType.Cube).transform.position = InFront + Vector3.down;
             ValuableObject valuable = Valuable(1000);
             host.Press(KeyCode.C);
             host.Tick(150);

@@ -67,14 +67,14 @@ namespace SyvoLor.Tests
             upgrade.SetLevel(player, level);
         }
 
-        // An enemy with health, a body and a stun state, standing at the position.
+        // An enemy with health, a body as tall as a player and a stun state, standing at the position.
         private static Enemy Monster(Vector3 position)
         {
             var root = new GameObject("Enemy");
             root.transform.position = position;
             var body = new GameObject("Enemy Body") { layer = LayerMask.NameToLayer("Enemy") };
             body.transform.SetParent(root.transform, false);
-            body.AddComponent<BoxCollider>();
+            body.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
             body.AddComponent<Rigidbody>();
             body.AddComponent<PhysGrabObject>();
             body.AddComponent<EnemyRigidbody>();
