@@ -104,18 +104,21 @@ public partial class PhysGrabObject
         rbVelocity = rb != null ? rb.velocity : Vector3.zero;
     }
 
-    // Pulls the object towards its holders' grab points, harder the stronger they are.
+    // Pulls the object towards its holders' grab points, harder the stronger they are, but never
+    // past them in one fixed step, so a light object held by a strong player settles there too.
     public void PhysicsGrabbingManipulation()
     {
         if (rb == null || rb.isKinematic) return;
         Vector3 pull = Vector3.zero;
+        float rate = 0f;
         foreach (PhysGrabber grabber in playerGrabbing)
         {
             if (grabber == null) continue;
-            pull += (grabber.physGrabPointPullerPosition - centerPoint) * (grabPull * grabber.grabStrength);
+            float grip = grabPull * grabber.grabStrength;
+            pull += (grabber.physGrabPointPullerPosition - centerPoint) * grip;
+            rate += grip;
         }
-        float mass = Mathf.Max(rb.mass, 0.01f);
-        rb.velocity = pull / mass;
+        rb.velocity = pull / Mathf.Max(rb.mass, rate * Time.fixedDeltaTime, 0.01f);
     }
 
     // Turning force on the held object from its holders' strength.

@@ -238,6 +238,21 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void AStrongGripHoldsALightBoxStillAtItsGrabPoint()
+        {
+            StartAs("Strongman");
+            // The next level starts with three strength upgrades in the run's stats.
+            SetLevel("playerUpgradeStrength", 3);
+            StartAs("Strongman");
+            PhysGrabObject box = Grab(Loose("Item Upgrade Strongman Loader", 0.25f));
+            host.Tick(60);
+            PhysGrabber beam = host.Player.physGrabber;
+            Assert.Equal((1f + 3 * 0.2f) * 1.5f + 0.5f, beam.grabStrength, 3);
+            Assert.Same(box, beam.grabbedPhysGrabObject);
+            Assert.InRange(Vector3.Distance(box.transform.position, beam.physGrabPointPullerPosition), 0f, 0.05f);
+        }
+
+        [Fact]
         public void TheStrongmanSeesTheHeldValuablesWeightAndSize()
         {
             StartAs("Strongman");
