@@ -159,21 +159,32 @@ namespace SyvoLor.Example
             GameObject staff = Prefab("Valuables/06 Tall/Valuable Wizard Dumgolfs Staff");
             GameObject laser = Child(staff, "Semi Laser");
             laser.SetActive(false);
-            HurtCollider burn = HurtArea(laser, 0.5f);
+            HurtCollider burn = HurtArea(laser, 0.5f, true);
             burn.playerLogic = true;
             burn.enemyLogic = true;
             burn.physLogic = true;
             staff.AddComponent<ValuableWizardStaff>().semiLaser = laser.AddComponent<SemiLaser>();
         }
 
-        // A hurt collider's trigger sphere, on a layer that sight lines pass through.
-        private static HurtCollider HurtArea(GameObject parent, float radius)
+        // A hurt collider's trigger sphere, or a capsule along a beam's forward axis, on a layer that
+        // sight lines pass through.
+        private static HurtCollider HurtArea(GameObject parent, float radius, bool beam = false)
         {
             GameObject area = Child(parent, "Hurt Collider");
             area.layer = LayerMask.NameToLayer("Ignore Raycast");
-            var sphere = area.AddComponent<SphereCollider>();
-            sphere.radius = radius;
-            sphere.isTrigger = true;
+            if (beam)
+            {
+                var capsule = area.AddComponent<CapsuleCollider>();
+                capsule.radius = radius;
+                capsule.direction = 2;
+                capsule.isTrigger = true;
+            }
+            else
+            {
+                var sphere = area.AddComponent<SphereCollider>();
+                sphere.radius = radius;
+                sphere.isTrigger = true;
+            }
             return area.AddComponent<HurtCollider>();
         }
 

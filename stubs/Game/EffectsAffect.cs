@@ -70,7 +70,7 @@ public class SemiAffectExploding : MonoBehaviour
     }
 }
 
-// A beam from a start to an end point; its hurt collider sits where the beam ends.
+// A beam from a start to an end point; its hurt collider, a capsule, runs along the beam between them.
 public partial class SemiLaser
 {
     private Vector3 startPosition;
@@ -79,9 +79,20 @@ public partial class SemiLaser
     {
         startPosition = _startPosition;
         HurtCollider hurtCollider = GetComponentInChildren<HurtCollider>(true);
-        if (hurtCollider != null)
+        if (hurtCollider == null)
         {
-            hurtCollider.transform.position = _endPosition;
+            return;
+        }
+        Vector3 beam = _endPosition - _startPosition;
+        hurtCollider.transform.position = (_startPosition + _endPosition) * 0.5f;
+        if (beam != Vector3.zero)
+        {
+            hurtCollider.transform.rotation = Quaternion.LookRotation(beam);
+        }
+        CapsuleCollider capsule = hurtCollider.GetComponent<CapsuleCollider>();
+        if (capsule != null)
+        {
+            capsule.height = beam.magnitude + 2f * capsule.radius;
         }
     }
 }

@@ -58,15 +58,14 @@ public partial class HurtCollider
         StartCoroutine(ColliderCheck());
     }
 
-    // Each frame: everything overlapping the collider's bounds is hit, subject to the logic flags.
+    // Each frame: everything overlapping the collider is hit, subject to the logic flags.
     public IEnumerator ColliderCheck()
     {
         while (true)
         {
             if (isActiveAndEnabled && Collider != null && Collider.enabled)
             {
-                Bounds bounds = Collider.bounds;
-                foreach (Collider collider in Physics.OverlapBox(bounds.center, bounds.extents, Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Collide))
+                foreach (Collider collider in Physics.Overlap(Collider, Physics.AllLayers, QueryTriggerInteraction.Collide))
                 {
                     if (collider == Collider)
                     {

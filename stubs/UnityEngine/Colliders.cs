@@ -98,5 +98,16 @@ namespace UnityEngine
             size = new Vector3(d, d, d);
             size[Mathf.Clamp(direction, 0, 2)] = Math.Max(height, d);
         }
+
+        // The world points between which the capsule runs (the centres of its end caps), and its world radius.
+        internal void WorldSegment(out Vector3 point0, out Vector3 point1, out float worldRadius)
+        {
+            Vector3 s = transform.lossyScale;
+            worldRadius = Math.Abs(radius) * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
+            Vector3 axis = Vector3.zero;
+            axis[Mathf.Clamp(direction, 0, 2)] = Math.Max(height * 0.5f - Math.Abs(radius), 0f);
+            point0 = transform.TransformPoint(center - axis);
+            point1 = transform.TransformPoint(center + axis);
+        }
     }
 }

@@ -281,6 +281,18 @@ namespace UnityEngine
                 return b.SqrDistance(Vector3.Lerp(point0, point1, (lo + hi) * 0.5f)) <= radius * radius;
             });
 
+        // What touches a collider: a capsule along its axis, any other shape by its bounds.
+        internal static Collider[] Overlap(Collider shape, int layerMask, QueryTriggerInteraction query)
+        {
+            if (shape is CapsuleCollider capsule)
+            {
+                capsule.WorldSegment(out Vector3 point0, out Vector3 point1, out float radius);
+                return Capsule(point0, point1, radius, layerMask, query).ToArray();
+            }
+            Bounds bounds = shape.bounds;
+            return Box(bounds.center, bounds.extents, Quaternion.identity, layerMask, query).ToArray();
+        }
+
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Sphere(position, radius, layerMask, queryTriggerInteraction).ToArray();

@@ -513,12 +513,12 @@ namespace SyvoLor.Tests
         public void TheGodzillaBeamBurnsWhatItHitsForMana()
         {
             StartAs("Mage");
-            // The beam ends at the wall behind the enemy.
-            Enemy enemy = Monster(new Vector3(0f, 0f, 5f));
-            Block(new Vector3(0f, 0f, 6f), new Vector3(4f, 4f, 1f));
+            // The beam runs on through the enemy in the open, burning it where it stands in the beam.
+            Enemy enemy = Monster(new Vector3(0f, 0f, 4f));
             host.Hold(KeyCode.J, 30);
             Assert.Equal(8 - 2, guiManager.aviableMana);
             Assert.Equal(100 - 2 * MageGodzilla.DamagePerTick, enemy.Health.healthCurrent);
+            Assert.Equal(100, host.Player.playerHealth.health);
         }
 
         [Fact]
