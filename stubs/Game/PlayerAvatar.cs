@@ -45,7 +45,8 @@ public partial class PlayerAvatar
     private Vector3 lastPosition;
 
     // The avatar brings its parts with it, as the game's player prefab does: the ones missing on
-    // its GameObject are added here, the tumble body and the death head as children.
+    // its GameObject are added here, the body's collider, the tumble body and the death head as
+    // children.
     private void Awake()
     {
         photonView = Part<PhotonView>(gameObject);
@@ -66,6 +67,16 @@ public partial class PlayerAvatar
         voiceChat = GetComponent<PlayerVoiceChat>();
         playerAvatarVisuals = GetComponentInChildren<PlayerAvatarVisuals>();
         playerPhysPusher = GetComponentInChildren<PlayerPhysPusher>();
+
+        // The body that other players' rays and hitboxes meet, on the Player layer.
+        PlayerAvatarCollision collision = Part<PlayerAvatarCollision>(gameObject);
+        collision.PlayerAvatar = this;
+        if (collision.Collider == null)
+        {
+            GameObject body = new GameObject("Collision") { layer = LayerMask.NameToLayer("Player") };
+            body.transform.SetParent(transform, false);
+            collision.Collider = body.AddComponent<CapsuleCollider>();
+        }
 
         tumble = GetComponentInChildren<PlayerTumble>(true);
         if (tumble == null)
@@ -178,8 +189,8 @@ public partial class PlayerAvatar
         else PlayerDeathRPC(enemyIndex, new PhotonMessageInfo());
     }
 
-    // The player is dead and out of play; their head stays behind where they fell, and the local
-    // player watches from the spectate camera.
+    // The player is dead and out of play, their body gone; their head stays behind where they
+    // fell, and the local player watches from the spectate camera.
     [PunRPC]
     public void PlayerDeathRPC(int enemyIndex, PhotonMessageInfo _info = default)
     {
@@ -188,6 +199,7 @@ public partial class PlayerAvatar
         isDisabled = true;
         isTumbling = false;
         if (playerHealth != null) playerHealth.health = 0;
+        BodyCollider(false);
         if (isLocal) new GameObject("Spectate Camera").AddComponent<SpectateCamera>();
         if (playerDeathHead != null)
         {
@@ -220,7 +232,14 @@ public partial class PlayerAvatar
         }
         deadSet = false;
         isDisabled = false;
+        BodyCollider(true);
         if (playerHealth != null) playerHealth.health = Mathf.Max(1, playerHealth.health);
+    }
+
+    private void BodyCollider(bool on)
+    {
+        PlayerAvatarCollision collision = GetComponent<PlayerAvatarCollision>();
+        if (collision != null && collision.Collider != null) collision.Collider.enabled = on;
     }
 
     // Forwards to the player's health, whose view shares this GameObject.

@@ -192,7 +192,6 @@ namespace SyvoLor.Tests
             var mate = new GameObject("Teammate") { layer = LayerMask.NameToLayer("Player") };
             mate.transform.position = new Vector3(0f, 0f, 7f);
             mate.transform.rotation = Quaternion.LookRotation(Vector3.back);
-            mate.AddComponent<CapsuleCollider>();
             mate.AddComponent<PlayerAvatar>();
             PhysGrabObject item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
             host.Tick();
@@ -201,6 +200,28 @@ namespace SyvoLor.Tests
             host.Tick(120);
             // It waits in front of the teammate's eyes for them to take it.
             Assert.True(relay.MagnetPullActive);
+            Assert.Empty(relay.MagnetSlotSnapshot);
+            Assert.InRange(item.transform.position.z, 5.2f, 5.7f);
+            Assert.InRange(item.transform.position.y, Eye - 0.1f, Eye + 0.1f);
+        }
+
+        [Fact]
+        public void CHeldAtATeammateSendsThemTheFrontItem()
+        {
+            Start();
+            Player friend = GoOnlineWithAFriend();
+            PhysGrabObject item = Valuable(Ahead(4f), ValuableVolume.Type.Small);
+            Pull();
+            host.Press(KeyCode.F);
+            host.Tick(120);
+            // Online, a stored item goes by its view.
+            Assert.Equal(item.photonView.ViewID, Slot(MagnetSlotKind.Front)?.ViewId);
+            // The friend's avatar comes in ahead, facing the Magnet.
+            PlayerAvatar mate = host.SpawnAvatar(friend, new Vector3(0f, 0f, 7f));
+            mate.transform.rotation = Quaternion.LookRotation(Vector3.back);
+            host.Hold(KeyCode.C, 5);
+            host.Tick(150);
+            // It has left the slots and waits in front of the teammate's eyes.
             Assert.Empty(relay.MagnetSlotSnapshot);
             Assert.InRange(item.transform.position.z, 5.2f, 5.7f);
             Assert.InRange(item.transform.position.y, Eye - 0.1f, Eye + 0.1f);

@@ -458,9 +458,7 @@ namespace SyvoLor.Tests
         /// <summary>Another player, standing in the local player's line of sight.</summary>
         private PlayerAvatar Ally()
         {
-            var body = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            body.name = "Ally";
-            body.layer = LayerMask.NameToLayer("Player");
+            var body = new GameObject("Ally") { layer = LayerMask.NameToLayer("Player") };
             body.transform.position = host.Player.localCamera.transform.position + host.Player.transform.forward * 6f;
             var ally = body.AddComponent<PlayerAvatar>();
             ally.steamID = "76561190000000002";
