@@ -136,6 +136,21 @@ namespace SyvoLor.Example
                 // The truck, where the dead are brought back.
                 new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>();
             }
+            if (level == "Shop")
+            {
+                // The shop: its stock, the shopkeeper behind the counter ahead, facing the player,
+                // and an upgrade stand to the side.
+                new GameObject("Shop Manager").AddComponent<ShopManager>();
+                var keeper = new GameObject("Shop Keeper");
+                keeper.transform.position = new Vector3(0f, 0f, 2.5f);
+                keeper.transform.rotation = Quaternion.LookRotation(Vector3.back);
+                keeper.AddComponent<PhotonView>();
+                keeper.AddComponent<ShopKeeper>();
+                var stand = new GameObject("Upgrade Stand");
+                stand.transform.position = new Vector3(2.5f, 0f, 1f);
+                stand.AddComponent<PhotonView>();
+                stand.AddComponent<UpgradeStand>();
+            }
             new GameObject("Enemy Director").AddComponent<EnemyDirector>();
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();

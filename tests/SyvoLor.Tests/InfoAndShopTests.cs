@@ -260,8 +260,7 @@ namespace SyvoLor.Tests
         {
             SynoRioPlugin.Settings.SavedRole.Value = "Runner";
             host.StartLevel("Shop");
-            var shop = new GameObject("Shop Manager").AddComponent<ShopManager>();
-            host.Tick();
+            ShopManager shop = ShopManager.instance;
             Assert.Equal(new[] { Health, Dodge }, Stock(shop));
             SynoRioPlugin.Settings.OnlyTeamRoleUpgradesInShop.Value = false;
             Assert.Equal(13, Stock(shop).Length);
@@ -277,8 +276,7 @@ namespace SyvoLor.Tests
         {
             SynoRioPlugin.Settings.SavedRole.Value = "Runner";
             host.StartLevel("Shop");
-            var stand = new GameObject("Upgrade Stand").AddComponent<UpgradeStand>();
-            host.Tick();
+            UpgradeStand stand = Object.FindObjectOfType<UpgradeStand>();
             var offered = new HashSet<string> { stand.currentUpgrade.name };
             for (int i = 0; i < 3; i++)
             {
@@ -295,8 +293,7 @@ namespace SyvoLor.Tests
             host.StartLevel();
             SynoRioPlugin.Settings.SavedRole.Value = "Random";
             host.StartLevel("Shop");
-            var shop = new GameObject("Shop Manager").AddComponent<ShopManager>();
-            host.Tick();
+            ShopManager shop = ShopManager.instance;
             Assert.Equal(new[] { Health, TankArmor }, Stock(shop));
         }
 

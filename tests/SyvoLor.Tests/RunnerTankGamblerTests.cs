@@ -527,13 +527,7 @@ namespace SyvoLor.Tests
             SynoRioPlugin.Settings.SavedRole.Value = "Gambler";
             SynoRioPlugin.Settings.OnlyTeamRoleUpgradesInShop.Value = false;
             host.StartLevel("Shop");
-            var keeper = new GameObject("Shop Keeper");
-            keeper.transform.position = host.Player.transform.position + host.Player.transform.forward * 2f;
-            keeper.AddComponent<Photon.Pun.PhotonView>();
-            keeper.AddComponent<ShopKeeper>();
-            var stand = new GameObject("Upgrade Stand");
-            stand.AddComponent<Photon.Pun.PhotonView>();
-            var rerolls = stand.AddComponent<UpgradeStand>();
+            UpgradeStand rerolls = Object.FindObjectOfType<UpgradeStand>();
             ItemAttributes item = Hold<ItemAttributes>();
             item.value = 1000;
             host.Tick(150);
