@@ -69,6 +69,15 @@ namespace SyvoLor.Tests
         // The level goes on in an online room this client made, with a friend in it.
         private static Player GoOnlineWithAFriend() => GoOnline().AddRemotePlayer();
 
+        // The item has left the slots and waits in front of the eyes of the teammate 7 m ahead, for
+        // them to take it.
+        private void WaitsBeforeTheTeammate(PhysGrabObject item)
+        {
+            Assert.Empty(relay.MagnetSlotSnapshot);
+            Assert.InRange(item.transform.position.z, 5.2f, 5.7f);
+            Assert.InRange(item.transform.position.y, Eye - 0.1f, Eye + 0.1f);
+        }
+
         // C pressed at the loot in sight; it flies to the Magnet and is stored.
         private void Pull()
         {
@@ -198,11 +207,8 @@ namespace SyvoLor.Tests
             // C is let go while the teammate is in sight behind the item.
             host.Hold(KeyCode.C, 5);
             host.Tick(120);
-            // It waits in front of the teammate's eyes for them to take it.
             Assert.True(relay.MagnetPullActive);
-            Assert.Empty(relay.MagnetSlotSnapshot);
-            Assert.InRange(item.transform.position.z, 5.2f, 5.7f);
-            Assert.InRange(item.transform.position.y, Eye - 0.1f, Eye + 0.1f);
+            WaitsBeforeTheTeammate(item);
         }
 
         [Fact]
@@ -221,10 +227,7 @@ namespace SyvoLor.Tests
             mate.transform.rotation = Quaternion.LookRotation(Vector3.back);
             host.Hold(KeyCode.C, 5);
             host.Tick(150);
-            // It has left the slots and waits in front of the teammate's eyes.
-            Assert.Empty(relay.MagnetSlotSnapshot);
-            Assert.InRange(item.transform.position.z, 5.2f, 5.7f);
-            Assert.InRange(item.transform.position.y, Eye - 0.1f, Eye + 0.1f);
+            WaitsBeforeTheTeammate(item);
         }
 
         [Fact]
