@@ -321,7 +321,7 @@ namespace SynoRio
             // weight is not chosen at the top end.
             double percent = Math.Max(0.0, Math.Min(99.999999, roll * 100.0));
             // Bands run in order: zero levels, then one, then two for whatever remains.
-            return percent < residentFortune ? 0 : percent < residentFortune + one * 100.0 / total ? 1 : 2;
+            return percent < residentFortune ? 0 : percent < residentFortune + shift + one * 100.0 / total ? 1 : 2;
         }
 
         /// <summary>

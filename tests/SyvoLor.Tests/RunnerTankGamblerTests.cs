@@ -450,9 +450,18 @@ namespace SyvoLor.Tests
             SetLevel("playerUpgradeSyvoLorLoadedDice", 1);
             PlayerAvatar ally = Ally();
             ally.playerHealth.Hurt(50, false);
-            HoldGun().ShootRPC(default);
+            ItemGun gun = HoldGun();
+            gun.ShootRPC(default);
             host.Tick(2);
             Assert.Equal(70, ally.playerHealth.health);
+
+            // Luck moves the chance of no level to one level, never to two.
+            HostLoop.SetMouseButton(0, false);
+            Object.Destroy(gun.gameObject);
+            Set("Gambler", "One Upgrade Level Weight", 0);
+            Set("Gambler", "Two Upgrade Levels Weight", 0);
+            UseHealthUpgrade();
+            Assert.Equal(1, StatsManager.instance.playerUpgradeHealth[GameHost.SteamID]);
         }
 
         /// <summary>Another player, standing in the local player's line of sight.</summary>
