@@ -21,6 +21,11 @@ namespace SynoRio.Roles.Patches
             {
                 return;
             }
+            if (applied == controller)
+            {
+                // Undo the factors already on this controller (and on the old grabber if it still exists).
+                Scale(controller, grabber != null ? grabber : currentGrabber, 1f / speed, 1f / stamina, grabber != null ? 1f / range : 1f);
+            }
             applied = controller;
             grabber = currentGrabber;
             speed = RoleTuning.MagnetSpeed.Value / 100f;
