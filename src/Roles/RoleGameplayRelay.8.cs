@@ -362,7 +362,8 @@ namespace SynoRio.Roles
             get
             {
                 var item = HeldTankItem;
-                if (item == null || !ItemProtection.TankItemExists(item) || item.GetComponent<PlayerTumble>() != null ||
+                if (item == null || !ItemProtection.TankItemExists(item) || item.GetComponent<ValuableObject>() == null ||
+                    item.GetComponent<PlayerTumble>() != null ||
                     item.GetComponent<PlayerDeathHead>() != null || item.GetComponent<EnemyRigidbody>() != null ||
                     tankItems.Count >= RoleTuning.TankProtectedItems.IntValue) return false;
                 var protectedItem = item.GetComponent<ItemProtection>();
@@ -396,11 +397,11 @@ namespace SynoRio.Roles
         private void ProtectTankItemOnHost(PhysGrabObject target)
         {
             // The host requires that this player is actually grabbing the target, and that it is
-            // not a player, a death head or an enemy.
+            // a valuable and not a player, a death head or an enemy.
             if (ForRole(avatar, RoleId.Tank) != this || target == null ||
                 !ItemProtection.TankItemExists(target) || !target.playerGrabbing.Contains(avatar.physGrabber) ||
                 target.GetComponent<PlayerTumble>() != null || target.GetComponent<PlayerDeathHead>() != null ||
-                target.GetComponent<EnemyRigidbody>() != null) return;
+                target.GetComponent<EnemyRigidbody>() != null || target.GetComponent<ValuableObject>() == null) return;
             // Stale slots are pruned first so that the capacity check counts only live
             // protections.
             TickTankProtection();

@@ -193,6 +193,10 @@ namespace SyvoLor.Tests
             Play("Tank");
             host.Press(KeyCode.C);
             Assert.False(Played("tank-item-lock"));
+            PhysGrabObject box = Hold<PhysGrabObject>();
+            host.Press(KeyCode.C);
+            Assert.False(Played("tank-item-lock"));
+            Object.Destroy(box.gameObject);
 
             ValuableObject first = Hold<ValuableObject>();
             host.Press(KeyCode.C);
