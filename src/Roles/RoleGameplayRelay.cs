@@ -390,7 +390,7 @@ namespace SynoRio.Roles
             PlayerController controller = null;
             // Charge only for a swing this avatar really made with that weapon, under the current
             // role revision.
-            if (revision == receivedRevision &&
+            if (revision == sentRevision &&
                 PhotonView.Find(weaponId)?.GetComponent<ItemMelee>() is { } weapon &&
                 AthleteMeleePatches.SwungBy(weapon, avatar))
             {
