@@ -386,16 +386,16 @@ namespace SynoRio.Roles
 		private bool IsAutoJunkEntry(MagnetSlotEntry entry)
 		{
 			PhysGrabObject item = FindStoredItem(entry.ViewId);
-			// Auto takes only entries classified as valuable; the manual check takes only the
+			// Auto takes only entries classified as auto junk; the manual check takes only the
 			// others.
-			return item != null && MagnetTargeting.TryClassifyCompressible(item, out bool valuable) &&
-				   valuable && !IsPulledByAlly(item);
+			return item != null && MagnetTargeting.TryClassifyCompressible(item, out bool autoJunk) &&
+				   autoJunk && !IsPulledByAlly(item);
 		}
 		private bool IsManualCompressibleEntry(MagnetSlotEntry entry)
 		{
 			PhysGrabObject item = FindStoredItem(entry.ViewId);
-			return item != null && MagnetTargeting.TryClassifyCompressible(item, out bool valuable) &&
-				   !valuable && !IsPulledByAlly(item);
+			return item != null && MagnetTargeting.TryClassifyCompressible(item, out bool autoJunk) &&
+				   !autoJunk && !IsPulledByAlly(item);
 		}
 
 		private bool IsPulledByAlly(PhysGrabObject item)
