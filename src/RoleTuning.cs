@@ -310,18 +310,18 @@ namespace SynoRio
                 return 1;
             }
             // Luck moves chance from the zero-level outcome to the one-level outcome.
-            double residentFortune = zero * 100.0 / total;
+            double zeroShare = zero * 100.0 / total;
             // luckBonus is in percentage points. Negative luck counts as zero, and the shift is
             // capped at the zero outcome's share, so the two-level share never changes. Example:
             // weights 1/1/1 and luck 10 give bands 0–23.33, 23.33–66.67 and 66.67–100.
-            double shift = Math.Min(residentFortune, Math.Max(0f, luckBonus));
-            residentFortune -= shift;
+            double shift = Math.Min(zeroShare, Math.Max(0f, luckBonus));
+            zeroShare -= shift;
             // roll is read as a fraction. The clamp keeps negative rolls in the first band, and
             // the 99.999999 cap keeps a roll of 1 or more below 100, so an outcome with zero
             // weight is not chosen at the top end.
             double percent = Math.Max(0.0, Math.Min(99.999999, roll * 100.0));
             // Bands run in order: zero levels, then one, then two for whatever remains.
-            return percent < residentFortune ? 0 : percent < residentFortune + shift + one * 100.0 / total ? 1 : 2;
+            return percent < zeroShare ? 0 : percent < zeroShare + shift + one * 100.0 / total ? 1 : 2;
         }
 
         /// <summary>

@@ -311,21 +311,21 @@ namespace SynoRio.Roles
         }
         internal static float InspiredGrabStrength(PhysGrabber grabber)
         {
-            float elite = PhysicalRole(grabber.playerAvatar) switch
+            float strengthFactor = PhysicalRole(grabber.playerAvatar) switch
             {
                 RoleId.Runner => 0.9f,
                 RoleId.Reaper => 0.8f,
                 _ => 1
             };
             // With grab strength 1, Runner gives 0.9. Inspired at 3 levels adds 0.6, for 1.5.
-            return grabber.grabStrength * elite +
+            return grabber.grabStrength * strengthFactor +
                 (IsInspired(grabber.playerAvatar) ? 0.2f * InspirationStrengthLevels : 0);
         }
         internal static float EffectiveGrabRange(PhysGrabber grabber)
         {
             // Runners and Strongmen grab at 90% of normal range.
-            float mountain = PhysicalRole(grabber.playerAvatar) is RoleId.Runner or RoleId.Strongman ? 0.9f : 1;
-            return grabber.grabRange * mountain;
+            float rangeFactor = PhysicalRole(grabber.playerAvatar) is RoleId.Runner or RoleId.Strongman ? 0.9f : 1;
+            return grabber.grabRange * rangeFactor;
         }
         private void SendInspirationSnapshot(Player recipient)
         {

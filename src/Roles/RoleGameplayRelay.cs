@@ -721,11 +721,11 @@ namespace SynoRio.Roles
             {
                 return;
             }
-            var spotLevel = RoleUpgradeSettings.Level(avatar, "SyvoLorStrongmanLoader");
+            var loaderLevel = RoleUpgradeSettings.Level(avatar, "SyvoLorStrongmanLoader");
             var mass = held.massOriginal;
             // The item must pass the loader level's size check and the weight check against
             // current load and capacity.
-            if (!RoleMechanics.CanStoreCargoSize(CargoSize(held), spotLevel) ||
+            if (!RoleMechanics.CanStoreCargoSize(CargoSize(held), loaderLevel) ||
                 !RoleMechanics.CargoFits(CargoWeight, mass, CargoCapacity))
             {
                 return;

@@ -183,13 +183,13 @@ internal sealed class RoleItemOutline : MonoBehaviour
         // An empty collection counts as no magnet items.
         if (collected is { Count: 0 }) collected = null;
         var deliveryPreview = magnetPresentation?.MagnetDeliveryPreview;
-        MagnetHoverboard leisureRide = magnetPresentation != null
+        MagnetHoverboard hoverboard = magnetPresentation != null
             ? MagnetHoverboard.LocalRide
             : null;
         bool hasNonScoutItem =
             inPlay && (GambledValuable.ActiveItems.Count > 0
                 || collected is not null || deliveryPreview != null
-                || leisureRide != null);
+                || hoverboard != null);
         if (!hasNonScoutItem && cosmetics?.HasReveals != true)
         {
             Detach();
@@ -206,8 +206,8 @@ internal sealed class RoleItemOutline : MonoBehaviour
             foreach (var item in collected)
                 if (item != null && !item.dead)
                     CollectItemParts(view, item, magnet);
-        if (leisureRide != null)
-            CollectItemParts(view, leisureRide.Chassis, magnet);
+        if (hoverboard != null)
+            CollectItemParts(view, hoverboard.Chassis, magnet);
         if (deliveryPreview != null)
         {
             // A box preview outlines the vehicle holding it, or the box itself when no ItemVehicle

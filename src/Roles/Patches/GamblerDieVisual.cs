@@ -144,19 +144,19 @@ internal static class GamblerDieVisual
     {
         // These are the cyclic orders of (0, 1, ±gold); together with their negatives they give
         // all twelve face directions.
-        var positiveFive = new Vector3[12];
+        var axes = new Vector3[12];
         const float gold = 1.618034f;
-        positiveFive[0] = new(0f, 1f, gold);
-        positiveFive[1] = new(0f, 1f, -gold);
-        positiveFive[2] = new(1f, gold, 0f);
-        positiveFive[3] = new(1f, -gold, 0f);
-        positiveFive[4] = new(gold, 0f, 1f);
-        positiveFive[5] = new(gold, 0f, -1f);
+        axes[0] = new(0f, 1f, gold);
+        axes[1] = new(0f, 1f, -gold);
+        axes[2] = new(1f, gold, 0f);
+        axes[3] = new(1f, -gold, 0f);
+        axes[4] = new(gold, 0f, 1f);
+        axes[5] = new(gold, 0f, -1f);
         // Faces 7-12 mirror faces 1-6 in reverse order, so the faces at
         // index and 11 - index lie opposite each other.
-        for (var index = 0; index < positiveFive.Length / 2; index++)
-            positiveFive[positiveFive.Length - 1 - index] = -positiveFive[index];
-        return positiveFive;
+        for (var index = 0; index < axes.Length / 2; index++)
+            axes[axes.Length - 1 - index] = -axes[index];
+        return axes;
     }
 
     private static bool Adjacent(Vector3 a, Vector3 b) =>
@@ -200,7 +200,7 @@ internal static class GamblerDieVisual
 
             // The ink is lifted .0018 above the face so it is not at equal depth with it, and is
             // shifted .015 toward up.
-            var dieces = center + normal * (FaceHeight + .0018f) + up * .015f;
+            var digitCenter = center + normal * (FaceHeight + .0018f) + up * .015f;
             // right is up × normal. A viewer outside the die looks along -normal, so their right
             // is the opposite, and numerals laid out along -right read unmirrored.
             var digitRight = -right;
@@ -208,15 +208,15 @@ internal static class GamblerDieVisual
             // .044 to either side of the center at the smaller size .076.
             if (number >= 10)
             {
-                AddDigit(1, dieces - digitRight * .044f, digitRight, up, .076f);
-                AddDigit(number % 10, dieces + digitRight * .044f, digitRight, up, .076f);
+                AddDigit(1, digitCenter - digitRight * .044f, digitRight, up, .076f);
+                AddDigit(number % 10, digitCenter + digitRight * .044f, digitRight, up, .076f);
                 return;
             }
 
-            AddDigit(number, dieces, digitRight, up, .091f);
+            AddDigit(number, digitCenter, digitRight, up, .091f);
             // An underline tells a six from a nine.
             if (number == 6 || number == 9)
-                AddStroke(dieces - up * .112f, digitRight, up,
+                AddStroke(digitCenter - up * .112f, digitRight, up,
                     new Vector2(-.024f, 0f), new Vector2(.024f, 0f), .004f);
         }
 
