@@ -35,10 +35,9 @@ internal static class GamblerGunPatch
         if (SemiFunc.IsMultiplayer())
         {
             // Every client resolves the same prediction from the server stamp.
-            var info = __0;
             // * binds before ^, so the seed is (timestamp * 397) XOR view ID. Int overflow wraps
             // in the default unchecked context, so every client derives the same seed.
-            var seed = info.SentServerTimestamp * 397 ^ (int)__instance.photonView.ViewID;
+            var seed = __0.SentServerTimestamp * 397 ^ __instance.photonView.ViewID;
             // The same seed gives the same first System.Random value on every client, so all agree
             // on Heals without sending it.
             shot.Heals = RoleMechanics.Dodges(chance, (float)new System.Random(seed).NextDouble());
