@@ -1,6 +1,6 @@
 namespace SynoRio;
 
-/// <summary>Imported with <c>using static</c> by RoleGameplayRelay.5.cs; it has no members.</summary>
+/// <summary>Imported with <c>using static</c> by RoleGameplayRelay.MagnetDeliveryAndCompress.cs; it has no members.</summary>
 internal static class Plugin
 {
 }
