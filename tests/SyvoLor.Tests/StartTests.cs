@@ -73,6 +73,25 @@ namespace SyvoLor.Tests
         }
 
         [Fact]
+        public void OnlineOnlyThePlayerThemselvesSetsTheirHealthAndStrength()
+        {
+            host.StartLevel();
+            Photon.Realtime.Room room = GoOnline();
+            Photon.Realtime.Player friend = room.AddRemotePlayer();
+            Photon.Realtime.Player stranger = room.AddRemotePlayer();
+            PlayerAvatar mate = host.SpawnAvatar(friend, Vector3.right * 6f);
+            Photon.Pun.PhotonView view = PunManager.instance.GetComponent<Photon.Pun.PhotonView>();
+            float strength = mate.physGrabber.grabStrength;
+            view.ReceiveRpc(stranger, "setHealthRPC", mate.steamID, 1, 1);
+            view.ReceiveRpc(stranger, "setStrengthRPC", mate.steamID, 9f);
+            Assert.Equal(100, mate.playerHealth.maxHealth);
+            Assert.Equal(strength, mate.physGrabber.grabStrength);
+            view.ReceiveRpc(friend, "setHealthRPC", mate.steamID, 150, 120);
+            Assert.Equal(150, mate.playerHealth.maxHealth);
+            Assert.Empty(host.Errors);
+        }
+
+        [Fact]
         public void TheTanksShieldDrainsStaminaWhileFIsHeld()
         {
             SynoRioPlugin.Settings.SavedRole.Value = "Tank";

@@ -12,10 +12,10 @@ namespace SynoRio.Roles.Patches
         }
 
         [PunRPC]
-        internal void setHealthRPC(string steamID, int maxHealth, int health)
+        internal void setHealthRPC(string steamID, int maxHealth, int health, PhotonMessageInfo info = default)
         {
             PlayerAvatar target = SemiFunc.PlayerAvatarGetFromSteamID(steamID);
-            if (target != null)
+            if (target != null && (!SemiFunc.IsMultiplayer() || target.photonView.Owner == info.Sender))
             {
                 target.playerHealth.maxHealth = maxHealth;
                 target.playerHealth.health = health;

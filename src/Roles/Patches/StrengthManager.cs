@@ -13,9 +13,9 @@ public class StrengthManager : MonoBehaviour
         this.photonView = GetComponent<PhotonView>();
     }
     [PunRPC]
-    internal void setStrengthRPC(string steamID, float newStrength)
+    internal void setStrengthRPC(string steamID, float newStrength, PhotonMessageInfo info = default)
     {
         var target = SemiFunc.PlayerAvatarGetFromSteamID(steamID);
-        if (target != null) RegularUpgradePatches.SetGrabStrength(target, newStrength);
+        if (target != null && (!SemiFunc.IsMultiplayer() || target.photonView.Owner == info.Sender)) RegularUpgradePatches.SetGrabStrength(target, newStrength);
     }
 }
