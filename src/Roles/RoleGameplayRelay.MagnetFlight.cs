@@ -19,7 +19,7 @@ namespace SynoRio.Roles {
             // other clients.
             base.photonView.RPC("DortedorMagnetFlightRPC", RpcTarget.Others, FlightCargoViewId, waypoint);
             sentFlightWaypoint = waypoint;
-            nextFlightUpdate = Time.time + CartApproachRadius;
+            nextFlightUpdate = Time.time + FlightSendInterval;
         }
 
         int FlightCargoViewId => flightCargo != null && flightCargo.photonView != null ? flightCargo.photonView.ViewID : 0;

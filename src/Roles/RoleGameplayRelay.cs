@@ -166,6 +166,7 @@ namespace SynoRio.Roles
         private Vector3 flightWaypoint;
         private Vector3 sentFlightWaypoint;
         private float nextFlightUpdate;
+        private const float FlightSendInterval = 0.16f;
         private MagnetFlightFx flightFx;
         private bool hostPullForgeBoard;
         private const double RetrieveLease = 6.0;
